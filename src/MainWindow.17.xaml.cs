@@ -1,0 +1,30 @@
+using System.Windows;
+using AionDropTracker.Services;
+
+namespace AionDropTracker
+{
+    public partial class MainWindow : Window
+    {
+        /// <summary>
+        /// Records compare by value, so two steps with identical fields count as equal. Icon may be
+        /// null, and the arrow has its own colour and cursor.
+        /// </summary>
+        private record CraftStep(string Mark, string Name, string Count, System.Windows.Media.ImageSource? Icon,
+            System.Windows.Media.Brush Colour, Thickness Indent, System.Windows.Input.Cursor Cursor,
+            int Item, bool Craftable,
+            System.Windows.Media.Brush ArrowColour, System.Windows.Input.Cursor ArrowCursor);
+
+        /// <summary>
+        /// Icon may be null here as well.
+        /// </summary>
+        private record ShopRow(string Name, string Count, System.Windows.Media.ImageSource? Icon,
+            System.Windows.Media.Brush Colour, int Item);
+
+        private record SmartItem(string Name, string Note, System.Windows.Media.Brush Colour, int Id);
+        private record SmartWhoRow(string Name, string Where, string Chance, int Npc);
+
+        private record MarkRow(string Name, string Note, Resource Resource);
+
+        private record PackRow(string Label, string Text);
+    }
+}

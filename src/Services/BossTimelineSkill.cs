@@ -1,0 +1,11 @@
+namespace AionDropTracker.Services;
+
+
+
+// ── Boss-fight timeline records ─────────────────────────────────────────
+
+internal sealed record BossTimelineSkill(
+    string Name,
+    double FirstCastSec,
+    double? IntervalSec,
+    long?  SkillCode = null);
