@@ -1,0 +1,56 @@
+using System.Windows;
+
+namespace AionDropTracker;
+
+/// <summary>
+/// The start. Only statics, so that the services that read them load without WPF; Main creates
+/// the WPF Application.
+/// </summary>
+public static partial class App
+{
+    /// <summary>Isolated test run: no user files, no network, no capture. No start sets it: a smoke
+    /// run counts as PRO (MainWindow.FarmEntitled).</summary>
+    public static bool Smoke { get; internal set; }
+
+    /// <summary>Entitlement fixture mode of MainWindow.EntitlementSelfTest; makes a smoke run FREE.</summary>
+    public static bool EntitlementTest { get; internal set; }
+
+    /// <summary>Use the program's own meter (DpsService.StartLocal) instead of the external meter exe.</summary>
+    public static bool OwnMeter { get; internal set; }
+
+    private static int _userDataReads;
+
+    /// <summary>How many times user data was read; tests assert it stays 0.</summary>
+    public static int UserDataReads => Volatile.Read(ref _userDataReads);
+
+    public static void RecordUserDataRead() => Interlocked.Increment(ref _userDataReads);
+
+    private static readonly string CrashFile = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DBAion2", "crash.log");
+
+    public static void CrashLog(Exception ex)
+    {
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(CrashFile)!);
+            File.AppendAllText(CrashFile, $"{DateTime.Now:O} {ex}{Environment.NewLine}");
+        }
+        catch (IOException) { }
+        catch (UnauthorizedAccessException) { }
+    }
+
+    [STAThread]
+    public static void Main()
+    {
+        var app = new Application();
+        // The order is the one the code indexes: 0 the theme (Themes.Apply), 1 the theme-independent
+        // styles, 2 the strings (Lang.Apply).
+        foreach (var file in new[] { "Themes/Nebula.xaml", "Themes/Styles.xaml", "Strings/ru.xaml" })
+            app.Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri(file, UriKind.Relative) });
+        Run(app);
+    }
+
+    /// <summary>Loads the config, applies its language and theme, creates MainWindow and runs it
+    /// (App.Run.cs).</summary>
+    static partial void Run(Application app);
+}
