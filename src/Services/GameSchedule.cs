@@ -182,7 +182,7 @@ internal static class GameSchedule
     private static TimeSpan ParseTime(string value)
         => TimeSpan.ParseExact(value.Split('-', 2)[0], @"hh\:mm", CultureInfo.InvariantCulture);
 
-    internal static IEnumerable<(ScheduledEvent Event, DateTimeOffset At)> Upcoming(string region, DateTimeOffset nowUtc, TimeSpan window)
+    internal static IEnumerable<(ScheduledEvent Ev, DateTimeOffset Occurrence)> Upcoming(string region, DateTimeOffset nowUtc, TimeSpan window)
     {
         // Because this is an iterator, the region check runs only when enumeration starts.
         if (!RegionTimeZone.ContainsKey(region)) yield break;
@@ -204,7 +204,7 @@ internal static class GameSchedule
 
     // Scheduled activities whose start..end window contains the given instant,
     // i.e. things the player can actually be in now.
-    internal static IEnumerable<(ScheduledEvent Event, DateTimeOffset Start, DateTimeOffset End)> ScheduledWindows(string region, DateTimeOffset nowUtc)
+    internal static IEnumerable<(ScheduledEvent Ev, DateTimeOffset Occurrence, DateTimeOffset WindowEnd)> ScheduledWindows(string region, DateTimeOffset nowUtc)
     {
         if (!RegionTimeZone.ContainsKey(region)) yield break;
         foreach (var ev in Events)
@@ -297,12 +297,12 @@ internal static class GameSchedule
         // A rotating activity whose start has passed is live until its duration
         // elapses, and contributes nothing outside that window.
         var live = ScheduledWindows("eu", new DateTimeOffset(2026, 10, 5, 9, 30, 0, TimeSpan.Zero))
-            .FirstOrDefault(x => x.Event.Key == "rotation-arena-of-tactics");
-        if (live.Event is null
-            || live.Start != new DateTimeOffset(2026, 10, 5, 9, 0, 0, TimeSpan.Zero)
-            || live.End != new DateTimeOffset(2026, 10, 5, 12, 0, 0, TimeSpan.Zero)
+            .FirstOrDefault(x => x.Ev.Key == "rotation-arena-of-tactics");
+        if (live.Ev is null
+            || live.Occurrence != new DateTimeOffset(2026, 10, 5, 9, 0, 0, TimeSpan.Zero)
+            || live.WindowEnd != new DateTimeOffset(2026, 10, 5, 12, 0, 0, TimeSpan.Zero)
             || ScheduledWindows("eu", new DateTimeOffset(2026, 10, 5, 12, 0, 0, TimeSpan.Zero))
-                .Any(x => x.Event.Key == "rotation-arena-of-tactics"))
+                .Any(x => x.Ev.Key == "rotation-arena-of-tactics"))
             throw new Exception("Static schedule active-window or end-boundary calculation failed");
 
         var rift = Next("rift-altgard", "eu", new DateTimeOffset(2026, 10, 5, 13, 30, 0, TimeSpan.Zero));

@@ -102,7 +102,7 @@ internal static class GatheringProtocolCheck
             frame[0] = (byte)(message.Length + 4);
             message.CopyTo(frame, 1);
             decoder.Feed(host, 1234, "192.0.2.2", 3456,
-                sequence, frame, now, true, direction, knownHost: true);
+                sequence, frame, now, true, direction, allowMultipleFlows: true);
             // The sequence grows by the bytes fed so frames stay contiguous. A caller that passes
             // advance false adjusts it itself.
             if (advance) sequence += (uint)frame.Length;

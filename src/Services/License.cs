@@ -380,5 +380,5 @@ public static class License
     static string? SmStr(byte[] buf, ref int p, ref byte flen, List<string> strings, int offset)
         => flen > offset && buf[p + offset] is { } idx && idx > 0 && idx <= strings.Count ? strings[idx - 1] : null;
 
-    public sealed record Answer(bool Valid, long? Until, string? Plan, string? Reason, long? MoveAfter, bool Moved, string? ReplacedBy = null, long? ServerNow = null);
+    public sealed record Answer(bool Valid, long? Until, string? Plan, string? Reason, long? MoveAfter = null, bool Moved = false, string? ReplacedBy = null, long? ServerNow = null);
 }

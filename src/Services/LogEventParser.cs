@@ -8,7 +8,8 @@ public enum LogEventKind
     Location, Kill, Xp, Kinah, Dropped, PickedUp, Drop, Ap,
     UsedItem, Crafted, Purchased, Deleted, Sold,
     PvpKill, PvpPartyKill, PvpDeath, TargetDied,
-    PartyJoin, PartyLeave, FightEnd, Looted
+    PartyJoin, PartyLeave, FightEnd, Looted,
+    UnitSpawned, Death, Released, LostSight, CombatSummary
 }
 
 public enum GoalKind { Item, Kills, Mob, Kinah, Loot, Experience, Abyss, Resource, Recipe, PvpKills, PvpAp, Time }

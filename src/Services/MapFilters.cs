@@ -14,7 +14,7 @@ internal sealed class MapFilters
     internal Dictionary<int, Monster> Monsters { get; } = new();
     internal sealed record Drop(int Item, double Chance, bool Key);
     internal Dictionary<int, Drop[]> Drops { get; } = new();
-    internal Dictionary<int, (string Ko, string En)> Items { get; } = new();
+    internal Dictionary<int, (string Ko, string En, string? Category, string Quality)> Items { get; } = new();
 
     internal static MapFilters Shared => SharedValue.Value;
     /// <summary>
@@ -46,7 +46,8 @@ internal sealed class MapFilters
                 f.Drops[int.Parse(p.Name)] = p.Value.EnumerateArray()
                     .Select(d => new Drop(d[0].GetInt32(), d[1].GetDouble(), d[2].GetInt32() == 1)).ToArray();
             foreach (var p in root.GetProperty("items").EnumerateObject())
-                f.Items[int.Parse(p.Name)] = (p.Value[0].GetString() ?? "", p.Value[1].GetString() ?? "");
+                f.Items[int.Parse(p.Name)] = (p.Value[0].GetString() ?? "", p.Value[1].GetString() ?? "",
+                    p.Value.GetArrayLength() > 2 ? p.Value[2].GetString() : null, p.Value.GetArrayLength() > 3 ? p.Value[3].GetString() ?? "" : "");
         }
         catch
         {
@@ -112,7 +113,7 @@ internal sealed class MapFilters
             throw new Exception($"Map filters too small: {f.Monsters.Count} monsters, {f.Drops.Count} drop lists, {f.Items.Count} items");
         var (npcId, drops) = f.Drops.First();
         var content = new MapContent { World = MapWorlds.ByMapId(1110)!,
-            Npcs = new() { [npcId] = new MapNpc(npcId, "n", 1, new[] { new MapPoint(0, 0, null) }) },
+            Npcs = new Dictionary<int, MapNpc> { [npcId] = new MapNpc(npcId, "n", 1, new[] { new MapPoint(0, 0, null) }) },
             Layers = [new MapLayer("res-x", "g", "x", "i", new[] { new MapPoint(5, 5, null) }, new[] { drops[0].Item, 7 })] };
         var sources = f.Sources(content);
         // One spawn plus one layer point gives two spots. Item 7 comes only from the layer, so its

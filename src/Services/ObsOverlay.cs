@@ -20,7 +20,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using SkiaSharp;
-using AionDropTracker.Input;
 using AionDropTracker.Services;
 
 namespace AionDropTracker.Services

@@ -147,21 +147,3 @@ internal sealed class OverlayLayoutManager
         finally { foreach (var card in cards.Where(static c => c.IsLoaded)) card.Close(); }
     }
 }
-
-/// <summary>Host-culture display of balances with their bonus part.</summary>
-internal static class OverlayPresentation
-{
-    internal static string Aether(CharacterResources? resources, uint? total)
-    {
-        var f = Lang.Culture;
-        // The bonus is appended only when it is above zero.
-        if (resources?.AetherBase is { } b) return resources.AetherExtra is > 0 ? b.ToString("N0", f) + "(+" + resources.AetherExtra.Value.ToString("N0", f) + ")" : b.ToString("N0", f);
-        if (total is { } t) return t.ToString("N0", f);
-        if (resources?.AetherExtra is { } e) return "—(+" + e.ToString("N0", f) + ")";
-        return "—";
-    }
-    internal static void SelfTest()
-    {
-        if (Aether(new CharacterResources { AetherBase = 135, AetherExtra = 40 }, 175) != "135(+40)" || Aether(new CharacterResources { AetherBase = 0, AetherExtra = 0 }, 0) != "0" || Aether(null, 650) != "650" || Aether(null, null) != "—" || Aether(new CharacterResources { AetherExtra = 40 }, null) != "—(+40)") throw new Exception("Overlay Aether formatting changed a balance, hid a bonus or kept the capacity suffix");
-    }
-}

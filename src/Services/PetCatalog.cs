@@ -20,7 +20,11 @@ internal sealed record PetNpc(
     int Level,
     string[] Maps,
     string Grade,
-    PetSourcePlace[] Places);
+    PetSourcePlace[] Places)
+{
+    /// <summary>Where the NPC is found is known: it has a source place or a map.</summary>
+    internal bool Known => Places.Length > 0 || Maps.Length > 0;
+}
 
 internal sealed class PetState
 {

@@ -13,7 +13,7 @@ internal static class PetSynchronizationSelfTest
     {
         // No cache path, no publishing and no cache load, so this instance starts empty and
         // touches no file.
-        var knowledge = new PetKnowledge(null, publish:false, loadCache:false);
+        var knowledge = new PetKnowledge(null, false, false);
         var pet = knowledge.Catalog.Pets.First();
         var processor = new PetObservationProcessor(knowledge);
         var start = DateTime.UtcNow;
@@ -71,7 +71,7 @@ internal static class PetSynchronizationSelfTest
 
         // Server 0 may receive events while identity is unresolved; the buffered events are
         // resolved only when the known server arrives.
-        var pendingKnowledge = new PetKnowledge(null, publish:false, loadCache:false);
+        var pendingKnowledge = new PetKnowledge(null, false, false);
         pendingKnowledge.UseCharacter("Alpha", 1001);
         pendingKnowledge.Set(pet.Id, 18);
         var pending = new PetObservationProcessor(pendingKnowledge);
@@ -89,7 +89,7 @@ internal static class PetSynchronizationSelfTest
             "Prior-session pending events leaked");
 
         // Snapshot promotion must not discard the timestamps already recorded.
-        var liveKnowledge = new PetKnowledge(null, publish: false, loadCache: false);
+        var liveKnowledge = new PetKnowledge(null, false, false);
         liveKnowledge.UseCharacter("Alpha", 0);
         liveKnowledge.ApplyAuthoritativeSync([new(pet.Id, 1, 1)], start);
         liveKnowledge.AddSouls(pet.Soul, 1, start.AddMilliseconds(1));
@@ -103,7 +103,7 @@ internal static class PetSynchronizationSelfTest
 
         // A level-0 pet in a snapshot still carries souls, and pets missing from the snapshot
         // must not keep a previously set value.
-        var level0Knowledge = new PetKnowledge(null, publish:false, loadCache:false);
+        var level0Knowledge = new PetKnowledge(null, false, false);
         level0Knowledge.UseCharacter("Zero", 1001);
         var firstPrefetch = level0Knowledge.Catalog.Pets[0];
         var ignoredPrefetch = level0Knowledge.Catalog.Pets[1];
@@ -179,14 +179,14 @@ internal static class PetSynchronizationSelfTest
         // Written in the legacy layout: a "name|server" key mapped to PetState per pet id.
         File.WriteAllText(path, System.Text.Json.JsonSerializer.Serialize(
             new Dictionary<string, Dictionary<int, PetState>> { ["Alpha|1001"] = new() { [pet.Id] = new() { Souls = 18, Pinned = true } } }));
-        var restarted = new PetKnowledge(path, publish:false, loadCache:true);
+        var restarted = new PetKnowledge(path, false, true);
         restarted.UseCharacter("Alpha", 1001);
         Check(restarted.Get(pet.Id).Souls == 18 && restarted.Get(pet.Id).Pinned, "Legacy cache migration failed");
         restarted.ApplyAuthoritativeSync(new[] { new PacketDecoder.PetKnowledgeValue(pet.Id, 1, 14) }, start);
         restarted.AddSouls(pet.Soul, 1, start.AddMilliseconds(1));
         // A new instance reads the file, so the snapshot and pickup must already have been saved:
         // 20 souls and both timestamps.
-        var afterRestart = new PetKnowledge(path, publish:false, loadCache:true);
+        var afterRestart = new PetKnowledge(path, false, true);
         afterRestart.UseCharacter("Alpha", 1001);
         Check(afterRestart.Get(pet.Id).Souls == 20 && afterRestart.LastSync == start &&
               afterRestart.LastObservation == start.AddMilliseconds(1), "Restart lost values/timestamps");
@@ -200,17 +200,17 @@ internal static class PetSynchronizationSelfTest
         var lastPin = afterRestart.Catalog.Pets.Last(); afterRestart.Pin(lastPin.Id, true);
         Check(afterRestart.OverlayPets().FirstOrDefault()?.Id == lastPin.Id,
             "A newly pinned pet did not reach the overlay");
-        var reloadedPins = new PetKnowledge(path, publish:false, loadCache:true);
+        var reloadedPins = new PetKnowledge(path, false, true);
         reloadedPins.UseCharacter("Alpha", 1001);
         Check(reloadedPins.Get(lastPin.Id).Pinned && reloadedPins.OverlayPets().FirstOrDefault()?.Id == lastPin.Id,
             "Pin order lost on restart");
 
         // Save failure is NOT reported as saved: point the cache at a directory path.
-        var writeFailure = new PetKnowledge(folder, publish:false, loadCache:true);
+        var writeFailure = new PetKnowledge(folder, false, true);
         writeFailure.UseCharacter("Alpha", 1001); writeFailure.Set(pet.Id, 1);
         Check(writeFailure.CacheWriteFailed, "Failed persistence reported as saved");
         var corrupt = Path.Combine(folder, "corrupt.json"); File.WriteAllText(corrupt, "not-json");
-        var preserving = new PetKnowledge(corrupt, publish:false, loadCache:true);
+        var preserving = new PetKnowledge(corrupt, false, true);
         preserving.UseCharacter("Alpha", 1001); preserving.Set(pet.Id, 1);
         // An unparseable cache must stay untouched on disk, and the write must be reported as
         // failed.

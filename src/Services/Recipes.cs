@@ -33,7 +33,7 @@ public class Recipes
 
     /// <summary>Рецепты, чей продукт (или крит-продукт) содержит строку поиска в названии
     /// предмета; каждый предмет попадает в выдачу один раз.</summary>
-    public List<(int Product, Recipe Recipe)> Find(string like, ClientNames names, int max)
+    public List<(int item, Recipe recipe)> Find(string like, ClientNames names, int max)
     {
         Load();
         // Queries shorter than two characters after trimming return nothing.

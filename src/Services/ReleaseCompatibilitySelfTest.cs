@@ -65,7 +65,7 @@ internal static class ReleaseCompatibilitySelfTest
             // The key is character and server joined as "Fixture|4", matching the Character and
             // Server fields of the saved snapshot.
             Check(progress.For("Fixture|4", 3650).Single().Cp == 12345, "public progress snapshots");
-            var pets = new PetKnowledge(Path.Combine(data, "pets.json"), multiCharacter: false, perCharacter: true);
+            var pets = new PetKnowledge(Path.Combine(data, "pets.json"), false, true);
             // Must run before Get so the lookups read the "Fixture|4" bucket.
             pets.UseCharacter("Fixture", 4);
             Check(pets.Get(1001).Souls == 4 && pets.Get(1001).Pinned, "public pet souls and pins");

@@ -61,7 +61,7 @@ public static class ServerOnline
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
     static DateTime _lastSent;
 
-    public static readonly (string Id, string Name)[] Regions =
+    public static readonly (string Code, string Name)[] Regions =
         [("eu", "EU"), ("nae", "NA East"), ("naw", "NA West"), ("la", "SA"), ("as", "Asia")];
 
     public static void Observe(ReadOnlySpan<byte> payload)
@@ -131,3 +131,7 @@ public static class ServerOnline
             throw new Exception($"Server list parser failed: {rows.Count} rows");
     }
 }
+
+/// <summary>The upload body of /api/servers: format version and the rows, as {"v":1,"rows":[[id,tags,capacity,players],…]}
+/// like the ranking upload's.</summary>
+internal sealed record bv<TVersion, TRows>(TVersion v, TRows rows);

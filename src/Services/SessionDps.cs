@@ -111,5 +111,5 @@ internal sealed class SessionDps
     }
 
     internal static DpsTargetRow Fight(long id, double start, double seconds, long own, bool boss = false) =>
-        new(Id: id, Target: null, IsBoss: boss, IsLive: false, DurationSec: seconds, Damage: own, OwnDamage: own, OwnDamageOk: null, LastHitAt: start + seconds * 1000);
+        new(Id: id, Target: null!, IsBoss: boss, Current: false, DurationSec: seconds, TotalDamage: own, OwnDamage: own, Active: null, LastHitAt: start + seconds * 1000);
 }
