@@ -1,0 +1,306 @@
+using System.IO.Compression;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Security.Cryptography;
+using System.Text;
+using AionDropTracker.Services;
+using Xunit;
+
+namespace AionDropTracker.Tests;
+
+public class ServicesGZTests
+{
+    // ---------------------------------------------------------------- server population upload
+
+    [Fact]
+    public void ServerListCaptureReadsEveryServerRow()
+    {
+        var rows = ServerOnline.Parse(Convert.FromHexString(ServerListSample.Hex));
+        Assert.Equal(18, rows.Count);
+        Assert.Equal(new ServerOnline.Row(1301, 4, 7500, 3089), rows.Single(r => r.Id == 1301));
+        Assert.Equal(new ServerOnline.Row(2308, 2, 7000, 2983), rows.Single(r => r.Id == 2308));
+    }
+
+    // id, region byte, id again, two zero bytes, name length, name, tags, capacity, players, two spare bytes
+    static byte[] ServerRow(int id, byte region, string name, int capacity, int players)
+    {
+        var bytes = new List<byte> { (byte)id, (byte)(id >> 8), region, (byte)id, (byte)(id >> 8), 0, 0, (byte)name.Length };
+        bytes.AddRange(Encoding.ASCII.GetBytes(name));
+        bytes.AddRange([1, (byte)capacity, (byte)(capacity >> 8)]);
+        bytes.AddRange(BitConverter.GetBytes(players));
+        bytes.AddRange([0, 0]);
+        return [.. bytes];
+    }
+
+    [Theory]
+    [InlineData(1301, 1, "LIVE_Light_001", 7500, 11250, true)]   // up to 1.5 x capacity
+    [InlineData(1301, 1, "LIVE_Light_001", 7500, 11251, false)]  // more players than that
+    [InlineData(1301, 2, "LIVE_Light_001", 7500, 3000, false)]   // region byte of the other side
+    [InlineData(2600, 2, "LIVE_Dark_001", 7500, 3000, false)]    // id outside the server range
+    [InlineData(1301, 1, "LIVE_Light_001", 400, 300, false)]     // capacity below 500
+    public void ServerRowsOutsideTheLimitsAreSkipped(int id, byte region, string name, int capacity, int players, bool kept)
+    {
+        Assert.Equal(kept ? 1 : 0, ServerOnline.Parse(ServerRow(id, region, name, capacity, players)).Count);
+    }
+
+    // ---------------------------------------------------------------- ranking upload
+
+    static readonly byte[] RankingSample = Convert.FromHexString(
+        "558D000001040201000000693803000000FE0806506C617965720B4E69676874426C61646573" +
+        "02002D0000000000000004980A4E0000000000397B226B696C6C5F636F756E74223A373435352C2264" +
+        "656174685F636F756E74223A3632362C226173736973745F636F756E74223A343535347D0000000000" +
+        "000000050000000500000002000000703F03000000FE08084F70706F6E656E7405414C544634" +
+        "02002D000000000000000414072B0000000000397B226B696C6C5F636F756E74223A323432322C2264" +
+        "656174685F636F756E74223A3136332C226173736973745F636F756E74223A323131377D0000000000" +
+        "0000000700000007000000FF0B107AA10100006A0D0000");
+
+    [Fact]
+    public void RankingListIsReadAndUploadedWithTheIdAsText()
+    {
+        Assert.True(PlayerRanking.TryRead(RankingSample, out var list));
+        Assert.Equal((1, 4, 2, 3434), (list!.Mode, list.Class, list.Rows.Length, list.Total));
+        Assert.Equal(("Player", "NightBlades", 45, 5114520L, 2302), (list.Rows[0].Name, list.Rows[0].Legion, list.Rows[0].Level, (long)list.Rows[0].Points, list.Rows[0].Server));
+        Assert.Contains($"\"{list.Rows[0].CharacterId}\"", PlayerRanking.Body(list));
+    }
+
+    [Fact]
+    public void CutOrEmptyRankingListIsRejected()
+    {
+        Assert.False(PlayerRanking.TryRead(RankingSample[..^40], out _));
+        Assert.False(PlayerRanking.TryRead([0x55, 0x8D, 0, 0, 1, 4, 0], out _));
+    }
+
+    // ---------------------------------------------------------------- session DPS
+
+    [Fact]
+    public void SessionDpsCountsOverlappingFightsOnceAndSkipsBosses()
+    {
+        var session = new SessionDps();
+        session.Observe([SessionDps.Fight(1, 0, 10, 10000), SessionDps.Fight(2, 5000, 10, 20000), SessionDps.Fight(3, 75000, 10, 30000), SessionDps.Fight(9, 0, 100, 900000, true)]);
+        Assert.Equal(60000, session.OwnDamage);
+        Assert.Equal(25, session.FightSeconds, 2);
+        Assert.Equal(2400, session.Dps!.Value, 1);
+    }
+
+    [Fact]
+    public void SessionDpsStartsANewPassAfterTenIdleMinutes()
+    {
+        var session = new SessionDps();
+        session.Observe([SessionDps.Fight(1, 0, 10, 10000), SessionDps.Fight(3, 75000, 12, 36000)]);
+        session.Observe([SessionDps.Fight(4, 747000, 5, 5000)]);
+        Assert.Equal(5000, session.OwnDamage);
+        Assert.Equal(5, session.FightSeconds, 2);
+    }
+
+    // ---------------------------------------------------------------- own combat power
+
+    [Fact]
+    public void OwnCombatPowerIsLiveThenSavedAfterARestart()
+    {
+        var file = Path.Combine(Path.GetTempPath(), $"cp-test-{Guid.NewGuid():N}.json");
+        try
+        {
+            var store = new OwnCombatPowerStore(file);
+            store.Observe(new DpsSelf(4510, "rwnd", "2302", 75567, 1791641254000));
+            Assert.Equal((75567L, CombatPowerStatus.Live), (store.For("RWND", 2302).Value, store.For("RWND", 2302).Status));
+            var restarted = new OwnCombatPowerStore(file).For("rwnd", 2302);
+            Assert.Equal((75567L, CombatPowerStatus.Saved), (restarted.Value, restarted.Status));
+        }
+        finally { File.Delete(file); }
+    }
+
+    [Fact]
+    public void OwnCombatPowerKeepsNoUnstampedValueAndNeverMixesCharacters()
+    {
+        var store = new OwnCombatPowerStore(null);
+        store.Observe(new DpsSelf(4510, "rwnd", "2302", 75567, null));
+        Assert.Equal(CombatPowerStatus.Pending, store.For("rwnd", 2302).Status);
+        store.Observe(new DpsSelf(4510, "rwnd", "2302", 75600, 1791641300000));
+        Assert.Equal(75600, store.For("rwnd", 0).Value);          // unknown server: same name
+        Assert.Null(store.For("xrwnd", 0).Value);                 // the name is matched whole
+        Assert.Equal(CombatPowerStatus.Pending, store.For("rwnd", 2301).Status);
+        Assert.Equal(CombatPowerStatus.Unknown, store.For(" ", 2302).Status);
+    }
+
+    [Fact]
+    public void OwnCombatPowerSurvivesABrokenFile()
+    {
+        var file = Path.Combine(Path.GetTempPath(), $"cp-test-{Guid.NewGuid():N}.json");
+        try
+        {
+            File.WriteAllText(file, "{broken");
+            Assert.Equal(CombatPowerStatus.Pending, new OwnCombatPowerStore(file).For("rwnd", 2302).Status);
+        }
+        finally { File.Delete(file); }
+    }
+
+    // ---------------------------------------------------------------- player detail requests
+
+    [Fact]
+    public async Task PlayerDetailRequestsRunOneAtATimeAndSupersedeUnsentOnes()
+    {
+        var release = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var started = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        List<long> sent = [];
+        var queue = new PlayerDetailRequestQueue(async r =>
+        {
+            lock (sent) sent.Add(r.PlayerId);
+            if (r.PlayerId == 1) { started.TrySetResult(); await release.Task; }
+        });
+        var first = queue.Enqueue(new(1, "current", 10, 10));
+        await started.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        var superseded = queue.Enqueue(new(2, "current", 10, 10));
+        var latest = queue.Enqueue(new(3, "current", 10, 10));
+        Assert.Same(latest, queue.Enqueue(new(3, "current", 10, 10)));
+        Assert.True(superseded.IsCompletedSuccessfully);
+        release.SetResult();
+        await Task.WhenAll(first, latest).WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal([1L, 3L], sent);
+    }
+
+    [Fact]
+    public async Task ClickingThePlayerInFlightDropsTheUnsentSwitch()
+    {
+        var release = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var started = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        List<long> sent = [];
+        var queue = new PlayerDetailRequestQueue(async r =>
+        {
+            lock (sent) sent.Add(r.PlayerId);
+            if (r.PlayerId == 1) { started.TrySetResult(); await release.Task; }
+        });
+        var first = queue.Enqueue(new(1, "current", 10, 10));
+        await started.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        _ = queue.Enqueue(new(2, "current", 10, 10));
+        Assert.Same(first, queue.Enqueue(new(1, "current", 10, 10)));
+        release.SetResult();
+        await first.WaitAsync(TimeSpan.FromSeconds(5));
+        await Task.Delay(50);
+        Assert.Equal([1L], sent);
+    }
+
+    [Fact]
+    public async Task AFailedPlayerDetailSendFaultsOnlyItsOwnRequest()
+    {
+        var queue = new PlayerDetailRequestQueue(r => r.PlayerId == 1 ? Task.FromException(new IOException("gone")) : Task.CompletedTask);
+        await Assert.ThrowsAsync<IOException>(() => queue.Enqueue(new(1, "current", 0, 0)));
+        await queue.Enqueue(new(2, "current", 0, 0)).WaitAsync(TimeSpan.FromSeconds(5));
+    }
+
+    // ---------------------------------------------------------------- update install
+
+    sealed class Mirror(Func<HttpRequestMessage, HttpResponseMessage> respond) : HttpMessageHandler
+    {
+        internal readonly List<string> Seen = [];
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            Seen.Add((request.RequestUri!.Host + " " + request.Headers.Range).Trim());
+            return Task.FromResult(respond(request));
+        }
+    }
+
+    // Claims the full length, so a body cut at `until` looks like a dropped connection.
+    static HttpResponseMessage Serve(byte[] data, long from, long until)
+    {
+        var response = new HttpResponseMessage(from > 0 ? HttpStatusCode.PartialContent : HttpStatusCode.OK)
+        {
+            Content = new StreamContent(new MemoryStream(data, (int)from, (int)(until - from))),
+        };
+        response.Content.Headers.ContentLength = data.Length - from;
+        if (from > 0) response.Content.Headers.ContentRange = new ContentRangeHeaderValue(from, data.Length - 1, data.Length);
+        return response;
+    }
+
+    [Fact]
+    public async Task UpdateDownloadResumesOnTheMirrorAndIsReusedOnceVerified()
+    {
+        var data = new byte[3 * 1024 * 1024];
+        new Random(7).NextBytes(data);
+        var sha = Convert.ToHexString(SHA256.HashData(data));
+        var folder = Path.Combine(Path.GetTempPath(), "upd-test-" + Guid.NewGuid().ToString("N"));
+        string[] hosts = ["http://a.test", "http://b.test"];
+        try
+        {
+            var split = new Mirror(r => r.RequestUri!.Host == "a.test" ? Serve(data, 0, 1024 * 1024) : Serve(data, UpdateInstall.RangeFrom(r), data.Length));
+            var file = await UpdateInstall.Download(new HttpClient(split), hosts, "9.9.7", sha, folder, (_, _, _) => { }, CancellationToken.None);
+            Assert.Equal(data, File.ReadAllBytes(file));
+            Assert.Equal(["a.test", "b.test bytes=1048576-"], split.Seen);
+            Assert.False(File.Exists(file + ".part"));
+
+            var none = new Mirror(_ => throw new HttpRequestException("no network"));
+            Assert.Equal(file, await UpdateInstall.Download(new HttpClient(none), hosts, "9.9.7", sha, folder, (_, _, _) => { }, CancellationToken.None));
+            Assert.Empty(none.Seen);
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public async Task UpdateWithAWrongChecksumLeavesNothingToInstall()
+    {
+        var data = new byte[64 * 1024];
+        new Random(7).NextBytes(data);
+        var folder = Path.Combine(Path.GetTempPath(), "upd-test-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var mirror = new Mirror(_ => Serve(data, 0, data.Length));
+            await Assert.ThrowsAsync<InvalidDataException>(() => UpdateInstall.Download(new HttpClient(mirror), ["http://a.test"], "9.9.8",
+                new string('0', 64), folder, (_, _, _) => { }, CancellationToken.None));
+            Assert.Empty(Directory.GetFiles(folder));
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public async Task UpdateFromTheLastHostPassesItsErrorOn()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "upd-test-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var down = new Mirror(_ => new HttpResponseMessage(HttpStatusCode.ServiceUnavailable));
+            await Assert.ThrowsAsync<HttpRequestException>(() => UpdateInstall.Download(new HttpClient(down), ["http://a.test", "http://b.test"], "9.9.9",
+                new string('0', 64), folder, (_, _, _) => { }, CancellationToken.None));
+            Assert.Equal(["a.test", "b.test"], down.Seen);
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Theory]
+    [InlineData("en", "/LANG=en")]
+    [InlineData("de", "/LANG=ru")]
+    public void InstallerArgumentsQuoteTheFolderWithoutItsTrailingSeparator(string language, string lang)
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "Tracker") + Path.DirectorySeparatorChar;
+        var args = UpdateInstall.Arguments(folder, "update log.txt", 123, language);
+        Assert.StartsWith("/VERYSILENT ", args);
+        Assert.Contains($"/DIR=\"{folder.TrimEnd(Path.DirectorySeparatorChar)}\" ", args);
+        Assert.Contains("/LOG=\"update log.txt\" /WAITFORPID=123 ", args);
+        Assert.EndsWith(lang, args);
+    }
+
+    // ---------------------------------------------------------------- listed prices
+
+    [Fact]
+    public void ListedPricesComeFromTheCacheNextToTheApp()
+    {
+        var path = Path.Combine(AppContext.BaseDirectory, "prices.gz");
+        try
+        {
+            WriteGz(path, "aion-prices 1\n100\t2500\nbad line\n200\tx\n100\t2600\n");
+            var prices = new Prices();
+            Assert.Equal(2600, prices.Listed(100));   // a repeated id keeps its last price
+            Assert.Equal(0, prices.Listed(200));      // malformed lines are skipped
+            Assert.Equal(0, prices.Listed(999));
+
+            WriteGz(path, "100\t2500\n");
+            Assert.Equal(0, new Prices().Listed(100)); // without the header the file is ignored
+        }
+        finally { File.Delete(path); }
+    }
+
+    static void WriteGz(string path, string text)
+    {
+        using var file = File.Create(path);
+        using var gz = new GZipStream(file, CompressionLevel.Fastest);
+        gz.Write(Encoding.UTF8.GetBytes(text));
+    }
+}
