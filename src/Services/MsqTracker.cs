@@ -10,14 +10,14 @@ public sealed class MsqTracker : IDisposable
     readonly MsqSettings _settings;
     readonly MsqCatalog _catalog;
     readonly MsqRoute _route = MsqRoute.Load();
-    readonly List<(DateTime At, RoutePosition Position)> _history = new();
+    readonly List<(DateTime Time, RoutePosition Place)> _history = new();
     readonly MsqOcr _ocr = new();
     public MsqUiState State => _confirmed;
     public int CatalogCount => _catalog.Count;
     public MsqRoute Route => _route;
 
     /// <summary>Confirmed route positions, oldest first.</summary>
-    public IReadOnlyList<(DateTime At, RoutePosition Position)> History => _history;
+    public IReadOnlyList<(DateTime Time, RoutePosition Place)> History => _history;
     MsqUiState _confirmed = MsqUiState.Waiting;
     DesktopCapture? _capture;
     MsqMatch? _candidate;
