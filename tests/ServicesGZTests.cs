@@ -277,6 +277,47 @@ public class ServicesGZTests
         Assert.EndsWith(lang, args);
     }
 
+    // ---------------------------------------------------------------- live map (captured 21 36, 41 36, 1A 37)
+
+    const string Enter = "21360100000056040000FA0D9A0000000000D9C0D8C73B0EB3C70065214770C29C430000000000000000000000000000";
+    const string NpcPlain = "41368DD0010520001F9F240000023E04BDC7A6E0E7C700B401470C4DA943C9F00132326400000064000000000000000000000000000000000000000000000000000000010000000000000000000000000000000000000006000201000100000070C0309F00";
+    const string Stop = "1A378DD001000035FBBCC72CE4E7C700B40147D2F0";
+
+    [Fact]
+    public void LiveMapFollowsTheEnteredMapAndMovesItsNpcs()
+    {
+        var t0 = new DateTime(2026, 10, 5, 19, 49, 46, DateTimeKind.Utc);
+        var map = new MapLive();
+        int entered = 0;
+        map.MapEntered += (id, _, _) => entered = id;
+        map.Observe(Convert.FromHexString(Enter), "b", t0);
+        map.Observe(Convert.FromHexString(NpcPlain), "b", t0);
+        map.Observe(Convert.FromHexString(Stop), "b", t0.AddSeconds(2));
+        Assert.Equal((1110, 1110), (map.MapId, entered));
+        var npc = Assert.Single(map.Npcs());
+        Assert.Equal((26637u, 2400031, t0.AddSeconds(2)), (npc.Entity, npc.NpcId, npc.At));
+        Assert.Equal(-96758.4f, npc.X, 0.5f);
+
+        map.Observe(Convert.FromHexString(Enter), "b", t0.AddSeconds(3));
+        Assert.Single(map.Npcs());                       // the same map again keeps its NPCs
+        var other = Convert.FromHexString(Enter);
+        other[6] = 87;
+        map.Observe(other, "b", t0.AddSeconds(4));
+        Assert.Equal(1111, map.MapId);
+        Assert.Empty(map.Npcs());                        // another map starts empty
+    }
+
+    [Fact]
+    public void LiveMapRejectsCutAndNaNMapRecords()
+    {
+        var map = new MapLive();
+        map.Observe(Convert.FromHexString(Enter)[..^1], "b", DateTime.UtcNow);
+        var nan = Convert.FromHexString(Enter);
+        nan[18] = nan[19] = nan[20] = nan[21] = 255;
+        map.Observe(nan, "b", DateTime.UtcNow);
+        Assert.Equal(0, map.MapId);
+    }
+
     // ---------------------------------------------------------------- listed prices
 
     [Fact]
