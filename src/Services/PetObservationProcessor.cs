@@ -46,6 +46,7 @@ namespace AionDropTracker.Services
         /// </summary>
         internal void ReceiveObservation(PetObservation observation) =>
             Apply(observation, _name, _id, _server, observation.Epoch);
+
         internal void IdentityChanged(string name, uint id, int server, long epoch)
         {
             // A new epoch or own id drops queued observations, which belong to the previous
