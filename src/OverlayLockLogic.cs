@@ -34,6 +34,13 @@ internal static class OverlayLockLogic {
         return top ? HTTOP : bottom ? HTBOTTOM : HTNOWHERE;
     }
 
+    /// <summary>
+    /// A locked meter unlocks for a peek once the pointer has rested on it, with the cursor shown,
+    /// for the set number of seconds; 0 seconds or leaving the window ends it.
+    /// </summary>
+    internal static bool HoverUnlocked(bool locked, bool over, bool hovering, TimeSpan hovered, int seconds)
+        => locked && over && hovering && seconds > 0 && hovered >= TimeSpan.FromSeconds(seconds);
+
     /// <summary>Checks the lock-button and resize-edge hit-test mapping; throws on a mismatch.</summary>
     internal static void SelfTest() {
         var button = new Rect(120, 240, 24, 24);

@@ -29,8 +29,8 @@ public partial class OverlayWindow
         var hwnd = new WindowInteropHelper(this).Handle;
         // Sends the hit-test message to this window synchronously, so the result is exactly what
         // the window would answer for that screen point.
-        int Hit(Point r) => SendMessage(hwnd, WmNchittest, IntPtr.Zero, Pack(r)).ToInt32();
-        bool Transparent() => (GetWindowLong(hwnd, GwlExstyle) & WsExTransparent) != 0;
+        int Hit(Point r) => SendMessage(hwnd, WM_NCHITTEST, IntPtr.Zero, Pack(r)).ToInt32();
+        bool Transparent() => (GetWindowLong(hwnd, GWL_EXSTYLE) & WS_EX_TRANSPARENT) != 0;
 
         try
         {
@@ -41,7 +41,7 @@ public partial class OverlayWindow
             // the allowed button's centre answers as client.
             if (SettingsButton.Visibility != Visibility.Visible || CloseButton.Visibility != Visibility.Collapsed
                 || !Controls.IsVisible
-                || Hit(Centre(SettingsButton)) != HtClient || Hit(new(-20000, -20000)) != HtTransparent)
+                || Hit(Centre(SettingsButton)) != HTCLIENT || Hit(new(-20000, -20000)) != HTTRANSPARENT)
                 throw new Exception("Locked overlay: an allowed button must take clicks, the others stay hidden, the rest pass through");
             _settings.LockedAllow = [];
             ApplyExpanded();
@@ -54,7 +54,7 @@ public partial class OverlayWindow
             ApplyExpanded();
             UpdateLayout();
             SetLockedClickThrough(true);
-            if (Transparent() || Hit(Centre(Card)) == HtTransparent || LockButtonText.Text != "\uE785"
+            if (Transparent() || Hit(Centre(Card)) == HTTRANSPARENT || LockButtonText.Text != "\uE785"
                 || !Controls.IsVisible)
                 throw new Exception("A hover-unlocked meter must take clicks inside and show the open lock");
             // Moving the pointer 50 px up and left of the window's top-left corner puts it outside
@@ -184,43 +184,5 @@ public partial class OverlayWindow
         _sliderDebounce.Stop();
         _drawLater?.Stop();
         _dropPopup?.Close();
-    }
-    private IntPtr Heard(IntPtr hwnd, int message, IntPtr w, IntPtr l, ref bool handled)
-    {
-        if (message != WmHotkey) return IntPtr.Zero;
-        switch (w.ToInt32())
-        {
-            case LockKey: Lock(!_settings.Locked); break;
-            case ModeKey:
-                if (!MainWindow.FarmEntitled) { ProRequested?.Invoke(); break; }
-                _settings.PvpMode = !_settings.PvpMode; _config.Save(); Draw(); break;
-            case BiggerKey: Resize(10); break;
-            case SmallerKey: Resize(-10); break;
-            case ShowHideKey:
-                // Showing again resets the idle clock, so the meter does not fade out at once.
-                if (IsVisible) { Hide(); _userHidden = true; }
-                else { _userHidden = false; Show(); _lastEventAt = DateTime.Now; }
-                break;
-            case ResetKey: ResetRequested?.Invoke(); break;
-            case SettingsKey: OverlaySettingsWindow.Open(_config, ClassIcons, this); break;
-            case FightsKey: FightHistoryWindow.Open(this, _service, ClassIcons); break;
-            case BossesKey: FieldBossWindow.Open(this, _config); break;
-            case ShotKey: TakeShot(); break;
-            case AssistKey:
-                _config.Assist.Enabled = !_config.Assist.Enabled; _config.Save();
-                break;
-            case CopyKey: CopyMyLine(); break;
-            case PetsKey: PetsRequested?.Invoke(); break;
-            case GroupKey:
-                _settings.ShowOtherPlayers = !_settings.ShowOtherPlayers;
-                // Toggling other players always clears the group-only filter.
-                _settings.GroupOnly = false;
-                _config.Save(); DrawNow();
-                break;
-            // Unknown hotkey ids are left unhandled, so other hooks still see them.
-            default: return IntPtr.Zero;
-        }
-        handled = true;
-        return IntPtr.Zero;
     }
 }

@@ -15,7 +15,6 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using AionDropTracker.Dialogs;
 using AionDropTracker.Services;
 namespace AionDropTracker;
 

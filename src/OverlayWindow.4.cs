@@ -1,6 +1,4 @@
-using AionDropTracker.Models;
 using AionDropTracker.Services;
-using AionDropTracker.Services.LootParsing;
 using AionDropTracker.Services.Packets;
 using SkiaSharp;
 using System.IO;

@@ -81,6 +81,9 @@ public partial class OverlayWindow : Window
     internal TextBlock HiddenCubeKeysText;
     internal Border Controls;
     internal Border PersonalDpsButton;
+    internal Border OverlayMenuButton;
+    internal Border SettingsButton;
+    internal Border CloseButton;
     internal TextBlock PersonalDpsGlyph;
     internal Border LockButton;
     internal TextBlock LockButtonText;
@@ -285,19 +288,19 @@ public partial class OverlayWindow : Window
         PersonalDpsGlyph = new TextBlock();
         PersonalDpsButton = new Border { Child = PersonalDpsGlyph };
         PersonalDpsButton.MouseLeftButtonDown += ModeDps_Click;
-        var menuButton = new Border();
-        menuButton.MouseLeftButtonDown += OverlayMenu_Click;
-        var settingsButton = new Border();
-        settingsButton.MouseLeftButtonDown += Settings_Click;
-        var closeButton = new Border();
-        closeButton.MouseLeftButtonDown += Close_Click;
+        OverlayMenuButton = new Border();
+        OverlayMenuButton.MouseLeftButtonDown += OverlayMenu_Click;
+        SettingsButton = new Border();
+        SettingsButton.MouseLeftButtonDown += Settings_Click;
+        CloseButton = new Border();
+        CloseButton.MouseLeftButtonDown += Close_Click;
         LockButtonText = new TextBlock();
         LockButton = new Border { Child = LockButtonText };
         LockButton.MouseLeftButtonDown += Lock_Click;
         LockButton.MouseLeave += LockTarget_MouseLeave;
         Controls = new Border
         {
-            Child = Fill(new StackPanel(), PersonalDpsButton, menuButton, settingsButton, closeButton, LockButton)
+            Child = Fill(new StackPanel(), PersonalDpsButton, OverlayMenuButton, SettingsButton, CloseButton, LockButton)
         };
 
         HeaderGrid = Fill(new Grid(), OverlayBrand, TargetHeaderSurface, Controls);

@@ -9,7 +9,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using AionDropTracker.Services;
 using AionDropTracker.Services.Packets;
-using AionDropTracker.Windows;
 
 namespace AionDropTracker;
 

@@ -16,7 +16,6 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using AionDropTracker.Services;
-using AionDropTracker.Services.AionUi;
 using AionDropTracker.Services.Packets;
 using Button = System.Windows.Controls.Button;
 using File = System.IO.File;
@@ -36,6 +35,8 @@ public partial class OverlayWindow : Window
         // 168, and strong 230 gives 255.
         const int headroom = 40;
         byte lit = (byte)Math.Min(255, strong + headroom);
+        // The tint at the given alpha, each channel lifted by lift and capped at 255.
+        Color Tone(byte alpha, int lift) => Color.FromArgb(alpha, (byte)Math.Min(255, tint.R + lift), (byte)Math.Min(255, tint.G + lift), (byte)Math.Min(255, tint.B + lift));
         // There is no "gradient" arm, so "gradient" and every unknown style both take the default
         // two-stop fill. The self-test relies on this.
         Brush brush = style switch
@@ -133,6 +134,15 @@ public partial class OverlayWindow : Window
             (byte)Math.Clamp((int)Math.Round(c.B * k), 0, 255));
         // Only the caller's own colour is scaled. Only "glow" uses it, and the other effects keep
         // their fixed colours at any brightness.
+        // Stops spread evenly along the diagonal, each scaled like the own colour.
+        Brush Forge(params string[] stops)
+        {
+            var brush = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(1, 1) };
+            for (int i = 0; i < stops.Length; i++)
+                brush.GradientStops.Add(new GradientStop(Tone((Color)ColorConverter.ConvertFromString(stops[i])), stops.Length > 1 ? (double)i / (stops.Length - 1) : 0));
+            return brush;
+        }
+        System.Windows.Media.Effects.Effect Effect(Color c, double blur) => Glow(c, blur);
         own = Tone(own);
         // An unknown or empty effect changes nothing on the TextBlock.
         switch (effect)

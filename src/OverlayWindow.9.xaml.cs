@@ -6,6 +6,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Input;
 using AionDropTracker.Services;
+using static AionDropTracker.Services.NativeApi;
 
 namespace AionDropTracker;
 
@@ -202,12 +203,12 @@ public partial class OverlayWindow : Window
         IntPtr handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
         // There is no HWND before the window is shown, so nothing is applied yet.
         if (handle == IntPtr.Zero) return;
-        int style = NativeApi.GetWindowLong(handle, GwlExstyle);
+        int style = NativeApi.GetWindowLong(handle, GWL_EXSTYLE);
         // These bits are always set. The taskbar option only toggles WS_EX_TOOLWINDOW, and
         // WS_EX_TRANSPARENT follows the lock state.
         style |= 0x08000000 | 0x00080000; // WS_EX_NOACTIVATE | WS_EX_LAYERED
         style = _settings.InTaskbar ? style & ~0x80 : style | 0x80; // WS_EX_TOOLWINDOW
-        NativeApi.SetWindowLong(handle, GwlExstyle, _settings.Locked ? style | WsExTransparent : style & ~WsExTransparent);
+        NativeApi.SetWindowLong(handle, GWL_EXSTYLE, _settings.Locked ? style | WS_EX_TRANSPARENT : style & ~WS_EX_TRANSPARENT);
         SyncKeys(true);
     }
 
@@ -414,10 +415,10 @@ public partial class OverlayWindow : Window
     {
         IntPtr handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
         if (handle == IntPtr.Zero) return;
-        int style = NativeApi.GetWindowLong(handle, GwlExstyle);
-        int expected = _settings.Locked && !pointerOverLock ? style | WsExTransparent : style & ~WsExTransparent;
+        int style = NativeApi.GetWindowLong(handle, GWL_EXSTYLE);
+        int expected = _settings.Locked && !pointerOverLock ? style | WS_EX_TRANSPARENT : style & ~WS_EX_TRANSPARENT;
         // Writes the style only on a change, because this runs on every pointer poll.
-        if (style != expected) NativeApi.SetWindowLong(handle, GwlExstyle, expected);
+        if (style != expected) NativeApi.SetWindowLong(handle, GWL_EXSTYLE, expected);
     }
 
     private void LockTarget_MouseLeave(object sender, MouseEventArgs e)
@@ -455,16 +456,16 @@ public partial class OverlayWindow : Window
         Point inside = new(bounds.Left + bounds.Width / 2, bounds.Top + bounds.Height / 2);
         Point outside = new(bounds.Left - 2, bounds.Bottom + 10);
         IntPtr handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-        int Hit(Point p) => NativeApi.SendMessage(handle, NativeApi.WmNcHitTest, IntPtr.Zero, Pack(p)).ToInt32();
+        int Hit(Point p) => NativeApi.SendMessage(handle, NativeApi.WM_NCHITTEST, IntPtr.Zero, Pack(p)).ToInt32();
         // Locked means the HWND carries WS_EX_TRANSPARENT. The lock centre must still answer
         // HTCLIENT, and a point 2 px left of it and 10 px below must answer HTTRANSPARENT.
-        if ((NativeApi.GetWindowLong(handle, GwlExstyle) & WsExTransparent) == 0 || Hit(inside) != HtClient || Hit(outside) != HtTransparent)
+        if ((NativeApi.GetWindowLong(handle, GWL_EXSTYLE) & WS_EX_TRANSPARENT) == 0 || Hit(inside) != HTCLIENT || Hit(outside) != HTTRANSPARENT)
             throw new Exception(context + ": HWND did not keep game pass-through outside the lock target");
         SetLockedClickThrough(true);
-        if ((NativeApi.GetWindowLong(handle, GwlExstyle) & WsExTransparent) != 0)
+        if ((NativeApi.GetWindowLong(handle, GWL_EXSTYLE) & WS_EX_TRANSPARENT) != 0)
             throw new Exception(context + ": pointer on lock did not clear WS_EX_TRANSPARENT");
         SetLockedClickThrough(false);
-        if ((NativeApi.GetWindowLong(handle, GwlExstyle) & WsExTransparent) == 0)
+        if ((NativeApi.GetWindowLong(handle, GWL_EXSTYLE) & WS_EX_TRANSPARENT) == 0)
             throw new Exception(context + ": pointer leaving lock did not restore WS_EX_TRANSPARENT");
         // Lock saves the settings, so the check passes through a saved locked state before the
         // previous lock and hover state are put back.

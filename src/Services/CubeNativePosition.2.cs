@@ -45,6 +45,7 @@ public static class NativeApi
     public const int WS_EX_LAYERED = 0x80000;
     public const int MOD_ALT = 1, MOD_CONTROL = 2, MOD_SHIFT = 4;
     public const int WM_HOTKEY = 0x312;
+    public const int WM_NCHITTEST = 0x84;
     /// <summary>
     /// Returning HTTRANSPARENT from a hit test hands the click to the window beneath in the same
     /// thread.

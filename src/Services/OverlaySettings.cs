@@ -350,6 +350,15 @@ public class OverlaySettings
     public List<int> TrackedFieldBossIds { get; set; } = new();
     public MsqSettings Msq { get; set; } = new();
     public int SettingsWindowOpacity { get; set; } = 100;
+    // Fade the meter out while the game shows a menu cursor; optionally keep it during a fight.
+    public bool HideInGameMenus { get; set; }
+    public bool MenusKeepInCombat { get; set; } = true;
+    // Seconds of steady hover over a locked meter before it takes clicks; 0 turns this off.
+    public int HoverUnlockSeconds { get; set; }
+    // Header buttons ("scope", "menu", "settings", "close") that stay clickable while locked.
+    public List<string> LockedAllow { get; set; } = [];
+    // Armory page a player row opens, the player id appended; empty uses the site's armory.
+    public string ArmoryUrl { get; set; } = "";
 }
 public sealed class MsqSettings
 {

@@ -74,6 +74,18 @@ public sealed class MeterSettings
     public bool HideOthers { get; set; } = false;
     public int RowBackground { get; set; } = 4;
     public Dictionary<string, string> ClassColorMap { get; set; } = new();
+    // Healing columns: "all", "self" or "healers"; positive-only hides rows whose own value is 0.
+    public string HealScope { get; set; } = "all";
+    public bool HealPositiveOnly { get; set; }
+    public string HealColor { get; set; } = "";
+    public bool ShowDeathMark { get; set; } = true;
+    // Opacity in percent per text token (e.g. "cp"); a token not listed is drawn opaque.
+    public Dictionary<string, int> TextAlphas { get; set; } = new();
+    public double TextAlpha(string token) => TextAlphas.TryGetValue(token, out var alpha) ? Math.Clamp(alpha, 0, 100) / 100.0 : 1;
+    public bool PvpAutoShow { get; set; } = true;
+    // Second PvP column: "dps", "hits", "crit", else damage taken.
+    public string PvpMetric { get; set; } = "taken";
+    public static readonly string[] BarStyles = ["gradient", "solid", "glass", "stripes", "satin", "metal", "crystal", "edge"];
 
     /// <summary>
     /// Settings not listed here, such as NameFontSize, EffectBrightness or IconOpacity, keep
@@ -98,6 +110,7 @@ public sealed class MeterSettings
         FontSize = Math.Clamp(FontSize, 10, 20);
         GaugeOpacity = Math.Clamp(GaugeOpacity, 10, 100);
         RefreshMs = Math.Clamp(RefreshMs, 100, 1000);
+        if (!BarStyles.Contains(BarStyle)) BarStyle = "gradient";
     }
 }
 
