@@ -9,7 +9,7 @@ namespace AionDropTracker
 {
     public partial class OverlayWindow
     {
-        async Task Poll()
+        internal async Task PollService()
         {
             // Stops overlapping polls. The flag is cleared in finally.
             if (_polling || _service == null) return;

@@ -317,19 +317,19 @@ public partial class OverlayWindow : Window
         DpsClear.MouseLeftButtonDown += DpsClear_Click;
         TargetBar = Fill(new DockPanel(), BossChip, DpsClear);
 
-        SegmentFight = new ToggleButton();
+        SegmentFight = new ToggleButton { Tag = "fight" };
         SegmentFight.Click += SegmentMode_Click;
-        SegmentRun = new ToggleButton();
+        SegmentRun = new ToggleButton { Tag = "run" };
         SegmentRun.Click += SegmentMode_Click;
-        SegmentPast = new ToggleButton();
+        SegmentPast = new ToggleButton { Tag = "past" };
         SegmentPast.Click += SegmentMode_Click;
         NewRunButton = new Button();
         NewRunButton.Click += NewRun_Click;
-        MetricDamage = new ToggleButton();
+        MetricDamage = new ToggleButton { Tag = "damage" };
         MetricDamage.Click += MetricMode_Click;
-        MetricHealing = new ToggleButton();
+        MetricHealing = new ToggleButton { Tag = "healing" };
         MetricHealing.Click += MetricMode_Click;
-        MetricDeaths = new ToggleButton();
+        MetricDeaths = new ToggleButton { Tag = "deaths" };
         MetricDeaths.Click += MetricMode_Click;
         OverlaySegments = Fill(new WrapPanel(), SegmentFight, SegmentRun, SegmentPast, NewRunButton,
             MetricDamage, MetricHealing, MetricDeaths);

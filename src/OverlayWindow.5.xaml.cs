@@ -229,6 +229,8 @@ public partial class OverlayWindow : Window
     }
 
     void SummaryClose_Click(object sender, MouseButtonEventArgs e) { e.Handled = true; HideSummary(); }
+    // Detail popups open 8 px past the overlay's right edge, in screen coordinates.
+    Point Pos => PointToScreen(new Point(ActualWidth + 8, 0));
     async void SummaryDetails_Click(object sender, MouseButtonEventArgs e)
     {
         e.Handled = true;

@@ -188,7 +188,7 @@ public partial class OverlayWindow
         _settings.GroupOnly = false;
         _settings.ShowOtherPlayers = true;
         await VerifyBossCompletionTransition(fake);
-        Render(null, null, names, default);
+        Render(null, null, names, default, false, null);
         Use(fake);
         await PollService();
         DrawNow();
@@ -198,7 +198,7 @@ public partial class OverlayWindow
         // The player id equals the target NpcId on purpose. A shared number must not merge the
         // player and the target.
         var sameNpcSelf = new DpsPlayer(2400585, "Self", 13, "Ranger", true, false, 27348, 6669.78, 1, 1, null, 27348, null, null, 0, 0, 0, null, true);
-        var globalOwn = new DpsState("global-own", true, null, 4.1, new DpsTarget(null, 2400585, true), 27348, new[] { sameNpcSelf });
+        var globalOwn = new DpsState("global-own", true, null, 4.1, new DpsTarget(null, 2400585, true, null), 27348, new[] { sameNpcSelf });
         using (var globalFakeSource = DpsService.StartFake(globalOwn))
         {
             var state = await globalFakeSource.State();

@@ -127,7 +127,7 @@ namespace AionDropTracker
                 border.Cursor = Cursors.Hand;
                 // Only a double click or the right button opens details; a single left click does
                 // nothing.
-                border.MouseLeftButtonDown += (_, e) => { if (e.ClickCount == 2 || e.ChangedButton == MouseButton.Right) service.OpenDpsDetailsRequested(); };
+                border.MouseLeftButtonDown += (_, e) => { if (e.ClickCount == 2 || e.ChangedButton == MouseButton.Right) ShowPlayerDetail(player, fight); };
             }
             else if (created && playerId is { } armoryId)
             {
@@ -253,5 +253,62 @@ namespace AionDropTracker
             name.ToolTip = Lang.L("fightScoreLabel", score.Percentile, score.Samples);
         }
         internal static bool ShouldOpenRowDetails(int clickCount) => clickCount == 2;
+        // The row's hover card: a row that already holds the card keeps it unless forced.
+        private void Hover(DpsPlayer player, FrameworkElement anchor, bool force, DpsState? fight)
+        {
+            if (!force && _hoverPlayer == player.Id && ReferenceEquals(_hoverAnchor, anchor) && _hoverCard?.IsVisible == true) return;
+            ShowPlayerHover(player.Id, anchor, fight);
+        }
+        // Only the row that owns the hover restarts the hide timer, for its full interval.
+        private void ScheduleHoverHide(FrameworkElement anchor)
+        {
+            if (!ReferenceEquals(_hoverAnchor, anchor)) return;
+            _hoverHide.Stop(); _hoverHide.Start();
+        }
+        // The live state while it is still the row's fight, else the row's own snapshot.
+        private DpsState? RowFight(long playerId, DpsState? fight = null)
+        {
+            fight ??= _hoverRowFights.GetValueOrDefault(playerId);
+            return _serviceState is { } live && (fight is null || live.FightId == fight.FightId) ? live : fight;
+        }
+        private void CopyMetric(DpsPlayer player, bool group)
+        {
+            if (RowFight(player.Id) is not { } fight) return;
+            if (group) CopyChat(fight.Players.Select(p => ChatLine(p, fight)).ToList());
+            else CopyChat([ChatLine(fight.Players.FirstOrDefault(p => p.Id == player.Id) ?? player, fight)]);
+        }
+        private async void ShowPlayerDetail(DpsPlayer player, DpsState? fight)
+        {
+            // Both detail paths need a service, so nothing opens without one.
+            if (_service is not { } service) return;
+            HidePlayerHover();
+            var current = RowFight(player.Id, fight);
+            var shown = current?.Players.FirstOrDefault(p => p.Id == player.Id) ?? player;
+            if (FightDetailsRouting.UsesNewWindow(_settings.Meter.DetailsView))
+            {
+                FightDetailsWindow.Open(this, service, ClassIcons, shown with { ClassName = DpsTab.NormalizeClass(shown.ClassId, shown.ClassName) },
+                    current?.FightId ?? "current", ResolveTargetName(current?.Target, shown.Name));
+                return;
+            }
+            try
+            {
+                var point = PointToScreen(Mouse.GetPosition(this));
+                await OpenPlayerDetail(shown.Id, (int)point.X, (int)point.Y, current?.FightId ?? "current");
+            }
+            catch { }
+        }
+        private void OpenFlShareCompose(DpsPlayer player)
+        {
+            if (RowFight(player.Id) is { } fight) _ = ShareState(fight);
+        }
+        // Opens the armory page for a player; an empty address uses the site's own armory search.
+        private static void Open(string url, string query)
+        {
+            try
+            {
+                Process.Start(new ProcessStartInfo((string.IsNullOrWhiteSpace(url) ? MainWindow.SiteBase + "/armory/?q=" : url) + Uri.EscapeDataString(query)) { UseShellExecute = true });
+            }
+            catch { }
+        }
     }
 }

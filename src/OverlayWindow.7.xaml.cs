@@ -103,6 +103,25 @@ public partial class OverlayWindow : Window
         Directory.CreateDirectory(previews);
         Color tint = Color.FromRgb(91, 141, 239);
         var seen = new HashSet<string>();
+        // Paints the brush on a 120×20 bitmap, saves it as PNG when a file is given, and returns
+        // the pixels' hash, so two brushes that paint alike give the same text.
+        static string Render(Brush brush, string? file)
+        {
+            var visual = new DrawingVisual();
+            using (var dc = visual.RenderOpen()) dc.DrawRectangle(brush, null, new Rect(0, 0, 120, 20));
+            var bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap(120, 20, 96, 96, PixelFormats.Pbgra32);
+            bitmap.Render(visual);
+            var pixels = new byte[120 * 20 * 4];
+            bitmap.CopyPixels(pixels, 120 * 4, 0);
+            if (file != null)
+            {
+                var png = new System.Windows.Media.Imaging.PngBitmapEncoder();
+                png.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));
+                using var stream = File.Create(file);
+                png.Save(stream);
+            }
+            return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(pixels));
+        }
         foreach (string style in MeterSettings.BarStyles)
         {
             Brush brush = BarBrush(style, tint, 128, 36);
@@ -358,7 +377,7 @@ public partial class OverlayWindow : Window
             try
             {
                 // At most 12 fights are listed, even if History returns more.
-                foreach (var fight in (await service.History(12, includeRows: false)).Take(12))
+                foreach (var fight in (await service.History(12)).Take(12))
                 {
                     // StartedAt is in Unix seconds and is shown in local time using the UI
                     // culture's short format.
@@ -386,5 +405,13 @@ public partial class OverlayWindow : Window
         // The run data has to be loaded before the final Draw so the run view is not drawn empty.
         if (mode == "run") await LoadOverlayRun();
         Draw();
+    }
+
+    // Reloads the chosen segment through the segment buttons' own handler.
+    private Task ApplySegmentAsync()
+    {
+        var mode = _settings.Meter.SegmentMode;
+        SegmentMode_Click(mode == "run" ? SegmentRun : mode == "past" ? SegmentPast : SegmentFight, new RoutedEventArgs());
+        return Task.CompletedTask;
     }
 }

@@ -69,8 +69,7 @@ public partial class OverlayWindow : Window
             // time to Unix seconds to match StartedAt.
             var cutoff = _manualRunStart == DateTime.MinValue ? fights[0].StartedAt : new DateTimeOffset(_manualRunStart).ToUnixTimeSeconds();
             var run = new List<DpsFight>();
-            // Fights with a single player are never joined into a run.
-            foreach (var fight in fights.Where(f => f.StartedAt > cutoff && f.Players > 1))
+            foreach (var fight in fights.Where(f => f.StartedAt > cutoff))
             {
                 // The zone test compares against the newest fight and only applies when both zones
                 // are non-blank. A fight with no zone never ends the run.
@@ -90,28 +89,31 @@ public partial class OverlayWindow : Window
             // Active time is the sum of the fight durations, so the gaps between fights are not
             // counted. Fights of 120 s and 90 s give 210 even if five minutes lie between them.
             var active = run.Sum(f => f.DurationSec);
-            // Players are merged across fights by ServerId. The name prefers one not starting with
-            // "#", and the job is the first non-negative one, or -1 if none is known.
-            var players = states.SelectMany(s => s.Players).GroupBy(p => p.ServerId).Select(g => new DpsPlayer
+            // Players are merged across fights by Id. The name prefers one not starting with "#",
+            // and the class is the first known one. Rates are worked out over the active time.
+            var players = states.SelectMany(s => s.Players).GroupBy(p => p.Id).Select(g =>
             {
-                ServerId = g.Key,
-                Name = g.FirstOrDefault(p => !p.Name.StartsWith("#", StringComparison.Ordinal))?.Name ?? g.First().Name,
-                Job = g.FirstOrDefault(p => p.Job >= 0)?.Job ?? -1,
-                Damage = g.Sum(p => p.Damage),
-                Heal = g.Sum(p => p.Heal),
-                Hits = g.Sum(p => p.Hits),
-                CritHits = g.Sum(p => p.CritHits),
-                BackAttacks = g.Sum(p => p.BackAttacks),
-                DamageTaken = g.Sum(p => p.DamageTaken),
-                DeathCount = g.Sum(p => p.DeathCount),
+                var head = g.FirstOrDefault(p => !p.Name.StartsWith("#", StringComparison.Ordinal)) ?? g.First();
+                long damage = g.Sum(p => p.Damage), heal = g.Sum(p => p.HealTotal);
+                return head with
+                {
+                    ClassId = g.FirstOrDefault(p => p.ClassId >= 0)?.ClassId ?? head.ClassId,
+                    Damage = damage,
+                    HealTotal = heal,
+                    Hits = g.Sum(p => p.Hits),
+                    Taken = g.Sum(p => p.Taken ?? 0),
+                    Deaths = g.Sum(p => p.Deaths),
+                    MaxHit = g.Max(p => p.MaxHit),
+                    Dps = damage / Math.Max(1, active),
+                    Hps = heal / Math.Max(1, active),
+                };
             }).ToArray();
             var total = players.Sum(p => p.Damage);
-            var counted = players.Sum(p => p.Headcount);
-            players = players.Select(p => p with { Active = p.Job >= 0 }).ToArray();
-            // The fights are newest first, so this takes the newest completed fight, or the newest
-            // fight if none is complete.
-            var latest = run.FirstOrDefault(f => f.Complete) ?? run[0];
-            _segmentRunBosses = string.Join(", ", run.Where(f => f.Kind == "boss").Select(f => f.Monster).Where(s => !string.IsNullOrWhiteSpace(s)).Distinct(StringComparer.OrdinalIgnoreCase));
+            players = players.Select(p => p with { Share = total > 0 ? (double)p.Damage / total : 0 }).ToArray();
+            // The fights are newest first, so this takes the newest boss fight, or the newest
+            // fight if the run holds no boss.
+            var latest = run.FirstOrDefault(f => f.IsBoss) ?? run[0];
+            _segmentRunBosses = string.Join(", ", run.Where(f => f.IsBoss).Select(f => f.Target).Where(s => !string.IsNullOrWhiteSpace(s)).Distinct(StringComparer.OrdinalIgnoreCase));
             var state = states.FirstOrDefault(s => s.FightId == latest.FightId) ?? states[0];
             // Fields not set here come from that single fight's state. Duration, total and players
             // are replaced by the run-wide values.
@@ -306,21 +308,19 @@ public partial class OverlayWindow : Window
         Item("pvp", "ovScopePvp", "\uEA18", button, e),
         (Lang.L("ovScopeHistory"), "\uE736", () =>
         {
-            new RunHistoryWindow(this, _service!, OwnServer, FightLogShowNames, FightLogConfirmUpload, ClassIcons).Show();
+            DungeonRunSummaryWindow.Open(this, _service!, OwnServer, FightLogShowNames, FightLogConfirmUpload, ClassIcons);
         }),
         (Lang.L("ovScopePvpWindow"), "\uE8A7", () =>
         {
             _settings.ShowOtherPlayers = true;
             _settings.GroupOnly = false;
-            _settings.Scope = "pvp";
+            _settings.Meter.Scope = "pvp";
             _config.Save();
-            // The chart is only refilled while this menu is still the open one.
-            if (_menuWindow is OverlayMenuWindow menu) { MeterPresets.PopulateChart(menu, this); }
+            RequestPvp();
         }),
         (Lang.L("ovScopeReset"), "\uE72C", () =>
         {
             if (_service is not null) { DpsService.ResetView(_service); }
-            _confettiFor = null;
             DrawNow();
         }),
     ];
@@ -329,9 +329,11 @@ public partial class OverlayWindow : Window
     {
         _settings.ShowOtherPlayers = true;
         _settings.GroupOnly = false;
-        _settings.Scope = scope;
+        _settings.Meter.Scope = scope;
         _config.Save();
-        MeterPresets.ApplyScope(scope, this);
+        // The previous scope's fight is dropped before the poll, as Scope_Click does.
+        ResetFightView();
+        _ = PollService();
     });
     private void OverlayMenu_Click(object sender, MouseButtonEventArgs e)
     {
