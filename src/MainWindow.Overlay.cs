@@ -316,7 +316,7 @@ public partial class OverlayWindow : Window
                         false,
                         cls,
                         p.Id, null, p.Damage, null, state, null,
-                        new((MeterNumber(_settings.Meter, p.Damage), metricText, _settings.Meter.PvpMetric is not ("dps" or "hits" or "crit"))),
+                        (MeterNumber(_settings.Meter, p.Damage), metricText, _settings.Meter.PvpMetric is not ("dps" or "hits" or "crit")),
                         false);
                 }
             }
@@ -397,8 +397,8 @@ public partial class OverlayWindow : Window
                         _settings.Meter.BarScale == "share" ? Math.Clamp(barDamagePct / 100, 0, 1) : (double)RowBarValue(p) / barMax,
                         DpsTab.ClassBrush(p.ClassName), Mine(p), p.ClassName, p.Id, p.ClassIcon,
                         metric == "healing" ? p.HealTotal : p.Damage, p, state, amount,
-                        act: default,
-                        muted: metric == "deaths");
+                        pvp: default,
+                        count: metric == "deaths");
                     // The score is requested once per fight id, and never in smoke runs.
                     if (_settings.Meter.ShowFightScore && Mine(p) && state.Target?.IsBoss == true
                         && _scoreRequestedFight != state.FightId && !App.Smoke)
@@ -434,7 +434,7 @@ public partial class OverlayWindow : Window
         if (_names != null)
         {
             // Created once, and only after names are loaded.
-            _lootView ??= new LootView(_settings, _names, ClassIcons, npc => _loot?.GroupLoot(npc) ?? 0, _config.Save);
+            _lootView ??= new LootView(_settings, _names, ClassIcons, id => (LootPrice ?? FarmSession.ValueOf)(id), _config.Save);
             // Reattached only when not already hosted, so the same view is not re-parented on
             // every draw.
             if (!ReferenceEquals(LootHost.Child, _lootView))

@@ -103,7 +103,7 @@ public partial class OverlayWindow
         engagement |= idle;
         // && binds tighter than ||, so the meter is hidden when it must stay over the game and the
         // game is not in front, or when it is engaged or idle.
-        var visible = !(_settings.OnlyOverGame && !MsqTracker.GameInFront(interactive: true) || engagement);
+        var visible = !(_settings.OnlyOverGame && !MsqTracker.GameInFront(true) || engagement);
         var background = visible
             ? BackgroundOpacityTarget(_hover || _menuOpen || SettingsPanel.Visibility == Visibility.Visible ||
                                       DateTime.Now < _startupVisibleUntil,

@@ -283,5 +283,7 @@ namespace AionDropTracker
             } catch { if (PollStillCurrent(epoch, ordinary, pinTarget)) { _serviceHealthy = false; _serviceState = null; _servicePing = null; } }
             finally { _polling = false; if (IsVisible) Draw(); }
         }
+        // The service's target row for the fight being polled, matched by its target id.
+        private bool TargetMatches(DpsTargetRow t) => _serviceState is { } fight && FightTargetId(fight) == t.Id;
     }
 }

@@ -38,7 +38,7 @@ namespace AionDropTracker
             // opened.
             if (_service == null || fight == null || player == null)
             {
-                AlertToast.Show(Lang.L("overlayDetailsMissing"), null, null);
+                AlertToast.Show(Lang.L("overlayDetailsMissing"), null);
                 return;
             }
             e.Handled = true;
@@ -161,8 +161,7 @@ namespace AionDropTracker
                 var self = state.Players.FirstOrDefault(p => p.IsSelf);
                 if (self != null)
                 {
-                    var demo = _combat;
-                    demo.Name = self.Name;
+                    var demo = _combat with { Name = self.Name };
                     _combat = demo;
                 }
                 var click = new System.Windows.Input.MouseButtonEventArgs(
@@ -173,7 +172,7 @@ namespace AionDropTracker
                 // instance.
                 if (_settings.ShowOtherPlayers || !ReferenceEquals(_serviceState, state))
                     throw new Exception("Personal filter reset source statistics");
-                if (VisibleDpsRowCount() != 1)
+                if (CountActualCombatRows() != 1)
                     throw new Exception("Personal mode did not show exactly one real row");
                 PartyDps_Click(PersonalDpsButton, click);
                 if (!_settings.ShowOtherPlayers || !ReferenceEquals(_serviceState, state))
@@ -182,9 +181,9 @@ namespace AionDropTracker
                 // damage above zero.
                 var expectedParty = state.Players.Count(
                     p => p.IsSelf || p.Damage > 0L);
-                if (VisibleDpsRowCount() != expectedParty)
+                if (CountActualCombatRows() != expectedParty)
                     throw new Exception(
-                        $"Party rows: actual={VisibleDpsRowCount()}, expected={expectedParty}, " +
+                        $"Party rows: actual={CountActualCombatRows()}, expected={expectedParty}, " +
                         $"limit={_settings.DpsRows}, names={_settings.Meter.NameMode}");
 
                 // Prove a visible (non-draw-time) result button opens the result
@@ -232,7 +231,7 @@ namespace AionDropTracker
                 if (fake.LastPlayerDetailFight != state.FightId)
                     throw new Exception("Result button did not send the displayed fight ID");
                 // No hotkey may still carry the "compact" action.
-                if (!Hotkeys.All(h => h.Action != "compact"))
+                if (!Hotkeys.All(h => h.Key != "compact"))
                     throw new Exception("Retired compact hotkey still offered");
                 Console.WriteLine(
                     "Iteration 103 PASSED: 390 default, manual width, packaged icons, personal/party source preservation, displayed-result HTTP route, retired strip.");

@@ -68,8 +68,8 @@ public partial class OverlayWindow : Window
                 UpdateLayout();
                 var headerHeight = HeaderGrid.RowDefinitions[0].ActualHeight;
                 var counterHeight = HeaderGrid.RowDefinitions[1].ActualHeight;
-                var nick = ScreenRect(TargetText);
-                var numbers = ScreenRect(CurrencyRow);
+                var nick = BoundsInHeader(TargetText);
+                var numbers = BoundsInHeader(CurrencyRow);
                 var idleGlyphBaselines = VerifyIdleGlyphBaselines();
                 // The safe band is the counter row inset 4 DIP top and bottom, widened by 0.6 DIP
                 // each side for rounding. For example, header 30 and counter 40 give top 33.4,
@@ -80,16 +80,16 @@ public partial class OverlayWindow : Window
                 foreach (var counter in new FrameworkElement[] { IdleCpIcon, IdleCpText, AetherIcon, EnergyText, ShugoKeysIcon, ShugoKeysText, HiddenCubeKeysIcon, HiddenCubeKeysText })
                     if (counter.IsVisible)
                     {
-                        var rect = ScreenRect(counter);
+                        var rect = BoundsInHeader(counter);
                         // Each visible counter's vertical centre must sit within 1 DIP of the
                         // counter row's centre.
                         if (!safe.Contains(rect) || Math.Abs(rect.Top + rect.Height / 2 - (headerHeight + counterHeight / 2)) > 1) throw new Exception($"Counter not centred inside safe area: {counter.Name}, {rect}, {safe}");
                     }
                 if (hover)
                 {
-                    var brand = ScreenRect(OverlayBrand);
-                    var controls = ScreenRect(Controls);
-                    var @lock = ScreenRect(LockButton);
+                    var brand = BoundsInHeader(OverlayBrand);
+                    var controls = BoundsInHeader(Controls);
+                    var @lock = BoundsInHeader(LockButton);
                     if (brand.Left < -.5 || @lock.Right > HeaderGrid.ActualWidth + .5 || brand.Right > controls.Left - 4 || brand.Top < 2 || controls.Top < 1 || @lock.Top < 1 || brand.Bottom > headerHeight - 2 || controls.Bottom > headerHeight - 1 || @lock.Bottom > headerHeight - 1)
                         throw new Exception($"Hover header safe area failed: brand={brand}, controls={controls}, lock={@lock}");
                     // 120 and 144 DPI are 96 × 1.25 and 96 × 1.5, matching the preview scales
@@ -109,7 +109,7 @@ public partial class OverlayWindow : Window
             }, new JsonSerializerOptions { WriteIndented = true }));
             Console.WriteLine("Overlay safe areas PASSED: RU/EN, 280/390 DIP, long names, 15/24pt, optional six-digit keys, hover round-trips, 125/150% DPI rasterization.");
             // A throw anywhere above skips both the evidence file and the glyph test.
-            await GlyphAlignmentSelfTest();
+            await VerifyGlyphAlignmentAsync();
         }
         finally { Lang.Apply(language); }
     }

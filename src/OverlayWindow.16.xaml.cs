@@ -29,8 +29,8 @@ public partial class OverlayWindow : Window
         // The empty with makes a copy, so replacing Target does not touch the state object the
         // fake returned.
         var generated = (await fake.State()) with { };
-        generated.Target = new DpsTarget(
-            "Long boss name to check layout boundaries", 2_400_017, true, 50, 1_000, false, false, 500);
+        generated = generated with { Target = new DpsTarget(
+            "Long boss name to check layout boundaries", 2_400_017, true, 50, 1_000, false, false, 500) };
         var savedState = _serviceState;
         bool savedHealthy = _serviceHealthy;
         _serviceState = generated;

@@ -64,8 +64,8 @@ namespace AionDropTracker
                         UpdateLayout();
                         var headerTop = HeaderGrid.RowDefinitions[0].ActualHeight;
                         var subtitle = HeaderGrid.RowDefinitions[1].ActualHeight;
-                        var nick = AbsoluteLayoutRect(TargetText);
-                        var idleNumbers = AbsoluteLayoutRect(CurrencyRow);
+                        var nick = BoundsInHeader(TargetText);
+                        var idleNumbers = BoundsInHeader(CurrencyRow);
                         var idleGlyphs = VerifyIdleGlyphBaselines();
                         // The safe area is row 1 inset by 4 DIP top and bottom, with 0.6 DIP of
                         // slack per edge. With headerTop 0 and subtitle 40 it runs from 3.4 to
@@ -82,7 +82,7 @@ namespace AionDropTracker
                             // CP and key cells can be switched off by settings, so only visible
                             // ones are checked.
                             if (!cell.IsVisible) continue;
-                            var item = AbsoluteLayoutRect(cell);
+                            var item = BoundsInHeader(cell);
                             // A counter's vertical centre must sit within 1 DIP of the row's
                             // centre, not merely inside the row.
                             if (!safeArea.Contains(item) || Math.Abs(item.Top + item.Height / 2 - (headerTop + subtitle / 2)) > 1)
@@ -90,9 +90,9 @@ namespace AionDropTracker
                         }
                         if (hover)
                         {
-                            var brand = AbsoluteLayoutRect(OverlayBrand);
-                            var header = AbsoluteLayoutRect(Controls);
-                            var lockRect = AbsoluteLayoutRect(LockButton);
+                            var brand = BoundsInHeader(OverlayBrand);
+                            var header = BoundsInHeader(Controls);
+                            var lockRect = BoundsInHeader(LockButton);
                             if (brand.Left < -.5 || lockRect.Right >
                                     HeaderGrid.ActualWidth + .5 || brand.Right >
                                     header.Left - 4 || brand.Top < 2 || header.Top < 1 ||
@@ -126,7 +126,7 @@ namespace AionDropTracker
                     evidence }, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
                 Console.WriteLine("Overlay safe areas PASSED: RU/EN, 280/390 DIP, long names, 15/24pt, optional six-digit keys, hover round-trips, 125/150% DPI rasterization.");
                 // Reached only when every combination passed, since any failed check throws.
-                await GlyphAlignmentSelfTest();
+                await VerifyGlyphAlignmentAsync();
             }
             finally { Lang.Apply(original); }
         }

@@ -42,7 +42,7 @@ namespace AionDropTracker
         /// every stage succeeds. It mutates live settings, pets and visibility, so it expects to
         /// run on the dispatcher thread of a shown window.
         /// </summary>
-        async Task LayoutMatrixTestAsync()
+        internal async Task VerifyTicketLayout()
         {
             // Stops the periodic redraw timers so they cannot overwrite the staged state between a
             // mutation and its assertion.
@@ -75,7 +75,7 @@ namespace AionDropTracker
             // The handler is attached only around the two synthetic hits. The expected order
             // matches the send order, rift then shugo.
             EventGroupRequested += routedGroups.Add;
-            SendHit(RiftLink); SendHit(ShugoLink);
+            ActivateFooterEventLink(RiftLink); ActivateFooterEventLink(ShugoLink);
             EventGroupRequested -= routedGroups.Add;
             if (!routedGroups.SequenceEqual(new[] { "rift", "shugo" }))
                 throw new Exception("Footer event links did not route to their matching schedule tabs");
@@ -89,7 +89,7 @@ namespace AionDropTracker
                     // With a 6 px resize border, each header control's centre must hit-test as 0
                     // in both paths. A non-zero value would turn a click on the control into a
                     // window resize.
-                    if (OverlayLockLogic.ResizeHitTest(center.X, center.Y, ActualWidth, ActualHeight, 6, false) != 0 || HeaderButton(center) != 0)
+                    if (OverlayLockLogic.ResizeHitTest(center.X, center.Y, ActualWidth, ActualHeight, 6, false) != 0 || NativeHitTest(center) != 0)
                         throw new Exception("Header control center fell inside a resize hit region: " + b.Name);
                 }
             }
@@ -111,7 +111,7 @@ namespace AionDropTracker
             // visibility disagrees with its setting. NetBars must sit directly before
             // ShugoKeysIcon among the eight children.
             if (AetherIcon.Visibility != Visibility.Visible || EnergyText.Visibility != Visibility.Visible || !(CurrencyRow.Child is StackPanel currency) || currency.Children.Count != 8 || !currency.Children.Contains(NetBars) || currency.Children.IndexOf(NetBars) != currency.Children.IndexOf(ShugoKeysIcon) - 1 || NetBars.Visibility == Visibility.Visible != _settings.ShowNetworkBars || ShugoKeysIcon.Visibility == Visibility.Visible != _settings.ShowShugoKeys) throw new Exception("Idle resources must show Aether and Shugo keys in one row");
-            PreviewFightState(FighterPhase.NewTarget, fieldBoss: true);
+            PreviewFightState(3, true);
             UpdateLayout(); AssertNativeLockTarget("active combat full overlay");
             if (ResourceFooter.Visibility != Visibility.Collapsed || InfoBar.Visibility != Visibility.Collapsed || FieldBossLink.Visibility != Visibility.Visible || FightAetherIcon.Visibility != Visibility.Visible || FightAetherText.Visibility != Visibility.Visible || FightAetherText.Text != "650")
                 throw new Exception("Combat must collapse all scheduled-event rows while keeping numeric Aether in the header");
@@ -227,10 +227,10 @@ namespace AionDropTracker
             const double edge = 2; double centerX = ActualWidth / 2, centerY = ActualHeight / 2;
             // The four corners and four edge midpoints must each return their own non-zero code,
             // one per resize direction.
-            if (HeaderButton(new Point(edge, edge)) != 13 || HeaderButton(new Point(ActualWidth - edge, edge)) != 14 ||
-                HeaderButton(new Point(edge, ActualHeight - edge)) != 16 || HeaderButton(new Point(ActualWidth - edge, ActualHeight - edge)) != 17 ||
-                HeaderButton(new Point(centerX, edge)) != 12 || HeaderButton(new Point(centerX, ActualHeight - edge)) != 15 ||
-                HeaderButton(new Point(edge, centerY)) != 10 || HeaderButton(new Point(ActualWidth - edge, centerY)) != 11)
+            if (NativeHitTest(new Point(edge, edge)) != 13 || NativeHitTest(new Point(ActualWidth - edge, edge)) != 14 ||
+                NativeHitTest(new Point(edge, ActualHeight - edge)) != 16 || NativeHitTest(new Point(ActualWidth - edge, ActualHeight - edge)) != 17 ||
+                NativeHitTest(new Point(centerX, edge)) != 12 || NativeHitTest(new Point(centerX, ActualHeight - edge)) != 15 ||
+                NativeHitTest(new Point(edge, centerY)) != 10 || NativeHitTest(new Point(ActualWidth - edge, centerY)) != 11)
                 throw new Exception("Native full-overlay edge/corner hit tests did not return all resize directions");
             Console.WriteLine("Overlay hover bounds and optional-block clipping/work-area tests PASSED");
         }

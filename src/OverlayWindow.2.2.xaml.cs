@@ -209,7 +209,7 @@ public partial class OverlayWindow
         // Without a service state there is nothing to summarise, so this does nothing.
         if (_serviceState is not { } state) return;
         _lastBoss = state;
-        await ShowSummary(state, pause: true);
+        await ShowSummary(state, true);
     }
 
     internal Window PreviewMenu(bool scope = false)

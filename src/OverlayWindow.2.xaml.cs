@@ -374,7 +374,7 @@ public partial class OverlayWindow : Window
         _serviceState = null;
         _serviceHealthy = false;
         DrawNow();
-        await VerifyOverlaySafeAreas(outputDirectory);
+        await VerifyOverlaySafeAreasAsync(outputDirectory);
         // Waits until the dispatcher reaches idle so queued work finishes before the pass is
         // reported.
         await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);

@@ -27,7 +27,7 @@ public partial class OverlayWindow : Window
     {
         PreviewPointer(false);
         var size = new Size(ActualWidth, ActualHeight);
-        var before = new[] { HeaderGrid, InfoBar, ServerLine }.Select(e => e.TransformToAncestor(Card).Transform(new Point())).ToArray();
+        var before = new FrameworkElement[] { HeaderGrid, InfoBar, ServerLine }.Select(e => e.TransformToAncestor(Card).Transform(new Point())).ToArray();
         var currencyVisibility = _serviceState?.Active == true ? Visibility.Hidden : Visibility.Visible;
         if (Controls.Visibility != Visibility.Collapsed || CurrencyRow.Visibility != currencyVisibility || BrandLine.Visibility != Visibility.Collapsed)
             throw new Exception("Away card visibility is incorrect");
@@ -45,7 +45,7 @@ public partial class OverlayWindow : Window
         var opacity = _overlayIdle ? 1d : 0d;
         if (Card.Background is not SolidColorBrush back || Math.Abs(back.Color.A / 255d - opacity) > .005 || Math.Abs(Opacity - _settings.Opacity / 100d) > .005)
             throw new Exception("Hover background opacity does not match its setting or content window became translucent");
-        var after = new[] { HeaderGrid, InfoBar, ServerLine }.Select(e => e.TransformToAncestor(Card).Transform(new Point())).ToArray();
+        var after = new FrameworkElement[] { HeaderGrid, InfoBar, ServerLine }.Select(e => e.TransformToAncestor(Card).Transform(new Point())).ToArray();
         if (Math.Abs(before[0].X - after[0].X) > .5 || Math.Abs(before[1].X - after[1].X) > .5 ||
             Controls.Visibility != Visibility.Visible || !Controls.IsHitTestVisible ||
             CurrencyRow.Visibility != currencyVisibility ||

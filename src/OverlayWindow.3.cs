@@ -364,7 +364,7 @@ public partial class OverlayWindow
         // can tell these assignments from user edits.
         _settingUp = true;
         ElementToggles.ItemsSource = Elements.Select(e =>
-            new ElementToggle(e.id, e.label, _settings.Showing(e.id))).ToArray();
+            new ElementToggle(e.Item1, e.Item2, _settings.Showing(e.Item1))).ToArray();
         _settingUp = false;
     }
 

@@ -153,7 +153,7 @@ private async Task VerifyBossCompletionTransition(DpsService original)
             new[] { new DpsPlayer(1, "Self", 13, "Ranger", true, false, 1000, 50, 1, 1, null, 1000, null, null, 0, 0, 0, null, null, null, null, null, false, null) }, 1);
         _countedFight = null;
         var dead = live with { Active = false, StoppedAt = started + 20000, Target = live.Target with { HpPct = 0 } };
-        await ApplyFightTransition(live, dead);
+        await RunBossCompletionRegressionAsync(live, dead);
         if (_countedFight != dead.FightId || _shownKillId != dead.FightId || _lastBoss is not { Active: false, DurationSec: 20 })
             throw new Exception("Native active-to-inactive stoppedAt/HP-zero completion lost boss kill actions");
         // A second registration of the same completed state must return false.
@@ -161,9 +161,9 @@ private async Task VerifyBossCompletionTransition(DpsService original)
             throw new Exception("Repeated completed boss state counted the same kill twice");
         var counted = _countedFight;
         var abandoned = live with { FightId = "completion-abandon" };
-        await ApplyFightTransition(abandoned, abandoned with { Active = false, StoppedAt = started + 20000 });
+        await RunBossCompletionRegressionAsync(abandoned, abandoned with { Active = false, StoppedAt = started + 20000 });
         var unknown = live with { FightId = "completion-unknown", Target = live.Target with { HpPct = null } };
-        await ApplyFightTransition(unknown, unknown with { Active = false, StoppedAt = started + 20000 });
+        await RunBossCompletionRegressionAsync(unknown, unknown with { Active = false, StoppedAt = started + 20000 });
         if (_countedFight != counted)
             throw new Exception("StoppedAt without confirmed death counted an abandoned/unknown boss");
         Console.WriteLine("Boss completion integration PASSED: native active-to-inactive HP0/stoppedAt dispatches kill actions; abandoned/unknown stops do not");
@@ -187,7 +187,7 @@ private bool RegisterCompletedBossKill(DpsState completed)
     _countedFight = completed.FightId;
     _lastBoss = completed;
     // An unknown NpcId is passed as 0, and the duration is truncated to whole seconds.
-    ShowFight((int)(completed.Target.NpcId ?? 0), (int)completed.DurationSec);
+    ShowFight((int)(completed.Target.NpcId ?? 0), (int)completed.DurationSec, _session?.VendorTotal ?? 0);
     // Smoke runs skip RunCounter.
     if (!App.Smoke) RunCounter.Killed(_config, completed.Target.Name);
     return true;
@@ -242,7 +242,7 @@ private async Task LoadPostFightStats(DpsState fight)
     // entry.
     var details = await Task.WhenAll(fight.Players.Select(async player =>
     {
-        var detail = await service.PlayerDetail(player.Id);
+        var detail = await service.Player(player.Id, fight.FightId);
         return (player.Id, detail);
     }));
     foreach (var (playerId, detail) in details)

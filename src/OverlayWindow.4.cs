@@ -62,7 +62,7 @@ public partial class OverlayWindow : Window
                     if (slot.icon.Width != slot.Width || slot.icon.Height != slot.Height || slot.icon.Margin != slot.Margin)
                         throw new InvalidOperationException("Glyph alignment changed an original resource icon slot");
                 // Allow half a DIP for rounding at the edge.
-                if (ElementBounds(TargetText).Right > ElementBounds(CurrencyRow).Left + 0.5)
+                if (BoundsInHeader(TargetText).Right > BoundsInHeader(CurrencyRow).Left + 0.5)
                     throw new InvalidOperationException("Glyph alignment overlaps nickname with the numeric fields");
                 Console.WriteLine($"Glyph baseline {language}, {font}, name={name}, info={info}, hover={pointer}: " +
                     $"{string.Join(", ", values.Select(x => x.ToString("F3", System.Globalization.CultureInfo.InvariantCulture)))} DIP");

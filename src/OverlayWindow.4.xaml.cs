@@ -178,7 +178,7 @@ public partial class OverlayWindow
         => noCapture ? "osNpcapMissing" : stream ? "osNoCharacter" : "osWaitingGame";
     // Live game connection quality (ping to the game server); unknown when
     // no reading is available.
-    internal LatencyReading NetworkLatency { get; set; } = LatencyReading.Unknown;
+    internal LatencyReading NetworkLatency { get; set; } = LatencyReading.None(0);
     // Back-link to the main window.
     internal MainWindow? Farm { get; set; }
     internal string? OwnClassKey

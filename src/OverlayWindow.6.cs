@@ -412,7 +412,7 @@ public partial class OverlayWindow
 
         // The first TextBlock is the name, the rest are stats, and the share cell is found by Uid
         // "row-share".
-        var ownRow = (Grid)((Border)_combatRows.Values.Single(row => row.IsSelf).Border).Child;
+        var ownRow = (Grid)((Border)_combatRows.Values.Single(row => row.IsOwn).Border).Child;
         var ownName = ownRow.Children.OfType<TextBlock>().First().Text;
         var ownStats = ownRow.Children.OfType<TextBlock>().Skip(1).Select(t => t.Text).ToArray();
         var oldBase = _settings.Meter.ContributionBase;
@@ -492,5 +492,13 @@ public partial class OverlayWindow
         if (overlayResetBoundaryLeak || (await fake.State()).Players.Length != 3)
             throw new Exception($"Overlay clear changed the other view's service state or retained local fight caches: state={_serviceState?.FightId ?? "null"}, last={_lastFight?.FightId ?? "null"}, boss={_lastBoss?.FightId ?? "null"}, run={_segmentRunState?.FightId ?? "null"}, past={_segmentHistoryState?.FightId ?? "null"}, rows={RowsPanel.Children.Count}, serviceRows={(await fake.State()).Players.Length}");
         await VerifyTicketLayout();
+    }
+
+    // The answer the window's own hit-test hook gives for a screen point: 1 takes the click,
+    // -1 passes it through.
+    private nint WindowFromPoint(Point screen)
+    {
+        bool handled = false;
+        return OverlayHitTest(new WindowInteropHelper(this).Handle, 0x0084 /* WM_NCHITTEST */, IntPtr.Zero, PointLParam(screen), ref handled);
     }
 }

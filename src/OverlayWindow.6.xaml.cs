@@ -253,6 +253,10 @@ namespace AionDropTracker
             name.ToolTip = Lang.L("fightScoreLabel", score.Percentile, score.Samples);
         }
         internal static bool ShouldOpenRowDetails(int clickCount) => clickCount == 2;
+        // A row's bar and share follow the chosen metric: healing and deaths use their totals,
+        // damage the contribution damage when the service knows it.
+        private long RowBarValue(DpsPlayer p) => _settings.Meter.MetricMode switch { "healing" => p.HealTotal, "deaths" => p.Deaths, _ => p.Damage };
+        private double RowContributionSource(DpsPlayer p) => _settings.Meter.MetricMode switch { "healing" => p.HealTotal, "deaths" => p.Deaths, _ => p.ContributionDamage ?? p.Damage };
         // The row's hover card: a row that already holds the card keeps it unless forced.
         private void Hover(DpsPlayer player, FrameworkElement anchor, bool force, DpsState? fight)
         {

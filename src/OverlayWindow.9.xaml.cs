@@ -30,7 +30,7 @@ public partial class OverlayWindow : Window
         double? preciseHp = knownHp ? 30.37 : null;
         _serviceState = new DpsState("demo", true, null, 38, new DpsTarget(
             Lang.L("sampleBossBakarma"), DpsService.WorldBossSample ? 2_400_141 : 2_701_528, true, preciseHp,
-            knownHp ? DpsService.WorldBossSample ? AionWorldBosses.Heal(105) : 15_504_000 : null,
+            knownHp ? DpsService.WorldBossSample ? 160_000_000 : 15_504_000 : null,
             false, false, knownHp ? (long)Math.Round(15_504_000 * (preciseHp ?? 0) / 100) : null),
             131_233, players, null, false, null);
         _serviceHealthy = true;

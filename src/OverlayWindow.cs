@@ -52,7 +52,7 @@ namespace AionDropTracker
                     player with { Damage = 999, Dps = 777, Share = 0.88, Hits = 44, CritRate = .5, BackRate = .25, MaxHit = 999 }).ToArray();
                 w._serviceState = w._serviceState with { Players = players };
                 card.Refresh();
-                if (!Has(card.Content as DependencyObject, "999")) throw new Exception("Hover summary retained stale damage");
+                if (!ContainsText(card.Content as DependencyObject, "999")) throw new Exception("Hover summary retained stale damage");
                 var before = card.Left;
                 w.Left -= 20;
                 // Moving the overlay 20 left must move the card by the same amount, within 1 unit.
@@ -63,9 +63,9 @@ namespace AionDropTracker
                 if ((style & 0x08000020) != 0x08000020)
                     throw new Exception("Hover preview steals native input");
                 // Single click opens NOTHING; double click opens full details.
-                Click(1); await Task.Delay(50);
+                SimulateRowClick(row, 1); await Task.Delay(50);
                 if (svc.LastPlayerDetailId != null) throw new Exception("Single click opened details");
-                Click(2); await Task.Delay(150);
+                SimulateRowClick(row, 2); await Task.Delay(150);
                 if (svc.LastPlayerDetailId == null || w._hoverCard!.IsVisible) throw new Exception("Double click failed or preview remained open");
                 w.Close();
                 Console.WriteLine("Player hover PASSED: right/left/negative-monitor bounds, native no-activate/click-through, hover without click, single click ignored, double click opens details.");
@@ -157,6 +157,16 @@ namespace AionDropTracker
             var stack = new StackPanel { MinWidth = 220 };
             var nm = new TextBlock { Text = p.Name ?? ClassName(p.ClassName), FontWeight = FontWeights.SemiBold, FontSize = 13, Foreground = Brushes.White, Margin = new Thickness(0, 0, 0, 4) };
             stack.Children.Add(nm);
+            // One label and value line of the tip.
+            void TipStat(string label, string value)
+            {
+                var line = new Grid { Margin = new Thickness(0, 1, 0, 1) };
+                line.ColumnDefinitions.Add(new ColumnDefinition());
+                line.ColumnDefinitions.Add(new ColumnDefinition());
+                line.Children.Add(new TextBlock { Text = label, Foreground = Brushes.LightGray, FontSize = 12, Margin = new Thickness(0, 0, 14, 0) });
+                var shown = new TextBlock { Text = value, Foreground = Brushes.White, FontSize = 12 };
+                Grid.SetColumn(shown, 1); line.Children.Add(shown); stack.Children.Add(line);
+            }
             TipStat(Lang.L("fdDamage"), Count(p.Damage));
             TipStat(Lang.L("fdDps"), Count((long)p.Dps));
             // P1 multiplies by 100, so a share of 0.88 shows 88.0%.
