@@ -327,4 +327,36 @@ public partial class OverlayWindow
             if (wasPointer) _pointerTimer.Start();
         }
     }
+
+    private static void Require(bool ok, string failure)
+    {
+        if (!ok) throw new Exception(failure);
+    }
+
+    // The service's target row for a fake fight, last hit at the given Unix milliseconds.
+    private static DpsTargetRow TargetRowFor(DpsState state, long lastHitMs) => new(
+        FightTargetId(state) ?? 0, state.Target!, state.Target!.IsBoss, state.Active, state.DurationSec, state.TotalDamage,
+        state.Players.FirstOrDefault(p => p.IsSelf)?.Damage, state.Active, lastHitMs);
+
+    // One real poll against a fake service, then drawn and laid out as the live timer does.
+    private async Task PollFakeService(DpsService fake)
+    {
+        Use(fake);
+        await PollService();
+        DrawNow();
+        UpdateLayout();
+    }
+
+    // Ids of the meter rows the renderer placed in the rows panel, top to bottom.
+    private long[] VisibleRowIds() => RowsPanel.Children.OfType<FrameworkElement>()
+        .Select(e => e as System.Windows.Controls.Border ?? (e as System.Windows.Controls.Panel)?.Children.OfType<System.Windows.Controls.Border>().FirstOrDefault())
+        .Select(b => _combatRows.Values.FirstOrDefault(r => ReferenceEquals(r.Border, b))?.Key)
+        .OfType<long>().ToArray();
+
+    // Waits up to 2 s for the result notification of the fight to be shown.
+    private async Task WaitForResultNotification(string? fightId)
+    {
+        for (var i = 0; i < 80 && !(fightId != null && _resultNotified.Contains(fightId) && LastResultNotification?.IsVisible == true); i++)
+            await Task.Delay(25);
+    }
 }

@@ -130,7 +130,7 @@ public partial class OverlayWindow
     /// </summary>
     private bool Mine(DpsPlayer p) => p.IsSelf || (!string.IsNullOrWhiteSpace(_combat.Name) && p.Name == _combat.Name);
 
-    public MsqUiState MsqState => _msq.State;
+    internal MsqUiState MsqState => _msq.State;
     internal MsqTracker Msq => _msq;
     private DispatcherTimer? _msqRefreshTimer;
     private async Task PollMsq()

@@ -247,6 +247,24 @@ internal sealed class DpsService : IDisposable
     internal Task<DpsTargetRow[]> TargetsAll() => Get<DpsTargetRow[]>("v1/targets");
     /// <summary>The party's members.</summary>
     internal Task<DpsParty> Party() => Get<DpsParty>("v1/party");
+    /// <summary>One player's totals over the latest stored fights: the fights they were in, their
+    /// damage, and their DPS over those fights' time. A fight that fails to load is skipped.</summary>
+    internal async Task<DpsPlayerHistory> GetPlayerHistoryAsync(long playerId, int limit = 30)
+    {
+        long count = 0, damage = 0;
+        double seconds = 0;
+        foreach (var fight in await AllFights(limit))
+        {
+            DpsState state;
+            try { state = await Fight(fight.FightId); }
+            catch (HttpRequestException) { continue; }
+            if (state.Players.FirstOrDefault(p => p.Id == playerId) is not { } player) continue;
+            count++;
+            damage += player.Damage;
+            seconds += Math.Max(0, state.DurationSec);
+        }
+        return new(count, damage, seconds > 0 ? damage / seconds : 0);
+    }
     internal async Task<DpsState> Fight(string id, CancellationToken cancellationToken = default)
     {
         // Escaping keeps an id as one path segment, e.g. "a/b" becomes "a%2Fb".
@@ -784,3 +802,5 @@ internal sealed class DpsService : IDisposable
             => writer.WriteBooleanValue(value);
     }
 }
+
+internal sealed record DpsPlayerHistory(long LifetimeCount, long LifetimeDamage, double LifetimeDps);
