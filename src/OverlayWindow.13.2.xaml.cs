@@ -16,7 +16,7 @@ public partial class OverlayWindow
     /// services. It overwrites live overlay state and puts it back in the finally block, so it runs
     /// only on a loaded, visible Smoke overlay.
     /// </summary>
-    internal async Task RunCleanupDpsOverlayIntegration()
+    internal async Task CleanupDpsIntegrationSelfTest()
     {
         if (!App.Smoke || !IsLoaded || !IsVisible)
             throw new InvalidOperationException("Cleanup DPS integration requires a visible loaded Smoke overlay");
