@@ -69,7 +69,7 @@ public partial class OverlayWindow : Window
             // time to Unix seconds to match StartedAt.
             var cutoff = _manualRunStart == DateTime.MinValue ? fights[0].StartedAt : new DateTimeOffset(_manualRunStart).ToUnixTimeSeconds();
             var run = new List<DpsFight>();
-            foreach (var fight in fights.Where(f => f.StartedAt > cutoff))
+            foreach (var fight in fights.Where(f => f.StartedAt >= cutoff))
             {
                 // The zone test compares against the newest fight and only applies when both zones
                 // are non-blank. A fight with no zone never ends the run.
