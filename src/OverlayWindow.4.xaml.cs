@@ -130,7 +130,7 @@ public partial class OverlayWindow
     /// </summary>
     private bool Mine(DpsPlayer p) => p.IsSelf || (!string.IsNullOrWhiteSpace(_combat.Name) && p.Name == _combat.Name);
 
-    public MsqUiState MsqState => _msq.State;
+    internal MsqUiState MsqState => _msq.State;
     internal MsqTracker Msq => _msq;
     private DispatcherTimer? _msqRefreshTimer;
     private async Task PollMsq()
@@ -178,7 +178,7 @@ public partial class OverlayWindow
         => noCapture ? "osNpcapMissing" : stream ? "osNoCharacter" : "osWaitingGame";
     // Live game connection quality (ping to the game server); unknown when
     // no reading is available.
-    internal LatencyReading NetworkLatency { get; set; } = LatencyReading.Unknown;
+    internal LatencyReading NetworkLatency { get; set; } = LatencyReading.None(0);
     // Back-link to the main window.
     internal MainWindow? Farm { get; set; }
     internal string? OwnClassKey

@@ -9,7 +9,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using AionDropTracker.Services;
 using AionDropTracker.Services.Packets;
-using AionDropTracker.Windows;
 
 namespace AionDropTracker;
 
@@ -230,6 +229,8 @@ public partial class OverlayWindow : Window
     }
 
     void SummaryClose_Click(object sender, MouseButtonEventArgs e) { e.Handled = true; HideSummary(); }
+    // Detail popups open 8 px past the overlay's right edge, in screen coordinates.
+    Point Pos => PointToScreen(new Point(ActualWidth + 8, 0));
     async void SummaryDetails_Click(object sender, MouseButtonEventArgs e)
     {
         e.Handled = true;

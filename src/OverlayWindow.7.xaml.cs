@@ -16,7 +16,6 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using AionDropTracker.Services;
-using AionDropTracker.Services.AionUi;
 using AionDropTracker.Services.Packets;
 using Button = System.Windows.Controls.Button;
 using File = System.IO.File;
@@ -36,6 +35,8 @@ public partial class OverlayWindow : Window
         // 168, and strong 230 gives 255.
         const int headroom = 40;
         byte lit = (byte)Math.Min(255, strong + headroom);
+        // The tint at the given alpha, each channel lifted by lift and capped at 255.
+        Color Tone(byte alpha, int lift) => Color.FromArgb(alpha, (byte)Math.Min(255, tint.R + lift), (byte)Math.Min(255, tint.G + lift), (byte)Math.Min(255, tint.B + lift));
         // There is no "gradient" arm, so "gradient" and every unknown style both take the default
         // two-stop fill. The self-test relies on this.
         Brush brush = style switch
@@ -102,6 +103,25 @@ public partial class OverlayWindow : Window
         Directory.CreateDirectory(previews);
         Color tint = Color.FromRgb(91, 141, 239);
         var seen = new HashSet<string>();
+        // Paints the brush on a 120×20 bitmap, saves it as PNG when a file is given, and returns
+        // the pixels' hash, so two brushes that paint alike give the same text.
+        static string Render(Brush brush, string? file)
+        {
+            var visual = new DrawingVisual();
+            using (var dc = visual.RenderOpen()) dc.DrawRectangle(brush, null, new Rect(0, 0, 120, 20));
+            var bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap(120, 20, 96, 96, PixelFormats.Pbgra32);
+            bitmap.Render(visual);
+            var pixels = new byte[120 * 20 * 4];
+            bitmap.CopyPixels(pixels, 120 * 4, 0);
+            if (file != null)
+            {
+                var png = new System.Windows.Media.Imaging.PngBitmapEncoder();
+                png.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));
+                using var stream = File.Create(file);
+                png.Save(stream);
+            }
+            return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(pixels));
+        }
         foreach (string style in MeterSettings.BarStyles)
         {
             Brush brush = BarBrush(style, tint, 128, 36);
@@ -133,6 +153,15 @@ public partial class OverlayWindow : Window
             (byte)Math.Clamp((int)Math.Round(c.B * k), 0, 255));
         // Only the caller's own colour is scaled. Only "glow" uses it, and the other effects keep
         // their fixed colours at any brightness.
+        // Stops spread evenly along the diagonal, each scaled like the own colour.
+        Brush Forge(params string[] stops)
+        {
+            var brush = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(1, 1) };
+            for (int i = 0; i < stops.Length; i++)
+                brush.GradientStops.Add(new GradientStop(Tone((Color)ColorConverter.ConvertFromString(stops[i])), stops.Length > 1 ? (double)i / (stops.Length - 1) : 0));
+            return brush;
+        }
+        System.Windows.Media.Effects.Effect Effect(Color c, double blur) => Glow(c, blur);
         own = Tone(own);
         // An unknown or empty effect changes nothing on the TextBlock.
         switch (effect)
@@ -348,7 +377,7 @@ public partial class OverlayWindow : Window
             try
             {
                 // At most 12 fights are listed, even if History returns more.
-                foreach (var fight in (await service.History(12, includeRows: false)).Take(12))
+                foreach (var fight in (await service.History(12)).Take(12))
                 {
                     // StartedAt is in Unix seconds and is shown in local time using the UI
                     // culture's short format.
@@ -376,5 +405,13 @@ public partial class OverlayWindow : Window
         // The run data has to be loaded before the final Draw so the run view is not drawn empty.
         if (mode == "run") await LoadOverlayRun();
         Draw();
+    }
+
+    // Reloads the chosen segment through the segment buttons' own handler.
+    private Task ApplySegmentAsync()
+    {
+        var mode = _settings.Meter.SegmentMode;
+        SegmentMode_Click(mode == "run" ? SegmentRun : mode == "past" ? SegmentPast : SegmentFight, new RoutedEventArgs());
+        return Task.CompletedTask;
     }
 }
