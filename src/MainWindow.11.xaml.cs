@@ -1,10 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using AionDropTracker.Controls;
-using AionDropTracker.Overlay;
-using AionDropTracker.Model;
-using AionDropTracker.PacketScan;
-using AionDropTracker.Rendering;
 using AionDropTracker.Services;
 using Drawing = System.Drawing;
 using Media = System.Windows.Media;

@@ -6,15 +6,6 @@ namespace AionDropTracker
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// Records compare by value, so two steps with identical fields count as equal. Icon may be
-        /// null, and the arrow has its own colour and cursor.
-        /// </summary>
-        private record CraftStep(string Mark, string Name, string Count, System.Windows.Media.ImageSource? Icon,
-            System.Windows.Media.Brush Colour, Thickness Indent, System.Windows.Input.Cursor Cursor,
-            int Item, bool Craftable,
-            System.Windows.Media.Brush ArrowColour, System.Windows.Input.Cursor ArrowCursor);
-
-        /// <summary>
         /// Icon may be null here as well.
         /// </summary>
         private record ShopRow(string Name, string Count, System.Windows.Media.ImageSource? Icon,

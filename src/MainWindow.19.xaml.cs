@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using AionDropTracker.Services;
-using AionDropTracker.Services.FieldBosses;
+using static AionDropTracker.Services.FieldBosses;
 using MBrush = System.Windows.Media.Brush;
 using Timer = AionDropTracker.Services.FieldBosses.Timer;
 

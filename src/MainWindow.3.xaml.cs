@@ -1,6 +1,5 @@
 using AionDropTracker.Services;
 using AionDropTracker.Services.Packets;
-using AionDropTracker.Services.Update;
 using System.Net.Sockets;
 using System.Net.Http;
 using System.Diagnostics;

@@ -5,8 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using AionDropTracker.Services;
-using AionDropTracker.Services.Notifications;
-using TZ = AionDropTracker.Services.ServerTimes;
 
 namespace AionDropTracker;
 

@@ -136,7 +136,6 @@ public partial class MainWindow : Window
     private Resource _resource;
     private OverlayWindow _overlay;
     private PvpWindow _pvpWindow;
-    private bool _settingOverlaySwitch;
     private Dictionary<string, int> _online;
     private static MsqCatalog _msqCatalog;
     private static MsqRoute _msqRoute;

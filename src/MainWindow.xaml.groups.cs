@@ -16,13 +16,6 @@ public partial class MainWindow
         ["shop"] = "CatShugo", ["reset"] = "CatReset", ["other"] = "CatReset",
     };
 
-    /// <summary>Summary title of a group, plain (no tag). A reset and the catch-all take the
-    /// name of their first event; every other group its own localised name.</summary>
-    private static string Title(EventRow r)
-        => r.Group is "reset" or "other"
-            ? (Lang.Language == "en" ? r.Events[0].En : r.Events[0].Ru)
-            : Lang.L("evg_" + r.Group);
-
     /// <summary>
     /// An empty _lootDrawn means the card isn't drawn for the current state, and only then is it
     /// rebuilt.
