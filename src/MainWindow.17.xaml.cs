@@ -17,5 +17,14 @@ namespace AionDropTracker
         private record MarkRow(string Name, string Note, Resource Resource);
 
         private record PackRow(string Label, string Text);
+
+        // Settings and details rows (their ItemsControls in MainWindow.xaml bind these names).
+        private record CardToggle(string Label, string Key, System.Windows.Media.Brush Back);
+        private record ElementToggle(string Key, string Label, bool On);
+        private record ThemeRow(string Name, string Key, System.Windows.Media.Brush Back);
+        private record LanguageRow(string Label, string Key, System.Windows.Media.Brush Back);
+        private record HotkeyRow(string Key, string Label, string Combo);
+        private record Figure(string Label, string Value);
+        private record LuckRow(string Name, string Text, System.Windows.Media.Brush Colour, double Short);
     }
 }

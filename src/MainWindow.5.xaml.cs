@@ -255,24 +255,7 @@ public partial class MainWindow : Window
         {
             var ownId = _capture.Decoder.OwnId;
             var identityEpoch = _capture.Decoder.PetIdentityEpoch;
-            petProcessor.AttachIdentity(name, ownId, server);
-            // The identity epoch, name, id and server are all captured before queueing. If any of
-            // them moves on before the work runs, the pending observations belong to an earlier
-            // identity and are skipped.
-            ThreadPool.QueueUserWorkItem(_ =>
-            {
-                if (_capture.Decoder.PetIdentityEpoch != identityEpoch ||
-                    _capture.Decoder.OwnName != name || _capture.Decoder.OwnId != ownId ||
-                    _capture.Decoder.ServerId != server)
-                    return;
-                var characters = JsonCharacterDatabase.Open();
-                // A null database means there is nothing to replay, which is not an error.
-                if (characters is null) return;
-                var pending = characters.PendingAchievementObservations(name, server);
-#pragma warning disable CA1416 // JsonAchievementObservations exists only on Windows.
-                foreach (var observation in pending) _pets.WithObservations(observation.Progress);
-#pragma warning restore CA1416
-            });
+            petProcessor.IdentityChanged(name, ownId, server, identityEpoch);
         };
         _capture.Decoder.AchievementProgressed += packet => Dispatcher.BeginInvoke(() =>
         {
@@ -359,7 +342,8 @@ public partial class MainWindow : Window
         });
 
         _capture.Decoder.EntityDied += id => _overlay?.ObserveDeath(id);
-        _capture.Decoder.PetObserved += petProcessor.ReceiveObservation;
+        _capture.Decoder.PetObserved += o => petProcessor.Apply(o, _capture.Decoder.OwnName, _capture.Decoder.OwnId,
+            _capture.Decoder.ServerId, _capture.Decoder.PetIdentityEpoch);
         _capture.Decoder.BlackMarketTab += tab => _blackMarket.Observe(tab, DateTimeOffset.UtcNow);
         _capture.Decoder.BlackMarketPurchase += (tab, slot) => _blackMarket.Purchased(tab, slot);
         _capture.Decoder.SkinsObserved += skins => _blackMarket.SkinsSeen(skins);

@@ -89,7 +89,7 @@ public partial class MainWindow {
         // Copied first, because closing a window removes it from Application.Windows while the
         // loop would still be walking it.
         foreach (Window w in System.Linq.Enumerable.ToArray(System.Windows.Application.Current.Windows.Cast<Window>())) {
-            if (w is PetKnowledgeWindow or PvpWindow or FightHistoryWindow or FightCompareWindow
+            if (w is PvpWindow or FightHistoryWindow or FightCompareWindow
                 || w is ProgressWindow or TodaySummaryWindow or CombatAssistWindow or GoalWindow) w.Close();
         }
         // Pushes the now empty state out to the overlay and the OBS feed.
