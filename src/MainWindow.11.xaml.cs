@@ -23,9 +23,9 @@ public partial class MainWindow
         // appears on exactly one tab.
         var shown = all.Where(d => d.IsSpecific != _world).ToList();
         Qualities.ItemsSource = Grades.Select(g => new QualityChip(
-            g.Label, g.Quality,
-            g.Quality == _quality ? Chosen : Dull,
-            g.Quality.Length == 0 ? Themes.Brush("Ink") : DropWindow.GradeBrush(g.Quality))).ToList();
+            g.Label, g.Key,
+            g.Key == _quality ? Chosen : Dull,
+            g.Key.Length == 0 ? Themes.Brush("Ink") : DropWindow.GradeBrush(g.Key))).ToList();
         // An empty quality means every grade is shown. The match ignores case because it compares
         // against Grade, which may come from either source.
         if (_quality.Length > 0)
@@ -55,7 +55,7 @@ public partial class MainWindow
     {
         e.Handled = true;
         if (sender is not System.Windows.FrameworkElement { DataContext: Line line }) return;
-        var ask = new AmountWindow(Lang.L("cs110"), line.Name) { Owner = this };
+        var ask = new AmountWindow(Lang.L("cs110"), line.Name, 10) { Owner = this };
         if (ask.ShowDialog() != true) return;
         // Added to a goal of several items, or the start of a new one.
         var goal = _goal is { IsMulti: true } ? _goal : new FarmGoal { Kind = GoalKind.Item };
@@ -64,7 +64,7 @@ public partial class MainWindow
         goal.Several.RemoveAll(p => p.StartsWith($"{line.ItemId}\t"));
         goal.Several.Add($"{line.ItemId}\t{line.Name}\t{ask.Value}");
         // The target is recomputed from every part, so a replaced amount is not counted twice.
-        goal.Target = goal.Parts().Sum(p => p.need);
+        goal.Target = goal.Parts().Sum(p => p.Need);
         SetGoal(goal);
         ChosenText.Text = Lang.L("cs352", ChosenText.Text, line.Name);
     }
@@ -139,11 +139,11 @@ public partial class MainWindow
         // Fewer than two characters clears the list instead of searching.
         if (said.Length < 2) { CraftFound.ItemsSource = null; return; }
         var found = _recipes.Find(said, _names, 40)
-            .Select(p => new CraftFind(_names.ItemName(p.item) ?? $"{p.item}",
-                Lang.L("cs355", Recipes.Trade(p.recipe.Skill), p.recipe.Point, p.recipe.Needs.Count) +
-                (Recipes.ByCrit(p.recipe, p.item) ? Lang.L("cs356") : p.recipe.Made > 1 ? Lang.L("cs357", p.recipe.Made) : ""),
-                DropWindow.GradeBrush(_names.Quality(p.item)),
-                Picture(p.item), p.item))
+            .Select(p => new CraftFind(_names.ItemName(p.Product) ?? $"{p.Product}",
+                Lang.L("cs355", Recipes.Trade(p.Recipe.Skill), p.Recipe.Point, p.Recipe.Needs.Count) +
+                (Recipes.ByCrit(p.Recipe, p.Product) ? Lang.L("cs356") : p.Recipe.Made > 1 ? Lang.L("cs357", p.Recipe.Made) : ""),
+                DropWindow.GradeBrush(_names.Quality(p.Product)),
+                Picture(p.Product), p.Product))
             .DistinctBy(f => f.Id).ToList();
         CraftFound.ItemsSource = found;
         // Icon fetches are capped at twelve per keystroke.
@@ -226,7 +226,7 @@ public partial class MainWindow
         CraftTree.ItemsSource = rows;
         var shop = _recipes.Shopping(item, _craftCount, 6);
         CraftShopping.ItemsSource = shop
-            .Select(p => new ShopRow(_names.ItemName(p.item) ?? Lang.L("cs016", p.item), "×" + Count(p.need), Picture(p.item), DropWindow.GradeBrush(_names.Quality(p.item)), p.item)).ToList();
+            .Select(p => new ShopRow(_names.ItemName(p.Item) ?? Lang.L("cs016", p.Item), "×" + Count(p.Count), Picture(p.Item), DropWindow.GradeBrush(_names.Quality(p.Item)), p.Item)).ToList();
         var (total, read, missing, oldest) = _market.Value(shop, _prices);
         CraftCost.Text = Lang.L("cs361", shop.Count, Count(total)) + (read > 0 ? Lang.L("cs362", read, missing, oldest) : Lang.L("cs363"));
     }

@@ -21,14 +21,14 @@ public partial class MainWindow : Window
             // Stale entries (older than 15 seconds) and entries for any other actor are purged
             // before the guard below, so they are dropped even when the actor is still incomplete.
             _pendingResourceUpdates.RemoveAll(x => now - x.Update.ObservedAt > TimeSpan.FromSeconds(15) || x.OwnId != ownId
-                || !string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
+                || !string.Equals(x.Character, name, StringComparison.OrdinalIgnoreCase));
             if (ownId == 0 || server <= 0 || string.IsNullOrWhiteSpace(name))
                 return;
-            ready = _pendingResourceUpdates.Where(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase) && x.OwnId == ownId)
+            ready = _pendingResourceUpdates.Where(x => string.Equals(x.Character, name, StringComparison.OrdinalIgnoreCase) && x.OwnId == ownId)
                 .Select(x => x.Update).OrderBy(x => x.ObservedAt).ToList();
             // Taken out under the lock, so each queued update is sent at most once even if two
             // flushes overlap.
-            _pendingResourceUpdates.RemoveAll(x => x.OwnId == ownId && string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
+            _pendingResourceUpdates.RemoveAll(x => x.OwnId == ownId && string.Equals(x.Character, name, StringComparison.OrdinalIgnoreCase));
         }
         // Runs outside the lock, so the gate is not held while resources are recorded; updates go
         // oldest first.
@@ -216,7 +216,7 @@ public partial class MainWindow : Window
     RoutePosition? QuestsShown()
     {
         var history = _overlay?.Msq.History;
-        return _questsBrowse is { } i && history is not null && i < history.Count ? history[i].Place : _overlay?.MsqState.Route;
+        return _questsBrowse is { } i && history is not null && i < history.Count ? history[i].Position : _overlay?.MsqState.Route;
     }
     /// <summary>
     /// From live view Back lands on the newest entry (n - 1), then clamps at 0.
@@ -249,7 +249,7 @@ public partial class MainWindow : Window
     void NotifyOverlay(LogEvent what)
     {
         if (_overlay is null) return;
-        if (what.Kind is LogEventKind.PickedUp or LogEventKind.UnitSpawned or LogEventKind.FightEnd or LogEventKind.Death or LogEventKind.Released or LogEventKind.LostSight)
+        if (what.Kind is LogEventKind.PickedUp or LogEventKind.FightEnd or LogEventKind.PvpDeath)
             _overlay.Pulse();
         if (what.Kind == LogEventKind.FightEnd)
             _overlay.ShowFight(what.ItemId, what.Count, _session?.VendorTotal ?? 0);

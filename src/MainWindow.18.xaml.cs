@@ -247,9 +247,7 @@ public partial class MainWindow : Window
             {
                 // The arrow moves 700 units/s in X, sways ±300 in Y, and turns 90°/s from 35°. At
                 // t = 4 the heading is back to 35.
-                self.X = start.X + 700 * t;
-                self.Y = start.Y + 300 * Math.Sin(t);
-                self.Heading = (35 + 90 * t) % 360;
+                self = start with { X = start.X + 700 * t, Y = start.Y + 300 * Math.Sin(t), Heading = (35 + 90 * t) % 360 };
             }
 
             long stamp = Stopwatch.GetTimestamp();

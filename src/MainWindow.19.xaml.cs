@@ -142,10 +142,10 @@ public partial class MainWindow : Window
                 // Focus ends when it expires, or when a fresh player is within one unit of a point
                 // in the same world. Distance is the larger of the X and Y gaps, so 3 and 7 with a
                 // unit of 8 counts as reached.
-                if (now - held.At > MapFocusFor ||
-                    held.Focus.Npcs.Length == 0 && me is { Fresh: true } self &&
-                    ReferenceEquals(held.Focus.World, world) &&
-                    held.Focus.Points.Any(h => Math.Max(Math.Abs(self.X - h.X), Math.Abs(self.Y - h.Y)) <=
+                if (now - held.at > MapFocusFor ||
+                    held.point.Npcs.Length == 0 && me is { Fresh: true } self &&
+                    ReferenceEquals(held.point.World, world) &&
+                    held.point.Points.Any(h => Math.Max(Math.Abs(self.X - h.Item1), Math.Abs(self.Y - h.Item2)) <=
                         world!.Unit))
                     _mapFocus = null;
             }
@@ -159,7 +159,7 @@ public partial class MainWindow : Window
                 string? pageWhy = world is null && why == Lang.L("mapWaitingHint") ? Lang.L("mapBrowseHint") : why;
                 if (picked is not null && content is null && _mapAssets.ContentFailed(picked))
                     pageWhy = Lang.L("mapNoData");
-                _mapPage.Update(world, picked, content, scene, me, pageWhy, _mapFocus?.Focus);
+                _mapPage.Update(world, picked, content, scene, me, pageWhy, _mapFocus?.point);
             }
 
             if (overlay)

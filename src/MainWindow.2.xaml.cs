@@ -253,6 +253,43 @@ public partial class MainWindow
         return colon >= 0 ? full[(colon + 1)..].Trim() : full;
     }
 
+    /// <summary>The row's events by place, each named once.</summary>
+    private static string Place(EventRow row) => string.Join(" · ", row.Events.Select(Place).Distinct());
+
+    /// <summary>The region's server clock offset from UTC at that instant (DST-aware).</summary>
+    private static TimeSpan ServerOffset(string region, DateTimeOffset at) => GameSchedule.OffsetAt(region, at);
+
+    /// <summary>"UTC+1", "UTC−5:30": the sign is written by hand because a TimeSpan format drops it.</summary>
+    private static string ServerOffsetLabel(TimeSpan offset) =>
+        "UTC" + (offset < TimeSpan.Zero ? "−" : "+") + offset.ToString(offset.Minutes == 0 ? "%h" : "h\\:mm");
+
+    /// <summary>The region the events page reads its schedule in: the character's server, else the chosen one.</summary>
+    private string EventsRegion => _capture.Decoder.ServerId > 0
+        ? ServerNames.RegionCode(_capture.Decoder.ServerId) ?? _config.OnlineRegion : _config.OnlineRegion;
+
+    /// <summary>The row's time on the server clock, said only when that clock differs from the local one.</summary>
+    private string ServerLocalSub(EventRow row)
+    {
+        TimeSpan server = ServerOffset(EventsRegion, row.At), local = TimeZoneInfo.Local.GetUtcOffset(row.At.UtcDateTime);
+        return server == local ? ""
+            : row.At.ToOffset(server).ToString("HH:mm", Lang.Culture) + " " + ServerOffsetLabel(server);
+    }
+
+    /// <summary>The row's local time (its weekday when not today); a running window shows its span.</summary>
+    private static string ServerLocalClock(EventRow row)
+    {
+        DateTimeOffset at = row.At.ToLocalTime();
+        string clock = (at.Date == DateTime.Today ? "" : at.ToString("ddd ", Lang.Culture)) + at.ToString("HH:mm", Lang.Culture);
+        return row.WindowEnd is { } end ? clock + "–" + end.ToLocalTime().ToString("HH:mm", Lang.Culture) : clock;
+    }
+
+    /// <summary>The mark a schedule group shows in the list.</summary>
+    private static string EventGroupGlyph(string group) => group switch
+    {
+        "shugo" => "◆", "rift" => "◎", "raid" => "⚔", "worldboss" => "☠",
+        "artifact" => "✦", "shop" => "◈", "reset" => "↻", _ => "•",
+    };
+
     /// <summary>
     /// Hours aren't capped at 24. Example: 1 day 2:03:04 shows as "26:03:04". Zero or negative time
     /// shows "00:00".
@@ -285,7 +322,7 @@ public partial class MainWindow
         // A TimeSpan custom format drops the sign, so it's added by hand. Example: −5:30 shows as
         // "−5:30".
         EvCharWhere.Text = Lang.L("evWhere",
-            ServerOnline.Regions.FirstOrDefault(r => r.Region == region, ServerOnline.Regions[0]).Name,
+            ServerOnline.Regions.FirstOrDefault(r => r.Id == region, ServerOnline.Regions[0]).Name,
             (offset < TimeSpan.Zero ? "−" : "+") + offset.ToString("h\\:mm"))
             + "  ·  " + now.ToOffset(offset).ToString("HH:mm", Lang.Culture);
         if (server > 0)
@@ -312,9 +349,9 @@ public partial class MainWindow
         // Events group into one row per (group, start time): running
         // windows come first, then everything by start time.
         var rows = GameSchedule.Upcoming(region, now.AddMinutes(-1), TimeSpan.FromHours(24))
-            .Select(x => (Group: EventGroup(x.Ev.Key), At: x.Occurrence, Ev: x.Ev, End: (DateTimeOffset?)null))
+            .Select(x => (Group: EventGroup(x.Event.Key), At: x.At, Ev: x.Event, End: (DateTimeOffset?)null))
             .Concat(GameSchedule.ScheduledWindows(region, now)
-                .Select(x => (Group: EventGroup(x.Ev.Key), At: x.Occurrence, Ev: x.Ev, End: (DateTimeOffset?)x.WindowEnd)))
+                .Select(x => (Group: EventGroup(x.Event.Key), At: x.Start, Ev: x.Event, End: (DateTimeOffset?)x.End)))
             .GroupBy(x => (Group: x.Group, At: x.At))
             .Select(g => new EventRow(
                 g.Key.Group,
@@ -362,8 +399,8 @@ public partial class MainWindow
                 ? new SolidColorBrush(Color.FromRgb(0xC0, 0x71, 0x2E))
                 : new SolidColorBrush(Color.FromRgb(0x44, 0x4A, 0x56));
             EvNextAt.Text = ServerLocalClock(next);
-            EvNextBar.Background = new SolidColorBrush((Color)System.Windows.Media.ColorConverter
-                .ConvertFromString(GroupBrush[next.Group]));
+            // GroupBrush holds the theme's resource keys, not colours.
+            EvNextBar.Background = Themes.Brush(GroupBrush[next.Group]);
         }
 
         // A kind tab filters the rows below.
@@ -377,8 +414,7 @@ public partial class MainWindow
             SubColor = new SolidColorBrush((Color)System.Windows.Media.ColorConverter
                 .ConvertFromString(r.Group == "fieldboss" ? "#E03050" : "#7A8496")),
             Clock = ServerLocalClock(r),
-            Bar = new SolidColorBrush((Color)System.Windows.Media.ColorConverter
-                .ConvertFromString(GroupBrush[r.Group])),
+            Bar = Themes.Brush(GroupBrush[r.Group]),
         }).ToList();
 
         string tab = _eventsTab;

@@ -340,7 +340,7 @@ public partial class MainWindow : Window
             _config.MapLastWorld[key] = mapId; _config.Save();
         });
         var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(150) };
-        timer.Tick += async (_, _) => await UpdateMap();
+        timer.Tick += async (_, _) => await RefreshMapAsync();
         _lifetimeTimers.Add(timer);
         timer.Start();
         // About 30 updates a second, so the arrow moves smoothly between the 150 ms map updates.
@@ -366,10 +366,10 @@ public partial class MainWindow : Window
     {
         CloseNavWindows();
         _mapPage ??= new(new MapPageHost(_config, _pets, _gatherCatalog, _gatherSettings, _names, _icons,
-            () => _ = UpdateMap(), () => Gathering_MenuClick(this, new()), () => _ = UpdateMap(), ClearMapFocus), _mapAssets);
+            () => _ = RefreshMapAsync(), () => Gathering_MenuClick(this, new()), () => _ = RefreshMapAsync(), ClearMapFocus), _mapAssets);
         HostedPageContent.Content = _mapPage;
         Page(22);
-        _ = UpdateMap();
+        _ = RefreshMapAsync();
     }
     void CloseMapOverlay() { _mapOverlay?.Close(); _mapOverlay = null; }
     async Task UpdateMapArrow()
@@ -392,8 +392,8 @@ public partial class MainWindow : Window
         catch (Exception ex) { CubeLog("map arrow: " + ex.Message, true); }
         finally { _mapArrowBusy = false; ReleaseNavigationIfUnused(); }
 
-        // Suspended views get no arrow updates.
-        static bool Live(MapView? view) => view is { Suspended: false };
+        // Hidden views get no arrow updates.
+        static bool Live(MapView? view) => view is { IsVisible: true };
     }
     /// <summary>
     /// Returns content only once loading has succeeded. It gives null while pending or after a

@@ -173,7 +173,7 @@ public partial class MainWindow : Window
                 UpdateBlackMarket();
             }
         };
-        _icons.Arrived += Paint;
+        _icons.Arrived += NotifyLootChanged;
         _icons.ClassArrived += () =>
         {
             DpsView.RefreshClasses();
@@ -421,7 +421,7 @@ public partial class MainWindow : Window
         meadow.Start();
 
         var settingsPress = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
-        settingsPress.Tick += async (_, _) => await UpdateServerStatus();
+        settingsPress.Tick += async (_, _) => await UpdateServer();
         _lifetimeTimers.Add(settingsPress);
         settingsPress.Start();
 
@@ -431,7 +431,7 @@ public partial class MainWindow : Window
         duelPress.Start();
 
         var cubePath = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
-        cubePath.Tick += async (_, _) => await UpdateCubeArrow();
+        cubePath.Tick += async (_, _) => await RefreshCubeStatusAsync();
         _lifetimeTimers.Add(cubePath);
         cubePath.Start();
 
@@ -462,7 +462,7 @@ public partial class MainWindow : Window
         ShowPins();
         Named_Click(this, null);
         StartDps();
-        _ = UpdateServerStatus();       // for the settings panel
+        _ = UpdateServer();       // for the settings panel
         RefreshNews();
         // This runs at idle priority, after the startup work above has been drawn.
         Dispatcher.BeginInvoke(ShowFinishedUpdate, DispatcherPriority.ApplicationIdle);

@@ -191,7 +191,7 @@ public partial class MainWindow
         {
             // Pets tied to a known NPC cycle through 24, 4, 36, 73, 104, 9, and the first one is
             // pinned as current. "pets-page-free" skips both branches, so current stays null.
-            var cards = knowledge.Catalog.Pets.Where(p => p.Npcs.Select(knowledge.Npc).Any(n => n?.Known == true)).ToArray();
+            var cards = knowledge.Catalog.Pets.Where(p => p.Npcs.Select(knowledge.Npc).Any(n => n is not null)).ToArray();
             for (var i = 0; i < cards.Length; i++) knowledge.Set(cards[i].Id, new[] { 24, 4, 36, 73, 104, 9 }[i % 6]);
             if (cards.Length > 0) { current = cards[0].Id; knowledge.Pin(cards[0].Id, true); }
         }

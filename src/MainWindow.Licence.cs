@@ -144,7 +144,7 @@ public partial class MainWindow {
             if (key == null && reason == "trial-used" && await License.Restore() is { Answer.Valid: true } restored) { key = restored.Key; reason = null; }
             if (key == null) {
                 if (reason == "trial-used") { _config.TrialUsed = true; _config.Save(); }
-                Page(8); ShowPro(reason == "trial-used" ? Lang.L("proTrialUsed") : reason == null ? Lang.L("cs136") : License.Explain(new License.Answer(false, null, null, reason)));
+                Page(8); ShowPro(reason == "trial-used" ? Lang.L("proTrialUsed") : reason == null ? Lang.L("cs136") : License.Explain(new License.Answer(false, null, null, reason, null, false)));
                 return;
             }
             // The trial key goes through the normal activation path.
@@ -277,6 +277,31 @@ public partial class MainWindow {
         if (!RenderPolicy.LowLoad) _skyMotion.Begin(this, true);
         BuildArc(); RenderPolicy.ApplyWindow(this);
         RenderDiagnostics.Write($"mainwindow low-load={RenderPolicy.LowLoad} decorative-animations={!RenderPolicy.LowLoad}");
+    }
+
+    // The decorative arc over the hero band: an ellipse outline ArcW×ArcH tilted ArcTilt degrees, its
+    // top ArcTop above HeroTop, centred over the pages right of the side column (SideW). Rebuilt on
+    // every resize; it sways slowly unless the render policy asks for low load.
+    private void BuildArc() {
+        if (_arcLayer is null) return;
+        _arcMotion?.Remove(this);
+        _arcLayer.Children.Clear();
+        if (ActualWidth <= SideW) return;
+        var arc = new System.Windows.Shapes.Ellipse { Width = ArcW, Height = ArcH, StrokeThickness = 1.2,
+            Stroke = new LinearGradientBrush(Color.FromArgb(0x66, 0x9A, 0xB8, 0xFF), Color.FromArgb(0, 0x9A, 0xB8, 0xFF), 90),
+            RenderTransformOrigin = new Point(.5, .5), RenderTransform = new RotateTransform(ArcTilt) };
+        Canvas.SetLeft(arc, SideW + (ActualWidth - SideW - ArcW) / 2);
+        Canvas.SetTop(arc, HeroTop + ArcTop);
+        _arcLayer.Children.Add(arc);
+        if (RenderPolicy.LowLoad) { _arcMotion = null; return; }
+        var sway = new System.Windows.Media.Animation.DoubleAnimation(ArcTilt, ArcTilt + 6, TimeSpan.FromSeconds(120))
+            { RepeatBehavior = System.Windows.Media.Animation.RepeatBehavior.Forever, AutoReverse = true };
+        System.Windows.Media.Animation.Storyboard.SetTarget(sway, arc);
+        System.Windows.Media.Animation.Storyboard.SetTargetProperty(sway, new PropertyPath("(UIElement.RenderTransform).(RotateTransform.Angle)"));
+        _arcMotion = new System.Windows.Media.Animation.Storyboard();
+        _arcMotion.Children.Add(sway);
+        _arcMotion.Begin(this, true);
+        if (WindowState == WindowState.Minimized) _arcMotion.Pause(this);
     }
 
     private void Attach() {

@@ -164,7 +164,7 @@ namespace AionDropTracker
                 || (self is { } at && scene.Guides.Any(g => MapView.Closest(g, at) <= settings.MapNearRange));
             bool gameFront = MsqTracker.GameInFront(false);
             bool gameMenuFront = !gameFront && MsqTracker.GameInFront(true);
-            bool cursorShown = MapOverlayWindow.GameCursorShown();
+            bool cursorShown = GameMenuCursor.CursorShown();
             // Virtual key 18 is Alt. 0x8001 catches a key that is held now or was pressed since
             // the last poll.
             bool altDown = (NativeApi.GetAsyncKeyState(18) & 0x8001) != 0;
@@ -235,7 +235,7 @@ namespace AionDropTracker
             // enough. Otherwise the main window is restored and switched to the map page.
             if (sameWorld && MapOverlayWanted && (_mapNear || !_config.Overlay.MapNearOnly))
             {
-                UpdateMap();
+                _ = RefreshMapAsync();
                 return;
             }
             if (WindowState == WindowState.Minimized)
@@ -245,13 +245,13 @@ namespace AionDropTracker
             Activate();
             Map_MenuClick(this, new RoutedEventArgs());
             _mapPage.ShowFocus(focus, sameWorld);
-            UpdateMap();
+            _ = RefreshMapAsync();
         }
 
         private void ClearMapFocus()
         {
             _mapFocus = null;
-            UpdateMap();
+            _ = RefreshMapAsync();
         }
 
         internal async Task<Window> PrepareMapScreenshot(bool overlayCard, int mapId = 1110, string tab = null, string search = null)
@@ -289,8 +289,11 @@ namespace AionDropTracker
                 .Take(2)
                 .ToList();
             var catalog = _gatherCatalog ?? new GatheringCatalog();
-            var kind = catalog.All.FirstOrDefault(k => content.Layers.Any(l => l.Key == k.Key));
-            var node = kind == null ? null : content.Layers.First(l => l.Key == kind.Key).Points.MinBy(Distance);
+            // A resource layer ("res-…") belongs to the kind whose Russian or English name it carries.
+            bool Holds(MapLayer l, GatheringCatalog.Kind k) => l.Id.StartsWith("res-", StringComparison.Ordinal)
+                && (string.Equals(l.Name, k.Ru, StringComparison.OrdinalIgnoreCase) || string.Equals(l.Name, k.En, StringComparison.OrdinalIgnoreCase));
+            var kind = catalog.All.FirstOrDefault(k => content.Layers.Any(l => Holds(l, k)));
+            var node = kind == null ? null : content.Layers.First(l => Holds(l, kind)).Points.MinBy(Distance);
 
             var input = MapInput(content, self, overlayCard);
             input.TrackedPets = pets;
@@ -322,7 +325,7 @@ namespace AionDropTracker
                 card.Update(world, scene, self, null);
                 card.AssertLockTarget();
                 await WaitForMapTiles(card.View);
-                await MapBench(card.View, Rebuild, (next, at) => card.Update(world, next, at, null), self);
+                await RunMapBenchAsync(self, card.View, Rebuild, (next, at) => card.Update(world, next, at, null));
                 return card;
             }
 
@@ -336,7 +339,7 @@ namespace AionDropTracker
             _mapPage.View.Follow = true;
             _mapPage.View.Zoom = -1d;
             await WaitForMapTiles(_mapPage.View);
-            await MapBench(_mapPage.View, Rebuild, (next, at) => _mapPage.Update(world, world, content, next, at, null, null), self);
+            await RunMapBenchAsync(self, _mapPage.View, Rebuild, (next, at) => _mapPage.Update(world, world, content, next, at, null, null));
             return this;
         }
 
