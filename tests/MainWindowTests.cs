@@ -1,0 +1,44 @@
+using AionDropTracker.Services;
+using Xunit;
+
+namespace AionDropTracker.Tests;
+
+public class MainWindowTests
+{
+    public MainWindowTests() => App.Smoke = true; // the goal history stays in memory, off the user's files
+
+    [Fact]
+    public void AFinishedGoalGoesToHistoryNewestFirstAndCanBeDeleted()
+    {
+        var first = new FarmGoal { Kind = GoalKind.PvpAp, Target = 100 };
+        var second = new FarmGoal { Kind = GoalKind.PvpAp, Target = 200, Done = true };
+        Goals.Keep(first, 40, DateTime.Now);
+        Goals.Keep(second, 200, DateTime.Now);
+
+        var entry = Goals.History()[0];
+        Assert.True(first.Archived && second.Archived);
+        Assert.Equal((200L, 200L, true), (entry.Progress, entry.Target, entry.Done));
+        Goals.Delete(entry.Id);
+        Assert.DoesNotContain(Goals.History(), e => e.Id == entry.Id);
+        Assert.Contains(Goals.History(), e => e.Progress == 40);
+    }
+
+    [Fact]
+    public void BossRowsGoByStarsThenDueTimersThenUpcomingThenNone()
+    {
+        var now = DateTimeOffset.Parse("2026-10-14T10:00:00Z");
+        FieldBosses.Boss Boss(int id) => new(id, 1110, "map", "Map", "Map", id, "Boss", "Boss", false);
+        FieldBosses.Timer? At(int minutes) => new(now.AddMinutes(minutes), now);
+        var rows = new (FieldBosses.Boss, FieldBosses.Timer?)[]
+        {
+            (Boss(1), At(-1)), (Boss(2), null), (Boss(3), At(10)), (Boss(4), At(-2)), (Boss(5), At(2)), (Boss(6), null),
+        };
+
+        var order = CleanupBossHistoryPolicy.OrderRows(rows, new Dictionary<int, int> { [2] = 5, [3] = 3, [4] = 3, [5] = 9 }, now);
+
+        // Stars (9 counts as 5) lead even without a timer; equal stars go due, then upcoming, then none.
+        Assert.Equal([5, 2, 4, 3, 1, 6], order.Select(r => r.Boss.Id));
+        Assert.False(CleanupBossHistoryPolicy.ScheduleAlertAllowed("worldboss"));
+        Assert.True(CleanupBossHistoryPolicy.ScheduleAlertAllowed("rift"));
+    }
+}
