@@ -12,6 +12,8 @@ public static partial class App
         OwnMeter = DpsService.FindExe(config.DpsExe) == null;
         Lang.Apply(config.Language);
         Themes.Apply(config.Theme);
+        // The saved software-rendering choice holds from the first window on.
+        RenderPolicy.Apply(config);
         app.Run(new MainWindow());
     }
 }

@@ -6,24 +6,22 @@ namespace AionDropTracker;
 /// <summary>
 /// Picks the hidden cube the finder and the overlay arrow follow. The chosen cube is kept while
 /// it is still near or being opened, so the arrow doesn't jump between two cubes; otherwise the
-/// near cube closest to the player (by the last arrow reading) wins, then the one seen last.
+/// near cube closest to the player (by the last arrow reading) wins, then the one seen most recently.
 /// </summary>
 internal sealed class CubeTarget
 {
-    /// <summary>A cube not seen for this long no longer counts.</summary>
-    static readonly TimeSpan Stale = TimeSpan.FromMinutes(10);
-
     uint _chosen;
 
     /// <summary>The entity id of the cube to follow, or 0 when none is near.</summary>
     public uint Select(IReadOnlyList<Cube> cubes, CubeMinimap.Reading? arrow, DateTime utcNow)
     {
-        var live = cubes.Where(c => c.State is "near" or "opening" && utcNow - c.When.ToUniversalTime() <= Stale).ToList();
+        var live = cubes.Where(c => c.State is "near" or "opening").ToList();
         if (live.Any(c => c.Entity == _chosen)) return _chosen;
         var best = live
             .OrderBy(c => c.State == "near" ? 0 : 1)
-            .ThenBy(c => arrow is { } a ? Math.Pow(c.X - a.X, 2) + Math.Pow(c.Y - a.Y, 2) : 0)
-            .ThenByDescending(c => c.When)
+            // The reading is in minimap coordinates (CubeMinimap.Z3 of the world position).
+            .ThenBy(c => arrow is { } a ? Math.Pow(CubeMinimap.Z3(c.X) - a.X, 2) + Math.Pow(CubeMinimap.Z3(c.Y) - a.Y, 2) : 0)
+            .ThenBy(c => utcNow - c.When.ToUniversalTime())
             .FirstOrDefault();
         return _chosen = best.Entity;
     }
