@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using System.Windows.Media;
 using AionDropTracker.Services;
 
@@ -21,11 +22,11 @@ public static class Goals
         bool Done, GoalKind Kind, int ChallengeSeconds)
     {
         /// <summary>Progress against the target, plus the challenge length when it was one.</summary>
-        public string Summary => $"{(Done ? "✓" : "✗")} {Progress:#,0} / {Target:#,0}"
+        [JsonIgnore] public string Summary => $"{(Done ? "✓" : "✗")} {Progress:#,0} / {Target:#,0}"
             + (ChallengeSeconds > 0 ? $" · {TimeSpan.FromSeconds(ChallengeSeconds):h\\:mm\\:ss}" : "");
 
         /// <summary>When it ran and for how long.</summary>
-        public string Details => $"{Started:g} – {Ended:g} ({(Ended - Started):d\\.hh\\:mm})";
+        [JsonIgnore] public string Details => $"{Started:g} – {Ended:g} ({(Ended - Started):d\\.hh\\:mm})";
     }
 
     /// <summary>One line under the goal: a part, a resource source or an ingredient.</summary>
