@@ -6,15 +6,6 @@ namespace AionDropTracker
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// Records compare by value, so two steps with identical fields count as equal. Icon may be
-        /// null, and the arrow has its own colour and cursor.
-        /// </summary>
-        private record CraftStep(string Mark, string Name, string Count, System.Windows.Media.ImageSource? Icon,
-            System.Windows.Media.Brush Colour, Thickness Indent, System.Windows.Input.Cursor Cursor,
-            int Item, bool Craftable,
-            System.Windows.Media.Brush ArrowColour, System.Windows.Input.Cursor ArrowCursor);
-
-        /// <summary>
         /// Icon may be null here as well.
         /// </summary>
         private record ShopRow(string Name, string Count, System.Windows.Media.ImageSource? Icon,
@@ -26,5 +17,14 @@ namespace AionDropTracker
         private record MarkRow(string Name, string Note, Resource Resource);
 
         private record PackRow(string Label, string Text);
+
+        // Settings and details rows (their ItemsControls in MainWindow.xaml bind these names).
+        private record CardToggle(string Label, string Key, System.Windows.Media.Brush Back);
+        private record ElementToggle(string Key, string Label, bool On);
+        private record ThemeRow(string Name, string Key, System.Windows.Media.Brush Back);
+        private record LanguageRow(string Label, string Key, System.Windows.Media.Brush Back);
+        private record HotkeyRow(string Key, string Label, string Combo);
+        private record Figure(string Label, string Value);
+        private record LuckRow(string Name, string Text, System.Windows.Media.Brush Colour, double Short);
     }
 }

@@ -173,7 +173,7 @@ public partial class MainWindow : Window
                 UpdateBlackMarket();
             }
         };
-        _icons.Arrived += Paint;
+        _icons.Arrived += NotifyLootChanged;
         _icons.ClassArrived += () =>
         {
             DpsView.RefreshClasses();
@@ -255,24 +255,7 @@ public partial class MainWindow : Window
         {
             var ownId = _capture.Decoder.OwnId;
             var identityEpoch = _capture.Decoder.PetIdentityEpoch;
-            petProcessor.AttachIdentity(name, ownId, server);
-            // The identity epoch, name, id and server are all captured before queueing. If any of
-            // them moves on before the work runs, the pending observations belong to an earlier
-            // identity and are skipped.
-            ThreadPool.QueueUserWorkItem(_ =>
-            {
-                if (_capture.Decoder.PetIdentityEpoch != identityEpoch ||
-                    _capture.Decoder.OwnName != name || _capture.Decoder.OwnId != ownId ||
-                    _capture.Decoder.ServerId != server)
-                    return;
-                var characters = JsonCharacterDatabase.Open();
-                // A null database means there is nothing to replay, which is not an error.
-                if (characters is null) return;
-                var pending = characters.PendingAchievementObservations(name, server);
-#pragma warning disable CA1416 // JsonAchievementObservations exists only on Windows.
-                foreach (var observation in pending) _pets.WithObservations(observation.Progress);
-#pragma warning restore CA1416
-            });
+            petProcessor.IdentityChanged(name, ownId, server, identityEpoch);
         };
         _capture.Decoder.AchievementProgressed += packet => Dispatcher.BeginInvoke(() =>
         {
@@ -359,7 +342,8 @@ public partial class MainWindow : Window
         });
 
         _capture.Decoder.EntityDied += id => _overlay?.ObserveDeath(id);
-        _capture.Decoder.PetObserved += petProcessor.ReceiveObservation;
+        _capture.Decoder.PetObserved += o => petProcessor.Apply(o, _capture.Decoder.OwnName, _capture.Decoder.OwnId,
+            _capture.Decoder.ServerId, _capture.Decoder.PetIdentityEpoch);
         _capture.Decoder.BlackMarketTab += tab => _blackMarket.Observe(tab, DateTimeOffset.UtcNow);
         _capture.Decoder.BlackMarketPurchase += (tab, slot) => _blackMarket.Purchased(tab, slot);
         _capture.Decoder.SkinsObserved += skins => _blackMarket.SkinsSeen(skins);
@@ -437,7 +421,7 @@ public partial class MainWindow : Window
         meadow.Start();
 
         var settingsPress = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
-        settingsPress.Tick += async (_, _) => await UpdateServerStatus();
+        settingsPress.Tick += async (_, _) => await UpdateServer();
         _lifetimeTimers.Add(settingsPress);
         settingsPress.Start();
 
@@ -447,7 +431,7 @@ public partial class MainWindow : Window
         duelPress.Start();
 
         var cubePath = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
-        cubePath.Tick += async (_, _) => await UpdateCubeArrow();
+        cubePath.Tick += async (_, _) => await RefreshCubeStatusAsync();
         _lifetimeTimers.Add(cubePath);
         cubePath.Start();
 
@@ -478,7 +462,7 @@ public partial class MainWindow : Window
         ShowPins();
         Named_Click(this, null);
         StartDps();
-        _ = UpdateServerStatus();       // for the settings panel
+        _ = UpdateServer();       // for the settings panel
         RefreshNews();
         // This runs at idle priority, after the startup work above has been drawn.
         Dispatcher.BeginInvoke(ShowFinishedUpdate, DispatcherPriority.ApplicationIdle);

@@ -37,7 +37,7 @@ public partial class MainWindow {
         _incoming.Enqueue(new AionDropTracker.Services.LogEvent(AionDropTracker.Services.LogEventKind.Kill, System.DateTime.Now, "Fixture", 0, 0, 1));
         Tick();
         if (_session.Seconds != 0 || _session.KillCount != 0) throw new System.Exception("FREE farm counters continued");
-        ApplyLicence(new AionDropTracker.Services.License.Answer(true, null, "test", null));
+        ApplyLicence(new AionDropTracker.Services.License.Answer(true, null, "test", null, null, false));
         _paused = false;
         _incoming.Enqueue(new AionDropTracker.Services.LogEvent(AionDropTracker.Services.LogEventKind.Kill, System.DateTime.Now, "Fixture", 0, 0, 1));
         Tick();
@@ -49,7 +49,7 @@ public partial class MainWindow {
         // Left open on purpose, so the revocation below has to close it.
         var open = new PvpWindow(_dps, _icons) { Owner = this }; open.Show();
         VerifyGatheringProWindowsForTest();
-        ApplyLicence(new AionDropTracker.Services.License.Answer(false, null, null, "revoked"));
+        ApplyLicence(new AionDropTracker.Services.License.Answer(false, null, null, "revoked", null, false));
         if (_gatherMenu != null || _gatherCard != null) throw new System.Exception("Revocation left gathering arrows/menu open");
         _incoming.Enqueue(new AionDropTracker.Services.LogEvent(AionDropTracker.Services.LogEventKind.Kill, System.DateTime.Now, "Fixture", 0, 0, 1));
         Tick();
@@ -89,7 +89,7 @@ public partial class MainWindow {
         // Copied first, because closing a window removes it from Application.Windows while the
         // loop would still be walking it.
         foreach (Window w in System.Linq.Enumerable.ToArray(System.Windows.Application.Current.Windows.Cast<Window>())) {
-            if (w is PetKnowledgeWindow or PvpWindow or FightHistoryWindow or FightCompareWindow
+            if (w is PvpWindow or FightHistoryWindow or FightCompareWindow
                 || w is ProgressWindow or TodaySummaryWindow or CombatAssistWindow or GoalWindow) w.Close();
         }
         // Pushes the now empty state out to the overlay and the OBS feed.
