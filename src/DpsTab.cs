@@ -126,6 +126,7 @@ public partial class DpsTab : UserControl
     internal Icons? ClassIcons { get; set; }
     /// <summary>Details presentation mode.</summary>
     internal Func<string>? DetailsView { get; set; }
+    internal event Action? ProRequested;
     /// <summary>Settings for sharing a fight log.</summary>
     internal int FightLogServer { get; set; }
     internal bool FightLogShowNames { get; set; }
@@ -872,6 +873,27 @@ public partial class DpsTab : UserControl
         return key is null ? null : Lang.L("osClass_" + key);
     }
 
+    /// <summary>
+    /// The localized class name for the packet decoder's job number: jobs 5 to 36 come in groups
+    /// of four per class, so job 13 gives the ranger's name. An unknown job gives "".
+    /// </summary>
+    internal static string NormalizeClass(int job)
+    {
+        var key = job switch
+        {
+            >= 5 and <= 8 => "gladiator",
+            >= 9 and <= 12 => "templar",
+            >= 13 and <= 16 => "ranger",
+            >= 17 and <= 20 => "assassin",
+            >= 21 and <= 24 => "elementalist",
+            >= 25 and <= 28 => "sorcerer",
+            >= 29 and <= 32 => "cleric",
+            >= 33 and <= 36 => "chanter",
+            _ => null
+        };
+        return key is null ? "" : Lang.L("osClass_" + key);
+    }
+
     private string ResolveTargetName(DpsTarget? target)
     {
         // The NPC template name wins. The service name is used only if it differs from the
@@ -1283,6 +1305,8 @@ public partial class DpsTab : UserControl
 
     private void History_Click(object sender, RoutedEventArgs e)
     {
+        // Past fights are a paid feature.
+        if (!MainWindow.FarmEntitled) { ProRequested?.Invoke(); return; }
         FightHistoryWindow.Open(Window.GetWindow(this), _service, ClassIcons);
     }
 

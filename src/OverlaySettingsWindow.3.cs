@@ -352,7 +352,7 @@ internal sealed partial class OverlaySettingsWindow : Window
             // Alerts are copied property by property into the existing object rather than
             // replacing it.
             if (set.Alerts != null) foreach (var p in typeof(AlertSettings).GetProperties().Where(p => p.CanWrite)) p.SetValue(_config.Alerts, p.GetValue(set.Alerts));
-            if (set.Assist != null) CopyAssist(set.Assist, import: true);
+            if (set.Assist != null) CopyAssist(set.Assist, keepPlace: true);
             return true;
         });
         ShareRow("osShareDesign", "osShareDesignD", "DBA-DESIGN", () => new DesignSettings(M, O.Opacity, O.Scale, O.Shown, O.CombatOpacity), code =>

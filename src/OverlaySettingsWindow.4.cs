@@ -139,7 +139,7 @@ internal sealed partial class OverlaySettingsWindow : Window
             if (!reloaded.Overlay.ShowAchievementsInOverlay || !reloaded.Alerts.ShowBattlePasses || reloaded.Alerts.AchievementAlerts || reloaded.Alerts.BattlePassAlerts || reloaded.Alerts.AchievementNotifyMode != "claimable")
                 throw new Exception($"Achievement settings persistence round-trip failed: overlay={reloaded.Overlay.ShowAchievementsInOverlay}, passes={reloaded.Alerts.ShowBattlePasses}, alerts={reloaded.Alerts.AchievementAlerts}, passAlerts={reloaded.Alerts.BattlePassAlerts}, mode={reloaded.Alerts.AchievementNotifyMode}");
             var target = new Border();
-            var hover = AchievementNotifications.AttachRewardHover(target, "Test goal", "Reward ×2");
+            var hover = AchievementNotifications.AttachRewardHover(target, "Test goal", ["Reward ×2"]);
             if (!ReferenceEquals(target.ToolTip, hover) || !ReferenceEquals(hover.PlacementTarget, target) || hover.Placement != PlacementMode.Bottom
                 || hover.Content is not Border hoverBlock || hoverBlock.Child is not StackPanel blockContent
                 || !blockContent.Children.OfType<TextBlock>().Any(text => text.Text.Contains("Reward ×2", StringComparison.Ordinal)))

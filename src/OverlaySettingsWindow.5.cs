@@ -9,8 +9,8 @@ internal sealed partial class OverlaySettingsWindow : Window
   /// <summary>Name colour aura. Preview uses the detected character name when available.</summary>
   private void Effects()
   {
-    Switch("osFxMine", "osFxMineD", () => M.EffectOwn, v => M.EffectOwn = v);
-    Slider("osFxBright", "osFxBrightD", 70, 130, 5, () => M.EffectBrightness, v => M.EffectBrightness = v, "%");
+    Switch("osFxMine", "osFxMineD", GetShowMyEffect, SetShowMyEffect);
+    Slider("osFxBright", "osFxBrightD", 70, 130, 5, GetEffectBrightness, SetEffectBrightness, "%");
     var grid = new UniformGrid { Columns = 4, Margin = new Thickness(0, 12, 0, 12) };
     var own = (Color)ColorConverter.ConvertFromString(M.OwnColor);
     var detected = _ownerOverlay?.DetectedCharacterName;

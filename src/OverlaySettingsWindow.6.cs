@@ -98,26 +98,31 @@ internal sealed partial class OverlaySettingsWindow : Window
       Switch("evRift", "evRiftD", () => a.Rift, v => a.Rift = v);
       Switch("evRaid", "evRaidD", () => a.Raid, v => a.Raid = v);
       Switch("evArtifact", "evArtifactD", () => a.Artifact, v => a.Artifact = v);
-      Switch("evShop", "evShopD", () => a.Shop, v => a.Shop = v);
+      Switch("evShop", "evShopD", () => a.BlackCloud, v => a.BlackCloud = v);
       Multi("evLead", "evLeadD", LeadChoices.Select(n => ((string, string)) (n.ToString(), Lang.L("evLeadN", n))).ToArray(), null,
          a.Leads);
-      Switch("evAtStart", "evAtStartD", () => a.AtEventStart, v => a.AtEventStart = v);
+      Switch("evAtStart", "evAtStartD", () => a.AtStart, v => a.AtStart = v);
       Switch("evOnlyGame", "evOnlyGameD", () => a.OnlyWhenGameRunning, v => a.OnlyWhenGameRunning = v);
-      Slider("notificationDuration", "notificationDurationD", 3, 30, 1, () => a.NotificationSeconds, v => a.NotificationSeconds = v, Lang.L("osSec"));
-      Slider("osAlertVolume", "osAlertVolumeD", 0, 100, 5, () => a.SoundVolume, v => a.SoundVolume = v, "%");
+      Slider("notificationDuration", "notificationDurationD", 3, 30, 1, () => a.NotificationSeconds, v => a.NotificationSeconds = (int)v, Lang.L("osSec"));
+      Slider("osAlertVolume", "osAlertVolumeD", 0, 100, 5, () => a.Volume, v => a.Volume = (int)v, "%");
       GroupSounds();
       Choice("osToastSize", "osToastSizeD", [("small", "osTs_small"), ("default", "osTs_default"), ("wide", "osTs_wide"), ("large", "osTs_large")],
          () => a.ToastSize, v => a.ToastSize = v);
       var testRow = new DockPanel { Margin = new Thickness(0, 8, 0, 8) };
-      var testBtn = Small(Lang.L("evTest"), () => AlertCenter.Post(new EventAlert("test", AlertSound.Shugo, "notif-shugo", "", "alertShugoTitle", "alertShugoBodyT"), force: true));
+      // The same test alert as the main window's events page: a Shugo toast with its sound.
+      var testBtn = Small(Lang.L("evTest"), () =>
+      {
+         AlertToast.Show(Lang.L("evToastSoon", Lang.L("evg_shugo"), (a.Leads ?? new List<int> { 5 }).DefaultIfEmpty(5).Max()), "shugo");
+         AlertSound.Play(a.SoundFor("shugo"), a.Volume / 100.0);
+      });
       DockPanel.SetDock(testBtn, Dock.Right);
       testRow.Children.Add(testBtn);
       testRow.Children.Add(Text("osAlertTest", "osAlertTestD", false));
       _rows.Children.Add(testRow);
       Line();
-      Switch("bwOn", "bwOnD", () => a.BoostWarn, v => a.BoostWarn = v);
-      Slider("bwHp", "bwHpD", 10, 90, 5, () => a.BoostWarnHp, v => a.BoostWarnHp = v, "%");
-      Slider("bwShare", "bwShareD", 1, 10, 1, () => a.BoostWarnShare, v => a.BoostWarnShare = v, "%");
+      Switch("bwOn", "bwOnD", () => a.BossWarn, v => a.BossWarn = v);
+      Slider("bwHp", "bwHpD", 10, 90, 5, () => a.BossWarnHp, v => a.BossWarnHp = (int)v, "%");
+      Slider("bwShare", "bwShareD", 1, 10, 1, () => a.ShareWarn, v => a.ShareWarn = (int)v, "%");
       Note("bwNote");
       _rows.Children.Add(Small(Lang.L("settingsAlertHistory"), OpenAlertHistory));
    }
@@ -176,43 +181,40 @@ internal sealed partial class OverlaySettingsWindow : Window
          var radio = new RadioButton { Content = Lang.L(title), GroupName = "caTabs", IsChecked = _assistTab == key };
          radio.SetResourceReference(StyleProperty, "Seg");
          // Commit runs before RefreshTab rebuilds the rows for the newly chosen tab.
-         radio.Checked += (_, _) => { _assistTab = key; Commit(); Changed(); RefreshTab(); };
+         radio.Checked += (_, _) => { _assistTab = key; Changed(); Show(_section); };
          tabs.Children.Add(radio);
       }
       _rows.Children.Add(tabs);
       switch (_assistTab)
       {
          case "start":
-            Switch("caEnabled", "caEnabledD", () => AS.Enabled, v => AS.Enabled = v);
+            Switch("caEnabled", "caEnabledD", GetAssistEnabled, SetAssistEnabled);
             // A null result, when there is no owner overlay or assistant, is treated like false
             // and shows the fallback note.
             Note(OverlayAssistLive() == true ? "caLiveOk" : "caLiveFallback", OverlayAssistLive() != true);
-            Choice("caClass", "caClassD", AssistData.Classes.Select(x => (x, Lang.L("class_" + x))).ToArray(), () => AS.Class, v => AS.Class = v);
+            Choice("caClass", "caClassD", AssistData.Classes.Select(x => (x, Lang.L("class_" + x))).ToArray(), GetAssistClass, SetAssistClass);
             var topRow = new DockPanel { Margin = new Thickness(0, 8, 0, 8) };
             var reco = Small(Lang.L("caRecommend"), () =>
             {
                // If the dialog is declined, nothing is applied or redrawn.
                if (!AssistRecommend.Ask(this, AS.Class)) return;
-               SetCfg?.Invoke();
-               Changed();
-               RefreshTab();
-               Changed();
+               RecommendAssist();
             });
             DockPanel.SetDock(reco, Dock.Right);
             topRow.Children.Add(reco);
             topRow.Children.Add(Text("caRecommendTitle", "caRecommendD", false));
             _rows.Children.Add(topRow);
             Line();
-            Switch("caOnlyFight", "caOnlyFightD", () => AS.OnlyInCombat, v => AS.OnlyInCombat = v);
-            Switch("caOnlyActive", "caOnlyActiveD", () => AS.OnlyWhenActive, v => AS.OnlyWhenActive = v);
-            Switch("caOthers", "caOthersD", () => AS.IncludeOthers, v => AS.IncludeOthers = v);
-            Switch("caStay", "caStayD", () => AS.StayActive, v => AS.StayActive = v);
+            Switch("caOnlyFight", "caOnlyFightD", GetAssistOnlyInFight, SetAssistOnlyInFight);
+            Switch("caOnlyActive", "caOnlyActiveD", GetAssistOnlyWhenActive, SetAssistOnlyWhenActive);
+            Switch("caOthers", "caOthersD", GetAssistOthersBuffs, SetAssistOthersBuffs);
+            Switch("caStay", "caStayD", GetAssistStayWhenHidden, SetAssistStayWhenHidden);
             break;
          case "skills":
             AssistSkills();
             break;
          case "voice":
-            Switch("caVoice", "caVoiceD", () => AS.Say, v => AS.Say = v);
+            Switch("caVoice", "caVoiceD", GetAssistVoice, SetAssistVoice);
             var voices = CombatAssist.Voices();
             var voiceRow = new DockPanel { Margin = new Thickness(0, 8, 0, 8) };
             var voiceList = new ComboBox { Width = 260, VerticalAlignment = VerticalAlignment.Center };
@@ -234,17 +236,17 @@ internal sealed partial class OverlaySettingsWindow : Window
             voiceRow.Children.Add(Text("caVoiceName", voices.Count == 0 ? "caVoiceNone" : "caVoiceNameD", false));
             _rows.Children.Add(voiceRow);
             Line();
-            Choice("caStyle", "caStyleD", [("full", "caStyleFull"), ("name", "caStyleName")], () => AS.SayStyle, v => AS.SayStyle = v);
-            Switch("caSayLeft", "caSayLeftD", () => AS.SayLeftSeconds, v => AS.SayLeftSeconds = v);
+            Choice("caStyle", "caStyleD", [("full", "caStyleFull"), ("name", "caStyleName")], GetAssistVoiceStyle, SetAssistVoiceStyle);
+            Switch("caSayLeft", "caSayLeftD", GetAssistSayRemaining, SetAssistSayRemaining);
             // Changing the volume also stops current speech, so the next test plays at the new
             // level.
-            Slider("caVolume", "caVolumeD", 0, 100, 5, () => AS.Volume, v => { AS.Volume = v; AlertSound.SayStop(); Changed(); }, "%");
-            Switch("caPopup", "caPopupD", () => AS.Popup, v => AS.Popup = v);
-            Slider("caCdWarn", "caCdWarnD", 1, 15, 1, () => AS.CdWarn, v => AS.CdWarn = v, Lang.L("osSec"));
-            Slider("caBuffWarn", "caBuffWarnD", 1, 15, 1, () => AS.BuffWarn, v => AS.BuffWarn = v, Lang.L("osSec"));
+            Slider("caVolume", "caVolumeD", 0, 100, 5, GetAssistVoiceVolume, v => { SetAssistVoiceVolume(v); AlertSound.SayStop(); }, "%");
+            Switch("caPopup", "caPopupD", GetAssistPopup, SetAssistPopup);
+            Slider("caCdWarn", "caCdWarnD", 1, 15, 1, GetAssistCdWarn, SetAssistCdWarn, Lang.L("osSec"));
+            Slider("caBuffWarn", "caBuffWarnD", 1, 15, 1, GetAssistBuffWarn, SetAssistBuffWarn, Lang.L("osSec"));
             // Falls back to Ranger when no class is chosen, and to "Skill" when that class has no
-            // non-buff skill.
-            var name = AssistData.ForClass(AS.Class.Length > 0 ? AS.Class : "Ranger").FirstOrDefault(x => !x.IsBuff)?.Name ?? "Skill";
+            // skill with a cooldown.
+            var name = AssistData.ForClass(AS.Class.Length > 0 ? AS.Class : "Ranger").FirstOrDefault(x => x.Cd > 0)?.Name ?? "Skill";
             var testRow = new WrapPanel { Margin = new Thickness(0, 8, 0, 8) };
             // The engine is built from the settings as they are when the tab is drawn.
             var engine = new CombatAssist(AS);
@@ -261,29 +263,28 @@ internal sealed partial class OverlaySettingsWindow : Window
                   // When a specific voice is picked, it is used directly. Otherwise the engine
                   // chooses. If speech does not play, the alert sound is played at the same
                   // volume.
-                  var played = voiceList.SelectedIndex > 0 ? AlertSound.Say(text, AS.Volume / 100.0, voiceList.SelectedItem as string) : engine.Speak(text);
-                  if (!played) AlertSound.Play(_config.Alerts.Sound, AS.Volume / 100.0);
+                  var played = voiceList.SelectedIndex > 0 ? AlertSound.Say(text, AS.VoiceVolume / 100.0, voiceList.SelectedItem as string) : engine.Speak(text);
+                  if (!played) AlertSound.Play(_config.Alerts.Sound, AS.VoiceVolume / 100.0);
                }));
             }
             _rows.Children.Add(testRow);
             break;
          case "look":
-            Choice("caMode", "caModeD", [("both", "caModeBoth"), ("buffs", "caModeBuffs"), ("cds", "caModeCds")], () => AS.Mode, v => AS.Mode = v);
-            Slider("caSize", "caSizeD", 60, 200, 10, () => AS.Size, v => AS.Size = v, "%");
-            Choice("caDir", "caDirD", [("h", "caDirH"), ("v", "caDirV")], () => AS.Dir, v => AS.Dir = v);
-            Switch("caTimers", "caTimersD", () => AS.Timers, v => AS.Timers = v);
-            Switch("caInvert", "caInvertD", () => AS.Invert, v => AS.Invert = v);
-            Slider("caTimeFont", "caTimeFontD", 50, 150, 10, () => AS.TimeFont, v => AS.TimeFont = v, "%");
-            Slider("caIconOpacity", "caIconOpacityD", 20, 100, 5, () => AS.IconOpacity, v => AS.IconOpacity = v, "%");
-            Switch("caLock", "caLockD", () => AS.Lock, v => AS.Lock = v);
+            Choice("caMode", "caModeD", [("both", "caModeBoth"), ("buffs", "caModeBuffs"), ("cds", "caModeCds")], GetAssistMode, SetAssistMode);
+            Slider("caSize", "caSizeD", 60, 200, 10, GetAssistSize, SetAssistSize, "%");
+            Choice("caDir", "caDirD", [("h", "caDirH"), ("v", "caDirV")], GetAssistOrientation, SetAssistOrientation);
+            Switch("caTimers", "caTimersD", GetAssistShowTimers, SetAssistShowTimers);
+            Switch("caInvert", "caInvertD", GetInvert, SetInvert);
+            Slider("caTimeFont", "caTimeFontD", 50, 150, 10, GetTimeFont, SetTimeFont, "%");
+            Slider("caIconOpacity", "caIconOpacityD", 20, 100, 5, GetAssistIconOpacity, SetAssistIconOpacity, "%");
+            Switch("caLock", "caLockD", GetAssistLocked, SetAssistLocked);
             var placeRow = new DockPanel { Margin = new Thickness(0, 8, 0, 8) };
             var resetPlace = Small(Lang.L("caResetPlace"), () =>
             {
-               // Centres a 280-wide panel on the primary screen, in WPF device-independent units.
-               // Width 1920 gives (1920 − 280) / 2 = 820, and height 1080 gives Y = 360. The
-               // invariant culture keeps the stored strings parseable in any locale.
-               AS.X = ((SystemParameters.PrimaryScreenWidth - 280) / 2).ToString("F0", CultureInfo.InvariantCulture);
-               AS.Y = (SystemParameters.PrimaryScreenHeight / 3).ToString("F0", CultureInfo.InvariantCulture);
+               // NaN marks "no saved spot", so the assist window takes its default place; a live
+               // assist window moves there at once.
+               AS.Left = AS.Top = double.NaN;
+               ResetAssistPlace();
                Changed();
             });
             DockPanel.SetDock(resetPlace, Dock.Right);

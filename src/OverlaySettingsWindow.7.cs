@@ -44,7 +44,7 @@ internal sealed partial class OverlaySettingsWindow : Window
         search.SetResourceReference(TextBoxBase.CaretBrushProperty, "Ink");
         // Cards grid — filled by Refresh() in place, so typing keeps the
         // search box (and its focus) alone.
-        var grid = new UniformGrid { Columns = 2 };
+        var grid = _assistGrid = new UniformGrid { Columns = 2 };
         // This only refills the cards. Calling Show(_section) here would rebuild the box and drop
         // the typed focus.
         search.TextChanged += (_, _) => { _assistSearch = search.Text; Refresh(); };
@@ -165,6 +165,19 @@ internal sealed partial class OverlaySettingsWindow : Window
         // Chips are docked right. The title text is added last, so it fills the rest of the row.
         DockPanel.SetDock(chips, Dock.Right);
         FillChips();
+        // Redrawn on every pick, so the ring moves to the chosen colour.
+        void FillChips()
+        {
+            chips.Children.Clear();
+            foreach (var hex in colours)
+            {
+                var chosen = string.Equals(get(), hex, StringComparison.OrdinalIgnoreCase);
+                var chip = new Border { Width = 22, Height = 22, CornerRadius = new CornerRadius(11), Margin = new Thickness(4, 0, 0, 0), BorderThickness = new Thickness(chosen ? 2 : 1), Cursor = System.Windows.Input.Cursors.Hand, Background = (Brush)new BrushConverter().ConvertFromString(hex)!, ToolTip = hex };
+                chip.SetResourceReference(Border.BorderBrushProperty, chosen ? "Accent" : "Line");
+                chip.MouseLeftButtonDown += (_, _) => { set(hex); Changed(); FillChips(); };
+                chips.Children.Add(chip);
+            }
+        }
         // The row Tag and the binding use the same "color:" + title key.
         row.Tag = "color:" + title;
         _bindings.Add("color:" + title, get, set, chips, null);

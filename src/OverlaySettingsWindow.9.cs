@@ -25,21 +25,21 @@ sealed partial class OverlaySettingsWindow : Window
         // The value is truncated, not rounded: 12.7 stores as 12.
         AS.TimeFont = (int)v;
     }
-    private double GetIconOpacity ()
+    private double GetAssistIconOpacity ()
     {
         return AS.IconOpacity;
     }
-    private void SetIconOpacity (double v)
+    private void SetAssistIconOpacity (double v)
     {
         // Truncates like the font size, so 0.9 stores as 0.
         AS.IconOpacity = (int)v;
     }
 
-    private bool GetLocked ()
+    private bool GetAssistLocked ()
     {
         return AS.Locked;
     }
-    private void SetLocked (bool v)
+    private void SetAssistLocked (bool v)
     {
         AS.Locked = v;
         // The lock takes effect on the live assist at once; without an owner overlay or assist,

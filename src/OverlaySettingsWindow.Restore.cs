@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Text.Json;
+using System.Windows.Controls;
 using AionDropTracker.Services;
 
 namespace AionDropTracker;

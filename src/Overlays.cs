@@ -391,7 +391,7 @@ internal sealed class BlackMarketCardsWindow : Window
     }
 
     // Game client area in screen pixels, null while there is none.
-    internal static (Rect Screen, bool? Hand, bool Show)?
+    internal static (Rect Frame, bool? Hand, bool Show)?
         Game(nint ourList)
     {
         // && binds tighter than ||: rescan when the cached handle has died, or every 2 seconds

@@ -93,4 +93,45 @@ static class AlertSound
         try { player.Stop(); player.Close(); } catch { }
         lock (Gate) ActivePlayers.Remove(player);
     }
+
+    /// <summary>
+    /// Kept between calls so SayStop can cancel what is being spoken.
+    /// </summary>
+    static System.Speech.Synthesis.SpeechSynthesizer? _speech;
+
+    /// <summary>
+    /// Speaks text at a 0–1 volume in the named voice; with no name, in the first installed voice
+    /// of the UI language (en, otherwise ru), else the system voice. False when the named voice is
+    /// missing or speech could not start.
+    /// </summary>
+    internal static bool Say(string text, double volume, string? voice)
+    {
+        if (App.Smoke) return false;
+        try
+        {
+            if (_speech is null)
+            {
+                _speech = new System.Speech.Synthesis.SpeechSynthesizer();
+                _speech.SetOutputToDefaultAudioDevice();
+            }
+            var voices = _speech.GetInstalledVoices().Where(v => v.Enabled).Select(v => v.VoiceInfo).ToList();
+            var chosen = string.IsNullOrEmpty(voice)
+                ? voices.FirstOrDefault(v => v.Culture.TwoLetterISOLanguageName == (Lang.Language == "en" ? "en" : "ru"))
+                : voices.FirstOrDefault(v => v.Name == voice);
+            if (chosen is null && !string.IsNullOrEmpty(voice)) return false;
+            if (chosen is not null) _speech.SelectVoice(chosen.Name);
+            // SpeechSynthesizer.Volume accepts only 0 to 100, so 0.65 becomes 65.
+            _speech.Volume = (int)Math.Clamp(Math.Round(volume * 100), 0, 100);
+            _speech.SpeakAsyncCancelAll();
+            _speech.SpeakAsync(text);
+            return true;
+        }
+        catch { return false; }
+    }
+
+    /// <summary>Stops what Say is speaking.</summary>
+    internal static void SayStop()
+    {
+        try { _speech?.SpeakAsyncCancelAll(); } catch { }
+    }
 }

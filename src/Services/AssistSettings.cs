@@ -59,5 +59,12 @@ namespace AionDropTracker.Services
         /// </summary>
         public double Left { get; set; } = double.NaN;
         public double Top { get; set; } = double.NaN;
+
+        /// <summary>The skill's entry, added with its defaults when the skill has none yet.</summary>
+        public AssistSkill Settings(int id)
+        {
+            if (!Skills.TryGetValue(id, out var skill)) Skills[id] = skill = new AssistSkill();
+            return skill;
+        }
     }
 }

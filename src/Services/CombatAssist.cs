@@ -227,6 +227,12 @@ internal sealed class CombatAssist
         catch { /* speech is a bonus, never blocks anything */ }
     }
 
+    /// <summary>
+    /// Speaks text now in the chosen voice and volume, whatever the voice switch says; false when
+    /// no speech could be started.
+    /// </summary>
+    internal bool Speak(string text) => AlertSound.Say(text, _a.VoiceVolume / 100.0, _a.VoiceName);
+
     /// <summary>Installed voices of the machine, for the settings drop-down (empty if none are installed).</summary>
     internal static IReadOnlyList<string> Voices()
     {
