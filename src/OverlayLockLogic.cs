@@ -34,6 +34,14 @@ internal static class OverlayLockLogic {
         return top ? HTTOP : bottom ? HTBOTTOM : HTNOWHERE;
     }
 
+    /// <summary>
+    /// A locked overlay opens for clicks while the pointer, with the cursor shown, has stayed over
+    /// it for the given seconds without a break; 0 seconds turns hover unlocking off. Leaving the
+    /// overlay ends it at once.
+    /// </summary>
+    internal static bool HoverUnlocked(bool locked, bool over, bool hovering, TimeSpan hoveredFor, double seconds)
+        => locked && over && hovering && seconds > 0 && hoveredFor.TotalSeconds >= seconds;
+
     /// <summary>Checks the lock-button and resize-edge hit-test mapping; throws on a mismatch.</summary>
     internal static void SelfTest() {
         var button = new Rect(120, 240, 24, 24);
