@@ -240,7 +240,7 @@ internal sealed partial class OverlaySettingsWindow : Window
             Switch("caSayLeft", "caSayLeftD", GetAssistSayRemaining, SetAssistSayRemaining);
             // Changing the volume also stops current speech, so the next test plays at the new
             // level.
-            Slider("caVolume", "caVolumeD", 0, 100, 5, GetAssistVoiceVolume, v => { SetAssistVoiceVolume(v); AlertSound.SayStop(); }, "%");
+            Slider("caVolume", "caVolumeD", 0, 100, 5, GetAssistVoiceVolume, v => { SetAssistVoiceVolume(v); AlertSound.SayStop(); Changed(); }, "%");
             Switch("caPopup", "caPopupD", GetAssistPopup, SetAssistPopup);
             Slider("caCdWarn", "caCdWarnD", 1, 15, 1, GetAssistCdWarn, SetAssistCdWarn, Lang.L("osSec"));
             Slider("caBuffWarn", "caBuffWarnD", 1, 15, 1, GetAssistBuffWarn, SetAssistBuffWarn, Lang.L("osSec"));
