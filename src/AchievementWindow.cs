@@ -77,7 +77,7 @@ namespace AionDropTracker
 
         internal bool IsFree => _free;
 
-        internal AchievementWindow(AchievementStore store, AchievementCatalog catalog, bool free = false, Action openPro = null, Func<bool> passesEnabled = null, Action<bool> setPassesEnabled = null, bool passesTab = false, Func<string> notificationMode = null, Action<string> setNotificationMode = null, IReadOnlyList<uint> previewOrder = null, bool screenshotPreview = false, Func<bool> overlayOn = null, Action<bool> setOverlayOn = null)
+        internal AchievementWindow(AchievementStore store, AchievementCatalog catalog, bool free = false, Action openPro = null, Func<bool> passesEnabled = null, Action<bool> setPassesEnabled = null, bool passesTab = false, Func<string> notifyModeGet = null, Action<string> onNotifyMode = null, IReadOnlyList<uint> previewOrder = null, bool screenshotPreview = false, Func<bool> overlayGet = null, Action<bool> overlaySet = null)
         {
             // The theme is merged first so every Brush(key) lookup in the constructor can find its
             // key. A missing key falls back to white.
@@ -89,8 +89,8 @@ namespace AionDropTracker
             _openPro = openPro;
             _passesEnabled = passesEnabled ?? (() => false);
             _setPassesEnabled = setPassesEnabled;
-            _getNotifyMode = notificationMode ?? (() => "all");
-            _setNotifyMode = setNotificationMode;
+            _getNotifyMode = notifyModeGet ?? (() => "all");
+            _setNotifyMode = onNotifyMode;
             // The passes setting is read once here. Later changes come only through the toggle.
             _showPasses = _passesEnabled();
             _passesTab = passesTab;
@@ -112,7 +112,7 @@ namespace AionDropTracker
             DockPanel.SetDock(_statCard, Dock.Right);
             titleRow.Children.Add(_statCard);
             var titleBlock = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-            titleBlock.Children.Add(PageTitleSwitch.Build(Lang.L("achTitle"), overlayOn?.Invoke() ?? true, on => setOverlayOn?.Invoke(on), Brush, !free && setOverlayOn != null, null));
+            titleBlock.Children.Add(PageTitleSwitch.Build(Lang.L("achTitle"), overlayGet?.Invoke() ?? true, on => overlaySet?.Invoke(on), Brush, !free && overlaySet != null, null));
             titleBlock.Children.Add(new TextBlock { Text = Lang.Language == "en" ? "Track achievements, progress, and available rewards." : "Отслеживайте достижения, прогресс и доступные награды.", FontSize = 12, Foreground = Brush("Dim"), TextTrimming = TextTrimming.CharacterEllipsis });
             titleRow.Children.Add(titleBlock);
             header.Children.Add(titleRow);

@@ -15,7 +15,7 @@ namespace AionDropTracker
         /// </summary>
         private readonly bool _number = true;
 
-        public AmountWindow(string title, string ask, long already)
+        public AmountWindow(string title, string ask, long already = 1)
         {
             InitializeComponent();
             // drag from anywhere on the no-titlebar window; Window.DragMove hits stop at

@@ -13,7 +13,7 @@ static class CleanupBossHistorySelfTest
         try
         {
             var d0 = DateTimeOffset.Parse("2026-10-14T10:00:00Z");
-            var b = Enumerable.Range(1, 6).Select(i => new AionDropTracker.Services.FieldBosses.Boss(i, 1110, "map", "Карта", "Map", i, "Босс", "Boss")).ToArray();
+            var b = Enumerable.Range(1, 6).Select(i => new AionDropTracker.Services.FieldBosses.Boss(i, 1110, "map", "Карта", "Map", i, "Босс", "Boss", false)).ToArray();
             var rows = CleanupBossHistoryPolicy.OrderRows(new[]{
                 (b[0], new AionDropTracker.Services.FieldBosses.Timer(d0.AddMinutes(-1), d0)),
                 (b[1], null!),(b[2], new AionDropTracker.Services.FieldBosses.Timer(d0.AddMinutes(10), d0)),

@@ -19,14 +19,23 @@ sealed class DungeonRunSummaryWindow : Window
     Border? _bestCard;
     (string Label, string Dps, string ClassName)? _bestData;
 
-    internal static void Open(Window owner, DpsService service, int server = 0, bool showNames = false, bool confirm = true, Icons? icons = null)
+    static DungeonRunSummaryWindow? _open;
+
+    /// <summary>Shows the summary of <paramref name="run"/>, or of the most recent run when none is given.
+    /// One summary is open at a time: a new one replaces it.</summary>
+    internal static void Open(Window owner, DpsService service, int server = 0, bool showNames = false, bool confirm = true, Icons? icons = null, List<DpsFight>? run = null)
     {
         if (service is null) return;
+        _open?.Close();
         var w = new DungeonRunSummaryWindow(icons) { Owner = owner, _service = service, _server = server, _showNames = showNames, _confirm = confirm };
+        _open = w;
+        w.Closed += (_, _) => { if (_open == w) _open = null; };
         w.Show();
         // Fire-and-forget. Load catches its own errors and shows them in the window.
-        _ = w.Load(service);
+        _ = w.Load(service, run);
     }
+
+    internal static void CloseIfOpen() => _open?.Close();
 
     internal static Window Preview()
     {
@@ -107,17 +116,18 @@ sealed class DungeonRunSummaryWindow : Window
 
     // Why: history stores individual fights; gather the most recent run of adjacent fights in one zone,
     // then present it boss by boss.
-    async Task Load(DpsService service)
+    async Task Load(DpsService service, List<DpsFight>? given = null)
     {
         _content.Children.Clear();
         _content.Children.Add(Text(Lang.L("fhLoading"), 12, "Faint"));
         try
         {
+            // A given run is used as it is, newest first like the grouped one below.
             // At most 100 fights are read. They are re-sorted so the grouping below doesn't depend
             // on the order History returns.
-            var all = (await service.History(100)).OrderByDescending(x => x.StartedAt).ToArray();
-            if (all.Length == 0) { _content.Children.Clear(); _content.Children.Add(Text(Lang.L("fhEmpty"), 12, "Faint")); return; }
-            var run = new List<DpsFight>();
+            var all = given is { Count: > 0 } ? [] : (await service.History(100)).OrderByDescending(x => x.StartedAt).ToArray();
+            if (all.Length == 0 && given is not { Count: > 0 }) { _content.Children.Clear(); _content.Children.Add(Text(Lang.L("fhEmpty"), 12, "Faint")); return; }
+            var run = given is { Count: > 0 } ? given.OrderByDescending(x => x.StartedAt).ToList() : new List<DpsFight>();
             foreach (var x in all)
             {
                 // History is sorted newest first, so this measures the gap from the end of the

@@ -742,7 +742,7 @@ internal sealed class FightHistoryWindow : Window
         var uploaded = FightLogs.Find(fight.FightId);
         // Dock.Right stacks from the edge inward, so the first entry (screenshot) sits rightmost.
         // The verdict added afterwards lands left of the buttons, and the name fills the rest.
-        foreach ((string glyph, string hint, Action action) in new[]
+        foreach ((string glyph, string hint, Action action) in new (string, string, Action)[]
         {
             ("\uE722", Lang.L("fhShot"), () => Shot(card)),
             ("\uE74D", Lang.L("fhDelete"), () =>

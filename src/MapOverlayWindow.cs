@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using Path = System.Windows.Shapes.Path;
 using AionDropTracker.Services;
 
 namespace AionDropTracker;
@@ -416,7 +417,7 @@ internal sealed class MapOverlayWindow : Window
         {
             // Places with no nearest point are left out of the fit.
             var near = scene.Guides.Select(g => MapView.Nearest(g, a)).Where(p => p != null)
-                .Select(p => (p!.Value.X, p.Value.Y));
+                .Select(p => (p!.Value.x, p.Value.y));
             // No display size yet means the very first frame, and that frame is what sets the size a moment later,
             // so it has to ask with a placeholder and the real figure holds for every frame after it.
             double? z = MapView.AutoZoom(a, near, Math.Max(100, Width - 12), _frame.Height);
@@ -450,12 +451,12 @@ internal sealed class MapOverlayWindow : Window
                     ? MapView.Nearest(c.Guide, s) : null;
                 return (c, at);
             })
-            .OrderBy(x => x.at?.Distance ?? double.MaxValue)
+            .OrderBy(x => x.at?.km ?? double.MaxValue)
             .ToList();
         // The bearing is kept in 10° buckets, so the chips rebuild only on a visible change. For
         // example, 93° gives 9 and 97° gives 10.
         var key = string.Join("|", rows.Select(x => x.c.Text + x.c.Count + x.c.Done +
-            (x.at is { } at && self is { } s ? $"{MapView.Distance(at.Distance)}:{Math.Round(Bearing(at.X, at.Y, s) / 10)}:{at.Cleared}" : "")));
+            (x.at is { } at && self is { } s ? $"{MapView.Distance(at.km)}:{Math.Round(Bearing(at.x, at.y, s) / 10)}:{at.live}" : "")));
         if (key == _chipKey) return;
         _chipKey = key;
         _chips.Children.Clear();
@@ -494,15 +495,15 @@ internal sealed class MapOverlayWindow : Window
                 // The distance, and an arrow pointing there.
                 inner.Children.Add(new TextBlock
                 {
-                    Text = " · " + MapView.Distance(g.Distance), FontSize = 11,
-                    Foreground = g.Cleared ? Done : Soft, VerticalAlignment = VerticalAlignment.Center
+                    Text = " · " + MapView.Distance(g.km), FontSize = 11,
+                    Foreground = g.live ? Done : Soft, VerticalAlignment = VerticalAlignment.Center
                 });
                 inner.Children.Add(new Path
                 {
-                    Data = ChipArrow, Fill = g.Cleared ? Done : Soft, Width = 8, Height = 9,
+                    Data = ChipArrow, Fill = g.live ? Done : Soft, Width = 8, Height = 9,
                     Stretch = Stretch.Fill, Margin = new(5, 0, 0, 0),
                     VerticalAlignment = VerticalAlignment.Center, RenderTransformOrigin = new(0.5, 0.5),
-                    RenderTransform = new RotateTransform(Bearing(g.X, g.Y, me))
+                    RenderTransform = new RotateTransform(Bearing(g.x, g.y, me))
                 });
             }
             _chips.Children.Add(new Border
@@ -531,6 +532,9 @@ internal sealed class MapOverlayWindow : Window
         _settings.MapLeft = Left; _settings.MapTop = Top;
         _saveTimer.Stop(); _saveTimer.Start();
     }
+
+    /// <summary>Whether the game shows its mouse cursor (a menu or Alt is up); the menu cursor check reads it.</summary>
+    internal static bool GameCursorShown() => GameMenuCursor.CursorShown();
 
     /// <summary>Whether the pointer is on the card right now. ActualWidth rather than Width: a card that grew to
     /// its content can be wider than its setting, so testing Width loses the pointer at the right edge.</summary>

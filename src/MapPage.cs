@@ -467,7 +467,7 @@ sealed class MapPage : UserControl
     /// spawn of an NPC it names.</summary>
     void FrameFocus(MapFocus focus, MapContent content)
     {
-        var points = focus.Points.Concat(focus.Npcs.Where(content.Npcs.ContainsKey)
+        List<(double X, double Y)> points = focus.Points.Concat(focus.Npcs.Where(content.Npcs.ContainsKey)
                                                    .SelectMany(id => content.Npcs[id].Spawns)
                                                    .Select(p => (p.X, p.Y))).ToList();
         // Nothing is framed with no points or before the view has a real size. The caller has
@@ -1218,7 +1218,7 @@ sealed class MapPage : UserControl
         stack.Children.Add(border);
         // With no source, the row has no spots. It can't pan and shows no distance.
         var spots = source == null ? Array.Empty<MapPoint>()
-            : source.Spots.Select(t => t.point);
+            : source.Spots.Select(t => t.Point);
         var body = new StackPanel();
         body.Children.Add(Title(_host.Names.ItemName(id) ?? id.ToString(Lang.Culture), Distance(spots), gradeBrush));
         var bits = source == null ? [] : new[]

@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using AionDropTracker.Services;
-using AionDropTracker.Services.FieldBosses;
+using static AionDropTracker.Services.FieldBosses;
 using static AionDropTracker.Services.Lang;
 
 namespace AionDropTracker;

@@ -115,7 +115,7 @@ internal sealed class ProgressWindow : Window
         }
         // The baseline is the first snapshot from the baseline query that lies before the range
         // start. If there is none, the first value inside the range is used instead.
-        ProgressSnapshot? previous = _history.ForBetween(key, start, end, baseline: true)
+        ProgressSnapshot? previous = _history.ForBetween(key, start, end, includeBaseline: true)
             .FirstOrDefault(x => x.At < start);
         void AddFor(string title, Func<ProgressSnapshot, double> select)
         {

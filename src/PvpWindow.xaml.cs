@@ -282,7 +282,7 @@ public partial class PvpWindow : Window
         if (o is null) return;
         var bars = PvpSession.Chart(o);
         // The floor of 1 avoids dividing by zero when every bar is 0.
-        var top = Math.Max(1, bars.Max(b => Math.Max(b.Out, b.In)));
+        var top = Math.Max(1, bars.Max(b => Math.Max(b.Dealt, b.Taken)));
         // Bar i is labelled second start + i, and the last label is LastHitAt.
         var start = o.LastHitAt - 30;
         var dealt = new SolidColorBrush(Color.FromRgb(127, 227, 154));
@@ -293,12 +293,12 @@ public partial class PvpWindow : Window
             {
                 Background = Brushes.Transparent,
                 ToolTip = Lang.L("pvpChartTip", Clock(start + i),
-                    bars[i].Out.ToString("N0", Lang.Culture), bars[i].In.ToString("N0", Lang.Culture)),
+                    bars[i].Dealt.ToString("N0", Lang.Culture), bars[i].Taken.ToString("N0", Lang.Culture)),
             };
             column.ColumnDefinitions.Add(new());
             column.ColumnDefinitions.Add(new());
-            column.Children.Add(Bar(bars[i].Out, dealt, 0));
-            column.Children.Add(Bar(bars[i].In, taken, 1));
+            column.Children.Add(Bar(bars[i].Dealt, dealt, 0));
+            column.Children.Add(Bar(bars[i].Taken, taken, 1));
             Chart.Children.Add(column);
         }
         ChartStart.Text = Clock(start);
