@@ -131,7 +131,7 @@ internal sealed class FightHistoryWindow : Window
         f.Target is { } t && Lang.L("fhDummyWords").Split(';').Any(w => w.Length > 0 && t.Contains(w, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>The newest limit bosses, the newest limit dummies and every archived fight.</summary>
-    internal static DpsFight[] Pick(DpsFight[] all, int limit, IReadOnlySet<string> archived) =>
+    internal static DpsFight[] Pick(DpsFight[] all, int limit, IReadOnlyCollection<string> archived) =>
         all.Where(f => !Dummy(f)).Take(limit).Concat(all.Where(Dummy).Take(limit))
             .Concat(all.Where(f => archived.Contains(f.FightId)))
             .DistinctBy(f => f.FightId).ToArray();

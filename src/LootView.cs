@@ -60,6 +60,8 @@ namespace AionDropTracker
         private int _ownedLogins = -1;
 
         internal bool Empty { get; private set; } = true;
+        /// <summary>The kinah value the value row shows, as of the last rebuild.</summary>
+        internal long Value { get; private set; }
 
         internal LootView(OverlaySettings settings, ClientNames names, Icons? icons, Func<int, long> price, Action save)
         {
@@ -238,6 +240,7 @@ namespace AionDropTracker
             _drawn = sheet;
             // Empty is updated only when the panel is actually rebuilt.
             var empty = Empty = items.Count == 0 && currency.Count == 0 && pinned.Count == 0;
+            Value = grand;
 
             _valueRow.Children.Clear();
             // The value row and footer are not children of this panel. The host places them

@@ -37,4 +37,4 @@ internal sealed class MapGuide
 }
 
 /// <summary>The player's own position as the page reads it.</summary>
-internal readonly record struct MapSelf(double X, double Y, double Z, double? Heading, bool Fresh);
+internal record struct MapSelf(double X, double Y, double Z, double? Heading, bool Fresh);
