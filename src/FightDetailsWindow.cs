@@ -35,8 +35,7 @@ sealed class FightDetailsWindow : Window
 
     FightDetailsWindow(Window? owner, DpsService service, Icons? icons, DpsPlayer player, string fightId, string target)
     {
-        // An owner that is not shown yet can't own a window.
-        if (owner is { IsLoaded: true }) Owner = owner;
+        Owner = owner;
         _service = service;
         _icons = icons;
         _player = player;

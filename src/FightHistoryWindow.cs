@@ -207,6 +207,8 @@ internal sealed class FightHistoryWindow : Window
 
     internal static void Open(Window owner, DpsService service, Icons icons)
     {
+        // Does nothing unless MainWindow.FarmEntitled is set (the gate of the left-out .2 version).
+        if (!MainWindow.FarmEntitled) return;
         // Only one history window exists. Opening again brings it back, restores a minimized one
         // and takes over a new overlay owner; other owners do not replace it.
         if (_open is { } shown)

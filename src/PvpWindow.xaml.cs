@@ -44,6 +44,8 @@ public partial class PvpWindow : Window
 
     internal static void Open(Window owner, DpsService service, Icons? icons)
     {
+        // Does nothing unless MainWindow.FarmEntitled is set (the gate of the left-out .2 version).
+        if (!MainWindow.FarmEntitled) return;
         if (Current is not null)
         {
             // Only an overlay owner takes over an already open window.
