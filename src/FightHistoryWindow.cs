@@ -131,7 +131,7 @@ internal sealed class FightHistoryWindow : Window
         f.Target is { } t && Lang.L("fhDummyWords").Split(';').Any(w => w.Length > 0 && t.Contains(w, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>The newest limit bosses, the newest limit dummies and every archived fight.</summary>
-    internal static DpsFight[] Pick(DpsFight[] all, int limit, IReadOnlySet<string> archived) =>
+    internal static DpsFight[] Pick(DpsFight[] all, int limit, IReadOnlyCollection<string> archived) =>
         all.Where(f => !Dummy(f)).Take(limit).Concat(all.Where(Dummy).Take(limit))
             .Concat(all.Where(f => archived.Contains(f.FightId)))
             .DistinctBy(f => f.FightId).ToArray();
@@ -207,6 +207,8 @@ internal sealed class FightHistoryWindow : Window
 
     internal static void Open(Window owner, DpsService service, Icons icons)
     {
+        // Does nothing unless MainWindow.FarmEntitled is set (the gate of the left-out .2 version).
+        if (!MainWindow.FarmEntitled) return;
         // Only one history window exists. Opening again brings it back, restores a minimized one
         // and takes over a new overlay owner; other owners do not replace it.
         if (_open is { } shown)
@@ -742,7 +744,7 @@ internal sealed class FightHistoryWindow : Window
         var uploaded = FightLogs.Find(fight.FightId);
         // Dock.Right stacks from the edge inward, so the first entry (screenshot) sits rightmost.
         // The verdict added afterwards lands left of the buttons, and the name fills the rest.
-        foreach ((string glyph, string hint, Action action) in new[]
+        foreach ((string glyph, string hint, Action action) in new (string, string, Action)[]
         {
             ("\uE722", Lang.L("fhShot"), () => Shot(card)),
             ("\uE74D", Lang.L("fhDelete"), () =>
