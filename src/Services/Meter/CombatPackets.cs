@@ -82,7 +82,7 @@ internal static class CombatPackets
         return scores;
     }
 
-    internal static (string, uint) KillerOf(byte[] body, int p)
+    internal static (string Name, uint) KillerOf(byte[] body, int p)
     {
         p += 2;
         if (p >= body.Length) return ("", 0);
@@ -454,7 +454,7 @@ internal static class CombatPackets
         return (ReadU32(b, 2), members);
     }
 
-    internal static (int, int?, byte)? ReadRoom(ReadOnlySpan<byte> b)
+    internal static (int Instance, int? Phase, byte Stage)? ReadRoom(ReadOnlySpan<byte> b)
     {
         if (b.Length < 27 || b[0] != 2 || b[1] != 0x97 || (int)ReadU32(b, 2) <= 0) return null;
         int p = 6;

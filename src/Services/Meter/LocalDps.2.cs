@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.Text;
-using AionDropTracker.Services.Fuse;
 using AionDropTracker.Services.Packets;
 
 namespace AionDropTracker.Services.Meter;
@@ -237,8 +236,8 @@ internal sealed partial class LocalDps
         if (_decoder.OwnName.Length == 0) return;
         // With no party known, InParty is null and the hit still counts. Only a known party member
         // is left out.
-        if (a == _decoder.OwnName && InParty(hit.Target) != true) _pvp.Hit(hit, hit.Target, own: true);
-        else if (t == _decoder.OwnName && InParty(actor) != true) _pvp.Hit(hit, actor, own: false);
+        if (a == _decoder.OwnName && InParty(hit.Target) != true) _pvp.Hit(hit, hit.Target, outgoing: true);
+        else if (t == _decoder.OwnName && InParty(actor) != true) _pvp.Hit(hit, actor, outgoing: false);
     }
 
     /// <summary>Keeps the last appearance body per player name; past 1000 names the store starts over.</summary>

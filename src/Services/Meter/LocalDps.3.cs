@@ -1,7 +1,6 @@
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using AionDropTracker.Npc;
 using PacketDotNet;
 using PacketDotNet.Utils;
 using SharpPcap;
@@ -22,17 +21,16 @@ internal sealed partial class LocalDps
             pvp.Active,
             pvp.StartedAt * 1000.0,
             pvp.DurationSec,
-            new DpsTarget($"PvP {pvp.Kills} / {pvp.Deaths} / {pvp.Assists}" + combo),
+            new DpsTarget($"PvP {pvp.Kills} / {pvp.Deaths} / {pvp.Assists}" + combo, null, false, null),
             pvp.Dealt,
             opp.Select(o => new DpsPlayer(
                 o.Id, o.Name, PvpClassId(o.ClassName), o.ClassName, false, false,
                 o.Dealt, o.Dps, 0, o.DealtHits,
                 o.DealtHits > 0 ? (double)o.DealtCrits / o.DealtHits : null,
                 0, null,
-                cp: null, deaths: o.Deaths, taken: o.Taken,
-                hp: o.Dead ? 0 : o.MaxHp > 0 ? 100.0 * o.Hp / o.MaxHp : null,
-                wasted: null,
-                kills: o.HourKills + o.HourAssists, majoring: false, endurance: null)).ToArray());
+                Cp: null, Deaths: o.Deaths, Taken: o.Taken,
+                HpPct: o.Dead ? 0 : o.MaxHp > 0 ? 100.0 * o.Hp / o.MaxHp : null,
+                Takedowns: o.HourKills + o.HourAssists)).ToArray());
     }
 
     internal void Flush()
@@ -74,7 +72,7 @@ internal sealed partial class LocalDps
             var hp = id != 0 ? _decoder.HpOf(id) : null;
             // An id of 0 means the name is not resolved yet, so the id and display name stay null.
             return new DpsWatchPlayer(name, id != 0 ? id : null, id == 0 ? null : name, PvpClassId(ClassByName(name)),
-                hp?.cur, hp?.max, hp is { max: > 0 } h ? 100.0 * h.cur / h.max : null);
+                hp?.Hp, hp?.Max, hp is { Max: > 0 } h ? 100.0 * h.Hp / h.Max : null);
         }).ToArray());
 
     internal Dictionary<string, long> CpByName()
@@ -128,12 +126,14 @@ internal sealed partial class LocalDps
         return new DpsLive(
             Unix(now) * 1000,
             self,
-            [.. openBuffs.Where(b => AssistData.Nibelweave.Contains(b.Skill)).Select(LiveEffect)],
-            fight == null ? [] : [.. openBuffs.Where(b => AssistData.Overlay.Contains(b.Skill)).Select(LiveEffect)],
-            _ownCasts.Select(t => new DpsLiveCast(t.Key, t.Value.At, t.Value.Casts)).ToArray(),
+            [.. openBuffs.Where(b => AssistData.Nibelweave.Contains(SkillOfBuff(b.Buff))).Select(LiveEffect)],
+            fight == null ? [] : [.. openBuffs.Where(b => AssistData.Overlay.Contains(SkillOfBuff(b.Buff))).Select(LiveEffect)],
+            _ownCasts.Select(t => new DpsLiveCast(t.Key, SkillName(t.Key), AssistData.Of(t.Key)?.Icon!, Unix(t.Value.At) * 1000, t.Value.Casts)).ToArray(),
             fight == null ? null : new DpsLiveTarget(fight.Target, TargetOf(fight).Name, TargetOf(fight).HpPct, IsBoss(fight.Npc)),
             _side.Fight, _side.Fight == 0 ? 0 : Unix(_side.Now) * 1000);
     }
+    private DpsLiveEffect LiveEffect(BuffSpan s) => new((long)SkillOfBuff(s.Buff), BuffName(s.Buff)!, AssistData.Of(SkillOfBuff(s.Buff))?.Icon,
+        (long)s.Caster, s.Caster == _decoder.OwnId, Unix(s.Start) * 1000, Unix(s.End) * 1000, (s.End - s.Start).TotalMilliseconds);
 
     private object Deaths(Fight f)
     {
@@ -275,7 +275,9 @@ internal sealed partial class LocalDps
 
     private static bool IsBoss(uint npc) => Bosses.ContainsKey(npc) || Dummies.Contains(npc);
 
-    internal static int? EnrageSec(uint npc) => Bosses.TryGetValue(npc, out var b) && b.Enrage > 0 ? b.Enrage : null;
+    // Enrage timers come from meter_npcs.txt; the names and stages above carry none.
+    static readonly Lazy<Dictionary<uint, (string Name, int Enrage)>> Enrages = new(LoadBosses);
+    internal static int? EnrageSec(uint npc) => Enrages.Value.TryGetValue(npc, out var b) && b.Enrage > 0 ? b.Enrage : null;
 
     private static Dictionary<uint, (string Name, int Enrage)> LoadBosses()
     {

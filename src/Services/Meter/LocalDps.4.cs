@@ -6,8 +6,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Web;
 using AionDropTracker.Services.Packets;
-using AionDropTracker.Stats;
-using AionDropTracker.Web;
 
 namespace AionDropTracker.Services.Meter;
 
@@ -38,7 +36,7 @@ internal sealed partial class LocalDps
             _ when path.StartsWith("/v1/pvp/sessions/", StringComparison.Ordinal) =>
                 _pvp.Get(Uri.UnescapeDataString(path["/v1/pvp/sessions/".Length..]), Now),
             "/v1/deaths/latest" => uint.TryParse(query["player"], out var dead)
-                && _deaths.FindLastIndex(e => e.Player == dead) is var i and >= 0
+                && _deaths.FindLastIndex(e => e.Victim == dead) is var i and >= 0
                 // One object, not a bare array.
                 ? new { deaths = new object[] { DeathRow(_deaths[i], _deaths[i].At) } }
                 : new { deaths = Array.Empty<object>() },
@@ -195,8 +193,8 @@ internal sealed partial class LocalDps
         var name = npc == 0 ? null : _names.NpcName((int)npc);
         var hp = _decoder.HpOf(f.Target);
         // The pool's known maximum wins over a smaller total when the client never read a maximum of its own.
-        if (hp is { } h && f.PoolMax > h.total && !_decoder.MaxRead(f.Target) && !FightRecordPolicy.Dummy(name))
-            hp = (h.hp, f.PoolMax);
+        if (hp is { } h && f.PoolMax > h.Max && !_decoder.MaxRead(f.Target) && !FightRecordPolicy.Dummy(name))
+            hp = (h.Hp, f.PoolMax);
         var bar = ShownHp(f, hp, !IsOpen(f));
         var named = ClientNames.Internal(name) ? null : name;  // internal ids are not names
         // The percent is null when there is no bar or its total is 0. A bar of 250 out of 1,000
@@ -279,9 +277,7 @@ internal sealed partial class LocalDps
     /// Gives one row per target, taken from its newest fight, with our last target listed first.
     /// </summary>
     DpsTargetRow[] Targets() => [.. _meter.All().GroupBy(f => f.Target).Select(g => g.MaxBy(f => f.Last)!)
-        .OrderByDescending(f => f.Target == _lastOwnTarget).ThenByDescending(f => f.Last).Select(f => new DpsTargetRow(
-            (long)f.Target, _names.NpcName((int)f.Target) is { } n ? ClientNames.Internal(n) ? null : n : null,
-            IsOpen(f), Unix(f.Last) * 1000))];
+        .OrderByDescending(f => f.Target == _lastOwnTarget).ThenByDescending(f => f.Last).Select(TargetRow)];
 
     DpsFight[] History(int limit, bool boss, bool archived)
     {

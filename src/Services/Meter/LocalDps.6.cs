@@ -80,10 +80,10 @@ internal sealed partial class LocalDps
     /// <summary>Buff ids from 100,000,000 up carry one extra trailing digit; collapse those to the skill.</summary>
     private static uint SkillOfBuff(uint buff) => buff >= 100_000_000 ? buff / 10 : buff;
     private static string BuffName(uint buff) => AssistData.Of(SkillOfBuff(buff))?.Name ?? DpsTab.ClientSkillName(SkillOfBuff(buff));
-    private DpsBuff[] BuffRows(Fight f, Dictionary<uint, (double Uptime, uint Stacks)> uptime) =>
-        uptime.Select(k => (Id: k.Key, Name: BuffName(k.Key), k.Value.Uptime, k.Value.Stacks)).Where(x => x.Name != null)
+    private DpsBuff[] BuffRows(Fight f, Dictionary<uint, (double Uptime, uint Caster)> uptime) =>
+        uptime.Select(k => (Id: k.Key, Name: BuffName(k.Key), k.Value.Uptime, k.Value.Caster)).Where(x => x.Name != null)
             .OrderByDescending(x => x.Uptime)
-            .Select(f => new DpsBuff((long)f.Id, f.Name!, Math.Min(1, f.Uptime), f.Stacks)).ToArray();
+            .Select(x => new DpsBuff((long)x.Id, x.Name!, AssistData.Of(SkillOfBuff(x.Id))?.Icon!, Math.Min(1, x.Uptime), NameOf(x.Caster) ?? "", x.Uptime * f.Seconds)).ToArray();
     /// <summary>Permanent spans count only for buffs the assist data knows.</summary>
     private static bool Shown(BuffSpan s) => !s.Permanent || AssistData.Of(SkillOfBuff(s.Buff)) != null;
 
@@ -154,7 +154,7 @@ internal sealed partial class LocalDps
         _ => "",
     };
 
-    private DpsTargetRow Row(Fight f)
+    private DpsTargetRow TargetRow(Fight f)
     {
         var npc = f.Target;
         var t = TargetOf(f);

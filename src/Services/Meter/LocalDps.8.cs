@@ -518,8 +518,6 @@ internal sealed class LocalDps
             Casts: [.. _ownCasts.Select(c => new DpsLiveCast((long)c.Key, SkillName(c.Key), AssistData.Of(c.Key)?.Icon, Unix(c.Value.At) * 1000, c.Value.N))],
             Target: fight is null ? null : new DpsLiveTarget(fight.Target, TargetOf(fight).Name, TargetOf(fight).HpPct, IsBoss(fight.Npc)));
     }
-    private DpsLiveEffect LiveEffect(BuffSpan s) => new((long)SkillOfBuff(s.Buff), BuffName(s.Buff)!, AssistData.Of(SkillOfBuff(s.Buff))?.Icon,
-        (long)s.Caster, s.Caster == _decoder.OwnId, Unix(s.Start) * 1000, Unix(s.End) * 1000, (s.End - s.Start).TotalMilliseconds);
 
     // Смерти боя. Раскрыть все строки каждого игрока — по клику из сводки.
     private object Deaths(Fight f)

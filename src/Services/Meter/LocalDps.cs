@@ -1,5 +1,4 @@
 using System.IO;
-using AionDropTracker.Services.Agent;
 using AionDropTracker.Services.Packets;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -124,7 +123,7 @@ internal sealed partial class LocalDps
     readonly MeterHistory _history;
     uint _lastOwnTarget;
     DateTime _lastOwnTargetHit;
-    (DateTime At, byte Position) _side;
+    (DateTime Now, byte Fight) _side;
     // Everything a recap shows (damage, attempts, defence) is kept this long so an open
     // recap keeps refreshing after the fight it reports has closed.
     internal const double RecapSec = 30;
@@ -163,7 +162,7 @@ internal sealed partial class LocalDps
     /// </summary>
     static readonly Lazy<Dictionary<uint, uint>> Reports = new(() => Data<Dictionary<uint, uint>>.Raw("AionDropTracker.Data.explain_cast.json"));
 
-    static readonly Lazy<Dictionary<uint, (string Name, string Note)>> NpcSkills = new(() => Data<Dictionary<uint, (string Name, string Note)>>.Raw("AionDropTracker.Data.explain_npc_skill.json"));
+    static readonly Lazy<Dictionary<uint, (string ru, string en)>> NpcSkills = new(() => Data<Dictionary<uint, (string ru, string en)>>.Raw("AionDropTracker.Data.explain_npc_skill.json"));
     // The party report shows at most this many people in it.
     internal const int SavedPlayers = 12;
 
@@ -194,20 +193,20 @@ internal sealed partial class LocalDps
     readonly Dictionary<string, int> _servers = new();
     readonly Dictionary<uint, long> _entityCp = new();
     readonly HashSet<string> _watch = new(StringComparer.OrdinalIgnoreCase);
-    readonly Dictionary<(string, string), long> _pvpDamage = new();
-    readonly Dictionary<string, (long Damage, long Taken, long Score)> _pvpScore = new();
+    readonly Dictionary<(string Attacker, string Target), long> _pvpDamage = new();
+    readonly Dictionary<string, (long Kills, long Assists, long Deaths)> _pvpScore = new();
     readonly Dictionary<string, uint> _jobs = new();
     readonly Dictionary<ulong, (int Kills, int Deaths, int Rank)> _board = new();
     readonly Dictionary<string, byte[]> _appear = new();
     readonly MapLive _map = new();
     string _world = "";
-    readonly List<(DateTime At, uint Actor, uint Skill)> _bossCasts = new();
+    readonly List<(DateTime T, uint Target, uint Skill)> _bossCasts = new();
     readonly Dictionary<uint, (byte Position, uint Skill)> _lastCast = new();
     readonly Dictionary<uint, uint> _npcSeen = new();
     readonly List<DeathEntry> _deaths = new();
     readonly Dictionary<uint, DateTime> _downAt = new(); // a player's hp reached zero, for the stand up packet
     readonly Dictionary<uint, List<TakenHit>> _taken = new();
-    readonly Dictionary<uint, (DateTime At, int Count)> _ownCasts = new(); // own skills seen firing, and how often
+    readonly Dictionary<uint, (DateTime At, int Casts)> _ownCasts = new(); // own skills seen firing, and how often
     readonly Dictionary<uint, string> _nameSeen = new();
     readonly HashSet<uint> _notSummon = new();
 
@@ -403,7 +402,7 @@ internal sealed partial class LocalDps
                     // Only skills AssistData knows are counted as own casts, and an actor id of 0
                     // is never the player.
                     if (actor == _decoder.OwnId && actor != 0 && AssistData.Find(skill) != null)
-                        _ownCasts[skill] = (at, (_ownCasts.GetValueOrDefault(skill)).Count + 1);
+                        _ownCasts[skill] = (at, (_ownCasts.GetValueOrDefault(skill)).Casts + 1);
                     // A boss starting its next skill: same caster and same skill twice is a re-cast (the repeat guard), a new one is the timeline to learn from.
                     if (IsBoss(NpcOf(actor)))
                     {
@@ -470,7 +469,7 @@ internal sealed partial class LocalDps
             bool own = Own(hit.Actor);
             // Over-time ticks are not counted as casts.
             if (own && !hit.Periodic)
-                _ownCasts[hit.Skill] = (hit.At, (_ownCasts.GetValueOrDefault(hit.Skill)).Count + 1);
+                _ownCasts[hit.Skill] = (hit.At, (_ownCasts.GetValueOrDefault(hit.Skill)).Casts + 1);
             // Damage on a player goes to the PvP session only, never into an NPC fight.
             if (IsPlayer(hit.Target))
             {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AionDropTracker.Models;
 using AionDropTracker.Services.Packets;
 
 namespace AionDropTracker.Services.Meter;

@@ -74,8 +74,8 @@ internal static class MeterCompare
             // FoldedActor reads decoder when it is called, so no folding happens before
             // beforeReplay runs.
             PcapngDump.Run(capture, Path.Combine(Path.GetTempPath(), "meter-compare.dump.txt"),
-                onPacket: OnPacket, includeLegacyPlayerJoin: true,
-                beforeReplay: d => { decoder = d; local = new LocalDps(d, new ClientNames(), null); });
+                decodedSink: OnPacket, skipIdentityForTest: true,
+                configure: d => { decoder = d; local = new LocalDps(d, new ClientNames(), null); });
         }
 
         var owners = new Dictionary<uint, uint>();
@@ -308,8 +308,8 @@ internal static class MeterCompare
         {
             // The replay decoder is created inside Run; keep a handle on it.
             PcapngDump.Run(capture, Path.Combine(Path.GetTempPath(), "meter-replay.dump.txt"),
-                onPacket: null, includeLegacyPlayerJoin: System.Environment.GetEnvironmentVariable("DBAION2_REPLAY_IDENTITY") != "1",
-                beforeReplay: d => { decoder = d; local = new LocalDps(d, new ClientNames(), System.Environment.GetEnvironmentVariable("DBAION2_REPLAY_HISTORY")); });
+                decodedSink: null, skipIdentityForTest: System.Environment.GetEnvironmentVariable("DBAION2_REPLAY_IDENTITY") != "1",
+                configure: d => { decoder = d; local = new LocalDps(d, new ClientNames(), System.Environment.GetEnvironmentVariable("DBAION2_REPLAY_HISTORY")); });
         }
         // decoder is set only by ReplayDecoded or beforeReplay.
         Console.WriteLine($"own id {decoder!.OwnId} {decoder.OwnName}");

@@ -1,7 +1,8 @@
 namespace AionDropTracker.Services.Meter;
 
 /// <summary>
-/// One damage event; Flags defaults to 0, so callers may omit it.
+/// One damage event; Hits, Position, Flags, Reflected and Evaded have defaults, so callers may omit them.
+/// Reflected marks damage returned to the attacker, Evaded a miss (result 1) with no damage.
 /// </summary>
 internal readonly record struct CombatHit(
     DateTime At,
@@ -14,9 +15,11 @@ internal readonly record struct CombatHit(
     bool Critical,
     bool Perfect,
     bool Hard,
-    int Hits,
-    byte Position,
-    byte Flags = 0);
+    int Hits = 1,
+    byte Position = 0,
+    byte Flags = 0,
+    bool Reflected = false,
+    bool Evaded = false);
 
 // Buff / debuff application or removal. Carries raw identity values only.
 internal readonly record struct BuffHit(
@@ -26,4 +29,4 @@ internal readonly record struct BuffHit(
     uint Buff,
     uint Caster,
     int DurationMs,
-    bool End);
+    bool End = false);

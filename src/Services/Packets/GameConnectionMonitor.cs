@@ -77,6 +77,22 @@ internal sealed class GameConnectionMonitor
 	/// being connected.
 	/// </summary>
 	internal bool HasConnections() { RefreshIfNeeded(); lock (_sync) return _connections.Any(c => c.RemoteAddress is not null && !IPAddress.IsLoopback(c.RemoteAddress)) || _upstream.Count > 0; }
+	/// <summary>Ports for the capture filter, from the sockets last read.</summary>
+	internal SortedSet<int> FilterPorts() { RefreshIfNeeded(); lock (_sync) return FilterPorts(_connections, _upstream); }
+	/// <summary>
+	/// Empty (capture everything) while no game socket with a server port other than 80/443 is known;
+	/// else the game's server ports and the booster's upstream ports, without 80/443, plus the server
+	/// port 13328.
+	/// </summary>
+	internal static SortedSet<int> FilterPorts(IEnumerable<GameConnection> game, IEnumerable<GameConnection> upstream)
+	{
+		static bool Web(int port) => port is 80 or 443;
+		var ports = new SortedSet<int>(game.Select(c => (int)c.RemotePort).Where(p => p != 0 && !Web(p)));
+		if (ports.Count == 0) return ports;
+		ports.UnionWith(upstream.Select(c => (int)c.RemotePort).Where(p => p != 0 && !Web(p)));
+		ports.Add(13328);
+		return ports;
+	}
 	private void RefreshIfNeeded()
 	{
 		if ((DateTime.UtcNow - _refreshed).TotalMilliseconds < 750)

@@ -254,7 +254,7 @@ sealed class GameLatencyTracker
         if (t.Current(50_600).Milliseconds != 60) throw new Exception("latency: another connection wiped the ping");
 
         // A reading older than the stale limit is not shown.
-        if (t.Current(80_062).Source != LatencySource.None) throw new Exception("latency: stale value shown");
+        if (t.Current(80_062).Source != LatencySource.Unavailable) throw new Exception("latency: stale value shown");
 
         // A fresh tracker locks once enough echoes agree.
         var d = new GameLatencyTracker();

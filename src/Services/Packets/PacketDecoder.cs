@@ -115,6 +115,10 @@ public sealed class PacketDecoder
     internal event Action<byte[]>? GameEchoObserved;
     internal event Action<uint>? EntityDied;
     internal event Action<uint>? EntityHpZero;
+    /// <summary>An HP record (00 8D): entity, current HP and the highest maximum known.</summary>
+    internal event Action<uint, long, long>? EntityHp;
+    /// <summary>A spawn (41 36) at full HP: entity and its NPC id.</summary>
+    internal event Action<uint, uint>? FullHpSpawn;
     internal event Action<PetObservation>? PetObserved;
     internal event Action<BlackMarketReader.Tab>? BlackMarketTab;
     internal event Action<byte, int>? BlackMarketPurchase;
@@ -285,6 +289,9 @@ public sealed class PacketDecoder
     internal uint PlayerIdByName(string? name) => name == OwnName && OwnId != 0 ? OwnId :
         _players.FirstOrDefault(p => string.Equals(p.Value.Name, name, StringComparison.OrdinalIgnoreCase)).Key;
     internal (long Hp, long Max)? HpOf(uint entity) => _hp.TryGetValue(entity, out var h) ? h : null;
+    // Entities whose maximum HP the client itself reported (a spawn HP block), not only the highest current seen.
+    private readonly HashSet<uint> _maxRead = new();
+    internal bool MaxRead(uint entity) => _maxRead.Contains(entity);
     internal uint OwnerOf(uint summon) => _summonOwners.GetValueOrDefault(summon);
     internal bool AdoptStream(string key)
     {
@@ -1244,6 +1251,7 @@ public sealed class PacketDecoder
                     // Max keeps the highest value seen. EntityHpZero fires only on the step from
                     // alive to zero, never on a repeated zero.
                     _hp[stat.Entity] = (stat.Hp, Math.Max(stat.Hp, was.Max));
+                    EntityHp?.Invoke(stat.Entity, stat.Hp, _hp[stat.Entity].Max);
                     if (wasAlive && stat.Hp == 0) EntityHpZero?.Invoke(stat.Entity);
                 }
 
@@ -1280,8 +1288,12 @@ public sealed class PacketDecoder
                 // An entity id that spawns again is a new object. Its old roster entry is
                 // forgotten, and so is its confirmed-kill flag (below).
                 _players.Remove(spawn);
-                if (SpawnHp(b, achievementCursor) is { } hpBlock)
+                var spawnHp = SpawnHp(b, achievementCursor);
+                if (spawnHp is { } hpBlock)
+                {
                     _hp[spawn] = hpBlock;
+                    if (hpBlock.Max > 0) _maxRead.Add(spawn);
+                }
                 var exact = SpawnOwner(b, achievementCursor);
                 // The exact owner read comes first. The scan fallback accepts only ids that are
                 // ours or on the roster.
@@ -1295,6 +1307,7 @@ public sealed class PacketDecoder
                         // The NPC id is the three bytes just before the 00 (00|40) 02 marker.
                         var npcId = b[at - 3] | ((uint)b[at - 2] << 8) | ((uint)b[at - 1] << 16);
                         _npcs[spawn] = npcId;
+                        if (spawnHp is { Max: > 0 } full && full.Hp >= full.Max) FullHpSpawn?.Invoke(spawn, npcId);
                         if (_spawns.NpcZone((int)npcId) is not { } inZone) break;
                         _recentZones.Enqueue(inZone);
                         if (_recentZones.Count > 12) _recentZones.Dequeue();
@@ -1378,7 +1391,7 @@ public sealed class PacketDecoder
                     _confirmedMobs.Add(dead);
                     var pve = _npcs.GetValueOrDefault(dead);
                     Emit(LogEventKind.Kill, when, pve == 0 ? $"NPC {dead}" : $"NPC {pve}", 0, (int)pve);
-                    if (_activeTarget == dead) Emit(LogEventKind.CombatSummary, when, amount: _ownDamage.GetValueOrDefault(dead), item: (int)pve, count: Math.Max(1, (int)(when - _fightStarted).TotalSeconds));
+                    if (_activeTarget == dead) Emit(LogEventKind.FightEnd, when, amount: _ownDamage.GetValueOrDefault(dead), item: (int)pve, count: Math.Max(1, (int)(when - _fightStarted).TotalSeconds));
                     foreach (var drop in _drops.Where(d => d.Mob == dead).ToArray())
                     {
                         // Held drops are released with their own drop time, not the time of death.
@@ -2127,7 +2140,7 @@ public sealed class PacketDecoder
     internal static bool DumpAll;
     internal static int DumpLimit = 96;
 
-    public readonly record struct Cube(uint Entity, int Id, bool Dark, float X, float Y, float Z, string State, DateTime When, bool OpenedByUs = false);
+    public readonly record struct Cube(uint Entity, int Id, bool Dark, float X, float Y, float Z, string State, DateTime When, bool OpenedByUs = false, bool Large = false);
 
     private sealed class Flow
     {
