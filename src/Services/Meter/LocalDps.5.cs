@@ -11,6 +11,10 @@ internal sealed partial class LocalDps
             .Where((r, i) => i < Math.Clamp(limit, 10, 500) || (kept?.Invoke(r.FightId) ?? false))
             .ToArray();
 
+    // Out of the build: this self-test checks another generation's data (meter_npcs.txt enrage
+    // timers, 14 training dummies; this version hard-codes 30) and its fixture helpers (TestFight,
+    // Pv, Pr, Pt, Pk, Pd, PvpSummary, ...) exist in no file. Define LOCALDPS_SELFTEST to build it.
+#if LOCALDPS_SELFTEST
     internal static void SelfTest()
     {
         var rows = Enumerable.Range(0, 600).Select(TestFight)
@@ -204,6 +208,7 @@ internal sealed partial class LocalDps
         if (armed is not [true, false, true, false, false, false])
             throw new Exception("Death mark failed: " + string.Join(",", armed));
     }
+#endif
 
     private DpsFight Row(Fight f)
     {

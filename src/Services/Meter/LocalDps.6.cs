@@ -197,4 +197,5 @@ internal sealed partial class LocalDps
 
     private readonly record struct TakenHit(DateTime At, uint Actor, uint Skill, long Amount, bool Crit, bool Heal, bool Dot,
         double? HpBefore, double? HpAfter = null);
+    private readonly record struct DeathEntry(DateTime At, uint Victim, uint Killer, uint Skill, TakenHit[] Hits, long Taken, long Dot, long Healed, double? TimeToDeath);
 }

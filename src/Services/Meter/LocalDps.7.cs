@@ -1,10 +1,5 @@
 namespace AionDropTracker.Services.Meter;
 
-internal sealed partial class LocalDps
-{
-    private readonly record struct DeathEntry(DateTime At, uint Victim, uint Killer, uint Skill, TakenHit[] Hits, long Taken, long Dot, long Healed, double? TimeToDeath);
-}
-
 internal sealed class HitStats
 {
     /// <summary>
