@@ -555,7 +555,7 @@ internal sealed class MeterHistory
         var afterLoad = Settle();
         Console.WriteLine($"{mode} after load: private +{Mb(afterLoad.Private - before.Private)} MB, GC heap +{Mb(afterLoad.Heap - before.Heap)} MB");
         clock.Restart();
-        var window = FightHistoryWindow.Pick([.. rows.OrderByDescending(r => r.StartedAt)], 50, []);
+        var window = FightHistoryWindow.Pick([.. rows.OrderByDescending(r => r.StartedAt)], 50, new HashSet<string>());
         var states = window.Select(r => state(r.FightId) is { } b ? JsonSerializer.Deserialize<DpsState>(b, Json) : null).ToList();
         var readMs = clock.ElapsedMilliseconds;
         var afterRead = Settle();
