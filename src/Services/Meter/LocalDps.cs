@@ -116,7 +116,7 @@ internal sealed partial class LocalDps
         529173,529174,529175,  // the Hidden Monastery dummies
     };
 
-    static readonly System.Text.Json.JsonSerializerOptions Json = new() { WriteIndented = true };
+    static readonly System.Text.Json.JsonSerializerOptions Json = new(System.Text.Json.JsonSerializerDefaults.Web) { WriteIndented = true };
     readonly AionDropTracker.Services.Packets.PacketDecoder _decoder;
     readonly ClientNames _names;
     LocalMeter _meter;
