@@ -110,6 +110,23 @@ internal static class ContentsResourceReader
         return true;
     }
 
+    internal static void SelfTest()
+    {
+        var at = DateTimeOffset.UtcNow;
+        // An update of the aether entry with only a bonus (40), no delta.
+        if (!TryRead(Convert.FromHexString("0C610008018793032801"), at, out var bonus)
+            || bonus.Find(AetherId) is not { Base: 0, Bonus: 40 } || bonus.Delta is not null || bonus.Source != "contents-ticket-update")
+            throw new Exception("Contents resource update (bonus only) not read");
+        // Base 640, bonus 10 and a delta of 10 (flag 0x01).
+        if (!TryRead(Convert.FromHexString("0C61010C0187930380050A010A000000"), at, out var full)
+            || full.Find(AetherId) is not { Base: 640, Bonus: 10 } || full.Delta != 10)
+            throw new Exception("Contents resource update (base, bonus, delta) not read");
+        // A byte left over rejects the message; another opcode is not read at all.
+        if (TryRead(Convert.FromHexString("0C61000801879303280100"), at, out _, out var reason) || reason != "trailing-bytes-1"
+            || TryRead(Convert.FromHexString("0D610008018793032801"), at, out _))
+            throw new Exception("Contents resource reader accepted a malformed message");
+    }
+
     private static bool Skip(ReadOnlySpan<byte> data, ref int p, int count)
     {
         // This form of the check avoids overflowing p + count.
