@@ -28,6 +28,10 @@ public class MeterTests
         Assert.Equal([7000, 8888, 13328], GameConnectionMonitor.FilterPorts([Socket(8888), Socket(443)], [Socket(7000), Socket(80)]));
     }
 
+    // The tests below need PacketDecoder, LocalDps and DpsService, which enter the normal build once
+    // the files of the other areas they call (Lang, AssistData, ClientNames.Internal, FieldBosses,
+    // FightRecordPolicy, DpsTab, ...) do; then drop this #if. Until then they are checked against
+    // signature stand-ins of those types.
 #if METER_JOINED
     // Own profile: id 7585 (varint A1 3B), name "Nova", server 2302, job 16.
     const string Profile = "3336A13B5E81C12837044E6F7661FE0810000000";
