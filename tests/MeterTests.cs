@@ -1,10 +1,10 @@
 using System.Net;
+using AionDropTracker.Services.Meter;
 using AionDropTracker.Services.Packets;
 using Xunit;
 #if METER_JOINED
 using System.Text.Json;
 using AionDropTracker.Services;
-using AionDropTracker.Services.Meter;
 using K4os.Compression.LZ4;
 #endif
 
@@ -26,6 +26,24 @@ public class MeterTests
         Assert.Empty(GameConnectionMonitor.FilterPorts([], [Socket(7000)]));
         Assert.Empty(GameConnectionMonitor.FilterPorts([Socket(443), Socket(80)], [Socket(7000)]));
         Assert.Equal([7000, 8888, 13328], GameConnectionMonitor.FilterPorts([Socket(8888), Socket(443)], [Socket(7000), Socket(80)]));
+    }
+
+    [Fact]
+    public void AFightClosesAfterItsSilenceGapWhichIsLongerForABossOrRightAfterADeath()
+    {
+        var t0 = new DateTime(2026, 11, 19, 20, 0, 0, DateTimeKind.Utc);
+        var meter = new LocalMeter(isBoss: id => id == 2);
+        CombatHit On(uint target, double sec) => new(t0.AddSeconds(sec), target, 7, 11020000, 0, 100, false, false, false, false);
+        meter.Add(On(1, 0));
+        meter.Add(On(2, 0));
+        meter.Add(On(3, 0));
+        meter.Died(3, t0.AddSeconds(1));
+        meter.CloseIdle(t0.AddSeconds(14));
+        Assert.Equal([3u], meter.Closed.Select(f => f.Target));
+        meter.CloseIdle(t0.AddSeconds(60));
+        Assert.Equal([3u, 1u], meter.Closed.Select(f => f.Target));
+        meter.CloseIdle(t0.AddSeconds(90));
+        Assert.Equal([3u, 1u, 2u], meter.Closed.Select(f => f.Target));
     }
 
     // The tests below need PacketDecoder, LocalDps and DpsService, which enter the normal build once
