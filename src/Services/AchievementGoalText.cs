@@ -130,7 +130,7 @@ internal static class AchievementGoalText
     }
 
     /// <summary>Checks every authored achievement milestone against the exact number stored in the tracker.</summary>
-    internal static (int GoalsChecked, int DigitsLeft) SelfTest(AchievementCatalog catalog)
+    internal static (int Goals, int Remaining) SelfTest(AchievementCatalog catalog)
     {
         int goals = 0, digitsLeft = 0;
         foreach (var definition in catalog.ById.Values.Where(AchievementCatalog.IsAchievement))

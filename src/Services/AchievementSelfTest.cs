@@ -130,7 +130,7 @@ internal static class AchievementSelfTest
                 var alphaValue = bulkStore.Progress[444100700].Count;
                 bulkStore.UseCharacter("Beta", 1001);
                 if (!bulkStore.ApplySnapshot(alpha with { Character = "Beta", OwnId = 72 })
-                    || bulkStore.Progress.GetValueOrDefault(444100700)?.Count != 287)
+                    || bulkStore.Progress.GetValueOrDefault(444100700u)?.Count != 287)
                     throw new Exception("Other-character snapshot was not isolated");
                 bulkStore.UseCharacter("Alpha", 1001);
                 if (bulkStore.Progress[444100700].Count != alphaValue)

@@ -113,4 +113,3 @@ internal sealed class AchievementStore
     private void Write(string json)
     { try { Directory.CreateDirectory(Path.GetDirectoryName(_file)!); var tmp=_file+".tmp"; File.WriteAllText(tmp,json); if(File.Exists(_file))File.Replace(tmp,_file,null); else File.Move(tmp,_file); } catch {} }
 }
-internal sealed class AchievementCache { public int Version=1; public Dictionary<string,Dictionary<uint,AchievementProgress>> Characters=new(StringComparer.OrdinalIgnoreCase); public Dictionary<string,DateTime> Snapshots=new(StringComparer.OrdinalIgnoreCase); }

@@ -30,7 +30,7 @@ internal static class AlertToast
     /// </summary>
     internal static string Size { get; set; } = "default";
 
-    internal static void Show(string text, string? group = null)
+    internal static void Show(string text, string? group = null, int? seconds = null)
     {
         // Recorded before any window is built, under "notification" when no group is given.
         AlertHistory.Record(group ?? "notification", text);
@@ -137,7 +137,7 @@ internal static class AlertToast
         };
         w.MouseLeftButtonUp += (_, _) => w.Close(); // click to dismiss early
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(DurationSeconds) };
-        var lifetime = new NotificationLifetime(DurationSeconds); // hover-pause
+        var lifetime = new NotificationLifetime(seconds ?? DurationSeconds); // hover-pause
         // Lifetime is counted in 250 ms ticks. The 0.25 passed to Advance must stay equal to this
         // interval, or the timeout drifts.
         timer.Interval = TimeSpan.FromMilliseconds(250);

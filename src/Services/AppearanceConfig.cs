@@ -79,7 +79,11 @@ public class AppearanceConfig
     public string NewsSeen { get; set; } = "";
     public string UpdateToastSeen { get; set; } = ""; // last version already announced, so it shows once
     public string LicenseKey { get; set; } = "";
+    public bool RankingUpload { get; set; } = true;
     public bool RankingShowName { get; set; }
+    public int OnboardingVersion { get; set; }
+    /// <summary>Hours added to fight times to show them in server time.</summary>
+    public double ServerClockOffset { get; set; }
     public bool TrialUsed { get; set; }
     public bool LicenseValid { get; set; }
     public long? LicenseUntil { get; set; }

@@ -14,6 +14,10 @@ namespace AionDropTracker.Services
         /// on.
         /// </summary>
         public bool Cooldown { get; set; } = true;
+        // the player's own "warn X seconds before" for this skill; 0 = the panel-wide time.
+        public int Warn { get; set; }
+        // announce the buff the moment it goes up.
+        public bool Start { get; set; }
     }
 
     /// <summary>
@@ -45,9 +49,16 @@ namespace AionDropTracker.Services
 
         public int CdWarn { get; set; } = 5;
         public int BuffWarn { get; set; } = 3;
+        // seconds a "buff went up" popup stays (1-10).
+        public int StartSec { get; set; } = 3;
+        // the side hits must not land from: "front", "back" or "off"; SideSound beeps on a wrong one.
+        public string Side { get; set; } = "off";
+        public bool SideSound { get; set; }
 
         // window layout
         public string Mode { get; set; } = "both";
+        // tile look: "icons", "split" (buff beside its cooldown), "bars" or "ring".
+        public string Theme { get; set; } = "icons";
         public int Size { get; set; } = 110;
         public bool Horizontal { get; set; } = true;
         public bool ShowTimers { get; set; } = true;

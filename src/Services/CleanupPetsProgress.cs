@@ -1,5 +1,4 @@
 using System.Globalization;
-using AionDropTracker.Models;
 
 namespace AionDropTracker.Services;
 
@@ -23,9 +22,9 @@ internal static class CleanupPetsProgress
             {
                 1 => rows.OrderBy(x => language == "en" ? x.Pet.TypeEn : x.Pet.TypeRu)
                          .ThenBy(x => language == "en" ? x.Pet.En : x.Pet.Ru),
-                2 => rows.OrderBy(x => x.Level.Level).ThenBy(x => (double)x.Level.Into / x.Level.Overall)
+                2 => rows.OrderBy(x => x.Level.Level).ThenBy(x => (double)x.Level.Into / x.Level.Need)
                          .ThenBy(x => language == "en" ? x.Pet.En : x.Pet.Ru),
-                3 => rows.OrderByDescending(x => x.Level.Level).ThenByDescending(x => (double)x.Level.Into / x.Level.Overall)
+                3 => rows.OrderByDescending(x => x.Level.Level).ThenByDescending(x => (double)x.Level.Into / x.Level.Need)
                          .ThenBy(x => language == "en" ? x.Pet.En : x.Pet.Ru),
                 _ => rows.OrderBy(x => language == "en" ? x.Pet.En : x.Pet.Ru)
             };

@@ -89,6 +89,13 @@ public class ClientNames
         return id != 0 && _npcEnglish.TryGetValue(id, out var en) ? en : name;
     }
 
+    /// <summary>
+    /// A client asset id rather than a name, such as "N_Invisible_01" or "M_Summon_Kashapa_01_V01_":
+    /// ASCII letters, digits and underscores with at least one underscore. "Despot" is a name.
+    /// </summary>
+    public static bool Internal(string? name) => name is not null && name.Contains('_')
+        && name.All(c => char.IsAsciiLetterOrDigit(c) || c == '_');
+
     public int NpcLevel(int id) { Load(); return _npcLevels.GetValueOrDefault(id); }
     public string NpcIconName(int id) { Load(); return _npcIcons.GetValueOrDefault(id) ?? ""; }
 

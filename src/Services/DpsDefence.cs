@@ -14,4 +14,7 @@ namespace AionDropTracker.Services
         double? BlockRate,
         DpsDefenceSource[] Sources
     );
+
+    /// <summary>One attacker of the player: who (actor, name, npc id if known) and how much they hit.</summary>
+    internal sealed record DpsDefenceSource(uint ActorId, string Name, uint? NpcId, long Damage, long Hits);
 }

@@ -135,7 +135,7 @@ internal sealed class DpsService : IDisposable
     /// <summary>Test-only server. Without a state it answers from the sample; a given
     /// state is served for /v1/state, and target rows and per-target states for their routes.</summary>
     internal static DpsService StartFake(DpsState? state = null,
-        IReadOnlyDictionary<long, DpsState>? targetStates = null,
+        Dictionary<long, DpsState>? targetStates = null,
         DpsTargetRow[]? targetRows = null)
     {
         int port = FreePort();
@@ -215,7 +215,7 @@ internal sealed class DpsService : IDisposable
     /// read of the current target follows the next ordinary target once a boss fight
     /// has completed, and returns that boss as completed beside the participants.</summary>
     internal async Task<DpsOverlaySample> OverlaySample(
-        bool ordinary, long? targetId = default)
+        bool ordinary = false, long? targetId = default)
     {
         if (!ordinary)
         {
@@ -293,7 +293,7 @@ internal sealed class DpsService : IDisposable
     /// The throw expression runs when PlayerDetail is called, so a local meter throws synchronously
     /// instead of returning a faulted task.
     /// </summary>
-    internal Task PlayerDetail(long id, string fight, int x, int y)
+    internal Task PlayerDetail(long id, string fight, int x = 0, int y = 0)
         => _local != null
             // Our own meter has no native UI to open; fail as an unsupported
             // request instead of reporting success.
@@ -311,11 +311,12 @@ internal sealed class DpsService : IDisposable
         // Set only after the service accepts the post.
         LastPlayerDetailFight = request.Fight;
     }
-    /// <summary>Boss encounters only, cancellable from the history window.</summary>
+    /// <summary>Boss encounters only, cancellable from the history window; with
+    /// <paramref name="includeRows"/> the fights of every target.</summary>
     internal async Task<DpsFight[]> History(
-        int limit = 30, CancellationToken cancellationToken = default)
+        int limit = 30, CancellationToken cancellationToken = default, bool includeRows = false)
         => (await AllFights(_local != null ? 500 : limit, cancellationToken))
-            .Where(f => f.IsBoss).Take(limit).ToArray();
+            .Where(f => includeRows || f.IsBoss).Take(limit).ToArray();
     internal async Task<DpsFight[]> AllFights(
         int limit = 100, CancellationToken cancellationToken = default)
         => await Get<DpsFight[]>($"v1/history?limit={Math.Clamp(limit, 10, 500)}",
@@ -344,6 +345,18 @@ internal sealed class DpsService : IDisposable
         if (_local != null) { _local.Reset(null); return; }
         using var r = await _http.PostAsync("v1/reset", null); r.EnsureSuccessStatusCode();
     }
+    /// <summary>Resets the meter view from a menu; a failed reset is left for the next poll to show.</summary>
+    internal static void ResetView(DpsService service) =>
+        _ = service.Reset().ContinueWith(t => _ = t.Exception, TaskContinuationOptions.OnlyOnFaulted);
+    /// <summary>The newest death of a player, or null when none is recorded.</summary>
+    internal async Task<DeathRecap?> LastDeath(long player)
+        => FightInsights.ParseDeaths(await Get<JsonElement>($"v1/deaths/latest?player={player}")).FirstOrDefault();
+    /// <summary>Whether a PvP fight is running and no own PvE fight is open; only our own meter knows.</summary>
+    internal bool PvpFighting() => _local?.PvpAutoShown() ?? false;
+    internal Task<PvpSessionList> PvpSessions() => Get<PvpSessionList>("v1/pvp/sessions");
+    internal Task<PvpSessionRow> PvpSession(string id) => Get<PvpSessionRow>("v1/pvp/sessions/" + Uri.EscapeDataString(id));
+    internal bool PinPvp(string id, bool on) => _local?.PinPvp(id, on) ?? false;
+    internal bool DeletePvp(string id) => _local?.DeletePvp(id) ?? false;
     /// <summary>
     /// Already completed by default, so StopAsync without an owned process returns a finished task.
     /// </summary>

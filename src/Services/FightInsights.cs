@@ -6,8 +6,6 @@ using System.Text.Json;
 
 namespace AionDropTracker.Services;
 
-internal sealed record DeathRecap(string Player, string Cause, double At, DeathHit[] Hits, long? PlayerId = null);
-internal sealed record BossTimelineSkill(string Name, double FirstCastSec, double? IntervalSec, long? SkillCode = null);
 
 internal static class FightInsights
 {
@@ -142,7 +140,9 @@ internal static class FightInsights
             // When no cause is given, one is built from the final hit, using current-culture digit
             // grouping.
             if (cause.Length == 0 && hits.Length != 0) cause = $"{hits[^1].Skill} · {hits[^1].Amount:N0}";
-            return new DeathRecap(player, cause, at, hits, playerId);
+            return new DeathRecap(player, cause, at, hits, playerId,
+                (long?)Number(item, "taken"), (long?)Number(item, "dot"), (long?)Number(item, "healed"),
+                Number(item, "timeToDeathSec"), Text(item, "killer"), Text(item, "killerSkill"));
         }).ToArray();
     }
     private static string? Text(JsonElement e, params string[] keys)

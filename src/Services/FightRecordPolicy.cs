@@ -95,8 +95,8 @@ static class FightRecordPolicy
         var healer = self with { Damage = 0, Dps = 0, HealTotal = 500 };
 
         if (!Eligible(state with { DurationSec = 8 }, 15)) throw new Exception("Fight attribution / record eligibility failed");
-        // Players is set after the copy, so this case has one healer who deals no damage.
-        var own = state with { }; own.Players = [healer];
+        // Players is replaced in the copy, so this case has one healer who deals no damage.
+        var own = state with { Players = [healer] };
         if (!Eligible(own, 15)) throw new Exception("Fight attribution / record eligibility failed");
         if (Eligible(state with { DurationSec = 8, Target = state.Target! with { HpPct = 40 } }, 15)) throw new Exception("Fight attribution / record eligibility failed");
         if (Eligible(state with { DurationSec = 5, Target = state.Target! with { Name = Lang.L("sampleTrainingDummy"), IsBoss = false } }, 15)) throw new Exception("Fight attribution / record eligibility failed");
@@ -108,12 +108,12 @@ static class FightRecordPolicy
         if (!Eligible(state, 15)) throw new Exception("Fight attribution / record eligibility failed");
         if (Eligible(state with { DurationSec = 3, Target = state.Target! with { HpPct = 40 } }, 15)) throw new Exception("Fight attribution / record eligibility failed");
         if (Eligible(state with { Target = state.Target! with { IsBoss = false } }, 15)) throw new Exception("Fight attribution / record eligibility failed");
-        own = state with { }; own.Players = [self with { IsSelf = false, InParty = false }];
+        own = state with { Players = [self with { IsSelf = false, InParty = false }] };
         if (HasOwnOrPartyDamage(own)) throw new Exception("Fight attribution / record eligibility failed");
         if (Eligible(state with { Target = state.Target! with { Name = Lang.L("dpsUnknownTarget") } }, 15)) throw new Exception("Fight attribution / record eligibility failed");
         if (!Eligible(state with { Pinned = true, Target = state.Target! with { IsBoss = false } }, 15)) throw new Exception("Fight attribution / record eligibility failed");
         if (!Eligible(state with { Target = state.Target! with { IsBoss = false, IsElite = true } }, 15)) throw new Exception("Fight attribution / record eligibility failed");
-        own = state with { }; own.Players = [self with { IsSelf = false, InParty = true }];
+        own = state with { Players = [self with { IsSelf = false, InParty = true }] };
         if (!HasOwnOrPartyDamage(own)) throw new Exception("Fight attribution / record eligibility failed");
         if (!Eligible(state with { DurationSec = 30, Target = state.Target! with { Name = Lang.L("sampleTrainingDummy"), IsBoss = false } }, 15)) throw new Exception("Fight attribution / record eligibility failed");
 

@@ -321,7 +321,7 @@ internal sealed class PetKnowledge {
     /// Returns (level, inside, bucket size, remaining). For example, 40 gives (2, 10, 75, 65) and 5
     /// gives (1, 0, 25, 25).
     /// </summary>
-    internal static (int, int, int, int) Progress(int souls) {
+    internal static (int Level, int Into, int Need, int Remaining) Progress(int souls) {
         souls = Math.Clamp(souls, 0, 105);
         if (souls < 5) return (0, souls, 5, 5 - souls);
         if (souls >= 105) return (3, 75, 75, 0);
