@@ -139,11 +139,11 @@ public partial class MainWindow
         // Fewer than two characters clears the list instead of searching.
         if (said.Length < 2) { CraftFound.ItemsSource = null; return; }
         var found = _recipes.Find(said, _names, 40)
-            .Select(p => new CraftFind(_names.ItemName(p.Product) ?? $"{p.Product}",
-                Lang.L("cs355", Recipes.Trade(p.Recipe.Skill), p.Recipe.Point, p.Recipe.Needs.Count) +
-                (Recipes.ByCrit(p.Recipe, p.Product) ? Lang.L("cs356") : p.Recipe.Made > 1 ? Lang.L("cs357", p.Recipe.Made) : ""),
-                DropWindow.GradeBrush(_names.Quality(p.Product)),
-                Picture(p.Product), p.Product))
+            .Select(p => new CraftFind(_names.ItemName(p.item) ?? $"{p.item}",
+                Lang.L("cs355", Recipes.Trade(p.recipe.Skill), p.recipe.Point, p.recipe.Needs.Count) +
+                (Recipes.ByCrit(p.recipe, p.item) ? Lang.L("cs356") : p.recipe.Made > 1 ? Lang.L("cs357", p.recipe.Made) : ""),
+                DropWindow.GradeBrush(_names.Quality(p.item)),
+                Picture(p.item), p.item))
             .DistinctBy(f => f.Id).ToList();
         CraftFound.ItemsSource = found;
         // Icon fetches are capped at twelve per keystroke.

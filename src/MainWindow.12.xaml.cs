@@ -308,7 +308,7 @@ public partial class MainWindow
 
     private void DrawOnline()
     {
-        (string code, string name) = ServerOnline.Regions.FirstOrDefault(r => r.Id == _config.OnlineRegion, ServerOnline.Regions[0]);
+        (string code, string name) = ServerOnline.Regions.FirstOrDefault(r => r.Code == _config.OnlineRegion, ServerOnline.Regions[0]);
         // A missing or zero count shows the text without a number.
         OnlineChip.Text = _online != null && _online.TryGetValue(code, out int n) && n > 0
             ? Lang.L("ui233", name, n.ToString("N0", Lang.Culture))

@@ -216,7 +216,7 @@ public partial class MainWindow : Window
     RoutePosition? QuestsShown()
     {
         var history = _overlay?.Msq.History;
-        return _questsBrowse is { } i && history is not null && i < history.Count ? history[i].Position : _overlay?.MsqState.Route;
+        return _questsBrowse is { } i && history is not null && i < history.Count ? history[i].Place : _overlay?.MsqState.Route;
     }
     /// <summary>
     /// From live view Back lands on the newest entry (n - 1), then clamps at 0.

@@ -322,7 +322,7 @@ public partial class MainWindow
         // A TimeSpan custom format drops the sign, so it's added by hand. Example: −5:30 shows as
         // "−5:30".
         EvCharWhere.Text = Lang.L("evWhere",
-            ServerOnline.Regions.FirstOrDefault(r => r.Id == region, ServerOnline.Regions[0]).Name,
+            ServerOnline.Regions.FirstOrDefault(r => r.Code == region, ServerOnline.Regions[0]).Name,
             (offset < TimeSpan.Zero ? "−" : "+") + offset.ToString("h\\:mm"))
             + "  ·  " + now.ToOffset(offset).ToString("HH:mm", Lang.Culture);
         if (server > 0)
@@ -349,9 +349,9 @@ public partial class MainWindow
         // Events group into one row per (group, start time): running
         // windows come first, then everything by start time.
         var rows = GameSchedule.Upcoming(region, now.AddMinutes(-1), TimeSpan.FromHours(24))
-            .Select(x => (Group: EventGroup(x.Event.Key), At: x.At, Ev: x.Event, End: (DateTimeOffset?)null))
+            .Select(x => (Group: EventGroup(x.Ev.Key), At: x.Occurrence, Ev: x.Ev, End: (DateTimeOffset?)null))
             .Concat(GameSchedule.ScheduledWindows(region, now)
-                .Select(x => (Group: EventGroup(x.Event.Key), At: x.Start, Ev: x.Event, End: (DateTimeOffset?)x.End)))
+                .Select(x => (Group: EventGroup(x.Ev.Key), At: x.Occurrence, Ev: x.Ev, End: (DateTimeOffset?)x.WindowEnd)))
             .GroupBy(x => (Group: x.Group, At: x.At))
             .Select(g => new EventRow(
                 g.Key.Group,
