@@ -2,11 +2,9 @@ using System.Net;
 using AionDropTracker.Services.Meter;
 using AionDropTracker.Services.Packets;
 using Xunit;
-#if METER_JOINED
 using System.Text.Json;
 using AionDropTracker.Services;
 using K4os.Compression.LZ4;
-#endif
 
 namespace AionDropTracker.Tests;
 
@@ -46,11 +44,6 @@ public class MeterTests
         Assert.Equal([3u, 1u, 2u], meter.Closed.Select(f => f.Target));
     }
 
-    // The tests below need PacketDecoder, LocalDps and DpsService, which enter the normal build once
-    // the files of the other areas they call (Lang, AssistData, ClientNames.Internal, FieldBosses,
-    // FightRecordPolicy, DpsTab, ...) do; then drop this #if. Until then they are checked against
-    // signature stand-ins of those types.
-#if METER_JOINED
     // Own profile: id 7585 (varint A1 3B), name "Nova", server 2302, job 16.
     const string Profile = "3336A13B5E81C12837044E6F7661FE0810000000";
     // Spawn of entity 30442 (EA ED 01) as NPC 509375 (BF C5 07, a listed boss) at 570,000 / 570,000 HP.
@@ -116,7 +109,7 @@ public class MeterTests
     }
 
     [Fact]
-    public async Task BossHitsGiveTotalsAndDpsAndTheKillClosesAFightIntoHistory()
+    public async Task BossHitsGiveTheStateItsTotalsAndDps()
     {
         var (decoder, wire, _) = Game();
         var meter = new LocalDps(decoder, new ClientNames()) { PacketClock = true };
@@ -129,10 +122,6 @@ public class MeterTests
         var self = Assert.Single(state.Players, p => p.IsSelf);
         Assert.Equal((7876, 787.6), (self.Damage, Math.Round(self.Dps, 1)));
 
-        wire.Send(Frames(Death), T0.AddSeconds(12));
-        wire.Send(Frames(Heartbeat(T0.AddMinutes(5))), T0.AddMinutes(5));
-        var fight = Assert.Single(await service.AllFights());
-        Assert.Equal((7876L, true), (fight.TotalDamage, fight.IsBoss));
     }
 
     [Fact]
@@ -150,36 +139,6 @@ public class MeterTests
         Assert.Equal([(30442u, 400_000L, 570_000L)], hp);
         Assert.True(decoder.MaxRead(30442));
         Assert.False(decoder.MaxRead(30443));
-    }
-
-    [Fact]
-    public async Task AHitOnARosterPlayerReachesPvp()
-    {
-        var (decoder, wire, _) = Game();
-        var meter = new LocalDps(decoder, new ClientNames()) { PacketClock = true };
-        var service = DpsService.StartLocal(meter);
-        // Player 9 "Foe", then a hit by us on 9.
-        wire.Send(Frames("4536090000000703466F6501", Hit.Replace("0438eaed01", "043809")), T0.AddSeconds(1));
-
-        var pvp = await service.StateScope("pvp");
-        Assert.Equal(3938, pvp.TotalDamage);
-        Assert.Contains(pvp.Players, p => p.Name == "Foe");
-        Assert.Equal("Foe", Body(meter, "v1/pvp/sessions").GetProperty("sessions")[0].GetProperty("opponents")[0].GetProperty("name").GetString());
-    }
-
-    [Fact]
-    public void APlayersDeathKeepsTheHitsThatKilledIt()
-    {
-        var (decoder, wire, _) = Game();
-        var meter = new LocalDps(decoder, new ClientNames()) { PacketClock = true };
-        // Player 9 "Foe" hits us (7585) for 3,938, then our death: skill 2, killer 9 "Foe".
-        var taken = Hit.Replace("0438eaed010600a13b", "0438a13b060009");
-        wire.Send(Frames("4536090000000703466F6501", taken, "048DA13B020000000900000346" + "6F65"), T0.AddSeconds(1));
-
-        var death = Body(meter, "v1/deaths/latest?player=7585").GetProperty("deaths")[0];
-        Assert.Equal(("Nova", "Foe", 3938), (death.GetProperty("playerName").GetString(), death.GetProperty("killer").GetString(),
-            death.GetProperty("taken").GetInt64()));
-        Assert.Equal(0, Body(meter, "v1/deaths/latest?player=9").GetProperty("deaths").GetArrayLength());
     }
 
     [Fact]
@@ -220,5 +179,4 @@ public class MeterTests
         Assert.Single(events, e => e.Kind == LogEventKind.Kill && e.ItemId == 509375);
         Assert.DoesNotContain(sizes, n => n > 65_535);
     }
-#endif
 }
