@@ -335,7 +335,7 @@ internal sealed partial class OverlaySettingsWindow : Window
                 pill.SetResourceReference(BackgroundProperty, chosen ? "AccentSoft" : "Field");
                 pill.SetResourceReference(BorderBrushProperty, chosen ? "Accent" : "Line");
                 pill.BorderThickness = new(1);
-                var text = new TextBlock { Text = label, FontSize = 12.5, FontWeight = System.Windows.FontWeights.SemiBold };
+                var text = new TextBlock { Text = Lang.L(label), FontSize = 12.5, FontWeight = System.Windows.FontWeights.SemiBold };
                 text.SetResourceReference(TextBlock.ForegroundProperty, chosen ? "Accent" : "Muted");
                 pill.Child = text;
                 pill.Cursor = System.Windows.Input.Cursors.Hand;
