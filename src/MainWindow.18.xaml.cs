@@ -180,6 +180,7 @@ public partial class MainWindow : Window
             // The saved timestamp is shown only when no live aether value exists.
             _overlay.CurrencySavedAt = live is null && _capture.Decoder.AetherEnergy is null ? saved?.AetherSeen : null;
             _overlay.GlobalClient = _capture.IsGlobalClient;
+            _overlay.NoCapture = _capture.NoDevices;
             _overlay.NetworkLatency = _capture.GameLatency;
 
             RenderDiagnostics.Mark("feed:render");

@@ -160,6 +160,7 @@ public partial class MainWindow : Window
 
         _icons = new Icons(_names);
         DpsRecords.ShowName = _config.RankingShowName;
+        DpsRecords.Placed += Rank_Placed;
         RankShowName.IsChecked = _config.RankingShowName;
         if (RankCard.Parent is Panel empty) empty.Children.Remove(RankCard);
         AppStats.Hello();
@@ -466,6 +467,11 @@ public partial class MainWindow : Window
         RefreshNews();
         // This runs at idle priority, after the startup work above has been drawn.
         Dispatcher.BeginInvoke(ShowFinishedUpdate, DispatcherPriority.ApplicationIdle);
+        // The first-run welcome opens once the window is up (an owner must have been shown);
+        // closing it marks it seen.
+        if (_config.OnboardingVersion < 1)
+            Dispatcher.BeginInvoke(() => OnboardingWindow.Open(_config,
+                () => new(_capture.NoDevices, _capture.StreamActive, _capture.Decoder.OwnName), this), DispatcherPriority.ApplicationIdle);
         var calendar = new DispatcherTimer { Interval = TimeSpan.FromMinutes(10) };
         calendar.Tick += (_, _) => RefreshNews();
         _lifetimeTimers.Add(calendar);
