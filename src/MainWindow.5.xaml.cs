@@ -409,6 +409,8 @@ public partial class MainWindow : Window
         {
             // Every 250 ms the sidecar is restarted if it never started or has exited.
             if (_dps is null || _dps.Exited) StartDps();
+            // The server is known only once the capture has seen the character, not at construction.
+            DpsView.FightLogServer = _capture.Decoder.ServerId;
             if (_dpsSnapshots is not null)
             {
                 // The identity is set before each poll so snapshots are tagged with the current
