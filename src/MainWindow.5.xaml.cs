@@ -160,6 +160,7 @@ public partial class MainWindow : Window
 
         _icons = new Icons(_names);
         DpsRecords.ShowName = _config.RankingShowName;
+        DpsRecords.Upload = _config.RankingUpload;          // an opt-out made at first run holds after a restart
         DpsRecords.Placed += Rank_Placed;
         RankShowName.IsChecked = _config.RankingShowName;
         if (RankCard.Parent is Panel empty) empty.Children.Remove(RankCard);
