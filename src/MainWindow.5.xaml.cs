@@ -160,6 +160,8 @@ public partial class MainWindow : Window
 
         _icons = new Icons(_names);
         DpsRecords.ShowName = _config.RankingShowName;
+        DpsRecords.Upload = _config.RankingUpload;          // an opt-out made at first run holds after a restart
+        DpsRecords.Placed += Rank_Placed;
         RankShowName.IsChecked = _config.RankingShowName;
         if (RankCard.Parent is Panel empty) empty.Children.Remove(RankCard);
         AppStats.Hello();
@@ -408,6 +410,8 @@ public partial class MainWindow : Window
         {
             // Every 250 ms the sidecar is restarted if it never started or has exited.
             if (_dps is null || _dps.Exited) StartDps();
+            // The server is known only once the capture has seen the character, not at construction.
+            DpsView.FightLogServer = _capture.Decoder.ServerId;
             if (_dpsSnapshots is not null)
             {
                 // The identity is set before each poll so snapshots are tagged with the current
@@ -466,6 +470,11 @@ public partial class MainWindow : Window
         RefreshNews();
         // This runs at idle priority, after the startup work above has been drawn.
         Dispatcher.BeginInvoke(ShowFinishedUpdate, DispatcherPriority.ApplicationIdle);
+        // The first-run welcome opens once the window is up (an owner must have been shown);
+        // closing it marks it seen.
+        if (_config.OnboardingVersion < 1)
+            Dispatcher.BeginInvoke(() => OnboardingWindow.Open(_config,
+                () => new(_capture.NoDevices, _capture.StreamActive, _capture.Decoder.OwnName), this), DispatcherPriority.ApplicationIdle);
         var calendar = new DispatcherTimer { Interval = TimeSpan.FromMinutes(10) };
         calendar.Tick += (_, _) => RefreshNews();
         _lifetimeTimers.Add(calendar);
