@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Headers;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using AionDropTracker.Services;
@@ -343,5 +344,149 @@ public class ServicesGZTests
         using var file = File.Create(path);
         using var gz = new GZipStream(file, CompressionLevel.Fastest);
         gz.Write(Encoding.UTF8.GetBytes(text));
+    }
+}
+
+// The licence client against a local listener, reached through the client's own transport seam.
+public sealed class LicenceClientTests : IDisposable
+{
+    static readonly FieldInfo SendField = typeof(License).GetField("Send", BindingFlags.NonPublic | BindingFlags.Static)!;
+    readonly object? _original = SendField.GetValue(null);
+    readonly HttpListener _listener = new();
+    readonly HttpClient _http = new();
+    readonly string _local, _closed;
+    readonly List<string> _hosts = [], _bodies = [];
+    Func<int, (int Status, string Body)> _answer = _ => (200, "");
+
+    public LicenceClientTests()
+    {
+        App.Smoke = true; // NetworkLog writes nothing under the user's LocalAppData
+        _local = $"http://127.0.0.1:{FreePort()}/";
+        _closed = $"http://127.0.0.1:{FreePort()}/";
+        _listener.Prefixes.Add(_local);
+        _listener.Start();
+        _ = Serve();
+        // The primary host goes to a closed local port, the mirror to the listener.
+        Func<string, string, Task<HttpResponseMessage>> send = (url, body) =>
+        {
+            var uri = new Uri(url);
+            _hosts.Add(uri.Host);
+            return _http.PostAsync((_hosts.Count == 1 && _primaryDown ? _closed : _local) + uri.AbsolutePath.TrimStart('/'), new StringContent(body));
+        };
+        SendField.SetValue(null, send);
+    }
+
+    bool _primaryDown;
+
+    static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    async Task Serve()
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext c;
+            try { c = await _listener.GetContextAsync(); } catch { return; }
+            _bodies.Add(await new StreamReader(c.Request.InputStream).ReadToEndAsync());
+            var (status, body) = _answer(_bodies.Count);
+            c.Response.StatusCode = status;
+            var bytes = Encoding.UTF8.GetBytes(body);
+            await c.Response.OutputStream.WriteAsync(bytes);
+            c.Response.Close();
+        }
+    }
+
+    public void Dispose()
+    {
+        SendField.SetValue(null, _original);
+        _listener.Close();
+    }
+
+    // Job: a saved key is checked, and the answer becomes (or ends) the PRO grant, as ApplyLicence joins them.
+    [Fact]
+    public async Task AValidAnswerFromTheMirrorGrantsAtMostTheOfflineGraceAndARefusalEndsIt()
+    {
+        _primaryDown = true;
+        _answer = _ => (200, "{\"valid\":true,\"until\":99999999999999,\"plan\":\"month\"}");
+        var answer = await License.Check(" abcd-1 ");
+        Assert.Equal((true, "month"), (answer!.Valid, answer.Plan));
+        Assert.Equal(["license.example", "license-mirror.example"], _hosts);
+        Assert.Contains("\"key\":\"ABCD-1\"", _bodies.Single());
+
+        var now = TimeSpan.Zero;
+        var session = new ProAccessSession(() => now);
+        session.Apply("ABCD-1", answer);
+        Assert.Equal(License.OfflineGrace, session.Remaining);
+        now = License.OfflineGrace;
+        Assert.False(session.Allowed);
+
+        session.Apply("ABCD-1", answer);
+        _answer = _ => (200, "{\"valid\":false,\"reason\":\"revoked\"}");
+        session.Apply("ABCD-1", (await License.Check("ABCD-1"))!);
+        Assert.False(session.Allowed);
+    }
+
+    [Fact]
+    public async Task AGrantEndsAtTheServersUntilMeasuredOnTheServersClock()
+    {
+        // The listener's Date header is the server's clock: an "until" in its past grants nothing.
+        _answer = _ => (200, $"{{\"valid\":true,\"until\":{DateTimeOffset.UtcNow.AddMinutes(-5).ToUnixTimeMilliseconds()}}}");
+        var session = new ProAccessSession(() => TimeSpan.Zero);
+        session.Apply("K", (await License.Check("K"))!);
+        Assert.False(session.Allowed);
+    }
+
+    [Theory]
+    [InlineData(200, "<html>blocked</html>")]
+    [InlineData(200, "{\"plan\":\"x\"}")]
+    [InlineData(200, "{\"valid\":\"true\"}")]
+    [InlineData(200, "{\"valid\":true,\"until\":1.5}")]
+    [InlineData(503, "{\"valid\":true}")]
+    public async Task AMalformedOrFailedAnswerFromEveryHostGrantsNothing(int status, string body)
+    {
+        _answer = _ => (status, body);
+        Assert.Null(await License.Check("K"));
+        Assert.Equal(2, _bodies.Count);
+    }
+
+    [Fact]
+    public async Task BusyStopsAtTheFirstHost()
+    {
+        _answer = _ => (429, "");
+        var answer = await License.Check("K");
+        Assert.Equal((false, "busy", 1), (answer!.Valid, answer.Reason, _bodies.Count));
+    }
+
+    [Fact]
+    public async Task RestoreTellsNoLicenceApartFromAnOutageAndWantsAKeyWithAValidAnswer()
+    {
+        _answer = _ => (200, "{\"valid\":false,\"reason\":\"unknown\"}");
+        Assert.Null(await License.Restore());
+        Assert.False(License.RestoreUnavailable);
+
+        _answer = _ => (200, "{\"valid\":true,\"until\":99999999999999}");
+        Assert.Null(await License.Restore());
+        Assert.True(License.RestoreUnavailable);
+
+        _bodies.Clear();
+        _answer = n => n == 1 ? (500, "") : (200, "{\"valid\":true,\"key\":\"R-1\"}");
+        Assert.Equal("R-1", (await License.Restore())?.Key);
+    }
+
+    [Fact]
+    public async Task TrialGivesTheKeyOrTheServersReasonAndNullWhenNoHostAnswers()
+    {
+        _answer = _ => (200, "{\"key\":\"\",\"reason\":\"trial-ip\"}");
+        var refused = await License.Trial();
+        Assert.Equal((null, "trial-ip"), (refused.Key, refused.Reason));
+        _answer = _ => (500, "");
+        var unanswered = await License.Trial();
+        Assert.Equal((null, null), (unanswered.Key, unanswered.Reason));
     }
 }
