@@ -113,3 +113,110 @@ public class ServicesAFTests
         Assert.True(life.Advance(0.5, true, false));
     }
 }
+
+public class ServicesAFServiceTests
+{
+    // Job: the drop tables a monster's card and the item search read.
+    [Fact]
+    public void DropsComeMostLikelyFirstAndSearchesGoByTableNames()
+    {
+        var f = new MapFilters();
+        f.Creatures["c1"] = ("Kobold", "Kobold");
+        f.Monsters[10] = new MapFilters.Monster(1, "c1", "i");
+        f.Monsters[11] = new MapFilters.Monster(1, "", "i");
+        f.Drops[10] = [new MapFilters.Drop(500, 2.5, true), new MapFilters.Drop(501, 10, false)];
+        f.Drops[11] = [new MapFilters.Drop(500, 5, false)];
+        f.Items[500] = ("검", "Sword", "weapon", "epic");
+        var catalog = new DropCatalog(f);
+
+        var drops = catalog.For(10);
+        Assert.Equal([(501, "501", "", false), (500, "검", "epic", true)], drops.Select(d => (d.ItemId, d.Name, d.Quality, d.IsSpecific)));
+        Assert.Empty(catalog.For(99));
+        Assert.Equal([(11, "", 5.0), (10, "Kobold", 2.5)], catalog.WhoDrops(500, 10));
+        Assert.Equal([10], catalog.FindNpcs(" kob ", 5).Select(n => n.Id));
+        Assert.Equal([500], catalog.FindItems("검", 5).Select(i => i.Id));
+        Assert.Empty(catalog.FindNpcs(" ", 5));
+    }
+
+    // Job: only a Discord webhook link is posted to.
+    [Theory]
+    [InlineData("https://discord.com/api/webhooks/1/token", true)]
+    [InlineData("https://DiscordApp.com/API/Webhooks/1/token", true)]
+    [InlineData("http://discord.com/api/webhooks/1/token", false)]
+    [InlineData("https://discord.com.evil.example/api/webhooks/1/token", false)]
+    [InlineData("https://discord.com/api/channels/1", false)]
+    [InlineData("discord.com/api/webhooks/1/token", false)]
+    public void OnlyAnHttpsDiscordWebhookLinkIsValid(string url, bool valid)
+    {
+        Assert.Equal(valid, new DiscordSettings { WebhookUrl = url }.ValidUrl);
+        Assert.Equal(valid, DiscordWebhookClient.ValidUrl(url));
+    }
+
+    // Job: the anonymous install hello carries the id, version, first flag, language and referral tag, nothing else.
+    [Fact]
+    public void TheInstallHelloCarriesOnlyItsFiveFields()
+    {
+        using var doc = System.Text.Json.JsonDocument.Parse(AppStats.Body(new string('a', 32), true, "rank-2"));
+        Assert.Equal(["i", "v", "f", "l", "src"], doc.RootElement.EnumerateObject().Select(p => p.Name));
+        Assert.Equal((new string('a', 32), true, "rank-2"),
+            (doc.RootElement.GetProperty("i").GetString(), doc.RootElement.GetProperty("f").GetBoolean(), doc.RootElement.GetProperty("src").GetString()));
+    }
+
+    // Job: a boss kill's ranking upload: the body as it leaves and the server's placement.
+    static readonly DpsRecords.Player[] Roster = [new("Kestrin", 2301, "Elementalist", 250000, 600, true), new("Olva", 2101, "Sorcerer", null, 400, false)];
+
+    [Fact]
+    public void AKillBodyLeavesWithTheNameHiddenOnceTheSwitchIsOffAndItsPlacementIsRead()
+    {
+        var body = DpsRecords.Body(2300282, 1793800000000, 61.26, 1000, Roster, "k");
+        var keep = DpsRecords.ShowName;
+        try
+        {
+            Assert.Same(body, DpsRecords.Outgoing(body));
+            DpsRecords.ShowName = false;
+            var node = System.Text.Json.Nodes.JsonNode.Parse(DpsRecords.Outgoing(body))!;
+            Assert.Equal((false, 61.3, "Kestrin"), ((bool)node["show"]!, (double)node["sec"]!, (string)node["players"]![0]!["n"]!));
+            Assert.Null(node["players"]![1]!["cp"]);
+        }
+        finally { DpsRecords.ShowName = keep; }
+
+        var kill = DpsRecords.Parse("{\"place\":3,\"of\":41,\"best\":15000,\"record\":true,\"allPlace\":9,\"allOf\":120}", 2300282, "Boss", 40, 1000, Roster)!;
+        Assert.Equal((3, 41, 15000L, true, 9, 120, 15L), (kill.Place, kill.Of, kill.Best, kill.Record, kill.AllPlace, kill.AllOf, kill.Dps(kill.Self)));
+    }
+
+    [Theory]
+    [InlineData("{\"ok\":1}")]
+    [InlineData("{\"place\":0}")]
+    [InlineData("{\"place\":99999999999}")]
+    [InlineData("<html>")]
+    [InlineData("")]
+    public void AnUnplacedOrUnreadableReplyPlacesNothing(string reply) =>
+        Assert.Null(DpsRecords.Parse(reply, 1, "", 10, 1, Roster));
+
+    [Fact]
+    public void TheOutboxKeepsTheNewestFiftyInOrderAndDropsOnlyTheSentLine()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"dps-outbox-test-{Guid.NewGuid():N}.jsonl");
+        try
+        {
+            DpsRecords.Queue(path, Enumerable.Range(0, 55).Select(i => $"{{\"i\":{i}}}"));
+            DpsRecords.Queue(path, ["{\"i\":\"dup\"}", "{\"i\":\"dup\"}"]);
+            var queued = DpsRecords.Peek(path);
+            Assert.Equal((50, "{\"i\":7}"), (queued.Length, queued[0]));
+            DpsRecords.Drop(path, "{\"i\":\"dup\"}");
+            Assert.Equal(["{\"i\":54}", "{\"i\":\"dup\"}"], DpsRecords.Peek(path)[^2..]);
+            foreach (var line in DpsRecords.Peek(path)) DpsRecords.Drop(path, line);
+            Assert.False(File.Exists(path));
+        }
+        finally { File.Delete(path); }
+    }
+
+    // Job: best kill times read back from bests.json.
+    [Fact]
+    public void ASavedKillUnderTenSecondsIsNoKill()
+    {
+        var bests = FightRecords.Trusted(new() { ["Fast"] = new(9.9, 90_000, []), ["Fair"] = new(10, 500, []) });
+        Assert.Equal((false, 90_000d), (FightRecords.HasKill(bests["Fast"]), bests["Fast"].OwnDps));
+        Assert.True(FightRecords.HasKill(bests["Fair"]));
+    }
+}
