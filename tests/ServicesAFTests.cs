@@ -211,6 +211,30 @@ public class ServicesAFServiceTests
         finally { File.Delete(path); }
     }
 
+    // Job: the settings file is read with its one-time migrations, the licence key backup, and a broken copy set aside.
+    [Fact]
+    public void SettingsLoadMigratesLegacyValuesAndTakesTheKeyFromItsBackup()
+    {
+        var dir = Directory.CreateTempSubdirectory("config-test-").FullName;
+        try
+        {
+            string config = Path.Combine(dir, "drop_tracker.json"), key = Path.Combine(dir, "licence.key");
+            File.WriteAllText(config, "{\"Theme\":\"light\",\"Overlay\":{\"Shown\":{\"pets\":false},\"HidePetsAfterSeconds\":90,\"AutoResetSeconds\":75}}");
+            File.WriteAllText(key, " KEY-1\n");
+            var cfg = AppearanceConfig.LoadFixture(config, key);
+            Assert.Equal(("light", "KEY-1", false, 60, 60, 0), (cfg.Theme, cfg.LicenseKey, cfg.Overlay.ShowPetsInOverlay,
+                cfg.Overlay.HidePetsAfterSeconds, cfg.Overlay.FightSummarySeconds, cfg.Overlay.AutoResetSeconds));
+            Assert.False(cfg.Overlay.Shown.ContainsKey("pets"));
+            Assert.StartsWith("{\"Theme\"", File.ReadAllText(config));
+
+            File.WriteAllText(config, "{broken");
+            var fresh = AppearanceConfig.LoadFixture(config, Path.Combine(dir, "none.key"));
+            Assert.Equal(("dark", ""), (fresh.Theme, fresh.LicenseKey));
+            Assert.Equal("{broken", File.ReadAllText(config + ".broken"));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
     // Job: best kill times read back from bests.json.
     [Fact]
     public void ASavedKillUnderTenSecondsIsNoKill()

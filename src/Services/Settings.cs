@@ -164,11 +164,11 @@ public sealed class AlertSettings
     public int NotificationSeconds { get; set; }
     public string ToastSize { get; set; }
     /// <summary>
-    /// These maps have no initializer. They must be set before VolumeFor, SoundFor or
-    /// MigrateDefaults runs, since none of these checks for null.
+    /// Per-group overrides; empty until the player picks one. VolumeFor, SoundFor and
+    /// MigrateDefaults read them without a null check.
     /// </summary>
-    public Dictionary<string, string> GroupSounds { get; set; }
-    public Dictionary<string, int> GroupVolumes { get; set; }
+    public Dictionary<string, string> GroupSounds { get; set; } = new();
+    public Dictionary<string, int> GroupVolumes { get; set; } = new();
     /// <summary>
     /// Only a per-group value is clamped to 0–100. The shared Volume is returned as stored.
     /// </summary>
