@@ -179,4 +179,36 @@ public class MeterTests
         Assert.Single(events, e => e.Kind == LogEventKind.Kill && e.ItemId == 509375);
         Assert.DoesNotContain(sizes, n => n > 65_535);
     }
+    // Job: the capture narrows its filter to the game's ports and decodes each segment once.
+    [Fact]
+    public void TheFilterNarrowsAfterTenSecondsThenGrowsAtOnceAndNeverShrinks()
+    {
+        var applied = new SortedSet<int>();
+        DateTime? since = null;
+        Assert.Null(PacketCapture.NextFilter(applied, [13328], ref since, T0));
+        Assert.Null(PacketCapture.NextFilter(applied, [13328], ref since, T0.AddSeconds(9.9)));
+        Assert.Equal("tcp port 13328", PacketCapture.NextFilter(applied, [13328], ref since, T0.AddSeconds(10)));
+        Assert.Null(PacketCapture.NextFilter(applied, [], ref since, T0.AddSeconds(11)));
+        Assert.Equal("tcp port 7000 or tcp port 13328", PacketCapture.NextFilter(applied, [7000], ref since, T0.AddSeconds(12)));
+        Assert.Null(PacketCapture.NextFilter(applied, [13328], ref since, T0.AddSeconds(13)));
+    }
+
+    [Fact]
+    public void ASegmentSeenAgainWithinTenSecondsOrEchoedOnAnotherLoopbackSocketIsACopy()
+    {
+        var segments = new Dictionary<(ushort, ushort, uint, int, int), DateTime>();
+        byte[] bytes = [0x04, 0x38, 1, 2, 3];
+        Assert.False(PacketCapture.DuplicateSegment(segments, 13328, 50000, 7, bytes, T0));
+        Assert.True(PacketCapture.DuplicateSegment(segments, 13328, 50000, 7, bytes, T0.AddSeconds(10)));
+        Assert.False(PacketCapture.DuplicateSegment(segments, 50000, 13328, 7, bytes, T0.AddSeconds(10)));
+        Assert.False(PacketCapture.DuplicateSegment(segments, 13328, 50000, 7, [0x04, 0x38, 9], T0.AddSeconds(10)));
+        Assert.False(PacketCapture.DuplicateSegment(segments, 13328, 50000, 7, bytes, T0.AddSeconds(20.1)));
+
+        var echoes = new Dictionary<(int, int), (DateTime, string)>();
+        Assert.False(PacketCapture.LoopbackEcho(echoes, Lo, Lo, "a", bytes, T0));
+        Assert.True(PacketCapture.LoopbackEcho(echoes, Lo, Lo, "b", bytes, T0.AddMilliseconds(100)));
+        Assert.False(PacketCapture.LoopbackEcho(echoes, Lo, Lo, "a", bytes, T0.AddMilliseconds(60)));
+        Assert.False(PacketCapture.LoopbackEcho(echoes, Lo, Lo, "b", bytes, T0.AddMilliseconds(400)));
+        Assert.False(PacketCapture.LoopbackEcho(echoes, IPAddress.Parse("10.0.0.2"), Lo, "c", bytes, T0.AddMilliseconds(401)));
+    }
 }

@@ -345,6 +345,26 @@ public class ServicesGZTests
         using var gz = new GZipStream(file, CompressionLevel.Fastest);
         gz.Write(Encoding.UTF8.GetBytes(text));
     }
+
+    // ---------------------------------------------------------------- OBS page state
+
+    // Job: what the local OBS page reads at /state (its listener names MainWindow, a WPF type, so the state is read directly).
+    [Fact]
+    public void ObsStateGivesFarmCardsOnlyWithProTheMeterToEveryoneAndNullOnceTheFightEnds()
+    {
+        var obs = new ObsOverlay();
+        Assert.Equal("{\"style\":{\"opacity\":85,\"scale\":100},\"cards\":[],\"meter\":null}", obs.Current(true));
+        obs.Show([("Kills", "12")], 70, 120);
+        obs.ShowMeter(new ObsOverlay.MeterView("Boss <b>", "01:05", "37.5%", [new ObsOverlay.MeterRow("Me", "1.2K/s", "80K", "60.0%", 0.6, "#4ADE80", true)]));
+        using var free = System.Text.Json.JsonDocument.Parse(obs.Current(false));
+        using var pro = System.Text.Json.JsonDocument.Parse(obs.Current(true));
+        Assert.Equal((0, 1), (free.RootElement.GetProperty("cards").GetArrayLength(), pro.RootElement.GetProperty("cards").GetArrayLength()));
+        Assert.Equal((70, 120), (free.RootElement.GetProperty("style").GetProperty("opacity").GetInt32(), free.RootElement.GetProperty("style").GetProperty("scale").GetInt32()));
+        Assert.Equal(("Boss <b>", "1.2K/s"), (free.RootElement.GetProperty("meter").GetProperty("title").GetString(),
+            free.RootElement.GetProperty("meter").GetProperty("rows")[0].GetProperty("dps").GetString()));
+        obs.ShowMeter(null!);
+        Assert.EndsWith("\"meter\":null}", obs.Current(false));
+    }
 }
 
 // The licence client against a local listener, reached through the client's own transport seam.
