@@ -365,6 +365,45 @@ public class ServicesGZTests
         obs.ShowMeter(null!);
         Assert.EndsWith("\"meter\":null}", obs.Current(false));
     }
+
+    // ---------------------------------------------------------------- map drop sources
+
+    static readonly MapWorld World = new("w", "W", [1], "Мир", "World", "other", 100, 200, 5, 3, 1000, 1024, 3, "w");
+
+    // Job: the map lights up where an item can be had: spawns of monsters that drop it and "res-" layers that list it.
+    [Fact]
+    public void AnItemsSourcesAreTheSpawnsOfItsDroppersAndTheResourceLayersListingIt()
+    {
+        var filters = new MapFilters();
+        filters.Drops[10] = [new MapFilters.Drop(500, 2.5, true), new MapFilters.Drop(501, 1, false)];
+        filters.Drops[11] = [new MapFilters.Drop(500, 5, false)];
+        var content = new MapContent
+        {
+            World = World,
+            Npcs = new Dictionary<int, MapNpc> { [10] = new(10, "Kobold", 5, [new(1, 1), new(2, 2)]), [12] = new(12, "Bee", 5, [new(3, 3)]) },
+            Layers = [new("res-ore", "g", "Ore", "i", [new(5, 5)], [500, 7]), new("pins", "g", "Pins", "i", [new(6, 6)], [500])],
+        };
+        var sources = filters.Sources(content);
+        Assert.Equal([500, 501, 7], sources.Keys);
+        Assert.Equal([10], sources[500].NpcIds);
+        Assert.Equal(["res-ore"], sources[500].Layers.Select(l => l.Id));
+        Assert.Equal(3, sources[500].Spots.Length);
+        Assert.Equal(((double X, double Y))(5, 5), (sources[7].Spots.Single().Point.X, sources[7].Spots.Single().Point.Y));
+        Assert.Empty(sources[7].Npcs);
+        Assert.Same(sources, filters.Sources(content));
+    }
+
+    // Job: the map's tile grid and world frame.
+    [Fact]
+    public void TilesHalveAtEachLevelBelowTheDeepestAndRoundUp()
+    {
+        Assert.Equal((10, 6), (World.TilesAcross(3), World.TilesDown(3)));
+        Assert.Equal((2, 1), (World.TilesAcross(0), World.TilesDown(0)));
+        Assert.Equal((1.024, 0.128), (World.PixelsAt(3), World.PixelsAt(0)));
+        Assert.True(World.Contains(5100, 3200));
+        Assert.False(World.Contains(5100.1, 3200));
+        Assert.True(World.Contains(99, 199, margin: 1));
+    }
 }
 
 // The licence client against a local listener, reached through the client's own transport seam.
