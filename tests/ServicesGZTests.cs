@@ -404,6 +404,31 @@ public class ServicesGZTests
         Assert.False(World.Contains(5100.1, 3200));
         Assert.True(World.Contains(99, 199, margin: 1));
     }
+
+    // ---------------------------------------------------------------- PRO grant generations
+
+    // Queued paid work carries the grant's epoch: only a refresh of the same live key keeps it.
+    [Fact]
+    public void ARefreshOfTheSameLiveKeyKeepsItsGenerationAndAnythingElseStartsANewOne()
+    {
+        var now = TimeSpan.Zero;
+        var session = new ProAccessSession(() => now);
+        session.Apply("key", new License.Answer(true, 101_000, null, null, ServerNow: 100_000));
+        var first = session.Epoch;
+        Assert.Equal(TimeSpan.FromSeconds(1), session.Remaining);
+        session.Apply("KEY", new License.Answer(true, null, null, null));
+        Assert.Equal(first, session.Epoch);
+        session.Apply("other", new License.Answer(true, null, null, null));
+        var second = session.Epoch;
+        Assert.NotEqual(first, second);
+        now = License.OfflineGrace;
+        session.Apply("other", new License.Answer(true, null, null, null));
+        Assert.NotEqual(second, session.Epoch);
+        var third = session.Epoch;
+        session.Apply("other", new License.Answer(false, null, null, "revoked"));
+        Assert.Equal((false, "", TimeSpan.Zero), (session.Allowed, session.Key, session.Remaining));
+        Assert.NotEqual(third, session.Epoch);
+    }
 }
 
 // The licence client against a local listener, reached through the client's own transport seam.
