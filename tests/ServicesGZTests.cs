@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Headers;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using AionDropTracker.Services;
@@ -343,5 +344,233 @@ public class ServicesGZTests
         using var file = File.Create(path);
         using var gz = new GZipStream(file, CompressionLevel.Fastest);
         gz.Write(Encoding.UTF8.GetBytes(text));
+    }
+
+    // ---------------------------------------------------------------- OBS page state
+
+    // Job: what the local OBS page reads at /state (its listener names MainWindow, a WPF type, so the state is read directly).
+    [Fact]
+    public void ObsStateGivesFarmCardsOnlyWithProTheMeterToEveryoneAndNullOnceTheFightEnds()
+    {
+        var obs = new ObsOverlay();
+        Assert.Equal("{\"style\":{\"opacity\":85,\"scale\":100},\"cards\":[],\"meter\":null}", obs.Current(true));
+        obs.Show([("Kills", "12")], 70, 120);
+        obs.ShowMeter(new ObsOverlay.MeterView("Boss <b>", "01:05", "37.5%", [new ObsOverlay.MeterRow("Me", "1.2K/s", "80K", "60.0%", 0.6, "#4ADE80", true)]));
+        using var free = System.Text.Json.JsonDocument.Parse(obs.Current(false));
+        using var pro = System.Text.Json.JsonDocument.Parse(obs.Current(true));
+        Assert.Equal((0, 1), (free.RootElement.GetProperty("cards").GetArrayLength(), pro.RootElement.GetProperty("cards").GetArrayLength()));
+        Assert.Equal((70, 120), (free.RootElement.GetProperty("style").GetProperty("opacity").GetInt32(), free.RootElement.GetProperty("style").GetProperty("scale").GetInt32()));
+        Assert.Equal(("Boss <b>", "1.2K/s"), (free.RootElement.GetProperty("meter").GetProperty("title").GetString(),
+            free.RootElement.GetProperty("meter").GetProperty("rows")[0].GetProperty("dps").GetString()));
+        obs.ShowMeter(null!);
+        Assert.EndsWith("\"meter\":null}", obs.Current(false));
+    }
+
+    // ---------------------------------------------------------------- map drop sources
+
+    static readonly MapWorld World = new("w", "W", [1], "Мир", "World", "other", 100, 200, 5, 3, 1000, 1024, 3, "w");
+
+    // Job: the map lights up where an item can be had: spawns of monsters that drop it and "res-" layers that list it.
+    [Fact]
+    public void AnItemsSourcesAreTheSpawnsOfItsDroppersAndTheResourceLayersListingIt()
+    {
+        var filters = new MapFilters();
+        filters.Drops[10] = [new MapFilters.Drop(500, 2.5, true), new MapFilters.Drop(501, 1, false)];
+        filters.Drops[11] = [new MapFilters.Drop(500, 5, false)];
+        var content = new MapContent
+        {
+            World = World,
+            Npcs = new Dictionary<int, MapNpc> { [10] = new(10, "Kobold", 5, [new(1, 1), new(2, 2)]), [12] = new(12, "Bee", 5, [new(3, 3)]) },
+            Layers = [new("res-ore", "g", "Ore", "i", [new(5, 5)], [500, 7]), new("pins", "g", "Pins", "i", [new(6, 6)], [500])],
+        };
+        var sources = filters.Sources(content);
+        Assert.Equal([500, 501, 7], sources.Keys);
+        Assert.Equal([10], sources[500].NpcIds);
+        Assert.Equal(["res-ore"], sources[500].Layers.Select(l => l.Id));
+        Assert.Equal(3, sources[500].Spots.Length);
+        Assert.Equal(((double X, double Y))(5, 5), (sources[7].Spots.Single().Point.X, sources[7].Spots.Single().Point.Y));
+        Assert.Empty(sources[7].Npcs);
+        Assert.Same(sources, filters.Sources(content));
+    }
+
+    // Job: the map's tile grid and world frame.
+    [Fact]
+    public void TilesHalveAtEachLevelBelowTheDeepestAndRoundUp()
+    {
+        Assert.Equal((10, 6), (World.TilesAcross(3), World.TilesDown(3)));
+        Assert.Equal((2, 1), (World.TilesAcross(0), World.TilesDown(0)));
+        Assert.Equal((1.024, 0.128), (World.PixelsAt(3), World.PixelsAt(0)));
+        Assert.True(World.Contains(5100, 3200));
+        Assert.False(World.Contains(5100.1, 3200));
+        Assert.True(World.Contains(99, 199, margin: 1));
+    }
+
+    // ---------------------------------------------------------------- PRO grant generations
+
+    // Queued paid work carries the grant's epoch: only a refresh of the same live key keeps it.
+    [Fact]
+    public void ARefreshOfTheSameLiveKeyKeepsItsGenerationAndAnythingElseStartsANewOne()
+    {
+        var now = TimeSpan.Zero;
+        var session = new ProAccessSession(() => now);
+        session.Apply("key", new License.Answer(true, 101_000, null, null, ServerNow: 100_000));
+        var first = session.Epoch;
+        Assert.Equal(TimeSpan.FromSeconds(1), session.Remaining);
+        session.Apply("KEY", new License.Answer(true, null, null, null));
+        Assert.Equal(first, session.Epoch);
+        session.Apply("other", new License.Answer(true, null, null, null));
+        var second = session.Epoch;
+        Assert.NotEqual(first, second);
+        now = License.OfflineGrace;
+        session.Apply("other", new License.Answer(true, null, null, null));
+        Assert.NotEqual(second, session.Epoch);
+        var third = session.Epoch;
+        session.Apply("other", new License.Answer(false, null, null, "revoked"));
+        Assert.Equal((false, "", TimeSpan.Zero), (session.Allowed, session.Key, session.Remaining));
+        Assert.NotEqual(third, session.Epoch);
+    }
+}
+
+// The licence client against a local listener, reached through the client's own transport seam.
+public sealed class LicenceClientTests : IDisposable
+{
+    static readonly FieldInfo SendField = typeof(License).GetField("Send", BindingFlags.NonPublic | BindingFlags.Static)!;
+    readonly object? _original = SendField.GetValue(null);
+    readonly HttpListener _listener = new();
+    readonly HttpClient _http = new();
+    readonly string _local, _closed;
+    readonly List<string> _hosts = [], _bodies = [];
+    Func<int, (int Status, string Body)> _answer = _ => (200, "");
+
+    public LicenceClientTests()
+    {
+        App.Smoke = true; // NetworkLog writes nothing under the user's LocalAppData
+        _local = $"http://127.0.0.1:{FreePort()}/";
+        _closed = $"http://127.0.0.1:{FreePort()}/";
+        _listener.Prefixes.Add(_local);
+        _listener.Start();
+        _ = Serve();
+        // The primary host goes to a closed local port, the mirror to the listener.
+        Func<string, string, Task<HttpResponseMessage>> send = (url, body) =>
+        {
+            var uri = new Uri(url);
+            _hosts.Add(uri.Host);
+            return _http.PostAsync((_hosts.Count == 1 && _primaryDown ? _closed : _local) + uri.AbsolutePath.TrimStart('/'), new StringContent(body));
+        };
+        SendField.SetValue(null, send);
+    }
+
+    bool _primaryDown;
+
+    static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    async Task Serve()
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext c;
+            try { c = await _listener.GetContextAsync(); } catch { return; }
+            _bodies.Add(await new StreamReader(c.Request.InputStream).ReadToEndAsync());
+            var (status, body) = _answer(_bodies.Count);
+            c.Response.StatusCode = status;
+            var bytes = Encoding.UTF8.GetBytes(body);
+            await c.Response.OutputStream.WriteAsync(bytes);
+            c.Response.Close();
+        }
+    }
+
+    public void Dispose()
+    {
+        SendField.SetValue(null, _original);
+        _listener.Close();
+    }
+
+    // Job: a saved key is checked, and the answer becomes (or ends) the PRO grant, as ApplyLicence joins them.
+    [Fact]
+    public async Task AValidAnswerFromTheMirrorGrantsAtMostTheOfflineGraceAndARefusalEndsIt()
+    {
+        _primaryDown = true;
+        _answer = _ => (200, "{\"valid\":true,\"until\":99999999999999,\"plan\":\"month\"}");
+        var answer = await License.Check(" abcd-1 ");
+        Assert.Equal((true, "month"), (answer!.Valid, answer.Plan));
+        Assert.Equal(["license.example", "license-mirror.example"], _hosts);
+        Assert.Contains("\"key\":\"ABCD-1\"", _bodies.Single());
+
+        var now = TimeSpan.Zero;
+        var session = new ProAccessSession(() => now);
+        session.Apply("ABCD-1", answer);
+        Assert.Equal(License.OfflineGrace, session.Remaining);
+        now = License.OfflineGrace;
+        Assert.False(session.Allowed);
+
+        session.Apply("ABCD-1", answer);
+        _answer = _ => (200, "{\"valid\":false,\"reason\":\"revoked\"}");
+        session.Apply("ABCD-1", (await License.Check("ABCD-1"))!);
+        Assert.False(session.Allowed);
+    }
+
+    [Fact]
+    public async Task AGrantEndsAtTheServersUntilMeasuredOnTheServersClock()
+    {
+        // The listener's Date header is the server's clock: an "until" in its past grants nothing.
+        _answer = _ => (200, $"{{\"valid\":true,\"until\":{DateTimeOffset.UtcNow.AddMinutes(-5).ToUnixTimeMilliseconds()}}}");
+        var session = new ProAccessSession(() => TimeSpan.Zero);
+        session.Apply("K", (await License.Check("K"))!);
+        Assert.False(session.Allowed);
+    }
+
+    [Theory]
+    [InlineData(200, "<html>blocked</html>")]
+    [InlineData(200, "{\"plan\":\"x\"}")]
+    [InlineData(200, "{\"valid\":\"true\"}")]
+    [InlineData(200, "{\"valid\":true,\"until\":1.5}")]
+    [InlineData(503, "{\"valid\":true}")]
+    public async Task AMalformedOrFailedAnswerFromEveryHostGrantsNothing(int status, string body)
+    {
+        _answer = _ => (status, body);
+        Assert.Null(await License.Check("K"));
+        Assert.Equal(2, _bodies.Count);
+    }
+
+    [Fact]
+    public async Task BusyStopsAtTheFirstHost()
+    {
+        _answer = _ => (429, "");
+        var answer = await License.Check("K");
+        Assert.Equal((false, "busy", 1), (answer!.Valid, answer.Reason, _bodies.Count));
+    }
+
+    [Fact]
+    public async Task RestoreTellsNoLicenceApartFromAnOutageAndWantsAKeyWithAValidAnswer()
+    {
+        _answer = _ => (200, "{\"valid\":false,\"reason\":\"unknown\"}");
+        Assert.Null(await License.Restore());
+        Assert.False(License.RestoreUnavailable);
+
+        _answer = _ => (200, "{\"valid\":true,\"until\":99999999999999}");
+        Assert.Null(await License.Restore());
+        Assert.True(License.RestoreUnavailable);
+
+        _bodies.Clear();
+        _answer = n => n == 1 ? (500, "") : (200, "{\"valid\":true,\"key\":\"R-1\"}");
+        Assert.Equal("R-1", (await License.Restore())?.Key);
+    }
+
+    [Fact]
+    public async Task TrialGivesTheKeyOrTheServersReasonAndNullWhenNoHostAnswers()
+    {
+        _answer = _ => (200, "{\"key\":\"\",\"reason\":\"trial-ip\"}");
+        var refused = await License.Trial();
+        Assert.Equal((null, "trial-ip"), (refused.Key, refused.Reason));
+        _answer = _ => (500, "");
+        var unanswered = await License.Trial();
+        Assert.Equal((null, null), (unanswered.Key, unanswered.Reason));
     }
 }
