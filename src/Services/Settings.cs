@@ -151,7 +151,7 @@ public sealed class AlertSettings
     }
     public int LeadMinutes { get; set; }
     public List<int> Leads { get; set; }
-    public List<CustomAlarm> Custom { get; set; }
+    public List<CustomAlarm> Custom { get; set; } = new();
     public bool AtStart { get; set; }
     public bool OnlyWhenGameRunning { get; set; }
     public string Sound { get; set; }
