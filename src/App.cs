@@ -10,13 +10,13 @@ public static partial class App
 {
     /// <summary>Isolated test run: no user files, no network, no capture. No start sets it: a smoke
     /// run counts as PRO (MainWindow.FarmEntitled).</summary>
-    public static bool Smoke { get; internal set; }
+    public static bool Smoke { get; private set; }
 
     /// <summary>Entitlement fixture mode of MainWindow.EntitlementSelfTest; makes a smoke run FREE.</summary>
-    public static bool EntitlementTest { get; internal set; }
+    public static bool EntitlementTest { get; private set; }
 
     /// <summary>Use the program's own meter (DpsService.StartLocal) instead of the external meter exe.</summary>
-    public static bool OwnMeter { get; internal set; }
+    public static bool OwnMeter { get; private set; }
 
     private static int _userDataReads;
 

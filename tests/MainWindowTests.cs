@@ -5,7 +5,6 @@ namespace AionDropTracker.Tests;
 
 public class MainWindowTests
 {
-    public MainWindowTests() => App.Smoke = true; // the goal history stays in memory, off the user's files
 
     [Fact]
     public void AFinishedGoalGoesToHistoryNewestFirstAndCanBeDeleted()

@@ -444,7 +444,6 @@ public sealed class LicenceClientTests : IDisposable
 
     public LicenceClientTests()
     {
-        App.Smoke = true; // NetworkLog writes nothing under the user's LocalAppData
         _local = $"http://127.0.0.1:{FreePort()}/";
         _closed = $"http://127.0.0.1:{FreePort()}/";
         _listener.Prefixes.Add(_local);
