@@ -131,7 +131,7 @@ public partial class OverlayWindow : Window
             if (_service != null)
                 skillText = string.Join("\n", (await _service.Skills(own.Id, boss.FightId ?? "current"))
                     .OrderByDescending(s => s.Damage).Take(1)
-                    .Select(s => DpsTab.SkillName(s) + " · " + s.Share.ToString("P0", Lang.Culture)));
+                    .Select(s => SkillNames.SkillName(s) + " · " + s.Share.ToString("P0", Lang.Culture)));
         }
         catch
         {

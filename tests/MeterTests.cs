@@ -109,7 +109,7 @@ public class MeterTests
     }
 
     [Fact]
-    public async Task BossHitsGiveTheStateItsTotalsAndDps()
+    public async Task BossHitsGiveTotalsAndDpsAndTheKillClosesAFightIntoHistory()
     {
         var (decoder, wire, _) = Game();
         var meter = new LocalDps(decoder, new ClientNames()) { PacketClock = true };
@@ -122,6 +122,10 @@ public class MeterTests
         var self = Assert.Single(state.Players, p => p.IsSelf);
         Assert.Equal((7876, 787.6), (self.Damage, Math.Round(self.Dps, 1)));
 
+        wire.Send(Frames(Death), T0.AddSeconds(12));
+        wire.Send(Frames(Heartbeat(T0.AddMinutes(5))), T0.AddMinutes(5));
+        var fight = Assert.Single(await service.AllFights());
+        Assert.Equal((7876L, true), (fight.TotalDamage, fight.IsBoss));
     }
 
     [Fact]
@@ -139,6 +143,36 @@ public class MeterTests
         Assert.Equal([(30442u, 400_000L, 570_000L)], hp);
         Assert.True(decoder.MaxRead(30442));
         Assert.False(decoder.MaxRead(30443));
+    }
+
+    [Fact]
+    public async Task AHitOnARosterPlayerReachesPvp()
+    {
+        var (decoder, wire, _) = Game();
+        var meter = new LocalDps(decoder, new ClientNames()) { PacketClock = true };
+        var service = DpsService.StartLocal(meter);
+        // Player 9 "Foe", then a hit by us on 9.
+        wire.Send(Frames("4536090000000703466F6501", Hit.Replace("0438eaed01", "043809")), T0.AddSeconds(1));
+
+        var pvp = await service.StateScope("pvp");
+        Assert.Equal(3938, pvp.TotalDamage);
+        Assert.Contains(pvp.Players, p => p.Name == "Foe");
+        Assert.Equal("Foe", Body(meter, "v1/pvp/sessions").GetProperty("sessions")[0].GetProperty("opponents")[0].GetProperty("name").GetString());
+    }
+
+    [Fact]
+    public void APlayersDeathKeepsTheHitsThatKilledIt()
+    {
+        var (decoder, wire, _) = Game();
+        var meter = new LocalDps(decoder, new ClientNames()) { PacketClock = true };
+        // Player 9 "Foe" hits us (7585) for 3,938, then our death: skill 2, killer 9 "Foe".
+        var taken = Hit.Replace("0438eaed010600a13b", "0438a13b060009");
+        wire.Send(Frames("4536090000000703466F6501", taken, "048DA13B020000000900000346" + "6F65"), T0.AddSeconds(1));
+
+        var death = Body(meter, "v1/deaths/latest?player=7585").GetProperty("deaths")[0];
+        Assert.Equal(("Nova", "Foe", 3938), (death.GetProperty("playerName").GetString(), death.GetProperty("killer").GetString(),
+            death.GetProperty("taken").GetInt64()));
+        Assert.Equal(0, Body(meter, "v1/deaths/latest?player=9").GetProperty("deaths").GetArrayLength());
     }
 
     [Fact]

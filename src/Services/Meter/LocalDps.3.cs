@@ -190,7 +190,7 @@ internal sealed partial class LocalDps
     }
 
     private static string? KnownSkillName(uint skill) =>
-        AssistData.Of(skill)?.Name ?? NpcSkill(skill) ?? DpsTab.ClientSkillName(skill);
+        AssistData.Of(skill)?.Name ?? NpcSkill(skill) ?? SkillNames.ClientSkillName(skill);
 
     /// <summary>
     /// The reflected skill id gets a fixed name before any table lookup.

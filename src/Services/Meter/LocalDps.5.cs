@@ -70,7 +70,7 @@ internal sealed partial class LocalDps
             throw new Exception("Skill rows by report code failed: " + string.Join(", ", skills.Select(SkillText)));
 
         if (SkillRows(new HitStats { Damage = 5, Skills = { [16152400u] = new HitStats { Damage = 5, Hits = 1 } } })
-                is not [{ SkillId: 16152100, Name: { } name }] || name != DpsTab.ExactSkillName(16152100))
+                is not [{ SkillId: 16152100, Name: { } name }] || name != SkillNames.ExactSkillName(16152100))
             throw new Exception("Skill row must carry the client name of its report code");
 
         var now = DateTime.UtcNow;

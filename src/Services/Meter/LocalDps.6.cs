@@ -19,7 +19,7 @@ internal sealed partial class LocalDps
             var primary = g.MaxBy(k => k.Value.Damage).Key;
             // The row id is the reported group, not the variant with the most damage.
             var id = g.Key;
-            var name = DpsTab.ExactSkillName(g.Key) ?? KnownSkillName(g.Key) ?? SkillName(primary);
+            var name = SkillNames.ExactSkillName(g.Key) ?? KnownSkillName(g.Key) ?? SkillName(primary);
             // The hit count includes ticks, but the crit rate is over direct hits only.
             var dd = h.Damage; var hits = h.Hits + h.Ticks; var crit = Rate(h.Crits, h.Hits);
             // A fight with no damage gives a share of 0 instead of dividing by zero.
@@ -79,7 +79,7 @@ internal sealed partial class LocalDps
 
     /// <summary>Buff ids from 100,000,000 up carry one extra trailing digit; collapse those to the skill.</summary>
     private static uint SkillOfBuff(uint buff) => buff >= 100_000_000 ? buff / 10 : buff;
-    private static string BuffName(uint buff) => AssistData.Of(SkillOfBuff(buff))?.Name ?? DpsTab.ClientSkillName(SkillOfBuff(buff));
+    private static string BuffName(uint buff) => AssistData.Of(SkillOfBuff(buff))?.Name ?? SkillNames.ClientSkillName(SkillOfBuff(buff));
     private DpsBuff[] BuffRows(Fight f, Dictionary<uint, (double Uptime, uint Caster)> uptime) =>
         uptime.Select(k => (Id: k.Key, Name: BuffName(k.Key), k.Value.Uptime, k.Value.Caster)).Where(x => x.Name != null)
             .OrderByDescending(x => x.Uptime)

@@ -67,7 +67,7 @@ internal sealed class CombatReplay
                     {
                         var skill = AssistData.Of(pair.Key);
                         return new DpsSkill((long)pair.Key,
-                            skill?.Name ?? DpsTab.ClientSkillName(pair.Key) ?? $"#{pair.Key}",
+                            skill?.Name ?? SkillNames.ClientSkillName(pair.Key) ?? $"#{pair.Key}",
                             pair.Value.Damage, pair.Value.Count, null, pair.Value.Max,
                             (double)pair.Value.Damage / hits.Damage, skill?.Icon,
                             null, null, null, null, null, null, null, null, null,
