@@ -14,9 +14,6 @@ public static class Goals
     static readonly string HistoryPath = Path.Combine(AppContext.BaseDirectory, "goal-history.json");
     static readonly object Gate = new();
 
-    /// <summary>At most this many finished goals are kept; the oldest go first.</summary>
-    const int HistoryLimit = 200;
-
     /// <summary>One finished (or replaced) goal as the history shows it.</summary>
     public sealed record Entry(Guid Id, string Title, long Progress, long Target, DateTime Started, DateTime Ended,
         bool Done, GoalKind Kind, int ChallengeSeconds)
@@ -61,7 +58,6 @@ public static class Goals
             var all = Read();
             all.Insert(0, new Entry(Guid.NewGuid(), goal.Title, progress, goal.Target, goal.StartedAt, at,
                 goal.Done, goal.Kind, goal.ChallengeSeconds));
-            if (all.Count > HistoryLimit) all.RemoveRange(HistoryLimit, all.Count - HistoryLimit);
             Write(all);
         }
     }

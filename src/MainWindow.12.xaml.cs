@@ -481,7 +481,7 @@ public partial class MainWindow
             // A non-positive id reads as unknown, and an id with no known name is shown as its
             // number.
             string server = serverId > 0 ? ServerNames.Name(serverId) ?? serverId.ToString() : Lang.L("reportUnknownServer");
-            string playerClass = DpsTab.NormalizeClass((int)_capture.Decoder.OwnJob, null);
+            string playerClass = DpsTab.NormalizeClass((int)_capture.Decoder.OwnJob);
             BitmapSource image = await FarmReportCard.Render(session, character, server, _pets, _icons, playerClass);
             if (!FarmEntitled || epoch != ProAccessSession.Current.Epoch)
             {

@@ -73,7 +73,6 @@ public partial class MainWindow
     private void DrawCustomAlarms()
     {
         var a = _config.Alerts;
-        a.Custom ??= [];
         EvCustom.Children.Clear();
         foreach (var alarm in a.Custom)
         {
