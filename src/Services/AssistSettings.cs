@@ -51,14 +51,11 @@ namespace AionDropTracker.Services
         public int BuffWarn { get; set; } = 3;
         // seconds a "buff went up" popup stays (1-10).
         public int StartSec { get; set; } = 3;
-        // the side hits must not land from: "front", "back" or "off"; SideSound beeps on a wrong one.
+        // the side hits must not land from: "front", "back" or "off".
         public string Side { get; set; } = "off";
-        public bool SideSound { get; set; }
 
         // window layout
         public string Mode { get; set; } = "both";
-        // tile look: "icons", "split" (buff beside its cooldown), "bars" or "ring".
-        public string Theme { get; set; } = "icons";
         public int Size { get; set; } = 110;
         public bool Horizontal { get; set; } = true;
         public bool ShowTimers { get; set; } = true;
