@@ -14,7 +14,7 @@ namespace AionDropTracker;
 internal sealed class PetCollectionPage : UserControl
 {
     /// <summary>Pets sold only by the Black Cloud merchant: the map and the needed-pets lists leave
-    /// them out. The ids are game data the first commit does not hold, so the set starts empty.</summary>
+    /// them out. No such ids are known, so the set is empty.</summary>
     internal static readonly HashSet<int> BlackCloudOnly = [];
 
     readonly PetKnowledge _pets;
