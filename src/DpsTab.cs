@@ -797,24 +797,13 @@ public partial class DpsTab : UserControl
     }
 
     /// <summary>
-    /// The localized class name for the packet decoder's job number: jobs 5 to 36 come in groups
-    /// of four per class, so job 13 gives the ranger's name. An unknown job gives "".
+    /// The localized class name for the packet decoder's job number (the own meter's
+    /// LocalDps.ClassOfJob). An unknown job gives "".
     /// </summary>
     internal static string NormalizeClass(int job)
     {
-        var key = job switch
-        {
-            >= 5 and <= 8 => "gladiator",
-            >= 9 and <= 12 => "templar",
-            >= 13 and <= 16 => "ranger",
-            >= 17 and <= 20 => "assassin",
-            >= 21 and <= 24 => "elementalist",
-            >= 25 and <= 28 => "sorcerer",
-            >= 29 and <= 32 => "cleric",
-            >= 33 and <= 36 => "chanter",
-            _ => null
-        };
-        return key is null ? "" : Lang.L("osClass_" + key);
+        var key = Services.Meter.LocalDps.ClassOfJob((uint)job);
+        return key.Length == 0 ? "" : Lang.L("osClass_" + key.ToLowerInvariant());
     }
 
     private string ResolveTargetName(DpsTarget? target)
