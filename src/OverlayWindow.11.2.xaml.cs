@@ -119,6 +119,28 @@ public partial class OverlayWindow : Window
         return false;
     }
 
+    // Out of the build: these take a decompiler leftover type (mh) that exists in no file, and nothing
+    // calls them. Define MH_LEFTOVER to build them.
+#if MH_LEFTOVER
+    private static Effect? OverlayEffect(string element, ref mh context)
+    {
+        // LowLoad always disables the shadow. Otherwise the element needs the global text shadow
+        // or its own entry.
+        if (RenderPolicy.LowLoad || (!context.m.TextShadow && !context.m.Shadows.Contains(element))) return null;
+        return new DropShadowEffect { Color = Colors.Black, BlurRadius = 3, ShadowDepth = 1, Opacity = 0.85 };
+    }
+
+    private static TextBlock MakeCell(string text, int column, Color fg, double size, FontWeight weight, Thickness margin, ref mh context)
+    {
+        // The first column is left-aligned and the rest are right-aligned. Long text is trimmed
+        // with an ellipsis.
+        TextBlock t = new() { Uid = "row-" + context.current, Text = text, Foreground = new SolidColorBrush(fg), FontSize = size, FontWeight = weight, Effect = OverlayEffect(context.current, ref context), VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = column == 0 ? HorizontalAlignment.Left : HorizontalAlignment.Right, Margin = margin, TextTrimming = TextTrimming.CharacterEllipsis };
+        Grid.SetColumn(t, column);
+        context.row.Children.Add(t);
+        return t;
+    }
+#endif
+
     /// <summary>
     /// A zero depth centres the shadow, so it reads as a glow.
     /// </summary>
