@@ -96,7 +96,7 @@ namespace AionDropTracker {
         private void UpdateNews_Click(object sender, System.Windows.RoutedEventArgs e) { HideUpdateToast(); Page(13); }
 
         /// <summary>
-        /// Page numbers used here: 1 Home, 2 History, 3 Goals, 6 PvP, 7 Soon, 8 Settings, 10
+        /// Page numbers used here: 1 Home, 2 History, 3 Goals, 6 PvP, 7 Soon, 8 Settings, 9 Craft, 10
         /// Details, 11 DPS, 12 Cubes, 13 News, 14 Quests, 15 Buy, 16 Events, 17 Pets, 20
         /// Achievements, 18/19/21/22/23 hosted.
         /// </summary>
@@ -127,7 +127,7 @@ namespace AionDropTracker {
             PageDetails.Visibility = which == 10 ? Visibility.Visible : Visibility.Collapsed;
             PageMarks.Visibility = Visibility.Collapsed;
             PageSmart.Visibility = Visibility.Collapsed;
-            PageCraft.Visibility = Visibility.Collapsed;
+            PageCraft.Visibility = which == 9 ? Visibility.Visible : Visibility.Collapsed;
             PagePvp.Visibility = which == 6 ? Visibility.Visible : Visibility.Collapsed;
             PageSettings.Visibility = which == 8 ? Visibility.Visible : Visibility.Collapsed;
             PageDps.Visibility = which == 11 ? Visibility.Visible : Visibility.Collapsed;
