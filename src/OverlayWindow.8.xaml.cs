@@ -69,7 +69,8 @@ public partial class OverlayWindow : Window
             // time to Unix seconds to match StartedAt.
             var cutoff = _manualRunStart == DateTime.MinValue ? fights[0].StartedAt : new DateTimeOffset(_manualRunStart).ToUnixTimeSeconds();
             var run = new List<DpsFight>();
-            foreach (var fight in fights.Where(f => f.StartedAt >= cutoff))
+            // Fights with a single player (the own share is all of the damage) are never joined into a run.
+            foreach (var fight in fights.Where(f => f.StartedAt >= cutoff && f.SelfShare < 1))
             {
                 // The zone test compares against the newest fight and only applies when both zones
                 // are non-blank. A fight with no zone never ends the run.
