@@ -249,7 +249,7 @@ public partial class MainWindow : Window
     void NotifyOverlay(LogEvent what)
     {
         if (_overlay is null) return;
-        if (what.Kind is LogEventKind.PickedUp or LogEventKind.FightEnd or LogEventKind.PvpDeath)
+        if (what.Kind is LogEventKind.PickedUp or LogEventKind.UnitSpawned or LogEventKind.FightEnd or LogEventKind.Death or LogEventKind.Released or LogEventKind.LostSight)
             _overlay.Pulse();
         if (what.Kind == LogEventKind.FightEnd)
             _overlay.ShowFight(what.ItemId, what.Count, _session?.VendorTotal ?? 0);

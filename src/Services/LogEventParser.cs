@@ -9,7 +9,7 @@ public enum LogEventKind
     UsedItem, Crafted, Purchased, Deleted, Sold,
     PvpKill, PvpPartyKill, PvpDeath, TargetDied,
     PartyJoin, PartyLeave, FightEnd, Looted,
-    UnitSpawned, Death, Released, LostSight, CombatSummary
+    UnitSpawned, Death, Released, LostSight
 }
 
 public enum GoalKind { Item, Kills, Mob, Kinah, Loot, Experience, Abyss, Resource, Recipe, PvpKills, PvpAp, Time }
