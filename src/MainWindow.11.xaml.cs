@@ -55,7 +55,7 @@ public partial class MainWindow
     {
         e.Handled = true;
         if (sender is not System.Windows.FrameworkElement { DataContext: Line line }) return;
-        var ask = new AmountWindow(Lang.L("cs110"), line.Name, 10) { Owner = this };
+        var ask = new AmountWindow(Lang.L("cs110"), line.Name) { Owner = this };
         if (ask.ShowDialog() != true) return;
         // Added to a goal of several items, or the start of a new one.
         var goal = _goal is { IsMulti: true } ? _goal : new FarmGoal { Kind = GoalKind.Item };
