@@ -37,7 +37,7 @@ public partial class MainWindow {
         _incoming.Enqueue(new AionDropTracker.Services.LogEvent(AionDropTracker.Services.LogEventKind.Kill, System.DateTime.Now, "Fixture", 0, 0, 1));
         Tick();
         if (_session.Seconds != 0 || _session.KillCount != 0) throw new System.Exception("FREE farm counters continued");
-        ApplyLicence(new AionDropTracker.Services.License.Answer(true, null, "test", null, null, false));
+        ApplyLicence(new AionDropTracker.Services.License.Answer(true, null, "test", null));
         _paused = false;
         _incoming.Enqueue(new AionDropTracker.Services.LogEvent(AionDropTracker.Services.LogEventKind.Kill, System.DateTime.Now, "Fixture", 0, 0, 1));
         Tick();
@@ -49,7 +49,7 @@ public partial class MainWindow {
         // Left open on purpose, so the revocation below has to close it.
         var open = new PvpWindow(_dps, _icons) { Owner = this }; open.Show();
         VerifyGatheringProWindowsForTest();
-        ApplyLicence(new AionDropTracker.Services.License.Answer(false, null, null, "revoked", null, false));
+        ApplyLicence(new AionDropTracker.Services.License.Answer(false, null, null, "revoked"));
         if (_gatherMenu != null || _gatherCard != null) throw new System.Exception("Revocation left gathering arrows/menu open");
         _incoming.Enqueue(new AionDropTracker.Services.LogEvent(AionDropTracker.Services.LogEventKind.Kill, System.DateTime.Now, "Fixture", 0, 0, 1));
         Tick();

@@ -144,7 +144,7 @@ public partial class MainWindow {
             if (key == null && reason == "trial-used" && await License.Restore() is { Answer.Valid: true } restored) { key = restored.Key; reason = null; }
             if (key == null) {
                 if (reason == "trial-used") { _config.TrialUsed = true; _config.Save(); }
-                Page(8); ShowPro(reason == "trial-used" ? Lang.L("proTrialUsed") : reason == null ? Lang.L("cs136") : License.Explain(new License.Answer(false, null, null, reason, null, false)));
+                Page(8); ShowPro(reason == "trial-used" ? Lang.L("proTrialUsed") : reason == null ? Lang.L("cs136") : License.Explain(new License.Answer(false, null, null, reason)));
                 return;
             }
             // The trial key goes through the normal activation path.

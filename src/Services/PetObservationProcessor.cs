@@ -22,31 +22,6 @@ namespace AionDropTracker.Services
         internal int DroppedPending { get; private set; }
 
         public PetObservationProcessor(PetKnowledge pets) => this.pets = pets;
-
-        // The identity the decoder reported last; ReceiveObservation applies against it.
-        private string _name = "";
-        private uint _id;
-        private int _server;
-
-        /// <summary>
-        /// The decoder's identity event: the character, own id and server now in play. The epoch
-        /// stays the one of the observations seen; a new own id still drops the queue.
-        /// </summary>
-        internal void AttachIdentity(string name, uint ownId, int server)
-        {
-            _name = name;
-            _id = ownId;
-            _server = server;
-            IdentityChanged(name, ownId, server, _epoch);
-        }
-
-        /// <summary>
-        /// The decoder's observation event: applied to the identity attached last, in the epoch
-        /// the decoder stamped on it.
-        /// </summary>
-        internal void ReceiveObservation(PetObservation observation) =>
-            Apply(observation, _name, _id, _server, observation.Epoch);
-
         internal void IdentityChanged(string name, uint id, int server, long epoch)
         {
             // A new epoch or own id drops queued observations, which belong to the previous
