@@ -458,6 +458,47 @@ public partial class MainWindow
         _lastDiscordFight = state;
     }
 
+    // Out of the build: the boss post of another version (its DpsState has Target.Name and Ended);
+    // PostBossKillAsync posts the kill now. Define DISCORD_SVG_CARD to build it.
+#if DISCORD_SVG_CARD
+    private async Task EnqueueDiscordBoss(DpsState fight)
+    {
+        string? target = fight.Target.Name;
+        // ServerClockOffset is added in hours to the fight's end time.
+        string stamp = fight.Ended.AddHours(_config.ServerClockOffset).ToString("dd.MM.yyyy HH:mm");
+        List<DpsPlayer> players = fight.Players.OrderByDescending(p => p.Dps).ToList();
+        DpsPlayer? self = players.FirstOrDefault(p => p.IsSelf);
+        // This is a 0-based rank, and 0 when the player is not in the list.
+        int shownIndex = self is null ? 0 : players.IndexOf(self);
+        // A separate line for the player is added only from 11th place on.
+        DpsPlayer? focus = shownIndex >= 10 ? self : null;
+        int count = Math.Min(8, players.Count);
+        int width = 200, rowHeight = 21, pad = 16;
+        // For example, 8 rows with no extra line give 16 + 42 + 8 × 21 + 0 + 16 = 242 pixels.
+        int height = pad + 42 + count * rowHeight + (focus is null ? 0 : 29) + pad;
+        // At least 1, so the bar division below never divides by zero.
+        double maxDps = players.Count == 0 ? 1 : Math.Max(1, players.Max(p => p.Dps));
+        string rows = string.Concat(players.Take(count).Select((player, i) =>
+        {
+            double y = pad + 42 + i * rowHeight;
+            // The bar track is 200 − 32 − 88 = 80 pixels. Half the top DPS gives 40, and any bar
+            // is at least 2.
+            double barWidth = Math.Max(2, (width - 2 * pad - 88) * player.Dps / maxDps);
+            string color = player.IsSelf ? "#E8B04B" : player.IsParty ? "#B98EFF" : "#7A3FBF";
+            return $"<g transform='translate({pad} {y})'><text y='15' fill='#E8DFF5' font-size='13' font-weight='600' font-family='Segoe UI,Arial'>{i + 1}. {Esc(player.Name)}</text><text x='{width - 2 * pad}' y='15' width='88' text-anchor='end' fill='#B98EFF' font-size='13' font-weight='700'>{player.Dps:N0}</text><rect y='4' width='{width - 2 * pad}' height='7' rx='3.5' fill='#251A33'/><rect y='4' width='{barWidth:0}' height='7' rx='3.5' fill='{color}'/></g>";
+        }));
+        string svg = $"<svg xmlns='http://www.w3.org/2000/svg' width='{width}' height='{height}' viewBox='0 0 {width} {height}'><rect width='{width}' height='{height}' rx='18' fill='#10101A' stroke='#7A3FBF'/><text x='{pad}' y='30' fill='#E8DFF5' font-size='16' font-weight='800' font-family='Segoe UI,Arial'>{Esc(target ?? Lang.L("dpsUnknownTarget"))}</text><text x='{width - pad}' y='30' text-anchor='end' fill='#B98EFF' font-size='13' font-weight='700' font-family='Segoe UI,Arial'>{Esc(stamp)}</text>{rows}{(focus is null ? "" : $"<text x='{pad}' y='{height - pad - 8}' fill='#E8B04B' font-size='13' font-weight='700' font-family='Segoe UI,Arial'>{Lang.L("discordOwnPlace", shownIndex + 1, Esc(focus.Name), focus.Dps.ToString("N0", Lang.Culture))}</text>")}</svg>";
+        string personalRank = self is null ? "" : Lang.L("discordPersonalRank", shownIndex + 1, self.Dps.ToString("N0", Lang.Culture));
+        // The end ticks make each fight's attachment name distinct.
+        _discord.Enqueue("boss", Lang.L("discordBossTitle"), Lang.L("discordBossValue", target ?? Lang.L("dpsUnknownTarget"), stamp, personalRank), null, ("discord-" + fight.Ended.Ticks + "-fight.svg", Encoding.UTF8.GetBytes(svg)));
+    }
+
+    /// <summary>
+    /// Player and boss names go into SVG markup, so &lt;, &gt; and &amp; must be encoded.
+    /// </summary>
+    static string Esc(string value) => System.Net.WebUtility.HtmlEncode(value);
+#endif
+
     private async Task CreateFarmReport(FarmSession session)
     {
         // Report creation needs Pro.
