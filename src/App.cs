@@ -1,4 +1,5 @@
 using System.Windows;
+using AionDropTracker.Services;
 
 namespace AionDropTracker;
 
@@ -6,7 +7,7 @@ namespace AionDropTracker;
 /// The start. Only statics, so that the services that read them load without WPF; Main creates
 /// the WPF Application.
 /// </summary>
-public static partial class App
+public static class App
 {
     /// <summary>Isolated test run: no user files, no network, no capture. No start sets it: a smoke
     /// run counts as PRO (MainWindow.FarmEntitled).</summary>
@@ -47,10 +48,13 @@ public static partial class App
         // styles, 2 the strings (Lang.Apply).
         foreach (var file in new[] { "Themes/Nebula.xaml", "Themes/Styles.xaml", "Strings/ru.xaml" })
             app.Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri(file, UriKind.Relative) });
-        Run(app);
+        var config = AppearanceConfig.Load();
+        // The external meter exe is not part of this program; without it the own meter does the work.
+        OwnMeter = DpsService.FindExe(config.DpsExe) == null;
+        Lang.Apply(config.Language);
+        Themes.Apply(config.Theme);
+        // The saved software-rendering choice holds from the first window on.
+        RenderPolicy.Apply(config);
+        app.Run(new MainWindow());
     }
-
-    /// <summary>Loads the config, applies its language and theme, creates MainWindow and runs it
-    /// (App.Run.cs).</summary>
-    static partial void Run(Application app);
 }
