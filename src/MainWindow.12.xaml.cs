@@ -578,7 +578,7 @@ public partial class MainWindow
         {
             if (!FarmEntitled)
             {
-                Show(); Activate(); Page(8);
+                Show(); Activate(); OpenProSettings();
                 return;
             }
 
@@ -609,7 +609,7 @@ public partial class MainWindow
         {
             Show();
             Activate();
-            Page(8);
+            OpenProSettings();
         };
         _overlay.EventGroupRequested += OpenEventsGroup;
         _overlay.ResetRequested += ResetOverlaySession;
@@ -651,7 +651,7 @@ public partial class MainWindow
         {
             if (!FarmEntitled)
             {
-                Show(); Activate(); Page(8);
+                Show(); Activate(); OpenProSettings();
                 return;
             }
 

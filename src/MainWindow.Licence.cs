@@ -182,9 +182,16 @@ public partial class MainWindow {
     }
 
     private void ProEnterKey_Click(object sender, RoutedEventArgs e) {
-        Page(8);
+        OpenProSettings();
         Dispatcher.BeginInvoke(() => { ProCard.BringIntoView(); ProKey.Focus(); },
             System.Windows.Threading.DispatcherPriority.Loaded);
+    }
+
+    /// <summary>Page 8 on its "pro" section, where ProCard and the key box are.</summary>
+    private void OpenProSettings() {
+        _settingsSection = "pro";
+        foreach (var tab in SettingsNav.Children.OfType<RadioButton>()) tab.IsChecked = tab.Uid == "pro";
+        Page(8);
     }
 
     /// <summary>
