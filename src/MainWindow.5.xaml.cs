@@ -251,6 +251,15 @@ public partial class MainWindow : Window
         {
             if (_session is not null) _session.AetherUsed += amount;
         });
+        // A threshold never saved (0) leaves the planner's own 90.
+        if (_config.Alerts.AetherThresholdPercent > 0) _aether.ThresholdPercent = _config.Alerts.AetherThresholdPercent;
+        _aether.Alert += kind =>
+        {
+            var a = _config.Alerts;
+            if (!a.AetherAlerts) return;
+            AlertToast.Show(kind == "full" ? Lang.L("aetherAlertFull") : Lang.L("aetherAlertNear", _aether.ThresholdPercent), "aether");
+            AlertSound.Play(a.SoundFor("aether"), a.VolumeFor("aether") / 100.0);
+        };
 
         var petProcessor = new PetObservationProcessor(_pets);
         _capture.Decoder.CharacterIdentityChanged += (name, server) =>
@@ -344,8 +353,20 @@ public partial class MainWindow : Window
         });
 
         _capture.Decoder.EntityDied += id => _overlay?.ObserveDeath(id);
-        _capture.Decoder.PetObserved += o => petProcessor.Apply(o, _capture.Decoder.OwnName, _capture.Decoder.OwnId,
-            _capture.Decoder.ServerId, _capture.Decoder.PetIdentityEpoch);
+        _capture.Decoder.PetObserved += o =>
+        {
+            var before = _pets.States.ToDictionary(p => p.Key, p => p.Value.Souls);
+            petProcessor.Apply(o, _capture.Decoder.OwnName, _capture.Decoder.OwnId,
+                _capture.Decoder.ServerId, _capture.Decoder.PetIdentityEpoch);
+            // One post per pet whose level rose; the client keeps it only with Pro and the "pet" switch on.
+            int After(int id) => _pets.States.GetValueOrDefault(id)?.Souls ?? 0;
+            foreach (var leveled in PetValue.NewlyLeveled(_pets.Catalog.Pets, id => before.GetValueOrDefault(id), After))
+            {
+                var pet = _pets.Catalog.Pets.First(p => p.Id == leveled);
+                _discord.Enqueue("pet", Lang.L("discordPetTitle"), Lang.L("discordPetLevel",
+                    Lang.Language == "en" ? pet.En : pet.Ru, PetKnowledge.Progress(After(leveled)).Level));
+            }
+        };
         _capture.Decoder.BlackMarketTab += tab => _blackMarket.Observe(tab, DateTimeOffset.UtcNow);
         _capture.Decoder.BlackMarketPurchase += (tab, slot) => _blackMarket.Purchased(tab, slot);
         _capture.Decoder.SkinsObserved += skins => _blackMarket.SkinsSeen(skins);
@@ -420,6 +441,8 @@ public partial class MainWindow : Window
                 await _dpsSnapshots.PollAsync();
             }
             FeedOverlay();
+            // The meter is free: OBS gets the one the overlay drew, or none without an overlay.
+            if (_obs.Running) _obs.ShowMeter(_overlay?.ObsMeter);
         };                                                  // the sidecar's fight snapshot, ~4 a second
         _lifetimeTimers.Add(meadow);
         meadow.Start();

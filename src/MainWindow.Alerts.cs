@@ -184,6 +184,7 @@ public partial class MainWindow
         if (int.TryParse(AetherThresholdBox.Text.Trim().TrimEnd('%'), NumberStyles.Integer, Lang.Culture, out int percent))
         {
             a.AetherThresholdPercent = Math.Clamp(percent, 1, 100);
+            _aether.ThresholdPercent = a.AetherThresholdPercent;
             _config.Save();
         }
         AetherThresholdBox.Text = a.AetherThresholdPercent.ToString(Lang.Culture);

@@ -429,6 +429,18 @@ public class ServicesGZTests
         Assert.Equal((false, "", TimeSpan.Zero), (session.Allowed, session.Key, session.Remaining));
         Assert.NotEqual(third, session.Epoch);
     }
+
+    // ---------------------------------------------------------------- pet level posts
+
+    // Job: the Discord "pet" post goes out for each pet a batch raised a level (0-4 locked, 5 level 1, 30 level 2, 105 max), not for souls within a level.
+    [Fact]
+    public void APetGetsALevelPostOnlyWhenItsSoulsCrossALevel()
+    {
+        PetDefinition Pet(int id) => new(id, id, "", "", "", "", "", "", 5, []);
+        var before = new Dictionary<int, int> { [1] = 4, [2] = 5, [3] = 29, [4] = 104 };
+        var after = new Dictionary<int, int> { [1] = 5, [2] = 29, [3] = 105, [4] = 104 };
+        Assert.Equal([1, 3], PetValue.NewlyLeveled([Pet(1), Pet(2), Pet(3), Pet(4)], id => before[id], id => after[id]));
+    }
 }
 
 // The licence client against a local listener, reached through the client's own transport seam.

@@ -188,7 +188,7 @@ setInterval(refresh, 500);
         /// <summary>Plain data in, never an object of the app: the page reads a
         /// snapshot and could not act on it even if someone wrote to the port.
         /// null hides it.</summary>
-        public void ShowMeter(MeterView meter)
+        public void ShowMeter(MeterView? meter)
         {
             // The literal "null" rather than an empty object, because the page hides the panel
             // with meter.hidden = !m.
