@@ -32,7 +32,7 @@ public class ResourcesTests
     }
 
     // The strings Lang.L looks up: both files parse, hold the same keys with the same {n} placeholders,
-    // and every key that built code passes to L(...) whole (not as a prefix) is there.
+    // and every key that built code passes to L(...) whole (not as a prefix) or a window's XAML text takes by DynamicResource is there.
     [Fact]
     public void StringFilesHoldTheSameKeysWithTheSamePlaceholdersAndEveryKeyTheCodeLooksUp()
     {
@@ -50,7 +50,9 @@ public class ResourcesTests
             .Select(m => Path.Combine(src, m.Groups[1].Value.Replace('\\', '/'))).ToHashSet();
         var used = Directory.EnumerateFiles(src, "*.cs", SearchOption.AllDirectories)
             .Where(f => !outOfBuild.Contains(f) && !f.Contains("/obj/") && !f.Contains("/bin/"))
-            .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"\bL\(""([A-Za-z][A-Za-z0-9_]*)""(?!\s*\+)").Select(m => m.Groups[1].Value));
+            .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"\bL\(""([A-Za-z][A-Za-z0-9_]*)""(?!\s*\+)").Select(m => m.Groups[1].Value))
+            .Concat(Directory.EnumerateFiles(src, "*.xaml").SelectMany(f => Regex.Matches(File.ReadAllText(f),
+                @"\b(?:Text|Content|Header|ToolTip|Title)=""\{DynamicResource (\w+)\}""").Select(m => m.Groups[1].Value)));
         Assert.DoesNotContain(used, k => !en.ContainsKey(k));
     }
 }
