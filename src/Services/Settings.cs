@@ -122,7 +122,7 @@ public sealed class AlertSettings
     public bool WorldBoss { get; set; }
     public bool Artifact { get; set; }
     public bool BlackCloud { get; set; }
-    public List<int> BlackCloudLeads { get; set; }
+    public List<int> BlackCloudLeads { get; set; } = new();
     public bool BlackCloudAtRefresh { get; set; }
     public int DefaultsVersion { get; set; }
 
