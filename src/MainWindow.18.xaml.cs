@@ -151,7 +151,7 @@ public partial class MainWindow : Window
 
             PacketDecoder.CombatView combat;
             lock (_capture.Decoder)
-                combat = _capture.Decoder.Combat(DateTime.Now);
+                combat = _capture.Decoder.Combat(DateTime.UtcNow);
 
             Characters.Entry? saved = Characters.Find(_capture.Decoder.OwnName, _capture.Decoder.ServerId);
             Characters.Activate(_capture.Decoder.OwnName);
