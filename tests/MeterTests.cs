@@ -161,6 +161,22 @@ public class MeterTests
     }
 
     [Fact]
+    public async Task AnAssistSkillsBuffOnUsReachesTheCombatAssist()
+    {
+        var (decoder, wire, _) = Game();
+        var service = DpsService.StartLocal(new LocalDps(decoder, new ClientNames()));
+        // Buff 11020000 (uid 1, 60 s) on us (7585), cast by us; the assist's skills list it, as a skill table would.
+        AssistData.Overlay.Add(11020000);
+        try
+        {
+            wire.Send(Frames("2b38a13b0001" + "e026a800" + "60ea0000" + new string('0', 24) + "a13b"), DateTime.UtcNow);
+            var snap = await new CombatAssist(new AssistSettings()).Poll(service);
+            Assert.Equal(11020000, Assert.Single(snap!.Buffs).Key);
+        }
+        finally { AssistData.Overlay.Remove(11020000); }
+    }
+
+    [Fact]
     public void APlayersDeathKeepsTheHitsThatKilledIt()
     {
         var (decoder, wire, _) = Game();

@@ -18,8 +18,8 @@ internal static class AssistData
     private static readonly Dictionary<int, Skill> ById = All.ToDictionary(s => s.Id);
 
     /// <summary>Skills whose buffs on the own character the live strip shows in its first row
-    /// (LocalDps.Live). The skill table marks none, so the row stays empty until it does.</summary>
-    internal static readonly HashSet<long> Nibelweave = [];
+    /// (LocalDps.Live), the row CombatAssist reads: the assist's skills, as in Overlay.</summary>
+    internal static HashSet<long> Nibelweave => Overlay;
 
     /// <summary>Skills whose buffs the live strip shows during the own fight: the assist's skills.</summary>
     internal static readonly HashSet<long> Overlay = [.. All.Select(s => (long)s.Id)];
