@@ -105,7 +105,8 @@ public static class Goals
         {
             GoalKind.Item or GoalKind.Resource => Items(s, goal.Subject),
             GoalKind.Kills => s.KillCount,
-            GoalKind.Mob => s.Kills.GetValueOrDefault(names.NpcName(goal.Subject) ?? goal.SubjectName),
+            // A kill of an NPC the names table lacks is counted under "NPC {id}".
+            GoalKind.Mob => s.Kills.GetValueOrDefault(names.NpcName(goal.Subject) ?? goal.SubjectName, s.Kills.GetValueOrDefault($"NPC {goal.Subject}")),
             GoalKind.Kinah => s.Kinah,
             GoalKind.Loot => s.Profit,
             GoalKind.Experience => s.Experience,

@@ -23,6 +23,20 @@ public class MainWindowTests
     }
 
     [Fact]
+    public void AMonsterGoalCountsKillsOfAnNpcTheNamesTableLacks()
+    {
+        // FarmSession's initializers read Lang (WPF), so the session is made without them and given the
+        // one map a kill writes.
+        var session = (FarmSession)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(FarmSession));
+        session.Kills = [];
+        var names = new ClientNames();
+        // The decoder's kill of NPC 509375, which the (placeholder) names table doesn't name.
+        session.Apply(new LogEvent(LogEventKind.Kill, DateTime.Now, "NPC 509375", 0, 509375), names, new Prices());
+        var goal = new FarmGoal { Kind = GoalKind.Mob, Subject = 509375, SubjectName = "Boss", Target = 5 };
+        Assert.Equal(1, Goals.Progress(goal, session, names));
+    }
+
+    [Fact]
     public void BossRowsGoByStarsThenDueTimersThenUpcomingThenNone()
     {
         var now = DateTimeOffset.Parse("2026-10-14T10:00:00Z");
