@@ -53,6 +53,7 @@ public partial class MainWindow : Window
         List<int> leads = leadButtons.Where(p => p.IsChecked == true).Select(p => (int)p.Tag).ToList();
         settings.Custom.Add(new CustomAlarm
         {
+            Id = Guid.NewGuid().ToString("N"),
             Name = name.Text.Trim(),
             Note = note.Text.Trim(),
             Time = at.ToString("HH:mm", Lang.Culture),
