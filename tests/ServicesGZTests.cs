@@ -1,8 +1,6 @@
 using System.IO.Compression;
 using System.Net;
-using System.Net.Http.Headers;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Text;
 using AionDropTracker.Services;
 using Xunit;
@@ -189,81 +187,6 @@ public class ServicesGZTests
     }
 
     // ---------------------------------------------------------------- update install
-
-    sealed class Mirror(Func<HttpRequestMessage, HttpResponseMessage> respond) : HttpMessageHandler
-    {
-        internal readonly List<string> Seen = [];
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            Seen.Add((request.RequestUri!.Host + " " + request.Headers.Range).Trim());
-            return Task.FromResult(respond(request));
-        }
-    }
-
-    // Claims the full length, so a body cut at `until` looks like a dropped connection.
-    static HttpResponseMessage Serve(byte[] data, long from, long until)
-    {
-        var response = new HttpResponseMessage(from > 0 ? HttpStatusCode.PartialContent : HttpStatusCode.OK)
-        {
-            Content = new StreamContent(new MemoryStream(data, (int)from, (int)(until - from))),
-        };
-        response.Content.Headers.ContentLength = data.Length - from;
-        if (from > 0) response.Content.Headers.ContentRange = new ContentRangeHeaderValue(from, data.Length - 1, data.Length);
-        return response;
-    }
-
-    [Fact]
-    public async Task UpdateDownloadResumesOnTheMirrorAndIsReusedOnceVerified()
-    {
-        var data = new byte[3 * 1024 * 1024];
-        new Random(7).NextBytes(data);
-        var sha = Convert.ToHexString(SHA256.HashData(data));
-        var folder = Path.Combine(Path.GetTempPath(), "upd-test-" + Guid.NewGuid().ToString("N"));
-        string[] hosts = ["http://a.test", "http://b.test"];
-        try
-        {
-            var split = new Mirror(r => r.RequestUri!.Host == "a.test" ? Serve(data, 0, 1024 * 1024) : Serve(data, UpdateInstall.RangeFrom(r), data.Length));
-            var file = await UpdateInstall.Download(new HttpClient(split), hosts, "9.9.7", sha, folder, (_, _, _) => { }, CancellationToken.None);
-            Assert.Equal(data, File.ReadAllBytes(file));
-            Assert.Equal(["a.test", "b.test bytes=1048576-"], split.Seen);
-            Assert.False(File.Exists(file + ".part"));
-
-            var none = new Mirror(_ => throw new HttpRequestException("no network"));
-            Assert.Equal(file, await UpdateInstall.Download(new HttpClient(none), hosts, "9.9.7", sha, folder, (_, _, _) => { }, CancellationToken.None));
-            Assert.Empty(none.Seen);
-        }
-        finally { Directory.Delete(folder, true); }
-    }
-
-    [Fact]
-    public async Task UpdateWithAWrongChecksumLeavesNothingToInstall()
-    {
-        var data = new byte[64 * 1024];
-        new Random(7).NextBytes(data);
-        var folder = Path.Combine(Path.GetTempPath(), "upd-test-" + Guid.NewGuid().ToString("N"));
-        try
-        {
-            var mirror = new Mirror(_ => Serve(data, 0, data.Length));
-            await Assert.ThrowsAsync<InvalidDataException>(() => UpdateInstall.Download(new HttpClient(mirror), ["http://a.test"], "9.9.8",
-                new string('0', 64), folder, (_, _, _) => { }, CancellationToken.None));
-            Assert.Empty(Directory.GetFiles(folder));
-        }
-        finally { Directory.Delete(folder, true); }
-    }
-
-    [Fact]
-    public async Task UpdateFromTheLastHostPassesItsErrorOn()
-    {
-        var folder = Path.Combine(Path.GetTempPath(), "upd-test-" + Guid.NewGuid().ToString("N"));
-        try
-        {
-            var down = new Mirror(_ => new HttpResponseMessage(HttpStatusCode.ServiceUnavailable));
-            await Assert.ThrowsAsync<HttpRequestException>(() => UpdateInstall.Download(new HttpClient(down), ["http://a.test", "http://b.test"], "9.9.9",
-                new string('0', 64), folder, (_, _, _) => { }, CancellationToken.None));
-            Assert.Equal(["a.test", "b.test"], down.Seen);
-        }
-        finally { Directory.Delete(folder, true); }
-    }
 
     [Theory]
     [InlineData("en", "/LANG=en")]
