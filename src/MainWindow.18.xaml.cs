@@ -53,6 +53,7 @@ public partial class MainWindow : Window
         List<int> leads = leadButtons.Where(p => p.IsChecked == true).Select(p => (int)p.Tag).ToList();
         settings.Custom.Add(new CustomAlarm
         {
+            Id = Guid.NewGuid().ToString("N"),
             Name = name.Text.Trim(),
             Note = note.Text.Trim(),
             Time = at.ToString("HH:mm", Lang.Culture),
@@ -151,7 +152,7 @@ public partial class MainWindow : Window
 
             PacketDecoder.CombatView combat;
             lock (_capture.Decoder)
-                combat = _capture.Decoder.Combat(DateTime.Now);
+                combat = _capture.Decoder.Combat(DateTime.UtcNow);
 
             Characters.Entry? saved = Characters.Find(_capture.Decoder.OwnName, _capture.Decoder.ServerId);
             Characters.Activate(_capture.Decoder.OwnName);
