@@ -214,17 +214,35 @@ public partial class OverlayWindow : Window
             return panel;
         }
 
+        static T Place<T>(T element, int row, int column, int columnSpan = 1) where T : UIElement
+        {
+            Grid.SetRow(element, row);
+            Grid.SetColumn(element, column);
+            Grid.SetColumnSpan(element, columnSpan);
+            return element;
+        }
+
+        // A transparent topmost overlay. WPF allows transparency only with WindowStyle None. The
+        // window sizes to its content until the user sizes it (BeginFullResize).
+        WindowStyle = WindowStyle.None;
+        AllowsTransparency = true;
+        Background = Brushes.Transparent;
+        Topmost = true;
+        ShowInTaskbar = false;
+        SizeToContent = SizeToContent.WidthAndHeight;
+
         MouseEnter += Panel_MouseEnter;
         MouseLeave += Panel_MouseLeave;
 
-        CubeMap = new Image();
+        // The cube alert and its map stay collapsed until SetCubeAlert.
+        CubeMap = new Image { Visibility = Visibility.Collapsed };
         CubeMap.MouseLeftButtonDown += CubeMap_Click;
         CubeArrowRotation = new RotateTransform();
         CubeArrowShape = new System.Windows.Shapes.Path { RenderTransform = CubeArrowRotation };
         CubeDirectionText = new TextBlock();
         CubeHeight = new CubeHeightIndicator();
         CubeAlertText = new TextBlock();
-        CubeAlert = Fill(new DockPanel(), CubeMap, CubeArrowShape, CubeDirectionText, CubeHeight, CubeAlertText);
+        CubeAlert = Fill(new DockPanel { Visibility = Visibility.Collapsed }, CubeMap, CubeArrowShape, CubeDirectionText, CubeHeight, CubeAlertText);
         CubeStrip = new Border { Child = CubeAlert };
 
         OverlayBrandText = new TextBlock();
@@ -246,7 +264,7 @@ public partial class OverlayWindow : Window
         HpFill = new Border();
         HpNumbersText = new TextBlock();
         HpTrack = new Border { Child = Fill(new Grid(), HpBackground, HpFill, HpNumbersText) };
-        HpText = new TextBlock();
+        HpText = new TextBlock { HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
         HpHeader = new StackPanel();
 
         FightCounterText = new TextBlock();
@@ -260,13 +278,13 @@ public partial class OverlayWindow : Window
 
         IdleCpIcon = new Image();
         IdleCpText = new TextBlock();
-        IdlePowerPanel = Fill(new StackPanel(), IdleCpIcon, IdleCpText);
+        IdlePowerPanel = Fill(new StackPanel { Orientation = Orientation.Horizontal }, IdleCpIcon, IdleCpText);
         AetherIcon = new Image();
         EnergyText = new TextBlock();
         NetBar1 = new Border();
         NetBar2 = new Border();
         NetBar3 = new Border();
-        NetBars = Fill(new StackPanel(), NetBar1, NetBar2, NetBar3);
+        NetBars = Fill(new StackPanel { Orientation = Orientation.Horizontal }, NetBar1, NetBar2, NetBar3);
         NetworkPingText = new TextBlock();
         ShugoKeysIcon = new Image();
         ShugoKeysText = new TextBlock();
@@ -274,16 +292,16 @@ public partial class OverlayWindow : Window
         HiddenCubeKeysText = new TextBlock();
         CurrencyRow = new Border
         {
-            Child = Fill(new StackPanel(), IdlePowerPanel, AetherIcon, EnergyText, NetBars, NetworkPingText,
+            // One row: the idle glyphs are aligned on a shared baseline.
+            Child = Fill(new StackPanel { Orientation = Orientation.Horizontal }, IdlePowerPanel, AetherIcon, EnergyText, NetBars, NetworkPingText,
                 ShugoKeysIcon, ShugoKeysText, HiddenCubeKeysIcon, HiddenCubeKeysText)
         };
         CurrencyRow.MouseLeftButtonDown += Currency_Click;
 
-        TargetHeaderSurface = new Border
-        {
-            Child = Fill(new StackPanel(), StatusDot, TargetPortrait, TargetText, ServerLine, FightTimerText,
-                FightAetherIcon, FightAetherText, FightPingText, HpTrack, HpText, HpHeader, FightMeta, CurrencyRow)
-        };
+        // The fight header's background; the header content sits in HeaderGrid's cells.
+        TargetHeaderSurface = new Border();
+        var fightResources = Fill(new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right },
+            FightAetherIcon, FightAetherText, FightPingText);
 
         PersonalDpsGlyph = new TextBlock();
         PersonalDpsButton = new Border { Child = PersonalDpsGlyph };
@@ -300,10 +318,22 @@ public partial class OverlayWindow : Window
         LockButton.MouseLeave += LockTarget_MouseLeave;
         Controls = new Border
         {
-            Child = Fill(new StackPanel(), PersonalDpsButton, OverlayMenuButton, SettingsButton, CloseButton, LockButton)
+            RenderTransform = new TranslateTransform(),
+            HorizontalAlignment = HorizontalAlignment.Right,
+            Child = Fill(new StackPanel { Orientation = Orientation.Horizontal }, PersonalDpsButton, OverlayMenuButton, SettingsButton, CloseButton, LockButton)
         };
 
-        HeaderGrid = Fill(new Grid(), OverlayBrand, TargetHeaderSurface, Controls);
+        // Rows: 0 the hover bar (brand, actions), 1 the name line (portrait, name, server, the idle
+        // resources), 2 fight timer and Aether, 3 the boss HP bar, 4 the HP header. Columns: portrait,
+        // name, right side. The draw code resizes rows 0-2 and columns 0 and 2 and moves cells.
+        HeaderGrid = Fill(new Grid(), Place(TargetHeaderSurface, 0, 1), Place(OverlayBrand, 0, 0, 2), StatusDot,
+            Place(TargetPortrait, 1, 0), Place(TargetText, 1, 1), Place(ServerLine, 1, 2), Place(FightMeta, 1, 2),
+            Place(CurrencyRow, 1, 0, 3), Place(FightTimerText, 2, 1, 2), Place(fightResources, 2, 2),
+            Place(HpTrack, 3, 0, 3), Place(HpText, 3, 0, 3), Place(HpHeader, 4, 0, 3), Place(Controls, 0, 2));
+        foreach (var height in new[] { new GridLength(24), GridLength.Auto, new GridLength(5), GridLength.Auto, GridLength.Auto })
+            HeaderGrid.RowDefinitions.Add(new RowDefinition { Height = height });
+        foreach (var width in new[] { new GridLength(32), new GridLength(1, GridUnitType.Star), new GridLength(140) })
+            HeaderGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = width });
         HeaderGrid.MouseLeftButtonDown += Header_Drag;
 
         CharacterStatus = new TextBlock();
@@ -378,8 +408,11 @@ public partial class OverlayWindow : Window
         SummaryDetailsButton = new Button();
         SummaryDetailsButton.Click += SummaryButton_Click;
         SummarySkills = new TextBlock();
+        // The summary, duel and settings panels stay collapsed until ShowSummary, SetDuel and
+        // PreviewSettings.
         SummaryPanel = new Border
         {
+            Visibility = Visibility.Collapsed,
             Child = Fill(new StackPanel(), Fill(new DockPanel(), SummaryOutcome, SummaryCloseButton), SummaryBoss,
                 SummaryMetrics, SummaryDetailsButton, SummarySkills)
         };
@@ -391,6 +424,7 @@ public partial class OverlayWindow : Window
         DuelOverlayRivalBar = new ProgressBar();
         DuelCard = new Border
         {
+            Visibility = Visibility.Collapsed,
             Child = Fill(new StackPanel(), DuelOverlayTitle, DuelOverlayYou, DuelOverlayYouBar, DuelOverlayRival,
                 DuelOverlayRivalBar)
         };
@@ -401,18 +435,19 @@ public partial class OverlayWindow : Window
 
         FieldBossIcon = new Image();
         FieldBossText = new TextBlock();
-        FieldBossTimerText = new TextBlock();
+        // ApplyEventFooterLayout tells the timer texts by these names.
+        FieldBossTimerText = new TextBlock { Name = "FieldBossTimerText" };
         FieldBossLink = new Border
         {
             Child = Fill(new StackPanel(), FieldBossIcon, FieldBossText, FieldBossTimerText)
         };
         FieldBossLink.MouseLeftButtonDown += FieldBosses_Click;
         RiftIcon = new Image();
-        RiftText = new TextBlock();
+        RiftText = new TextBlock { Name = "RiftText" };
         RiftLink = new Border { Child = Fill(new StackPanel(), RiftIcon, RiftText) };
         RiftLink.MouseLeftButtonDown += RiftLink_Click;
         ShugoIcon = new Image();
-        ShugoText = new TextBlock();
+        ShugoText = new TextBlock { Name = "ShugoText" };
         ShugoLink = new Border { Child = Fill(new StackPanel(), ShugoIcon, ShugoText) };
         ShugoLink.MouseLeftButtonDown += ShugoLink_Click;
         EventLinks = Fill(new UniformGrid(), FieldBossLink, RiftLink, ShugoLink);
@@ -510,6 +545,7 @@ public partial class OverlayWindow : Window
 
         SettingsPanel = new Border
         {
+            Visibility = Visibility.Collapsed,
             Child = Fill(new StackPanel(), OpacityLabel, PanelOpacity, ScaleLabel, PanelScale, PlayersLabel,
                 PanelPlayers, IdleLabel, PanelIdle, ThresholdLabel, PanelThreshold, ShowFarm, ShowDps, ShowOthers,
                 ShowDrops, ShowCubes, ShowMsq, MsqAreaLabel, MsqCalibrate, MsqCatalogLabel, ElementToggles,

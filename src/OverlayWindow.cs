@@ -347,6 +347,7 @@ namespace AionDropTracker
             var ownInk = !ownBar ? ownC : luminance > 0.6 ? Color.FromRgb(21, 24, 44) : Colors.White;
             var name = Cell(nickname, 0, own ? ownInk : ink, own ? Math.Max(m.NameFontSize, m.FontSize) : m.FontSize,
                 FontWeight.FromOpenTypeWeight(m.FontWeight), new Thickness(iconOn ? r + 8 : 6, 0, 0, 0));
+            name.Uid = "row-name";
             if (own && m.ShowMyEffect && !ownBar) NameEffect(name, m.NameEffect, ownC, m.EffectBrightness);
             if (dead) name.Opacity *= 0.5;
             if (m.FontFamily.Length > 0) TextElement.SetFontFamily(grid, new FontFamily(m.FontFamily));
@@ -367,15 +368,15 @@ namespace AionDropTracker
                 Cell(board.Name, 1, Color.FromRgb(127, 227, 154), size, weight, new Thickness(8, 0, 0, 0)).Uid = "row-pvp";
                 Cell(board.Value, 2, board.Enemy ? Color.FromRgb(240, 114, 114) : ink, size - 1, weight, new Thickness(8, 0, 0, 0)).Uid = "row-pvp2";
             }
-            else if (m.ShowDamage) Cell(MeterNumber(m, damage), 1, DpsTab.TryColor(m.DamageColor) ?? muted, size - 1, weight, new Thickness(8, 0, 0, 0));
-            if (!pvp.HasValue && m.ShowDps) Cell(RateText(m, damagePerSecond, count), 2, DpsTab.TryColor(m.DpsColor) ?? ink, size, weight, new Thickness(8, 0, 0, 0));
+            else if (m.ShowDamage) Cell(MeterNumber(m, damage), 1, DpsTab.TryColor(m.DamageColor) ?? muted, size - 1, weight, new Thickness(8, 0, 0, 0)).Uid = "row-damage";
+            if (!pvp.HasValue && m.ShowDps) Cell(RateText(m, damagePerSecond, count), 2, DpsTab.TryColor(m.DpsColor) ?? ink, size, weight, new Thickness(8, 0, 0, 0)).Uid = "row-dps";
             var healColor = DpsTab.TryColor(m.HealColor) ?? Color.FromRgb(127, 227, 154);
             // A null hps or healTotal compares as false, so healing cells only appear when some
             // healing is present.
-            if (!pvp.HasValue && showHps && (hps > 0 || healTotal > 0)) Cell(ShortHeal((long)(hps ?? 0)), 3, healColor, size - 1, weight, new Thickness(8, 0, 0, 0));
-            if (!pvp.HasValue && showHealing && (hps > 0 || healTotal > 0)) Cell(ShortHeal(healTotal ?? 0), 4, healColor, size - 1, weight, new Thickness(8, 0, 0, 0));
+            if (!pvp.HasValue && showHps && (hps > 0 || healTotal > 0)) Cell(ShortHeal((long)(hps ?? 0)), 3, healColor, size - 1, weight, new Thickness(8, 0, 0, 0)).Uid = "row-hps";
+            if (!pvp.HasValue && showHealing && (hps > 0 || healTotal > 0)) Cell(ShortHeal(healTotal ?? 0), 4, healColor, size - 1, weight, new Thickness(8, 0, 0, 0)).Uid = "row-healing";
             // share is appended as is, not multiplied, so 12.34 shows 12.3%.
-            if (m.ShowShare) Cell(share.ToString("0.0", Lang.Culture) + "%", 5, DpsTab.TryColor(m.ShareColor) ?? muted, size - 1, FontWeights.Normal, new Thickness(8, 0, 8, 0));
+            if (m.ShowShare) Cell(share.ToString("0.0", Lang.Culture) + "%", 5, DpsTab.TryColor(m.ShareColor) ?? muted, size - 1, FontWeights.Normal, new Thickness(8, 0, 8, 0)).Uid = "row-share";
 
             // Fit the name column to the meter width.
             FitRowName(grid, name, m.Width);
