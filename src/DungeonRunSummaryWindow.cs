@@ -267,7 +267,13 @@ sealed class DungeonRunSummaryWindow : Window
         if (shareIndex >= 0) _content.Children.Insert(shareIndex, card); else _content.Children.Add(card);
     }
 
-    void AddShareButton() { }
+    // The run's share button, below the best card (AddBest keeps the card above it).
+    void AddShareButton()
+    {
+        var share = new Button { Content = Lang.L("flShare"), Padding = new(9, 4, 9, 4), HorizontalAlignment = HorizontalAlignment.Left };
+        share.Click += Share;
+        _content.Children.Add(share);
+    }
 
     async Task ShareRun()
     {

@@ -131,7 +131,7 @@ namespace AionDropTracker
             }
             else if (created && playerId is { } armoryId)
             {
-                border.MouseLeftButtonDown += (_, _) => Open(_settings.ArmoryUrl, armoryId.ToString());
+                border.MouseLeftButtonDown += (_, _) => Open(_settings.ArmoryUrl, armoryId.ToString(), nickname);
             }
             if (created && player is not null)
             {
@@ -150,9 +150,9 @@ namespace AionDropTracker
                 var flShare = new MenuItem { Header = Lang.L("flShare") };
                 flShare.Click += (_, _) => OpenFlShareCompose(player);
                 var armory = new MenuItem { Header = Lang.L("dpsArmory") };
-                armory.Click += (_, _) => Open(_settings.ArmoryUrl, player.Id.ToString());
+                armory.Click += (_, _) => Open(_settings.ArmoryUrl, player.Id.ToString(), player.Name);
                 menu.Items.Add(copyPlayer); menu.Items.Add(copyGroup); menu.Items.Add(new Separator());
-                menu.Items.Add(details); menu.Items.Add(new Separator());
+                menu.Items.Add(details); menu.Items.Add(flShare); menu.Items.Add(new Separator());
                 menu.Items.Add(armory);
                 border.ContextMenu = menu;
             }
@@ -305,12 +305,17 @@ namespace AionDropTracker
         {
             if (RowFight(player.Id) is { } fight) _ = ShareState(fight);
         }
-        // Opens the armory page for a player; an empty address uses the site's own armory search.
-        private static void Open(string url, string query)
+        // Opens the armory page for a player: a set address takes the player id, and without one the
+        // site's armory is searched by name, as the DPS tab does. A player without a name gets no
+        // search.
+        private static void Open(string url, string id, string? name)
         {
+            if (string.IsNullOrWhiteSpace(url) && string.IsNullOrWhiteSpace(name)) return;
             try
             {
-                Process.Start(new ProcessStartInfo((string.IsNullOrWhiteSpace(url) ? MainWindow.SiteBase + "/armory/?q=" : url) + Uri.EscapeDataString(query)) { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo(string.IsNullOrWhiteSpace(url)
+                    ? MainWindow.SiteBase + "/armory/?q=" + Uri.EscapeDataString(name!)
+                    : url + Uri.EscapeDataString(id)) { UseShellExecute = true });
             }
             catch { }
         }

@@ -90,27 +90,24 @@ public partial class OverlayWindow : Window
             // Active time is the sum of the fight durations, so the gaps between fights are not
             // counted. Fights of 120 s and 90 s give 210 even if five minutes lie between them.
             var active = run.Sum(f => f.DurationSec);
-            // Players are merged across fights by Id. The name prefers one not starting with "#",
-            // and the class is the first known one. Rates are worked out over the active time.
+            // Players are merged across fights by Id with MergePlayer, which sums the numbers, the
+            // contribution damage among them, and works the rates out over the active time. The
+            // name prefers one not starting with "#", and the class is the first known one.
             var players = states.SelectMany(s => s.Players).GroupBy(p => p.Id).Select(g =>
             {
                 var head = g.FirstOrDefault(p => !p.Name.StartsWith("#", StringComparison.Ordinal)) ?? g.First();
-                long damage = g.Sum(p => p.Damage), heal = g.Sum(p => p.HealTotal);
-                return head with
+                return MergePlayer(g, active) with
                 {
+                    Name = head.Name,
                     ClassId = g.FirstOrDefault(p => p.ClassId >= 0)?.ClassId ?? head.ClassId,
-                    Damage = damage,
-                    HealTotal = heal,
-                    Hits = g.Sum(p => p.Hits),
+                    ClassName = head.ClassName,
                     Taken = g.Sum(p => p.Taken ?? 0),
-                    Deaths = g.Sum(p => p.Deaths),
-                    MaxHit = g.Max(p => p.MaxHit),
-                    Dps = damage / Math.Max(1, active),
-                    Hps = heal / Math.Max(1, active),
                 };
             }).ToArray();
             var total = players.Sum(p => p.Damage);
-            players = players.Select(p => p with { Share = total > 0 ? (double)p.Damage / total : 0 }).ToArray();
+            // The share is each player's part of the summed contribution damage.
+            var counted = players.Sum(p => p.ContributionDamage ?? p.Damage);
+            players = players.Select(p => WithShare(p, counted)).ToArray();
             // The fights are newest first, so this takes the newest boss fight, or the newest
             // fight if the run holds no boss.
             var latest = run.FirstOrDefault(f => f.IsBoss) ?? run[0];
