@@ -56,7 +56,7 @@ public partial class MainWindow
             }
             _dps=App.Smoke?DpsService.StartFake()
                 :App.OwnMeter
-                    ?DpsService.StartLocal(new Services.Meter.LocalDps(_capture.Decoder,_names,System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"AlroDor","meter-history.jsonl")))
+                    ?DpsService.StartLocal(WithDeathRecap(new Services.Meter.LocalDps(_capture.Decoder,_names,System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"AlroDor","meter-history.jsonl"))))
                     :DpsService.Start(exe);
             // A new coordinator every start, because StopDps clears the old one.
             _dpsSnapshots=new DpsSnapshotCoordinator(_dps,_names.NpcName);
@@ -74,6 +74,21 @@ public partial class MainWindow
             // Clears anything wired before the failure.
             StopDps();
         }
+    }
+    /// <summary>
+    /// The own player's death shows the death recap over the open overlay. PlayerDown is raised on
+    /// the capture thread, so the recap is opened on the UI thread.
+    /// </summary>
+    private Services.Meter.LocalDps WithDeathRecap(Services.Meter.LocalDps meter)
+    {
+        meter.PlayerDown+=(player,self)=>
+        {
+            if(self) Dispatcher.BeginInvoke(()=>
+            {
+                if(_overlay!=null&&_dps!=null) _=DeathRecapWindow.Show(_overlay,_dps,player,_config.Overlay.FightInfoSeconds);
+            });
+        };
+        return meter;
     }
     /// <summary>
     /// Views are detached and snapshots invalidated before the service is disposed. Its
