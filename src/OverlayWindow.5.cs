@@ -303,17 +303,20 @@ public partial class OverlayWindow : Window
         var fightResources = Fill(new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right },
             FightAetherIcon, FightAetherText, FightPingText);
 
-        PersonalDpsGlyph = new TextBlock();
-        PersonalDpsButton = new Border { Child = PersonalDpsGlyph };
+        // The header actions are Segoe MDL2 glyphs (the code sets the scope and lock code points);
+        // a transparent background lets the whole button take the click.
+        static TextBlock Glyph(string text = "") => new() { Text = text, FontFamily = new FontFamily("Segoe MDL2 Assets"), Margin = new(3) };
+        PersonalDpsGlyph = Glyph();
+        PersonalDpsButton = new Border { Child = PersonalDpsGlyph, Background = Brushes.Transparent };
         PersonalDpsButton.MouseLeftButtonDown += ModeDps_Click;
-        OverlayMenuButton = new Border();
+        OverlayMenuButton = new Border { Child = Glyph("\uE700"), Background = Brushes.Transparent };
         OverlayMenuButton.MouseLeftButtonDown += OverlayMenu_Click;
-        SettingsButton = new Border();
+        SettingsButton = new Border { Child = Glyph("\uE713"), Background = Brushes.Transparent };
         SettingsButton.MouseLeftButtonDown += Settings_Click;
-        CloseButton = new Border();
+        CloseButton = new Border { Child = Glyph("\uE711"), Background = Brushes.Transparent };
         CloseButton.MouseLeftButtonDown += Close_Click;
-        LockButtonText = new TextBlock();
-        LockButton = new Border { Child = LockButtonText };
+        LockButtonText = Glyph();
+        LockButton = new Border { Child = LockButtonText, Background = Brushes.Transparent };
         LockButton.MouseLeftButtonDown += Lock_Click;
         LockButton.MouseLeave += LockTarget_MouseLeave;
         Controls = new Border
