@@ -578,7 +578,7 @@ public partial class MainWindow
         {
             if (!FarmEntitled)
             {
-                Show(); Activate(); OpenProSettings();
+                Show(); Activate(); OpenSettingsSection("pro");
                 return;
             }
 
@@ -609,7 +609,7 @@ public partial class MainWindow
         {
             Show();
             Activate();
-            OpenProSettings();
+            OpenSettingsSection("pro");
         };
         _overlay.EventGroupRequested += OpenEventsGroup;
         _overlay.ResetRequested += ResetOverlaySession;
@@ -651,7 +651,7 @@ public partial class MainWindow
         {
             if (!FarmEntitled)
             {
-                Show(); Activate(); OpenProSettings();
+                Show(); Activate(); OpenSettingsSection("pro");
                 return;
             }
 

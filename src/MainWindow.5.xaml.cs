@@ -153,7 +153,7 @@ public partial class MainWindow : Window
         {
             Show();
             Activate();
-            OpenProSettings();
+            OpenSettingsSection("pro");
         };                                                  // from the fight page's own buttons
         ChestButton.Visibility = Visibility.Collapsed;          // shown while a drop is open
         _pvp = new Pvp(_names, _drops);

@@ -166,9 +166,7 @@ public partial class MainWindow
     private void EvOpenAlerts_Click(object sender, MouseButtonEventArgs e)
     {
         e.Handled = true;
-        _settingsSection = "alerts";
-        foreach (var tab in SettingsNav.Children.OfType<RadioButton>()) tab.IsChecked = tab.Uid == "alerts";
-        Page(8);
+        OpenSettingsSection("alerts");
     }
 
     private void AetherSettings_Click(object sender, RoutedEventArgs e)

@@ -182,15 +182,15 @@ public partial class MainWindow {
     }
 
     private void ProEnterKey_Click(object sender, RoutedEventArgs e) {
-        OpenProSettings();
+        OpenSettingsSection("pro");
         Dispatcher.BeginInvoke(() => { ProCard.BringIntoView(); ProKey.Focus(); },
             System.Windows.Threading.DispatcherPriority.Loaded);
     }
 
-    /// <summary>Page 8 on its "pro" section, where ProCard and the key box are.</summary>
-    private void OpenProSettings() {
-        _settingsSection = "pro";
-        foreach (var tab in SettingsNav.Children.OfType<RadioButton>()) tab.IsChecked = tab.Uid == "pro";
+    /// <summary>Page 8 on one section, e.g. "pro", where ProCard and the key box are.</summary>
+    private void OpenSettingsSection(string section) {
+        _settingsSection = section;
+        foreach (var tab in SettingsNav.Children.OfType<RadioButton>()) tab.IsChecked = tab.Uid == section;
         Page(8);
     }
 
