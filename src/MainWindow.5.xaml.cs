@@ -356,8 +356,11 @@ public partial class MainWindow : Window
         _capture.Decoder.PetObserved += o =>
         {
             var before = _pets.States.ToDictionary(p => p.Key, p => p.Value.Souls);
+            // A character's first sync finds pets it already had: nothing rose, so nothing is posted.
+            bool known = _pets.LastObservation.HasValue;
             petProcessor.Apply(o, _capture.Decoder.OwnName, _capture.Decoder.OwnId,
                 _capture.Decoder.ServerId, _capture.Decoder.PetIdentityEpoch);
+            if (!known) return;
             // One post per pet whose level rose; the client keeps it only with Pro and the "pet" switch on.
             int After(int id) => _pets.States.GetValueOrDefault(id)?.Souls ?? 0;
             foreach (var leveled in PetValue.NewlyLeveled(_pets.Catalog.Pets, id => before.GetValueOrDefault(id), After))
@@ -440,6 +443,8 @@ public partial class MainWindow : Window
                 _dpsSnapshots.SetIdentity(_capture.Decoder.OwnName, _capture.Decoder.ServerId);
                 await _dpsSnapshots.PollAsync();
             }
+            // A hidden overlay in low-load mode still draws while OBS is fed.
+            if (_overlay is not null) _overlay.ObsFeeding = _obs.Running;
             FeedOverlay();
             // The meter is free: OBS gets the one the overlay drew, or none without an overlay.
             if (_obs.Running) _obs.ShowMeter(_overlay?.ObsMeter);

@@ -48,7 +48,7 @@ public partial class MainWindow
             EvVolume.Value = a.Volume;
 
             AetherAlertsToggle.IsChecked = a.AetherAlerts;
-            AetherThresholdBox.Text = a.AetherThresholdPercent.ToString(Lang.Culture);
+            AetherThresholdBox.Text = _aether.ThresholdPercent.ToString(Lang.Culture);
             AetherSound.ItemsSource = AlertSounds.Select(s => Lang.L("evSnd_" + s)).ToList();
             AetherSound.SelectedIndex = Math.Max(0, Array.IndexOf(AlertSounds, a.SoundFor("aether")));
             ShareBossTimersToggle.IsChecked = _config.CommunityBosses.Enabled;
@@ -175,7 +175,7 @@ public partial class MainWindow
         _config.Save();
     }
 
-    /// <summary>Read when the box is left: a whole percent, 1–100; anything else puts the saved value back.</summary>
+    /// <summary>Read when the box is left: a whole percent, 1–100; anything else puts back the threshold in use.</summary>
     private void AetherThreshold_Changed(object sender, RoutedEventArgs e)
     {
         var a = _config.Alerts;
@@ -185,7 +185,7 @@ public partial class MainWindow
             _aether.ThresholdPercent = a.AetherThresholdPercent;
             _config.Save();
         }
-        AetherThresholdBox.Text = a.AetherThresholdPercent.ToString(Lang.Culture);
+        AetherThresholdBox.Text = _aether.ThresholdPercent.ToString(Lang.Culture);
     }
 
     private void AetherSound_Changed(object sender, SelectionChangedEventArgs e)

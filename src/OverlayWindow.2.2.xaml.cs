@@ -525,9 +525,10 @@ public partial class OverlayWindow
         // A manual split keeps a stable window height. After loading a compact
         // profit-only fragment, the next user-sized fight must be permitted to
         // return to full content; otherwise ordinary fights keep the compact
-        // header's minimum height.
+        // header's minimum height. Until the user sizes the window, its width
+        // follows the card too.
         if (!_compactLayoutActive && !_fullSizeUserSet)
-            SizeToContent = SizeToContent.Height;
+            SizeToContent = SizeToContent.WidthAndHeight;
     }
     private void SetCardPointer(bool inside)
     {

@@ -230,6 +230,7 @@ public partial class OverlayWindow : Window
         Topmost = true;
         ShowInTaskbar = false;
         SizeToContent = SizeToContent.WidthAndHeight;
+        SetResourceReference(ForegroundProperty, "Ink");
 
         MouseEnter += Panel_MouseEnter;
         MouseLeave += Panel_MouseLeave;

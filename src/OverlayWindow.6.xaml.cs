@@ -131,7 +131,7 @@ namespace AionDropTracker
             }
             else if (created && playerId is { } armoryId)
             {
-                border.MouseLeftButtonDown += (_, _) => Open(_settings.ArmoryUrl, armoryId.ToString(), nickname);
+                border.MouseLeftButtonDown += (_, _) => Open(_settings.ArmoryUrl, armoryId.ToString(), player?.Name ?? nickname);
             }
             if (created && player is not null)
             {
