@@ -349,6 +349,7 @@ namespace AionDropTracker
             {
                 _store.Changed -= OnChanged;
                 _store.Changed += OnChanged;
+                RequestDraw();
             };
             // This is the other half of RequestDraw's hidden path. The redraw happens only once,
             // on becoming visible, and only if a change arrived meanwhile.
