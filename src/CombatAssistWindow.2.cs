@@ -68,11 +68,8 @@ sealed class CombatAssistWindow : Window
             // the way down.
             Left = double.IsNaN(A.Left) ? wa.Left + wa.Width / 2 - 150 : A.Left;
             Top = double.IsNaN(A.Top) ? wa.Top + wa.Height * 0.62 : A.Top;
-            // Pin the size so drawing the icons doesn't keep re-measuring and nudging the
-            // window off its saved spot.
-            var w = ActualWidth; var h = ActualHeight;
-            SizeToContent = SizeToContent.Manual;
-            Width = w; Height = h;
+            // The window stays sized to its content, so it grows or shrinks with the tile count
+            // and the size setting on later ticks.
             ApplyLock();
         };
         _timer.Tick += async (_, _) =>

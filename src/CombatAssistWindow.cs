@@ -45,10 +45,9 @@ sealed class CombatAssistWindow : Window
             // way down. A NaN position means none has been saved.
             Left = double.IsNaN(A.Left) ? wa.Left + wa.Width / 2 - 150 : A.Left;
             Top = double.IsNaN(A.Top) ? wa.Top + wa.Height * 0.62 : A.Top;
-            var w = ActualWidth; var h = ActualHeight;
-            // Freezes the window at the size measured at first layout, so it no longer grows or
-            // shrinks with the tile count on later ticks.
-            SizeToContent = SizeToContent.Manual; Width = w; Height = h;
+            // Keeps the window sized to its content, so it grows or shrinks with the tile count on
+            // later ticks.
+            SizeToContent = SizeToContent.WidthAndHeight;
             ApplyLock();
         };
         // A failed poll or draw is swallowed, so one bad tick neither reaches the dispatcher nor
