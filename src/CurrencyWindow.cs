@@ -78,15 +78,19 @@ internal sealed class CurrencyWindow : Window
         if (left < area.Left)
             left = Math.Clamp(anchor.Left, area.Left, Math.Max(area.Left, area.Right - _open.Width));
         double top = anchor.Top + anchor.ActualHeight + 8;
+        // Height is unset while the window sizes to content, so the content is measured instead.
+        var content = (UIElement)_open.Content;
+        content.Measure(new Size(_open.Width, _open.MaxHeight));
+        double height = content.DesiredSize.Height;
         // If the window doesn't fit below the anchor, it goes above it. The clamp further down
         // keeps either choice on the work area.
-        if (top + _open.Height > area.Bottom)
-            top = anchor.Top - _open.Height - 8;
+        if (top + height > area.Bottom)
+            top = anchor.Top - height - 8;
         // Math.Clamp throws when min exceeds max. The Math.Max keeps the upper bound at least
         // area.Left when the window is wider than the work area.
         _open.Left = Math.Clamp(left, area.Left, Math.Max(area.Left, area.Right - _open.Width));
         // Same guard as above for a window taller than the work area.
-        _open.Top = Math.Clamp(top, area.Top, Math.Max(area.Top, area.Bottom - _open.Height));
+        _open.Top = Math.Clamp(top, area.Top, Math.Max(area.Top, area.Bottom - height));
         _open.Show();
     }
 
@@ -265,7 +269,7 @@ internal sealed class CurrencyWindow : Window
     {
         // Pull the latest inventory when a live source is attached.
         if (_inventoryProvider is not null)
-            _inventory = _inventoryProvider();
+            _inventory = _inventoryProvider() ?? new Dictionary<int, uint>();
         // This runs before the lookup below because it may replace a _selectedKey that no longer
         // exists in the roster.
         RefreshCharacterPicker();
