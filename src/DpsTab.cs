@@ -57,6 +57,7 @@ public partial class DpsTab : UserControl
     private bool _targetsExpanded;
     private long[]? _selectedTargetIds;
     private string? _scoreAddedFight;
+    private DockPanel? _scorePanel;
     /// <summary>
     /// Static, so the buff sections' open state survives redraws and is shared by every tab
     /// instance.
@@ -566,9 +567,13 @@ public partial class DpsTab : UserControl
             // Recorded before the request, so the redraws every 250 ms do not ask for the same
             // fight's score again.
             _scoreAddedFight = state.FightId;
+            _scorePanel = null;
             _ = AddScoreMetric(state.FightId,
                 state.Target.NpcId?.ToString() ?? targetName, NormalizeClass(self.ClassId, self.ClassName) ?? "", self.Dps);
         }
+        else if (_scorePanel is not null && _scoreAddedFight == state.FightId
+                 && _config?.Overlay.Meter.ShowFightScore == true)
+            FightMetrics.Children.Add(_scorePanel);
 
         FightText.Text = "";
 
@@ -762,6 +767,7 @@ public partial class DpsTab : UserControl
             };
             DockPanel.SetDock(value, Dock.Right);
             panel.Children.Add(value);
+            _scorePanel = panel;
             FightMetrics.Children.Add(panel);
         });
     }
