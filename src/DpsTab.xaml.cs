@@ -82,6 +82,7 @@ public partial class DpsTab : UserControl
     private string _metric = "damage";
     internal bool FightLogConfirm { get; set; } = true;
     private string? _scoreAddedFight;
+    private UIElement? _scoreCard;
     /// <summary>
     /// Increased on every ShowSkills call. A reply carrying an older ticket is discarded.
     /// </summary>
@@ -754,7 +755,7 @@ public partial class DpsTab : UserControl
         var me = all.FirstOrDefault(p => p.IsSelf);
         // Rank is 1-based among the rows shown after filtering, not among all players.
         var myRank = me == null ? 0 : Array.IndexOf(all, me) + 1;
-        AddFightMetric(Lang.L("dpsYourResult"), me == null ? "—" : $"#{myRank} · {(shownDamage > 0 ? (double)me.Damage / shownDamage : 0).ToString("P1", Lang.Culture)}", true);
+        AddFightMetric(Lang.L("dpsYourResult"), me == null ? "—" : $"#{myRank} · {(shownDamage > 0 ? (double)(_metric == "healing" ? me.HealTotal : _metric == "deaths" ? me.Deaths : me.Damage) / shownDamage : 0).ToString("P1", Lang.Culture)}", true);
 
         // Community score for my row on a boss, once per fight.
         if (_config?.Overlay.Meter.ShowFightScore == true &&
@@ -762,9 +763,12 @@ public partial class DpsTab : UserControl
             _scoreAddedFight != state.FightId)
         {
             _scoreAddedFight = state.FightId;
+            _scoreCard = null;
             _ = AddScoreMetric(state.FightId, state.Target.NpcId?.ToString() ?? targetName,
                 NormalizeClass(me.ClassId, me.ClassName) ?? "", me.Dps);
         }
+        else if (_scoreCard != null && _scoreAddedFight == state.FightId && _config?.Overlay.Meter.ShowFightScore == true)
+            FightMetrics.Children.Add(_scoreCard);
         FightText.Text = "";
         int rank = 0;
         foreach (var player in all)
@@ -927,6 +931,7 @@ public partial class DpsTab : UserControl
             };
             DockPanel.SetDock(value, System.Windows.Controls.Dock.Right);
             card.Children.Add(value);
+            _scoreCard = card;
             FightMetrics.Children.Add(card);
         });
     }
