@@ -133,6 +133,7 @@ sealed class FieldBossWindow : Window
         _status.SetResourceReference(TextBlock.ForegroundProperty, "Faint");
         head2.Children.Add(_status);
         DockPanel.SetDock(head2, Dock.Top);
+        body.Children.Add(head2);
 
         // Alerts — one switch and the lead times it fires at. There was previously no
         // way to turn these off, which is backwards for a module that is genuinely
