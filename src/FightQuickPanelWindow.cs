@@ -91,6 +91,7 @@ sealed class FightQuickPanelWindow : Window
     }
 
     readonly StackPanel _content = new();
+    bool _closing;
 
     FightQuickPanelWindow(Window owner, Services.DpsService service, Services.Icons? icons,
         Services.DpsPlayer player, string fightId, string target, Point anchor)
@@ -173,7 +174,8 @@ sealed class FightQuickPanelWindow : Window
         };
         // Closes as soon as focus leaves. Because ShowActivated is false, this only happens after
         // the user has activated the panel.
-        Deactivated += (_, _) => Close();
+        Closing += (_, _) => _closing = true;
+        Deactivated += (_, _) => { if (!_closing) Close(); };
         // Fire-and-forget: Load catches every exception, so a failed load leaves the placeholder
         // in place.
         _ = Load();
