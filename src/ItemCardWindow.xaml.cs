@@ -314,7 +314,7 @@ public partial class ItemCardWindow : Window
         _siteItem = 0;
         _npc = npcId;
         _chosen = 0;
-        Tabs.Visibility = Visibility.Collapsed;
+        Tabs.Visibility = Visibility.Visible;
         Standing(false);
         Show(name, Themes.Brush("Ink"), null, _names.NpcCard(npcId), Lang.L("cs128"));
     }
