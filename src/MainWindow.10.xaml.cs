@@ -224,6 +224,7 @@ public partial class MainWindow : Window
     void ShowLuck(FarmSession s)
     {
         double expected = 0, actual = 0;
+        var counted = new HashSet<int>();
         var rows = new List<LuckRow>();
         foreach (var (key, kills) in s.Kills)
         {
@@ -241,7 +242,7 @@ public partial class MainWindow : Window
                 if (exp < 0.15) continue;
                 var got = s.Drops.FirstOrDefault(d => d.ItemId == drop.ItemId)?.Count ?? 0;
                 expected += exp;
-                actual += got;
+                if (counted.Add(drop.ItemId)) actual += got;
                 rows.Add(new LuckRow(_names.ItemName(drop.ItemId) ?? drop.Name,
                     L("cs296", got, exp),
                     got >= exp ? Lucky : Plain, exp - got));
