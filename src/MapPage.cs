@@ -759,8 +759,8 @@ sealed class MapPage : UserControl
             && p.Npcs.Any(content.Npcs.ContainsKey)).ToList();
 
     /// <summary>A pet below level three whose next level is one of the ticked
-    /// goals.</summary>
-    internal static bool NeedsGoal(int level, IReadOnlyCollection<int> goals) => level < 3 && goals.Contains(level + 1);
+    /// goals, or any pet when no goal is ticked.</summary>
+    internal static bool NeedsGoal(int level, IReadOnlyCollection<int> goals) => goals.Count == 0 || level < 3 && goals.Contains(level + 1);
 
     /// <summary>Goal filter and sort order. The goal is the player's own
     /// progress (how many souls in or for this pet), not a requirement list.</summary>
