@@ -35,7 +35,13 @@ public partial class OverlayWindow : Window
                     return;
                 }
 
-                await OpenPlayerDetail(id, (int)origin.X, (int)origin.Y, _serviceState!.FightId ?? "current");
+                try
+                {
+                    await OpenPlayerDetail(id, (int)origin.X, (int)origin.Y, _serviceState!.FightId ?? "current");
+                }
+                catch
+                {
+                }
                 return;
             }
         }
