@@ -383,8 +383,8 @@ public partial class OverlayWindow
         ShowOthers.IsChecked = _settings.ShowOtherPlayers;
         ShowDrops.IsChecked = _settings.Showing("drops");
         ShowMsq.IsChecked = _settings.Msq.Enabled;
-        // The cubes toggle always opens unchecked, whatever is stored.
-        ShowCubes.IsChecked = false;
+        // The cubes toggle opens with the receiver's state.
+        ShowCubes.IsChecked = CubesEnabled?.Invoke() ?? false;
         FarmSummaryToggle.IsChecked = _settings.FarmSummary;
         CubeSound.IsChecked = _config.CubeSound;
         SyncElements();

@@ -308,7 +308,7 @@ public partial class OverlayWindow : Window
         ShowOthers.IsChecked = _settings.ShowOtherPlayers;
         ShowDrops.IsChecked = _settings.Showing("drops");
         ShowMsq.IsChecked = _settings.Msq.Enabled;
-        ShowCubes.IsChecked = false;
+        ShowCubes.IsChecked = CubesEnabled?.Invoke() ?? false;
         FarmSummaryToggle.IsChecked = _settings.FarmSummary;
         CubeSound.IsChecked = _config.CubeSound;
         SyncElements();
