@@ -167,6 +167,7 @@ public partial class OverlayWindow : Window
             menu.Items.Add(copyGroup);
             menu.Items.Add(new Separator());
             menu.Items.Add(details);
+            menu.Items.Add(flow);
             menu.Items.Add(new Separator());
             menu.Items.Add(armory);
             border.ContextMenu = menu;
