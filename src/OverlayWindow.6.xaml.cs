@@ -127,7 +127,7 @@ namespace AionDropTracker
                 border.Cursor = Cursors.Hand;
                 // Only a double click or the right button opens details; a single left click does
                 // nothing.
-                border.MouseLeftButtonDown += (_, e) => { if (e.ClickCount == 2 || e.ChangedButton == MouseButton.Right) ShowPlayerDetail(player, fight); };
+                border.MouseLeftButtonDown += (_, e) => { if (e.ClickCount == 2 || e.ChangedButton == MouseButton.Right) ShowPlayerDetail(player, _hoverRowFights.GetValueOrDefault(player.Id) ?? fight); };
             }
             else if (created && playerId is { } armoryId)
             {
@@ -146,7 +146,7 @@ namespace AionDropTracker
                 var copyGroup = new MenuItem { Header = Lang.L("chatCopyGroup") };
                 copyGroup.Click += (_, _) => CopyMetric(player, true);
                 var details = new MenuItem { Header = Lang.L("chatDetails") };
-                details.Click += (_, _) => ShowPlayerDetail(player, fight);
+                details.Click += (_, _) => ShowPlayerDetail(player, _hoverRowFights.GetValueOrDefault(player.Id) ?? fight);
                 var flShare = new MenuItem { Header = Lang.L("flShare") };
                 flShare.Click += (_, _) => OpenFlShareCompose(player);
                 var armory = new MenuItem { Header = Lang.L("dpsArmory") };
