@@ -67,7 +67,7 @@ public partial class OverlayWindow : Window
             if (fights.Length == 0) { return; }
             // MinValue means no run was started by hand. A manual start is converted from local
             // time to Unix seconds to match StartedAt.
-            var cutoff = _manualRunStart == DateTime.MinValue ? fights[0].StartedAt : new DateTimeOffset(_manualRunStart).ToUnixTimeSeconds();
+            var cutoff = _manualRunStart == DateTime.MinValue ? 0 : new DateTimeOffset(_manualRunStart).ToUnixTimeSeconds();
             var run = new List<DpsFight>();
             // Fights with a single player (the own share is all of the damage) are never joined into a run.
             foreach (var fight in fights.Where(f => f.StartedAt >= cutoff && f.SelfShare < 1))
