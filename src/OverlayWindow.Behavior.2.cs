@@ -24,9 +24,9 @@ public partial class OverlayWindow
             if (fights.Length == 0)
                 return;
             // StartedAt is compared as Unix seconds, so the local manual start is converted with
-            // the local offset. Without a manual start, only fights starting at or after the
-            // newest start pass.
-            double cutoff = _manualRunStart == DateTime.MinValue ? fights[0].StartedAt : new DateTimeOffset(_manualRunStart).ToUnixTimeSeconds();
+            // the local offset. Without a manual start, every fight passes and the walk below
+            // bounds the run.
+            double cutoff = _manualRunStart == DateTime.MinValue ? double.MinValue : new DateTimeOffset(_manualRunStart).ToUnixTimeSeconds();
             var run = new System.Collections.Generic.List<DpsFight>();
             foreach (var fight in fights.Where(f => f.StartedAt >= cutoff))
             {
