@@ -233,7 +233,7 @@ internal static class AchievementNotifications
         // A click dismisses every queued claim, not just the one shown.
         _claimWindow.MouseLeftButtonUp+=(_,_)=>{Claims.Clear();_claimWindow?.Close();};
         // Clearing the field lets the next Claim open a fresh window.
-        _claimWindow.Closed+=(_,_)=>_claimWindow=null;
+        _claimWindow.Closed+=(_,_)=>{Claims.Clear();_claimWindow=null;};
         RenderClaim();
         PlaceAndShow(_claimWindow,6);
     }
