@@ -113,7 +113,7 @@ internal static class AlertToast
         {
             WindowStyle = WindowStyle.None, AllowsTransparency = true, Background = Brushes.Transparent,
             Topmost = true, ShowActivated = false, ShowInTaskbar = false,
-            ResizeMode = ResizeMode.NoResize, SizeToContent = SizeToContent.WidthAndHeight,
+            ResizeMode = ResizeMode.NoResize, SizeToContent = SizeToContent.Height,
             Width = Size == "small" ? 250 : Size == "wide" ? 440 : Size == "large" ? 400
                   : (anchor is { IsVisible: true } mw ? Math.Max(260, mw.ActualWidth) : 360), Content = card,
             Opacity = 1,
