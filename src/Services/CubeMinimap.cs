@@ -116,6 +116,7 @@ internal sealed class CubeMinimap : IDisposable
         // A new district clears the tracking state so stale positions do not seed the search.
         _map = [];
         _lastX = _lastY = _heading = null;
+        _offX = _offY = 0;
         _movement.Clear();
         _slug = point.Slug;
         _cubeX = Z3(point.X);
