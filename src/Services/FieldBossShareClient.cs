@@ -62,11 +62,13 @@ internal sealed class FieldBossShareClient : IDisposable
                     // _notLive.
                     if (response.StatusCode==HttpStatusCode.NotFound){_notLive=true;break;}
                     if (response.IsSuccessStatusCode) break;
+                    if ((int)response.StatusCode is >=400 and <500 and not (408 or 429)) break;
                 }
                 catch (OperationCanceledException) when (_stop.IsCancellationRequested) { return; }
                 catch {}
                 // The retry delay is 2^attempt seconds, capped at 2^8 = 256 s, so attempt 1 waits
-                // 2 s and attempt 9 waits 256 s. Retries never give up.
+                // 2 s and attempt 9 waits 256 s. A client error other than 408 or 429 drops the item
+                // instead of retrying.
                 try { await Task.Delay(TimeSpan.FromSeconds(Math.Min(300,Math.Pow(2,Math.Min(attempt,8)))),_stop.Token).ConfigureAwait(false); } catch (OperationCanceledException) when (_stop.IsCancellationRequested) { return; }
             }
         }
