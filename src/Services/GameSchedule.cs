@@ -221,6 +221,7 @@ internal static class GameSchedule
             var type = schedule.GetProperty("type").GetString();
             var days = schedule.TryGetProperty("days", out var dayArr) ? dayArr.EnumerateArray().Select(x => (x.GetInt32() + 1) % 7).ToArray() : [];
             int? interval = schedule.TryGetProperty("intervalMin", out var iv) ? iv.GetInt32() : null;
+            var day = schedule.TryGetProperty("dayOfMonth", out var d) ? d.GetInt32() : 0;
             // Only dates up to today are scanned, since a window containing now must already have
             // started. Looking eight days back catches ranges that began up to a week earlier and
             // are still running.
@@ -228,6 +229,7 @@ internal static class GameSchedule
             {
                 var date = localNow.Date.AddDays(dayOffset);
                 if (type == "weekly" && !days.Contains((int)date.DayOfWeek)) continue;
+                if (type == "monthly" && date.Day != day) continue;
                 var timesForDay = interval is > 0
                     ? Enumerable.Range(0, (int)Math.Ceiling(1440d / interval.Value))
                         .Select(i => ParseTime(values[0]) + TimeSpan.FromMinutes(i * interval.Value))
