@@ -124,7 +124,7 @@ internal sealed record MapScene(List<MapMarker> Markers, List<MapGuide> Guides, 
                 // negated spawn count, so pets with the most spawns come first.
                 picked.AddRange(i.NeededPets.Where(p => !tracked.Contains(p.Id) && p.Npcs.Any(content.Npcs.ContainsKey))
                     .Select(p => (p, dist: self is { } s ? p.Npcs.Where(content.Npcs.ContainsKey).SelectMany(n => content.Npcs[n].Spawns)
-                        .Min(q => Math.Pow(q.X - s.X, 2) + Math.Pow(q.Y - s.Y, 2)) : -p.Npcs.Where(content.Npcs.ContainsKey).Sum(n => content.Npcs[n].Spawns.Length)))
+                        .Select(q => Math.Pow(q.X - s.X, 2) + Math.Pow(q.Y - s.Y, 2)).DefaultIfEmpty(double.MaxValue).Min() : -p.Npcs.Where(content.Npcs.ContainsKey).Sum(n => content.Npcs[n].Spawns.Length)))
                     .OrderBy(x => x.dist).Take(NeededPetHints).Select(x => (x.p, spotHint: true)));
             }
             foreach (var (pet, spotHint) in picked)
