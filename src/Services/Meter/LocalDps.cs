@@ -112,7 +112,7 @@ internal sealed partial class LocalDps
         509394,319263,219360,350114,531266,561284,561285,561286,561287,561288,580000,
         270663,  // Erera's spawned pack (the fight has four practice dummies for it)
         271994,271995,271996,279006,300003,300005,300006,300007,300008,300009,  // the test adds
-        279005,279007,279009,279012,279014,  // the Mimic Castellan boss summons
+        279009,279012,279014,  // the Mimic Castellan boss summons
         529173,529174,529175,  // the Hidden Monastery dummies
     };
 
