@@ -31,6 +31,7 @@ public sealed class MsqOcr
         {
             using var process = Process.Start(start);
             if (process is null) return Array.Empty<string>();
+            process.BeginErrorReadLine();
             using var bytes = new MemoryStream();
             // The frame is doubled in both dimensions with bicubic smoothing and sent as BMP
             // bytes.
