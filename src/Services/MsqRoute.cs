@@ -148,6 +148,7 @@ public static class MsqNotes
     private static readonly string File_ = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "AlroDor", "msq-notes.json");
     private static Dictionary<string, string>? _notes;
+    private static bool _unreadable;
     /// <summary>
     /// In smoke mode the notes file is never read and the dictionary starts empty.
     /// </summary>
@@ -156,7 +157,7 @@ public static class MsqNotes
     {
         App.RecordUserDataRead();
         try { return File.Exists(File_) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(File_)) : null; }
-        catch { return null; }
+        catch { _unreadable = true; return null; }
     }
 
     /// <summary>
@@ -168,7 +169,8 @@ public static class MsqNotes
         if (App.Smoke) return;
         // Blank text deletes the note. Other text is stored trimmed.
         if (string.IsNullOrWhiteSpace(text)) Notes.Remove(key); else Notes[key] = text.Trim();
-        // Every change rewrites the whole file, and write errors are ignored.
+        // Every change rewrites the whole file unless it could not be read, and write errors are ignored.
+        if (_unreadable) return;
         try { Directory.CreateDirectory(Path.GetDirectoryName(File_)!); File.WriteAllText(File_, JsonSerializer.Serialize(Notes, new JsonSerializerOptions { WriteIndented = true })); }
         catch { }
     }
