@@ -42,4 +42,13 @@ public class OverlayTests
         Assert.Equal("stripes", known.BarStyle);
         Assert.Equal(8, MeterSettings.BarStyles.Distinct().Count());
     }
+
+    [Fact]
+    public void AQuestPanelLowOnTheScreenKeepsRoomForItsLeastHeight()
+    {
+        var msq = new MsqSettings { Top = .95 };
+        msq.Clamp();
+        Assert.Equal(.9, msq.Top, 6);
+        Assert.Equal(.1, msq.Height, 6);
+    }
 }

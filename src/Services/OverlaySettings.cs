@@ -376,7 +376,8 @@ public sealed class MsqSettings
     /// <summary>
     /// Left and Top are clamped first because they set the upper bounds for Width and Height.
     /// Capping Left at 0.95 keeps 1 − Left at 0.05 or more, so the Width range is never empty. At
-    /// the default Left of 0.82 the width can reach at most 0.18.
+    /// the default Left of 0.82 the width can reach at most 0.18. Capping Top at 0.9 keeps 1 − Top
+    /// above the least Height of 0.08 in the same way.
     /// </summary>
-    public void Clamp() { Left = Math.Clamp(Left, 0, .95); Top = Math.Clamp(Top, 0, .95); Width = Math.Clamp(Width, .05, 1 - Left); Height = Math.Clamp(Height, .08, 1 - Top); Confirmations = Math.Clamp(Confirmations, 2, 4); }
+    public void Clamp() { Left = Math.Clamp(Left, 0, .95); Top = Math.Clamp(Top, 0, .9); Width = Math.Clamp(Width, .05, 1 - Left); Height = Math.Clamp(Height, .08, 1 - Top); Confirmations = Math.Clamp(Confirmations, 2, 4); }
 }
