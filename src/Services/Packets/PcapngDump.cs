@@ -164,6 +164,9 @@ internal static class PcapngDump
             if (System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(packet.Slice(ip + 6, 2)) is var fragment && (fragment & 0x1FFF) != 0) return false;
             src = new System.Net.IPAddress(packet.Slice(ip + 12, 4)).ToString(); dst = new System.Net.IPAddress(packet.Slice(ip + 16, 4)).ToString();
             tcp = ip + ihl;
+            // Trim link-layer padding past the IP total length; a zero length is left untrimmed.
+            int total = System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(packet.Slice(ip + 2, 2));
+            if (total >= ihl && ip + total < packet.Length) packet = packet.Slice(0, ip + total);
         }
         else if (version == 6)
         {
@@ -172,6 +175,9 @@ internal static class PcapngDump
             if (packet.Length < ip + 40 || packet[ip + 6] != 6) return false;
             src = new System.Net.IPAddress(packet.Slice(ip + 8, 16)).ToString(); dst = new System.Net.IPAddress(packet.Slice(ip + 24, 16)).ToString();
             tcp = ip + 40;
+            // Trim link-layer padding past the IPv6 payload length; a zero length is left untrimmed.
+            int plen = System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(packet.Slice(ip + 4, 2));
+            if (plen > 0 && tcp + plen < packet.Length) packet = packet.Slice(0, tcp + plen);
         }
         else return false;
         if (packet.Length < tcp + 20) return false;
