@@ -201,6 +201,17 @@ public class ServicesGZTests
         Assert.EndsWith(lang, args);
     }
 
+    // ---------------------------------------------------------------- progress history
+
+    [Fact]
+    public void AnUnreadableProgressFileIsNotOverwritten()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("progress-").FullName, "progress.json");
+        File.WriteAllText(path, "[{\"Character\":");
+        new ProgressHistory(path).Snapshot("Rowan", 1510, 100, 20, 2, 50, 3);
+        Assert.Equal("[{\"Character\":", File.ReadAllText(path));
+    }
+
     // ---------------------------------------------------------------- live map (captured 21 36, 41 36, 1A 37)
 
     const string Enter = "21360100000056040000FA0D9A0000000000D9C0D8C73B0EB3C70065214770C29C430000000000000000000000000000";

@@ -13,6 +13,7 @@ internal sealed class ProgressHistory
     private readonly string _path;
     private readonly bool _inMemory;
     private readonly List<ProgressSnapshot> _items = [];
+    private bool _loadFailed;
     private ProgressHistory(IEnumerable<ProgressSnapshot> fixture) { _path = ""; _inMemory = true; _items.AddRange(fixture); }
     internal static ProgressHistory Fixture(IEnumerable<ProgressSnapshot> fixture) => new(fixture);
     internal ProgressHistory(string? path = null)
@@ -21,8 +22,8 @@ internal sealed class ProgressHistory
         // Smoke runs with the default path start empty and read nothing.
         if (App.Smoke && path == null) return;
         if (path == null) App.RecordUserDataRead();
-        // A missing or unreadable file leaves the history empty.
-        try { _items.AddRange(JsonSerializer.Deserialize<List<ProgressSnapshot>>(File.ReadAllText(_path)) ?? []); } catch { }
+        // A missing or unreadable file leaves the history empty; an existing unreadable file is never overwritten.
+        try { _items.AddRange(JsonSerializer.Deserialize<List<ProgressSnapshot>>(File.ReadAllText(_path)) ?? []); } catch { _loadFailed = File.Exists(_path); }
     }
     internal void Snapshot(string name, int server, long? cp, uint? kinah, uint? engraved, uint? aether, int pets, DateTimeOffset? at = null)
     {
@@ -37,9 +38,9 @@ internal sealed class ProgressHistory
         // adds a row.
         if (last is not null && last.At.UtcDateTime.Date == now.UtcDateTime.Date && last with { At = next.At } == next) return;
         _items.Add(next);
-        // The whole list is rewritten each time; write failures are ignored. Fixtures and smoke
-        // runs never touch disk.
-        if (!App.Smoke && !_inMemory) { try { Directory.CreateDirectory(Path.GetDirectoryName(_path)!); File.WriteAllText(_path, JsonSerializer.Serialize(_items)); } catch { } }
+        // The whole list is rewritten each time unless an existing file failed to load; write failures
+        // are ignored. Fixtures and smoke runs never touch disk.
+        if (!App.Smoke && !_inMemory && !_loadFailed) { try { Directory.CreateDirectory(Path.GetDirectoryName(_path)!); File.WriteAllText(_path, JsonSerializer.Serialize(_items)); } catch { } }
     }
     /// <summary>
     /// Keys are "Name|Server"; case-insensitive duplicates keep the first spelling.
