@@ -72,6 +72,7 @@ internal static class UpdateInstall
                 await FetchFrom(host);
             }
             catch (HttpRequestException) when (host != hosts[^1]) { continue; }
+            catch (OperationCanceledException) when (host != hosts[^1] && !cancel.IsCancellationRequested) { continue; }
             catch (IOException) when (host != hosts[^1]) { continue; }
             break;
         }
@@ -150,7 +151,7 @@ internal static class UpdateInstall
                     // Leave room for ordinary network variance and avoid needless mirror switches
                     // during normal installer setup: only truly slow mirrors are abandoned.
                     if ((offset - windowStart) * 1000 / (now - windowAt) < SlowBytesPerSecond
-                        && total - offset > SlowMinLeft && !switchedForSpeed && hosts.Count > 1)
+                        && total - offset > SlowMinLeft && !switchedForSpeed && hosts.Count > 1 && host != hosts[^1])
                     {
                         switchedForSpeed = true;
                         // Caught by the host loop, and the part is kept for the next host to
