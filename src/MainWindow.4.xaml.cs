@@ -15,8 +15,8 @@ public partial class MainWindow
         var game = !s.BlackMarketList && !s.BlackMarketCards || _blackMarket.Live(now) is null
             ? null
             : BlackMarketCardsWindow.Game(_blackMarketList == null ? nint.Zero : new WindowInteropHelper(_blackMarketList).Handle);
-        var opened = _blackMarket.Open(now, game?.Item2, _blackMarketShown && game?.Item3 == true, _config.GameControlMode == 2);
-        var stock = opened && game?.Item2 is not null ? _blackMarket.Live(now) : null;
+        var opened = _blackMarket.Open(now, game?.Hand, _blackMarketShown && game?.CloseKey == true, _config.GameControlMode == 2);
+        var stock = opened && game?.Hand is not null ? _blackMarket.Live(now) : null;
         _blackMarketShown = stock is not null;
         var list = stock is null ? [] : BlackMarket.Rows(stock, _names, _pets, _blackMarket.OwnedSkins);
         // Redraw key: a redraw happens only when the tab, open time, a row's state, a hide option,

@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using TextRenderingModeV = System.Windows.Media.TextFormattingMode;
 #nullable enable
 
 namespace AionDropTracker;
@@ -383,7 +382,7 @@ internal sealed class BlackMarketCardsWindow : Window
         plate.Opacity = row.Maxed ? 0.75 : 1;
         plate.UseLayoutRounding = true;
         plate.SnapsToDevicePixels = true;
-        TextOptions.SetTextFormattingMode(plate, TextRenderingModeV.Display);
+        TextOptions.SetTextFormattingMode(plate, TextFormattingMode.Display);
         plate.SetResourceReference(Border.BackgroundProperty, "Back");
         plate.SetResourceReference(Border.BorderBrushProperty, "Line");
 
@@ -391,7 +390,7 @@ internal sealed class BlackMarketCardsWindow : Window
     }
 
     // Game client area in screen pixels, null while there is none.
-    internal static (Rect Frame, bool? Hand, bool Show)?
+    internal static (Rect Frame, bool? Hand, bool CloseKey)?
         Game(nint ourList)
     {
         // && binds tighter than ||: rescan when the cached handle has died, or every 2 seconds
@@ -432,7 +431,7 @@ internal sealed class BlackMarketCardsWindow : Window
         // The foreground counts as the game when it belongs to the same process.
         GetWindowThreadProcessId(game_, out uint owner);
         GetWindowThreadProcessId(foreground, out uint foreOwner);
-        bool show =
+        bool closeKey =
             CloseKeyPressed();
         // An owner of 0 means the lookup failed, so only an exact handle match counts then.
         bool active = foreground != IntPtr.Zero && (foreground == game_ ||
@@ -450,7 +449,7 @@ internal sealed class BlackMarketCardsWindow : Window
         else if (foreground != IntPtr.Zero && foreground == ourList) // list focused right now
             hand = true;
         return (new Rect(origin.X, origin.Y, client.Right - client.Left, client.Bottom - client.Top), hand,
-            active && show);
+            active && closeKey);
     }
 
     // Any close key, only on the press edge — held ones never fire on their own.
