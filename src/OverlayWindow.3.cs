@@ -273,7 +273,7 @@ public partial class OverlayWindow
         // the capture thread's today window, so the next poll does not fold the
         // old high-water into the loss meter. Legacy shared-accumulator mode
         // (no tabs) must NOT touch today: that window is the shared one the
-        // farm session reads for Abyss/EXP/honor (S60 / 0.2.13), so the Clear
+        // farm session reads for Abyss/EXP/honor, so the Clear
         // there only wipes the per-fight display.
         if (OwnMeterTabs && svc != null) await svc.Reset();
         // Kept only so the fresh view can carry over the player's name and job.
@@ -390,13 +390,13 @@ public partial class OverlayWindow
         SyncElements();
         MsqLabels(); _settingUp = false;
         // Runs after _settingUp is lowered.
-        SettingLabels(); // S71: slider values right after layout, not on first hover
+        SettingLabels(); // slider values right after layout, not on first hover
     }
 
     internal string[] SettingsElementLabelsThatDoNotFit()
     {
-        // S71: the settings list column is narrow at 2 group columns, so "Valor
-        // today" ellipsized with nothing but a tooltip behind (owner caught it).
+        // The settings list column is narrow at 2 group columns, so "Valor
+        // today" ellipsized with nothing but a tooltip behind.
         // The panel is collapsed (Visibility.Collapsed, not Hidden) so the units
         // keep no layout until PreviewSettings un-collapses them.
         ElementToggles.UpdateLayout();
