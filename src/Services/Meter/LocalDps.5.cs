@@ -12,7 +12,7 @@ internal sealed partial class LocalDps
             .ToArray();
 
     // Out of the build: this self-test checks another generation's data (meter_npcs.txt enrage
-    // timers, 14 training dummies; this version hard-codes 30) and its fixture helpers (TestFight,
+    // timers, 14 training dummies; this version hard-codes 28) and its fixture helpers (TestFight,
     // Pv, Pr, Pt, Pk, Pd, PvpSummary, ...) exist in no file. Define LOCALDPS_SELFTEST to build it.
 #if LOCALDPS_SELFTEST
     internal static void SelfTest()
