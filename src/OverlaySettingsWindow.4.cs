@@ -298,13 +298,13 @@ internal sealed partial class OverlaySettingsWindow : Window
         number.SetResourceReference(ForegroundProperty, "Ink");
         // The well is filled before the handler is attached, so building the row does not write to
         // the settings.
-        Show();
+        ShowValue();
         // The "0" format shows whole units, so a fractional step is displayed rounded.
-        void Show() => number.Text = $"{slider.Value:0}{unit}";
+        void ShowValue() => number.Text = $"{slider.Value:0}{unit}";
         well.Child = number; Grid.SetColumn(well, 2);
         slider.ValueChanged += delegate
         {
-            Show();
+            ShowValue();
             // Rounding to the step removes floating drift from snapping. For example, step 0.1 and
             // value 0.30000000000000004 store 0.3.
             var value = Math.Round(slider.Value / step) * step;

@@ -79,7 +79,7 @@ internal sealed partial class OverlaySettingsWindow : Window
   }
 
   /// <summary>Multi-select lead pills — "who gets 10% dealer luck" is not one answer.</summary>
-  private void Multi(string title, string hint, (string v, string l)[] options, string unused, List<int> list)
+  private void Multi(string title, string hint, (string v, string l)[] options, List<int> list)
   {
     var row = new DockPanel();
     var pills = new WrapPanel { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Right, MaxWidth = 340 };
@@ -146,21 +146,17 @@ internal sealed partial class OverlaySettingsWindow : Window
   {
     var row = new DockPanel { Tag = "color:" + title };
     var wrap = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-    TextBox box = null!;
-    ColorPickerButton dot = null!;
-    box = new TextBox
+    var box = new TextBox
     {
       Text = @get(), Width = 96, Padding = new Thickness(8, 4, 8, 4), BorderThickness = new Thickness(1),
       VerticalContentAlignment = VerticalAlignment.Center
     };
     // The picker offers every colour from every curated palette as quick swatches.
-    dot = new ColorPickerButton(@get, hex => @set(hex),
+    var dot = new ColorPickerButton(@get, hex => @set(hex),
       Palettes.SelectMany(p => p.Item2).Select(c => c.Item2), fallback)
     {
       Margin = new Thickness(0, 0, 8, 0)
     };
-    void Refresh() { }
-    Refresh();
     _bindings.Add("color:" + title, @get, @set, box);
     box.SetResourceReference(Control.BackgroundProperty, "Field");
     box.SetResourceReference(Control.ForegroundProperty, "Ink");
@@ -175,7 +171,6 @@ internal sealed partial class OverlaySettingsWindow : Window
       if (System.Text.RegularExpressions.Regex.IsMatch(t, "^#[0-9A-Fa-f]{6}$"))
       {
         @set(t.ToUpperInvariant());
-        Refresh();
         Changed();
       }
     };

@@ -99,7 +99,7 @@ internal sealed partial class OverlaySettingsWindow : Window
       Switch("evRaid", "evRaidD", () => a.Raid, v => a.Raid = v);
       Switch("evArtifact", "evArtifactD", () => a.Artifact, v => a.Artifact = v);
       Switch("evShop", "evShopD", () => a.BlackCloud, v => a.BlackCloud = v);
-      Multi("evLead", "evLeadD", LeadChoices.Select(n => ((string, string)) (n.ToString(), Lang.L("evLeadN", n))).ToArray(), null,
+      Multi("evLead", "evLeadD", LeadChoices.Select(n => (n.ToString(), Lang.L("evLeadN", n))).ToArray(),
          a.Leads);
       Switch("evAtStart", "evAtStartD", () => a.AtStart, v => a.AtStart = v);
       Switch("evOnlyGame", "evOnlyGameD", () => a.OnlyWhenGameRunning, v => a.OnlyWhenGameRunning = v);
