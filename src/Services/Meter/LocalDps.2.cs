@@ -8,8 +8,8 @@ internal sealed partial class LocalDps
 {
     private void Segments(in CombatHit hit, bool own)
     {
-        var killed = Folded(hit.Actor);
-        if (_decoder.PlayerOf(killed) is { } a) _nameSeen[killed] = a.Name;
+        var actor = Folded(hit.Actor);
+        if (_decoder.PlayerOf(actor) is { } a) _nameSeen[actor] = a.Name;
         else if (own && _decoder.OwnName.Length > 0)
         {
             // own skill before the appearance or name packet has arrived — credit the player directly
@@ -18,7 +18,7 @@ internal sealed partial class LocalDps
         }
         if (own)
             (_solo = LocalMeter.Grow(_solo, in hit, _decoder.OwnId, double.MaxValue)).Map = _mapId;
-        (_dungeon = LocalMeter.Grow(_dungeon, in hit, killed, DungeonIdleSec)).Map = _mapId;
+        (_dungeon = LocalMeter.Grow(_dungeon, in hit, actor, DungeonIdleSec)).Map = _mapId;
     }
 
     private void OwnTarget(uint target, DateTime at)

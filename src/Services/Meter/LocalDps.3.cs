@@ -132,8 +132,8 @@ internal sealed partial class LocalDps
             fight == null ? null : new DpsLiveTarget(fight.Target, TargetOf(fight).Name, TargetOf(fight).HpPct, IsBoss(fight.Npc)),
             _side.Fight, _side.Fight == 0 ? 0 : Unix(_side.Now) * 1000);
     }
-    private DpsLiveEffect LiveEffect(BuffSpan s) => new((long)SkillOfBuff(s.Buff), BuffName(s.Buff)!, AssistData.Of(SkillOfBuff(s.Buff))?.Icon,
-        (long)s.Caster, s.Caster == _decoder.OwnId, Unix(s.Start) * 1000, Unix(s.End) * 1000, (s.End - s.Start).TotalMilliseconds);
+    private DpsLiveEffect LiveEffect(BuffSpan s) => new(SkillOfBuff(s.Buff), BuffName(s.Buff)!, AssistData.Of(SkillOfBuff(s.Buff))?.Icon,
+        s.Caster, s.Caster == _decoder.OwnId, Unix(s.Start) * 1000, Unix(s.End) * 1000, (s.End - s.Start).TotalMilliseconds);
 
     private object Deaths(Fight f)
     {
@@ -365,7 +365,7 @@ internal sealed partial class LocalDps
                 Put($"timeline/{p.Id}", $"/v1/fights/{id}/timeline?player={p.Id}");
             }
             foreach (var r in new[] { "boss-casts", "deaths", "buffs" }) Put(r, $"/v1/fights/{id}/{r}");
-            _history.Add(new(Row(f), bodies, 2));
+            _history.Add(new(Row(f), bodies, MeterHistory.CurrentVersion));
         }
         // Clearing prevents the same fights from being saved again on the next call.
         _meter.JustClosed.Clear();

@@ -113,7 +113,7 @@ internal sealed partial class LocalDps
         var open = _meter.Open.Any(f => scope == "solo" ? f.Actors.ContainsKey(_decoder.OwnId) : Ours(f)) && (Now - segment.Last).TotalSeconds < DungeonIdleSec;
         var own = Current();
         // A segment's target never reports as a boss, even when the current fight's target is one.
-        var target = own is null ? new DpsTarget(null, null, false, null, null, false, false, null, null) with { } : TargetOf(own) with { IsBoss = false };
+        var target = own is null ? new DpsTarget(null, null, false, null, null, false, false, null, null) : TargetOf(own) with { IsBoss = false };
         var whole = StateOf(segment);
         var state = whole with
         {
@@ -261,7 +261,7 @@ internal sealed partial class LocalDps
         var job = who is { } w ? ClassOfJob(w.Job) : own ? ClassOfJob(_decoder.OwnJob) : name is not null ? ClassByName(name) : null;
         // Skills are only a last guess; when they give nothing, the earlier value stays.
         if (string.IsNullOrEmpty(job)) job = ClassBySkills(s) ?? job;
-        return new((long)id, name, null, job, self, false, s.Damage, s.Damage / f.DpsSeconds,
+        return new(id, name, null, job, self, false, s.Damage, s.Damage / f.DpsSeconds,
             ShareOf(f, s), s.Hits, Rate(s.Crits, s.Hits), s.Max, null,
             CpOf(id), DeathCount(f, id),
             heal, heal / f.DpsSeconds, Rate(s.Backs, s.Hits), InParty(id),

@@ -34,15 +34,13 @@ internal sealed partial class LocalDps
             var parry = Rate(h.Parries, h.Hits);
             var front = Rate(h.Fronts, h.Hits);
             var back = Rate(h.Backs, h.Hits);
-            var parryHit = parry;
-            var heldHit = multi;
             // A group that only ticked has no minimum.
             var min = h.Hits == 0 ? (long?)null : h.Min;
             // The average spreads damage over hits and ticks, e.g. 1,000 damage from 3 hits and 2
             // ticks averages 200.
             var avg = h.Hits + h.Ticks == 0 ? (double?)null : 1.0 * h.Damage / (h.Hits + h.Ticks);
-            return new DpsSkill((long)id, name, dd, hits, crit, max, share, icon,
-                baseTraits, perfect, hard, front, back, parryHit, heldHit, null, min, avg);
+            return new DpsSkill(id, name, dd, hits, crit, max, share, icon,
+                baseTraits, perfect, hard, front, back, parry, multi, null, min, avg);
         })
         .OrderByDescending(r => r.Damage).ToArray();
 
@@ -83,7 +81,7 @@ internal sealed partial class LocalDps
     private DpsBuff[] BuffRows(Fight f, Dictionary<uint, (double Uptime, uint Caster)> uptime) =>
         uptime.Select(k => (Id: k.Key, Name: BuffName(k.Key), k.Value.Uptime, k.Value.Caster)).Where(x => x.Name != null)
             .OrderByDescending(x => x.Uptime)
-            .Select(x => new DpsBuff((long)x.Id, x.Name!, AssistData.Of(SkillOfBuff(x.Id))?.Icon!, Math.Min(1, x.Uptime), NameOf(x.Caster) ?? "", x.Uptime * f.Seconds)).ToArray();
+            .Select(x => new DpsBuff(x.Id, x.Name!, AssistData.Of(SkillOfBuff(x.Id))?.Icon!, Math.Min(1, x.Uptime), NameOf(x.Caster) ?? "", x.Uptime * f.Seconds)).ToArray();
     /// <summary>Permanent spans count only for buffs the assist data knows.</summary>
     private static bool Shown(BuffSpan s) => !s.Permanent || AssistData.Of(SkillOfBuff(s.Buff)) != null;
 
@@ -156,7 +154,7 @@ internal sealed partial class LocalDps
 
     private DpsTargetRow TargetRow(Fight f)
     {
-        var npc = f.Target;
+        var target = f.Target;
         var t = TargetOf(f);
         var boss = IsBoss(f.Npc);
         var chosen = f.Target == _lastOwnTarget;
@@ -166,7 +164,7 @@ internal sealed partial class LocalDps
         var myDmg = me?.Damage;
         var open = IsOpen(f);
         var last = Unix(f.Last) * 1000;
-        return new DpsTargetRow((long)npc, t, boss, chosen, sec, dmg, myDmg, open, last);
+        return new DpsTargetRow(target, t, boss, chosen, sec, dmg, myDmg, open, last);
     }
     /// <summary>
     /// hp must be present and Max nonzero; (250, 1000) gives 25.
