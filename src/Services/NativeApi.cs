@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.Marshalling;
-using LiveProcess = System.Diagnostics.Process;
 
 namespace AionDropTracker.Services;
 
