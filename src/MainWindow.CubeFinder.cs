@@ -249,7 +249,7 @@ public partial class MainWindow : Window
         }
     }
 
-    internal void SmokeTask26()
+    internal void SmokeHiddenCardPauseAndConfig()
     {
         // A hidden card must not remain among the tiles.
         bool had = _config.HomeBlocks.TryGetValue("time", out bool wasOn);
