@@ -43,7 +43,7 @@ public partial class MainWindow : Window
     readonly List<AchievementNotice> _achievementNotices = [];
     string _achievementPassName = "";
     readonly AetherPlanner _aether = new(null);
-    readonly ProgressHistory _progress = new((string?)null);
+    readonly ProgressHistory _progress = new();
     readonly ConcurrentQueue<LogEvent> _incoming = new();
     readonly ConcurrentQueue<AionDropTracker.Services.Packets.PacketDecoder.Cube> _incomingCubes = new();
     readonly object _pendingResourceGate = new();
