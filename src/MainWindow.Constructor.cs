@@ -429,8 +429,8 @@ public partial class MainWindow : Window
         _lifetimeTimers.Add(timer);
         timer.Start();
 
-        var meadow = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
-        meadow.Tick += async (_, _) =>
+        var dpsFeedTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
+        dpsFeedTimer.Tick += async (_, _) =>
         {
             // Every 250 ms the sidecar is restarted if it never started or has exited.
             if (_dps is null || _dps.Exited) StartDps();
@@ -449,23 +449,23 @@ public partial class MainWindow : Window
             // The meter is free: OBS gets the one the overlay drew, or none without an overlay.
             if (_obs.Running) _obs.ShowMeter(_overlay?.ObsMeter);
         };                                                  // the sidecar's fight snapshot, ~4 a second
-        _lifetimeTimers.Add(meadow);
-        meadow.Start();
+        _lifetimeTimers.Add(dpsFeedTimer);
+        dpsFeedTimer.Start();
 
-        var settingsPress = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
-        settingsPress.Tick += async (_, _) => await UpdateServer();
-        _lifetimeTimers.Add(settingsPress);
-        settingsPress.Start();
+        var serverStatusTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
+        serverStatusTimer.Tick += async (_, _) => await UpdateServer();
+        _lifetimeTimers.Add(serverStatusTimer);
+        serverStatusTimer.Start();
 
-        var duelPress = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        duelPress.Tick += async (_, _) => await PollDuel();
-        _lifetimeTimers.Add(duelPress);
-        duelPress.Start();
+        var duelPollTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        duelPollTimer.Tick += async (_, _) => await PollDuel();
+        _lifetimeTimers.Add(duelPollTimer);
+        duelPollTimer.Start();
 
-        var cubePath = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
-        cubePath.Tick += async (_, _) => await RefreshCubeStatusAsync();
-        _lifetimeTimers.Add(cubePath);
-        cubePath.Start();
+        var cubeArrowTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
+        cubeArrowTimer.Tick += async (_, _) => await RefreshCubeStatusAsync();
+        _lifetimeTimers.Add(cubeArrowTimer);
+        cubeArrowTimer.Start();
 
         StartEvents();
         DrawOnline();
@@ -503,10 +503,10 @@ public partial class MainWindow : Window
         if (_config.OnboardingVersion < 1)
             Dispatcher.BeginInvoke(() => OnboardingWindow.Open(_config,
                 () => new(_capture.NoDevices, _capture.StreamActive, _capture.Decoder.OwnName), this), DispatcherPriority.ApplicationIdle);
-        var calendar = new DispatcherTimer { Interval = TimeSpan.FromMinutes(10) };
-        calendar.Tick += (_, _) => RefreshNews();
-        _lifetimeTimers.Add(calendar);
-        calendar.Start();
+        var newsTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(10) };
+        newsTimer.Tick += (_, _) => RefreshNews();
+        _lifetimeTimers.Add(newsTimer);
+        newsTimer.Start();
         ShowPro();                      // the Pro pages, locked or full
 
         // The licence re-checks on its own: a subscription lapsing (or being
