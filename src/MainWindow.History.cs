@@ -311,7 +311,7 @@ public partial class MainWindow : Window
         ShowDrops();
         ShowPins();
         ShowNewsState();
-        Told();
+        ShowCaptureStatus();
         DpsView.RefreshClasses();
         _overlay?.Refresh();
         _petPage = null;                 // rebuild the pet collection in the new language

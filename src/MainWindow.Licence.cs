@@ -321,6 +321,6 @@ public partial class MainWindow {
         Title = "TeamMate v" + AppVersion.ToString(3);
         GameDot.Fill = (Brush)FindResource(last.Length == 0 ? "Bad" : "Good");
         SettingsLogPath.Text = _replaying ? Lang.L("cs138") : _capture.Status;
-        Told();
+        ShowCaptureStatus();
     }
 }

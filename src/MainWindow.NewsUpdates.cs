@@ -23,7 +23,7 @@ namespace AionDropTracker;
 
 public partial class MainWindow : Window
 {
-    private void Told()
+    private void ShowCaptureStatus()
     {
         // Шина считается рабочей, если в ней что-то есть — и в живом классе, и после «Открыть лог».
         var live = _capture.Decoder.Stream.Length > 0 || _replaying;

@@ -114,11 +114,11 @@ public partial class MainWindow
             // On resume, events queued during the pause are dropped.
             if (_paused) while(_incoming.TryDequeue(out _)){}
             _paused = false; _countingSince = DateTime.Now;
-            Told(); Buttons(); ShowTiles();
+            ShowCaptureStatus(); Buttons(); ShowTiles();
             return;
         }
         // Without a capture stream, outside replay, no session is started.
-        if (_capture.Decoder.Stream.Length == 0 && !_replaying) { Told(); return; }
+        if (_capture.Decoder.Stream.Length == 0 && !_replaying) { ShowCaptureStatus(); return; }
         while(_incoming.TryDequeue(out _)){}   // то, что шло до старта, учитывать не надо
         string place, owner; int server;
         // All three values are read under one lock so they come from the same decoder state.
@@ -131,7 +131,7 @@ public partial class MainWindow
         };
         _pendingName = null;
         _paused = false; _countingSince = DateTime.Now; _events.Clear(); Events.ItemsSource = null;
-        Told(); Buttons(); ShowTiles(); ShowLoot();
+        ShowCaptureStatus(); Buttons(); ShowTiles(); ShowLoot();
         CheckpointFarm(true);
     }
     private void Pause_Click(object sender, MouseButtonEventArgs e)
@@ -143,14 +143,14 @@ public partial class MainWindow
         else { _countingSince = DateTime.Now; while(_incoming.TryDequeue(out _)){} } // пока стояли — не идет
         _paused = !_paused;
         CheckpointFarm(true);
-        Told(); Buttons(); ShowTiles();
+        ShowCaptureStatus(); Buttons(); ShowTiles();
     }
     private void Stop_Click(object? sender, MouseButtonEventArgs? e)
     {
         if (e != null) e.Handled = true;
         // Nothing is redrawn when the session was not completed.
         if (!CompleteFarmSession(true)) return;
-        Told(); Buttons(); ShowTiles(); ShowLoot(); ShowHistory(); ShowGoal();
+        ShowCaptureStatus(); Buttons(); ShowTiles(); ShowLoot(); ShowHistory(); ShowGoal();
     }
     private void Rename_Click(object sender, MouseButtonEventArgs e)
     {

@@ -43,7 +43,7 @@ public partial class MainWindow
         GoalHistory.ItemsSource = new[] { new Goals.Entry(Guid.NewGuid(), page == "goals" ? Lang.L("cs098") : Lang.L("cs092"), 100, 100, DateTime.Now.AddDays(-1).AddHours(-2), DateTime.Now.AddDays(-1), true, page == "goals" ? AionDropTracker.Services.GoalKind.Time : AionDropTracker.Services.GoalKind.Kills, 0) };
         _lootExpanded = page == "main-wide";
         ShowLootSpread();
-        Told();
+        ShowCaptureStatus();
         ShowTiles();
         ShowLoot();
         ShowGoal();

@@ -186,7 +186,7 @@ public partial class MainWindow
         // A recording is a reading, not a game, so the clock stands still until asked.
         _paused = true;
         Page(1);
-        ShowTiles(); ShowLoot(); ShowGoal(); Told(); ShowSettings();
+        ShowTiles(); ShowLoot(); ShowGoal(); ShowCaptureStatus(); ShowSettings();
         SettingsSaid.Text = Lang.L("cs330", _session.KillCount, _session.DropCount);
     }
 
@@ -207,7 +207,7 @@ public partial class MainWindow
         _paused = false;
         _events.Clear();
         Events.ItemsSource = null;
-        Told(); Buttons(); ShowTiles(); ShowLoot();
+        ShowCaptureStatus(); Buttons(); ShowTiles(); ShowLoot();
         SettingsSaid.Text = Lang.L("cs332");
     }
 

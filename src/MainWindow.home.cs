@@ -41,7 +41,7 @@ public partial class MainWindow
             if (_session != null)
             {
                 _session.Name = SessionNameEdit.Text.Trim();
-                Told();
+                ShowCaptureStatus();
             }
             else
             {

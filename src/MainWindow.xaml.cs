@@ -268,7 +268,7 @@ public partial class MainWindow : Window
             s.EndedAt = null;
             _paused = true;
             SettingsSaid.Text = Lang.L("farmHistorySaveFailed");
-            Told();
+            ShowCaptureStatus();
             Buttons();
             return false;
         }
