@@ -125,8 +125,8 @@ public partial class MainWindow
         e.Handled = true;
         if (sender is not System.Windows.FrameworkElement { DataContext: ShopRow f }) return;
         // The last price seen on the market is preferred, then the listed price.
-        var now = _market.Of(f.Item)?.Price ?? _prices.Listed(f.Item);
-        var ask = new AmountWindow(Lang.L("cs353"), Lang.L("cs354", f.Name), now) { Owner = this };
+        var currentPrice = _market.Of(f.Item)?.Price ?? _prices.Listed(f.Item);
+        var ask = new AmountWindow(Lang.L("cs353"), Lang.L("cs354", f.Name), currentPrice) { Owner = this };
         if (ask.ShowDialog() != true) return;
         _market.Saw(f.Item, ask.Value);
         // Redrawing the open recipe recomputes the shopping cost with the new price.

@@ -230,9 +230,9 @@ public partial class MainWindow : Window
         {
             // Only the first NPC match for the kill key is used. Kills with no match add nothing
             // to either total.
-            var id = _drops.FindNpcs(key, 1);
-            if (id.Count == 0) continue;
-            foreach (var drop in _drops.For(id[0].Item1).Where(d => d.IsSpecific))
+            var matches = _drops.FindNpcs(key, 1);
+            if (matches.Count == 0) continue;
+            foreach (var drop in _drops.For(matches[0].Item1).Where(d => d.IsSpecific))
             {
                 // Expected count is kills times the percent chance. For example, 40 kills at a
                 // 2.5% chance expect 1.0 drop.

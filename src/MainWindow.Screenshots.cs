@@ -181,8 +181,8 @@ public partial class MainWindow
             var cards = knowledge.Catalog.Pets.Where(p => p.Need > 0).OrderBy(p => p.Id).ToArray();
             foreach (var pet in cards) knowledge.Set(pet.Id, 5);
             foreach (var npc in npcIds) knowledge.Set(npc, npc switch { 1002 => 29, 1003 => 27, 1046 => 28, _ => 26 });
-            var progress = knowledge.Catalog.Pets.First(p => p.Ru == "Фосса");
-            knowledge.Set(progress.Id, 0);
+            var resetPet = knowledge.Catalog.Pets.First(p => p.Ru == "Фосса");
+            knowledge.Set(resetPet.Id, 0);
             foreach (var pet in cards.Skip(205)) knowledge.Set(pet.Id, 0);
             current = 1002;
             knowledge.Pin(1002, true);
