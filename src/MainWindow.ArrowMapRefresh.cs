@@ -186,8 +186,6 @@ public partial class MainWindow : Window
             bool ok = (dh?.Game ?? false) || _capture.StreamActive;
             OnlineBox.ToolTip = ok ? Lang.L("cs129") : Lang.L("cs130");
             ServerDot.Fill = (MBrush)FindResource(ok ? "Good" : "Bad");
-            double? ping = dh?.PingMs ?? _capture.PingMs;
-            bool gone = dh?.PingMs is null && _capture.IsTcpFallback;
             HeaderPing.Visibility = Visibility.Collapsed;
         }
         catch

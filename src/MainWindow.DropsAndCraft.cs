@@ -194,10 +194,9 @@ public partial class MainWindow
             CraftTree.ItemsSource = null; CraftShopping.ItemsSource = null; CraftCost.Text = "";
             return;
         }
-        var r = recipe;
         // A recipe makes so many at once, so twenty-three of a three-at-a-time craft is eight treks.
-        var times = (_craftCount + r.Made - 1) / Math.Max(1, r.Made);
-        CraftRecipe.Text = Lang.L("cs359", Recipes.Trade(r.Skill), r.Point, r.Made)
+        var times = (_craftCount + recipe.Made - 1) / Math.Max(1, recipe.Made);
+        CraftRecipe.Text = Lang.L("cs359", Recipes.Trade(recipe.Skill), recipe.Point, recipe.Made)
                          + Lang.L("cs360", times) + (times == 1 ? Lang.L("cs014") : Lang.L("cs015"));
         var steps = _recipes.Unfold(item, _craftCount, 6);
         var rows = new List<CraftStep>();

@@ -417,9 +417,8 @@ public partial class MainWindow
             Bar = Themes.Brush(GroupBrush[r.Group]),
         }).ToList();
 
-        string tab = _eventsTab;
         // Only these tabs offer the per-group alert toggle.
-        bool alertable = tab is "shugo" or "rift" or "raid" or "worldboss" or "artifact";
+        bool alertable = _eventsTab is "shugo" or "rift" or "raid" or "worldboss" or "artifact";
         EvTabAlert.Visibility = alertable ? Visibility.Visible : Visibility.Collapsed;
         if (alertable)
         {

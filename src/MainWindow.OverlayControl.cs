@@ -694,7 +694,7 @@ public partial class MainWindow
 
         _achievementNotices.Insert(0, notice);
         // The timer is started only if it exists and is not already running.
-        if (_achievementToastTimer is { IsEnabled: false } timer)
+        if (_achievementToastTimer is { IsEnabled: false })
         {
             _achievementToastTimer.Start();
         }
