@@ -52,13 +52,13 @@ public partial class MainWindow
         // Only the first 50 places become markers, and the note below counts the same Math.Min.
         // The map id comes from the first place's world and goes on every marker. It is 0 when no
         // marker region matches that world.
-        IEnumerable<string> marks = places.Take(50).Select(p => $"[pos:{npc}; {mapId} {p.X:0.0} {p.Y:0.0} 0.0 0]");
+        IEnumerable<string> marks = places.Take(Marks.PackSize).Select(p => $"[pos:{npc}; {mapId} {p.X:0.0} {p.Y:0.0} 0.0 0]");
         try
         {
             // Clipboard.SetText can throw while another process holds the clipboard. In that case
             // nothing is appended to the NPC text.
             System.Windows.Clipboard.SetText(string.Join(" ", marks));
-            SmartNpcText.Text += Lang.L("cs372", Math.Min(places.Count, 50)) + Lang.L("cs373");
+            SmartNpcText.Text += Lang.L("cs372", Math.Min(places.Count, Marks.PackSize)) + Lang.L("cs373");
         }
         catch { }
     }
@@ -106,7 +106,7 @@ public partial class MainWindow
     /// Ceiling division into packs of 50 points each, the same cap SmartMarks uses. For example,
     /// 120 points make (120 + 49) / 50 = 3 packs, 50 make 1, and 0 make 0.
     /// </summary>
-    private static int Packs(Resource r) => (r.Points.Count + 50 - 1) / 50;
+    private static int Packs(Resource r) => (r.Points.Count + Marks.PackSize - 1) / Marks.PackSize;
 
     private void Mark_Click(object sender, MouseButtonEventArgs e)
     {

@@ -13,7 +13,7 @@ public sealed record Resource(string Name, string Skill, List<(double X, double 
 public sealed class Marks
 {
     /// <summary>The game takes this many markers at once.</summary>
-    const int PackSize = 50;
+    internal const int PackSize = 50;
 
     public IReadOnlyList<Resource> All { get; }
 
