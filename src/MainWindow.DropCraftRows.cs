@@ -29,10 +29,6 @@ using Path = System.IO.Path;
 using Clipboard = System.Windows.Clipboard;
 using MessageBox = System.Windows.MessageBox;
 using ComboBox = System.Windows.Controls.ComboBox;
-using RegCurrentUser = Microsoft.Win32.Registry;
-using RegHkey = Microsoft.Win32.RegistryHive;
-using RegKey = Microsoft.Win32.RegistryKey;
-using RegView = Microsoft.Win32.RegistryView;
 
 namespace AionDropTracker;
 

@@ -7,17 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using AionDropTracker.Services;
-using WpfButton = System.Windows.Controls.Button;
-using WpfCheckBox = System.Windows.Controls.CheckBox;
-using ItemsControl = System.Windows.Controls.ItemsControl;
-using SMedia = System.Windows.Media;
-using SHtml = System.Web.HttpUtility;
-using WpfBrush = System.Windows.Media.Brush;
-using WpfBrushes = System.Windows.Media.Brushes;
-using WpfColor = System.Windows.Media.Color;
-using WpfColorConverter = System.Windows.Media.ColorConverter;
-using WpfColors = System.Windows.Media.Colors;
-using WpfCursors = System.Windows.Input.Cursors;
 
 namespace AionDropTracker;
 
