@@ -125,8 +125,8 @@ public partial class MainWindow
         e.Handled = true;
         if (sender is not System.Windows.FrameworkElement { DataContext: ShopRow f }) return;
         // The last price seen on the market is preferred, then the listed price.
-        var now = _market.Of(f.Item)?.Price ?? _prices.Listed(f.Item);
-        var ask = new AmountWindow(Lang.L("cs353"), Lang.L("cs354", f.Name), now) { Owner = this };
+        var currentPrice = _market.Of(f.Item)?.Price ?? _prices.Listed(f.Item);
+        var ask = new AmountWindow(Lang.L("cs353"), Lang.L("cs354", f.Name), currentPrice) { Owner = this };
         if (ask.ShowDialog() != true) return;
         _market.Saw(f.Item, ask.Value);
         // Redrawing the open recipe recomputes the shopping cost with the new price.
@@ -194,10 +194,9 @@ public partial class MainWindow
             CraftTree.ItemsSource = null; CraftShopping.ItemsSource = null; CraftCost.Text = "";
             return;
         }
-        var r = recipe;
         // A recipe makes so many at once, so twenty-three of a three-at-a-time craft is eight treks.
-        var times = (_craftCount + r.Made - 1) / Math.Max(1, r.Made);
-        CraftRecipe.Text = Lang.L("cs359", Recipes.Trade(r.Skill), r.Point, r.Made)
+        var times = (_craftCount + recipe.Made - 1) / Math.Max(1, recipe.Made);
+        CraftRecipe.Text = Lang.L("cs359", Recipes.Trade(recipe.Skill), recipe.Point, recipe.Made)
                          + Lang.L("cs360", times) + (times == 1 ? Lang.L("cs014") : Lang.L("cs015"));
         var steps = _recipes.Unfold(item, _craftCount, 6);
         var rows = new List<CraftStep>();
