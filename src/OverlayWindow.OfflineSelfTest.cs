@@ -81,7 +81,7 @@ namespace AionDropTracker
         /// This is an offline self-check that throws on the first failed expectation. The finally
         /// block restores every overlay field it changes.
         /// </summary>
-        private async Task VerifyOfflineFinalSlice(DpsService fake)
+        private async Task VerifyMigrationAssetsAndResultRoute(DpsService fake)
         {
             var migrated = new OverlaySettings();
             migrated.MigrateApprovedLayout();

@@ -17,7 +17,7 @@ namespace AionDropTracker
 {
     public partial class OverlayWindow
     {
-        private async Task PreparePostureAndGlyphPreviewResourcesAsync(string outputDirectory)
+        private async Task VerifySafeAreasAndWritePreviewsAsync(string outputDirectory)
         {
             var original = Lang.Language;
             var evidence = new List<object>();

@@ -226,7 +226,7 @@ public partial class OverlayWindow
         return _menuWindow!;
     }
 
-    internal async Task VerifyIteration104(DpsService fake)
+    internal async Task VerifyHeaderResultAndMenu(DpsService fake)
     {
         NotificationLifetime.SelfTest();
         var oldWidth = _settings.Meter.Width;
