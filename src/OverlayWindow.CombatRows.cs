@@ -56,8 +56,8 @@ namespace AionDropTracker
                 if (visual.Border.Child is Grid visualGrid)
                     foreach (var item in visualGrid.Children.OfType<TextBlock>())
                     {
-                        if (item.Uid == "row-hps") item.Text = ShortHeal((long)(player?.Hps ?? 0));
-                        if (item.Uid == "row-healing") item.Text = ShortHeal(player?.HealTotal ?? 0);
+                        if (item.Uid == "row-hps") item.Text = ShortNumber((long)(player?.Hps ?? 0));
+                        if (item.Uid == "row-healing") item.Text = ShortNumber(player?.HealTotal ?? 0);
                         if (item.Uid == "row-pvp" && pvp is { } pvpText) item.Text = pvpText.Text;
                         if (item.Uid == "row-pvp2" && pvp is { } pvpText2) item.Text = pvpText2.Text2;
                     }

@@ -65,10 +65,10 @@ public partial class OverlayWindow
         };
 
         // Unix milliseconds. The offsets below are 10_000 = 10 s, 30_000 = 30 s and 1000 = 1 s.
-        var timeNs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        var nowMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         // TotalDamage 126_000 = self 18_000 + ally 9_000 + guest 99_000. The guest is outside the
         // party, so ordinary mode should drop it.
-        var mob = new DpsState("cleanup-integration-mob", true, timeNs - 10_000, 10,
+        var mob = new DpsState("cleanup-integration-mob", true, nowMs - 10_000, 10,
             new DpsTarget("Cleanup Slime", 2_400_001L, false, 80, null, false, false, null),
             126_000, [self, ally, guest], 7002, false, null, null);
 
@@ -106,7 +106,7 @@ public partial class OverlayWindow
             _sessionDps.Reset();
             _dummyCap.Reset();
 
-            using var first = DpsService.StartFake(mob, null, [TargetRowFor(mob, timeNs)]);
+            using var first = DpsService.StartFake(mob, null, [TargetRowFor(mob, nowMs)]);
             await PollFakeService(first);
             checks++;
             Require(_serviceState is { Target.IsBoss: false }
@@ -134,7 +134,7 @@ public partial class OverlayWindow
             {
                 FightId = "cleanup-integration-boss",
                 TargetId = 7001,
-                StartedAt = timeNs - 30_000,
+                StartedAt = nowMs - 30_000,
                 DurationSec = 30,
                 Target = new DpsTarget("Cleanup Boss", 2_701_528L, true, 25, null, false, false, null),
                 Players = [self with { Damage = 60_000, Dps = 2_000 }, ally, guest],
@@ -142,7 +142,7 @@ public partial class OverlayWindow
             };
             // The mob row has a later timestamp, yet the live boss must still win over the add.
             using var second = DpsService.StartFake(boss, null,
-                [TargetRowFor(boss, timeNs), TargetRowFor(mob, timeNs + 1)]);
+                [TargetRowFor(boss, nowMs), TargetRowFor(mob, nowMs + 1)]);
             await PollFakeService(second);
             checks++;
             Require(_serviceState?.FightId == boss.FightId
@@ -152,11 +152,11 @@ public partial class OverlayWindow
             Require(_serviceState!.TotalDamage == boss.TotalDamage
                 && VisibleRowIds().Length == 3, "Integrated ordinary setting changed existing boss damage/participant rendering");
 
-            var stopped = boss with { Active = false, StoppedAt = timeNs,
+            var stopped = boss with { Active = false, StoppedAt = nowMs,
                 Target = boss.Target! with { HpPct = 0 } };
             var next = mob with
             {
-                FightId = "cleanup-integration-next-mob", TargetId = 7003, StartedAt = timeNs, DurationSec = 1,
+                FightId = "cleanup-integration-next-mob", TargetId = 7003, StartedAt = nowMs, DurationSec = 1,
                 Players = [self with { Damage = 1000, Dps = 1000 },
                     ally with { Damage = 500, Dps = 500 }, guest],
                 TotalDamage = 100_500
@@ -164,7 +164,7 @@ public partial class OverlayWindow
             // The dictionary, keyed by TargetId 7003, supplies the next mob's state alongside the
             // stopped boss sample.
             using var third = DpsService.StartFake(stopped, new Dictionary<long, DpsState> { [7003] = next },
-                [TargetRowFor(stopped, timeNs), TargetRowFor(next, timeNs + 1000)]);
+                [TargetRowFor(stopped, nowMs), TargetRowFor(next, nowMs + 1000)]);
             await PollFakeService(third);
             await WaitForResultNotification(stopped.FightId);
             checks++;
@@ -197,7 +197,7 @@ public partial class OverlayWindow
             // counted as a kill, so _countedFight stays on the earlier boss.
             var abandoned = stopped with { FightId = "cleanup-integration-abandoned", Target = boss.Target };
             using var fourth = DpsService.StartFake(abandoned, new Dictionary<long, DpsState> { [7003] = next },
-                [TargetRowFor(abandoned, timeNs), TargetRowFor(next, timeNs + 1000)]);
+                [TargetRowFor(abandoned, nowMs), TargetRowFor(next, nowMs + 1000)]);
             await PollFakeService(fourth);
             checks++;
             Require(_ordinaryConsumedBoss == abandoned.FightId && _countedFight == stopped.FightId,
@@ -250,15 +250,15 @@ public partial class OverlayWindow
                 "Disabling dummy cap did not restore actual row/hover snapshot");
             // Target responses that arrive after a clear must not refill the overlay or the
             // session totals.
-            await CleanupClearEpochIntegrationFixture(mob, TargetRowFor(mob, timeNs), 1, false);
+            await CleanupClearEpochIntegrationFixture(mob, TargetRowFor(mob, nowMs), 1, false);
             Require(_serviceState is null && _lastBoss is null && _sessionDps.OwnDamage == 0,
                 "Late ordinary target response repopulated the cleared overlay/session");
             Require(_ordinaryConsumedBoss is null && !_dummyCap.IsFrozen,
                 "Actual local clear retained consumed-boss/dummy state");
-            await CleanupClearEpochIntegrationFixture(mob, TargetRowFor(mob, timeNs), 2, false);
+            await CleanupClearEpochIntegrationFixture(mob, TargetRowFor(mob, nowMs), 2, false);
             Require(_serviceState is null && _lastFight is null && _lastBoss is null && !_wasActive,
                 "Late second target response repopulated the cleared displayed fight");
-            await CleanupClearEpochIntegrationFixture(mob, TargetRowFor(mob, timeNs), 2, true);
+            await CleanupClearEpochIntegrationFixture(mob, TargetRowFor(mob, nowMs), 2, true);
             DrawNow();
             Require(_serviceState?.Target?.IsBoss != false && _lastFight is null && !_wasActive,
                 "Late second target response restored ordinary rows after switching the mode off");

@@ -151,9 +151,9 @@ public partial class OverlayWindow : Window
         Draw();
     }
     private static string Count(long value) => value.ToString("#,0", Lang.Culture);
-    private static string MeterNumber(MeterSettings m, long value) => m.ShortNumbers ? ShortHeal(value) : Count(value);
+    private static string MeterNumber(MeterSettings m, long value) => m.ShortNumbers ? ShortNumber(value) : Count(value);
     private static string RateText(MeterSettings m, double value, bool count) => count ? Count((long)value) : Lang.L("dpsPerSecond", MeterNumber(m, (long)value));
-    internal static string ShortHeal(long value)
+    internal static string ShortNumber(long value)
     {
         if (value < 1_000_000)
         {

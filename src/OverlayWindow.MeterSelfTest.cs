@@ -135,10 +135,10 @@ public partial class OverlayWindow
         if ((lockStyle & 0x20) == 0 || lockRect.IsEmpty ||
             Math.Abs(LockButton.ActualWidth - 24) > .1 || Math.Abs(LockButton.ActualHeight - 24) > .1)
             throw new Exception($"Full locked window/style or 24-DIP hit target is invalid: style={lockStyle:X8}, target={lockRect}");
-        // This class's WindowFromPoint must give 1 at the button centre and -1 at a point 2 DIP
+        // This class's HitTestAt must give 1 at the button centre and -1 at a point 2 DIP
         // left of and 10 DIP below the button.
-        var probedWindow = WindowFromPoint(lockPoint);
-        if (probedWindow.ToInt32() != 1 || WindowFromPoint(outsidePoint).ToInt32() != -1)
+        var probedWindow = HitTestAt(lockPoint);
+        if (probedWindow.ToInt32() != 1 || HitTestAt(outsidePoint).ToInt32() != -1)
             throw new Exception("Isolated overlay HWND does not route only the lock target to client input");
         // Hovering the lock clears the pass-through bit so the click can reach the button. Pointer
         // leave sets it again further down.
@@ -162,8 +162,8 @@ public partial class OverlayWindow
             ClickButton(LockButton);
             if (_settings.Locked != (i % 2 == 1)) throw new Exception($"Full lock toggle {i + 1} did not change state exactly once");
         }
-        if (_settings.Locked && WindowFromPoint(lockPoint).ToInt32() == 1 &&
-            WindowFromPoint(outsidePoint).ToInt32() == -1)
+        if (_settings.Locked && HitTestAt(lockPoint).ToInt32() == 1 &&
+            HitTestAt(outsidePoint).ToInt32() == -1)
         {
             Console.WriteLine("Overlay full lock click handler passed: same target toggled locked/unlocked; 10 exact state transitions; localized tooltips checked.");
             SetLockedClickThrough(false);
@@ -496,7 +496,7 @@ public partial class OverlayWindow
 
     // The answer the window's own hit-test hook gives for a screen point: 1 takes the click,
     // -1 passes it through.
-    private nint WindowFromPoint(Point screen)
+    private nint HitTestAt(Point screen)
     {
         bool handled = false;
         return OverlayHitTest(new WindowInteropHelper(this).Handle, 0x0084 /* WM_NCHITTEST */, IntPtr.Zero, PointLParam(screen), ref handled);

@@ -338,8 +338,8 @@ public partial class OverlayWindow : Window
         RowsScroll.Visibility = RowsPanel.Visibility;
         ResizeGrip.Visibility = _settings.Meter.ResizeByDrag && !locked && _hover ? Visibility.Visible : Visibility.Collapsed;
         // The farm panel stays hidden while the fight state is active or an end time is recorded.
-        bool fightEnded = _serviceState?.Active == true || _fightEndedAt.HasValue;
-        FarmPanel.Visibility = !hidden && !fightEnded && MainWindow.FarmEntitled && _settings.Showing("farm") ? Visibility.Visible : Visibility.Collapsed;
+        bool inOrAfterFight = _serviceState?.Active == true || _fightEndedAt.HasValue;
+        FarmPanel.Visibility = !hidden && !inOrAfterFight && MainWindow.FarmEntitled && _settings.Showing("farm") ? Visibility.Visible : Visibility.Collapsed;
         HpTrack.Visibility = !hidden && _settings.ShowBossPanel && _settings.Showing("element-hp") && _serviceHealthy && _serviceState?.Active == true && _serviceState.Target?.HpPct.HasValue == true ? Visibility.Visible : Visibility.Collapsed;
         TargetBar.Visibility = !hidden && _service is not null && _serviceHealthy && _settings.Showing("dps") && _settings.PreferCombatView && (_serviceState?.Active != true && _serviceState?.Boss is not null) ? Visibility.Visible : Visibility.Collapsed;
         OverlaySegments.Visibility = Visibility.Collapsed;

@@ -95,11 +95,11 @@ namespace AionDropTracker
             }
             // Footer height before resource values load. Loading them may not change it by more
             // than 0.1, and it must be at least 42.
-            var beforeOpacity = ResourceFooter.ActualHeight;
+            var footerHeightBefore = ResourceFooter.ActualHeight;
             ResourceValues = CharacterResources.ScreenshotSample() with { AetherBase = null, AetherExtra = null };
             AetherEnergy = 650;
             DrawNow(); UpdateLayout();
-            if (Math.Abs(ResourceFooter.ActualHeight - beforeOpacity) > 0.1 || beforeOpacity < 42) throw new Exception("Known values resized the approved single-row event footer");
+            if (Math.Abs(ResourceFooter.ActualHeight - footerHeightBefore) > 0.1 || footerHeightBefore < 42) throw new Exception("Known values resized the approved single-row event footer");
             // Every listed argument pair must make StartsCompact return false.
             if (StartsCompact(true, null) || StartsCompact(true, true) || StartsCompact(true, false) || StartsCompact(false, true)) throw new Exception("Overlay startup did not restore only an explicitly selected compact mode");
             // An opacity of 95 maps to 0.95 when the first argument is false and to 1.0 when it is

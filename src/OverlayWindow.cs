@@ -373,8 +373,8 @@ namespace AionDropTracker
             var healColor = DpsTab.TryColor(m.HealColor) ?? Color.FromRgb(127, 227, 154);
             // A null hps or healTotal compares as false, so healing cells only appear when some
             // healing is present.
-            if (!pvp.HasValue && showHps && (hps > 0 || healTotal > 0)) Cell(ShortHeal((long)(hps ?? 0)), 3, healColor, size - 1, weight, new Thickness(8, 0, 0, 0)).Uid = "row-hps";
-            if (!pvp.HasValue && showHealing && (hps > 0 || healTotal > 0)) Cell(ShortHeal(healTotal ?? 0), 4, healColor, size - 1, weight, new Thickness(8, 0, 0, 0)).Uid = "row-healing";
+            if (!pvp.HasValue && showHps && (hps > 0 || healTotal > 0)) Cell(ShortNumber((long)(hps ?? 0)), 3, healColor, size - 1, weight, new Thickness(8, 0, 0, 0)).Uid = "row-hps";
+            if (!pvp.HasValue && showHealing && (hps > 0 || healTotal > 0)) Cell(ShortNumber(healTotal ?? 0), 4, healColor, size - 1, weight, new Thickness(8, 0, 0, 0)).Uid = "row-healing";
             // share is appended as is, not multiplied, so 12.34 shows 12.3%.
             if (m.ShowShare) Cell(share.ToString("0.0", Lang.Culture) + "%", 5, DpsTab.TryColor(m.ShareColor) ?? muted, size - 1, FontWeights.Normal, new Thickness(8, 0, 8, 0)).Uid = "row-share";
 
