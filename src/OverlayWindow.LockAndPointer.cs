@@ -206,8 +206,8 @@ public partial class OverlayWindow : Window
         int style = NativeApi.GetWindowLong(handle, GWL_EXSTYLE);
         // These bits are always set. The taskbar option only toggles WS_EX_TOOLWINDOW, and
         // WS_EX_TRANSPARENT follows the lock state.
-        style |= 0x08000000 | 0x00080000; // WS_EX_NOACTIVATE | WS_EX_LAYERED
-        style = _settings.InTaskbar ? style & ~0x80 : style | 0x80; // WS_EX_TOOLWINDOW
+        style |= WS_EX_NOACTIVATE | WS_EX_LAYERED;
+        style = _settings.InTaskbar ? style & ~WS_EX_TOOLWINDOW : style | WS_EX_TOOLWINDOW;
         NativeApi.SetWindowLong(handle, GWL_EXSTYLE, _settings.Locked ? style | WS_EX_TRANSPARENT : style & ~WS_EX_TRANSPARENT);
         SyncKeys(true);
     }

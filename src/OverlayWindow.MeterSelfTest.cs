@@ -131,8 +131,8 @@ public partial class OverlayWindow
         var lockHwnd = new WindowInteropHelper(this).Handle;
         // Index -20 reads the extended window style. Bit 0x20 is WS_EX_TRANSPARENT, which lets
         // mouse input pass through, so it must be set while locked.
-        int lockStyle = NativeApi.GetWindowLong(lockHwnd, -20);
-        if ((lockStyle & 0x20) == 0 || lockRect.IsEmpty ||
+        int lockStyle = NativeApi.GetWindowLong(lockHwnd, NativeApi.GWL_EXSTYLE);
+        if ((lockStyle & NativeApi.WS_EX_TRANSPARENT) == 0 || lockRect.IsEmpty ||
             Math.Abs(LockButton.ActualWidth - 24) > .1 || Math.Abs(LockButton.ActualHeight - 24) > .1)
             throw new Exception($"Full locked window/style or 24-DIP hit target is invalid: style={lockStyle:X8}, target={lockRect}");
         // This class's HitTestAt must give 1 at the button centre and -1 at a point 2 DIP
@@ -143,7 +143,7 @@ public partial class OverlayWindow
         // Hovering the lock clears the pass-through bit so the click can reach the button. Pointer
         // leave sets it again further down.
         SetLockedClickThrough(true);
-        if ((NativeApi.GetWindowLong(lockHwnd, -20) & 0x20) != 0)
+        if ((NativeApi.GetWindowLong(lockHwnd, NativeApi.GWL_EXSTYLE) & NativeApi.WS_EX_TRANSPARENT) != 0)
             throw new Exception("Pointer over the full lock did not open its native click-through exception");
         ClickButton(LockButton);
         if (_settings.Locked || LockButtonText.Text != "\uE785" ||
@@ -167,7 +167,7 @@ public partial class OverlayWindow
         {
             Console.WriteLine("Overlay full lock click handler passed: same target toggled locked/unlocked; 10 exact state transitions; localized tooltips checked.");
             SetLockedClickThrough(false);
-            if ((NativeApi.GetWindowLong(lockHwnd, -20) & 0x20) == 0)
+            if ((NativeApi.GetWindowLong(lockHwnd, NativeApi.GWL_EXSTYLE) & NativeApi.WS_EX_TRANSPARENT) == 0)
                 throw new Exception("Pointer leaving the full lock did not restore game-input pass-through");
             var persistedOverlaySettings = new OverlaySettings { Locked = true };
             // The round trip uses the same JSON options as the saved config.
@@ -499,6 +499,6 @@ public partial class OverlayWindow
     private nint HitTestAt(Point screen)
     {
         bool handled = false;
-        return OverlayHitTest(new WindowInteropHelper(this).Handle, 0x0084 /* WM_NCHITTEST */, IntPtr.Zero, PointLParam(screen), ref handled);
+        return OverlayHitTest(new WindowInteropHelper(this).Handle, NativeApi.WM_NCHITTEST, IntPtr.Zero, PointLParam(screen), ref handled);
     }
 }

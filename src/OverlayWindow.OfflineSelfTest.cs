@@ -215,11 +215,10 @@ namespace AionDropTracker
                     ((ushort)(int)screenPoint.X) |
                     ((long)(ushort)(int)screenPoint.Y << 16));
                 var nativeResult = OverlayHitTest(
-                    new WindowInteropHelper(this).Handle, 0x0084,
+                    new WindowInteropHelper(this).Handle, NativeApi.WM_NCHITTEST,
                     IntPtr.Zero, lParam, ref handled);
-                // 0x0084 is WM_NCHITTEST. A result of 1 (HTCLIENT) means the locked overlay passes
-                // the click to the button.
-                if (nativeResult.ToInt32() != 1)
+                // A result of HTCLIENT means the locked overlay passes the click to the button.
+                if (nativeResult.ToInt32() != NativeApi.HTCLIENT)
                     throw new Exception("Locked overlay swallowed result button hit");
                 SummaryDetailsButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 // FightDetails_Click intentionally performs async HTTP. Give the

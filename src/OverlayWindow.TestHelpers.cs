@@ -46,7 +46,7 @@ public partial class OverlayWindow : Window
         // becomes 0xFFF6.
         IntPtr lp = new(unchecked((ushort)y << 16 | (ushort)x));
         bool handled = false;
-        IntPtr result = OverlayHitTest(new WindowInteropHelper(this).Handle, 0x0084 /* WM_NCHITTEST */, IntPtr.Zero, lp, ref handled);
+        IntPtr result = OverlayHitTest(new WindowInteropHelper(this).Handle, NativeApi.WM_NCHITTEST, IntPtr.Zero, lp, ref handled);
         // A result of 0 means the hook left the message unhandled, and callers treat that as no
         // resize region.
         return handled ? unchecked((int)result.ToInt64()) : 0;

@@ -575,17 +575,17 @@ public partial class OverlayWindow : Window
     /// </summary>
     private nint Heard(nint hwnd, int message, nint w, nint l, ref bool handled)
     {
-        if (message != 0x0312) // WM_HOTKEY
+        if (message != NativeApi.WM_HOTKEY)
             return nint.Zero;
 
         // wParam holds the id the hotkey was registered with. Ids with no case here go to default
         // and stay unhandled.
         switch (w.ToInt32())
         {
-            case 0xBEE1:
+            case LockKey:
                 Lock(!_settings.Locked);
                 break;
-            case 0xBEE2:
+            case ModeKey:
                 // Gated hotkeys raise ProRequested and change nothing else when the user is not
                 // entitled. The key press still counts as handled.
                 if (!MainWindow.FarmEntitled)
@@ -599,14 +599,14 @@ public partial class OverlayWindow : Window
                 _config.Save();
                 Draw();
                 break;
-            case 0xBEE3:
+            case BiggerKey:
                 // The hotkeys change the size in steps of ±10 per press.
                 Resize(+10);
                 break;
-            case 0xBEE4:
+            case SmallerKey:
                 Resize(-10);
                 break;
-            case 0xBEE5:
+            case ShowHideKey:
                 // The show/hide toggle follows actual visibility, not _userHidden. _userHidden is
                 // set after hiding and cleared before showing, so it records that the user chose
                 // to hide the window.
@@ -625,13 +625,13 @@ public partial class OverlayWindow : Window
                 }
 
                 break;
-            case 0xBEE6:
+            case ResetKey:
                 ResetRequested?.Invoke();
                 break;
-            case 0xBEE7:
+            case SettingsKey:
                 OverlaySettingsWindow.Open(_config, ClassIcons, this);
                 break;
-            case 0xBEE8:
+            case FightsKey:
                 if (!MainWindow.FarmEntitled)
                 {
                     ProRequested?.Invoke();
@@ -639,13 +639,13 @@ public partial class OverlayWindow : Window
                 }
                 FightHistoryWindow.Open(this, _service, ClassIcons);
                 break;
-            case 0xBEE9:
+            case BossesKey:
                 FieldBossWindow.Open(this, _config);
                 break;
-            case 0xBEEA:
+            case ShotKey:
                 TakeShot();
                 break;
-            case 0xBEEB:
+            case AssistKey:
                 if (!MainWindow.FarmEntitled)
                 {
                     ProRequested?.Invoke();
@@ -654,13 +654,13 @@ public partial class OverlayWindow : Window
                 _config.Assist.Enabled = !_config.Assist.Enabled;
                 _config.Save();
                 break;
-            case 0xBEEC:
+            case CopyKey:
                 CopyMyLine();
                 break;
-            case 0xBEEE:
+            case PetsKey:
                 PetsRequested?.Invoke();
                 break;
-            case 0xBEEF:
+            case GroupKey:
                 // Toggling other players always clears GroupOnly, so the group filter never stays
                 // on after the list is switched.
                 _settings.ShowOtherPlayers = !_settings.ShowOtherPlayers;

@@ -226,7 +226,7 @@ public partial class OverlayWindow : Window
         ApplyPointerPosition(expandedRect, expandedRect.Left + 12, expandedRect.Bottom - 12);
         UpdateLayout();
         if (!_hover || LockButton.Visibility is not Visibility.Visible ||
-            (NativeApi.GetWindowLong(new WindowInteropHelper(this).Handle, -20) & 0x20) == 0)
+            (NativeApi.GetWindowLong(new WindowInteropHelper(this).Handle, NativeApi.GWL_EXSTYLE) & NativeApi.WS_EX_TRANSPARENT) == 0)
         {
             throw new Exception("Locked idle card did not reveal unlock control or captured clicks through its background");
         }
@@ -494,9 +494,9 @@ public partial class OverlayWindow : Window
         modifiers = 0; vk = 0;
         foreach (var part in combo.Split('+'))
         {
-            if (part == "Ctrl") modifiers |= 0x0002;
-            else if (part == "Alt") modifiers |= 0x0001;
-            else if (part == "Shift") modifiers |= 0x0004;
+            if (part == "Ctrl") modifiers |= NativeApi.MOD_CONTROL;
+            else if (part == "Alt") modifiers |= NativeApi.MOD_ALT;
+            else if (part == "Shift") modifiers |= NativeApi.MOD_SHIFT;
             else if (part == "Plus") vk = 0xBB;
             else if (part == "Minus") vk = 0xBD;
             else if (System.Enum.TryParse<Key>(part, out var key)) vk = KeyInterop.VirtualKeyFromKey(key);
