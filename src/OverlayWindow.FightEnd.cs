@@ -257,7 +257,7 @@ private async Task LoadPostFightStats(DpsState fight)
     /// or the pinned target changed since the poll began.
     /// </summary>
     private bool PollStillCurrent(int epoch, bool ordinary, long? target)
-        => !_visualDisposed && epoch == _dpsClearEpoch && ordinary == Ordinary && (long?)target == _pinnedTarget;
+        => !_visualDisposed && epoch == _dpsClearEpoch && ordinary == Ordinary && target == _pinnedTarget;
 
 private bool OwnMeterTabs => _service?.Local == true;
     private string MeterScope => _pvpAuto ? "pvp" : _settings.Meter.Scope;

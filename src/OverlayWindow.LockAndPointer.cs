@@ -280,9 +280,9 @@ public partial class OverlayWindow : Window
         AnimatePanelBrush(Card, Color.FromArgb(_overlayIdle ? (byte)255 : (byte)0, panel.R, panel.G, panel.B));
         // Settings is an attached menu; keep it opaque.
         AnimatePanelBrush(SettingsPanel, Color.FromRgb(panel.R, panel.G, panel.B));
-        AnimatePanelBrush(TargetHeaderSurface, Color.FromArgb((byte)218, 20, 31, 54));
-        AnimatePanelBrush(SummaryPanel, Color.FromArgb((byte)218, 20, 31, 54));
-        AnimatePanelBrush(CubeStrip, Color.FromArgb((byte)218, 20, 31, 54));
+        AnimatePanelBrush(TargetHeaderSurface, Color.FromArgb(218, 20, 31, 54));
+        AnimatePanelBrush(SummaryPanel, Color.FromArgb(218, 20, 31, 54));
+        AnimatePanelBrush(CubeStrip, Color.FromArgb(218, 20, 31, 54));
     }
 
     /// <summary>Fades a panel's background to the target color; skipped when that target is already set.</summary>

@@ -402,7 +402,7 @@ public partial class OverlayWindow
         GC.Collect();
         // The allocation delta is only printed. The assertion is that the same row Border
         // instances are reused.
-        var firstRows = RowsPanel.Children.Cast<UIElement>().Select(child => (Border)child).ToArray();
+        var firstRows = RowsPanel.Children.Cast<Border>().ToArray();
         long allocationBefore = GC.GetAllocatedBytesForCurrentThread();
         DrawNow();
         long allocationDelta = GC.GetAllocatedBytesForCurrentThread() - allocationBefore;
@@ -412,7 +412,7 @@ public partial class OverlayWindow
 
         // The first TextBlock is the name, the rest are stats, and the share cell is found by Uid
         // "row-share".
-        var ownRow = (Grid)((Border)_combatRows.Values.Single(row => row.IsOwn).Border).Child;
+        var ownRow = (Grid)_combatRows.Values.Single(row => row.IsOwn).Border.Child;
         var ownName = ownRow.Children.OfType<TextBlock>().First().Text;
         var ownStats = ownRow.Children.OfType<TextBlock>().Skip(1).Select(t => t.Text).ToArray();
         var oldBase = _settings.Meter.ContributionBase;

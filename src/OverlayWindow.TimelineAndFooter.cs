@@ -87,8 +87,8 @@ public partial class OverlayWindow
             var name = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = System.Windows.VerticalAlignment.Center };
             string? iconKey = skill.SkillCode is { } code ? AssistData.Of(code)?.Icon : null;
             var icon = EventIcons.Skill(iconKey) ?? ClassIcons?.SkillOf(iconKey);
-            if (icon is not null) name.Children.Add((UIElement)new System.Windows.Controls.Image { Source = icon, Width = 18, Height = 18, Margin = new Thickness(0, 0, 5, 0) });
-            name.Children.Add((UIElement)new TextBlock { Text = skill.Name, FontSize = 10.5, Foreground = OverlayBrush("#FFF0E8FF"), TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = System.Windows.VerticalAlignment.Center });
+            if (icon is not null) name.Children.Add(new System.Windows.Controls.Image { Source = icon, Width = 18, Height = 18, Margin = new Thickness(0, 0, 5, 0) });
+            name.Children.Add(new TextBlock { Text = skill.Name, FontSize = 10.5, Foreground = OverlayBrush("#FFF0E8FF"), TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = System.Windows.VerticalAlignment.Center });
             top.Children.Add(name);
             // The bar spans the repeat interval when one is set, otherwise the first-cast time but
             // at least 20 s. For example, first cast 12 s with no interval gives a span of 20, and
@@ -98,12 +98,12 @@ public partial class OverlayWindow
             // Red is used for 5 s or less, amber up to OverlayContentInset seconds, teal beyond.
             string hex = inXs <= 5 ? "#FFFF6176" : inXs <= OverlayContentInset ? "#FFFFC45C" : "#FF47CBB4";
             var track = new Grid { Height = 5, Margin = new Thickness(0, 3, 0, 0), ClipToBounds = true };
-            track.Children.Add((UIElement)new System.Windows.Controls.Border { Background = OverlayBrush("#332D3448"), CornerRadius = new CornerRadius(3) });
+            track.Children.Add(new System.Windows.Controls.Border { Background = OverlayBrush("#332D3448"), CornerRadius = new CornerRadius(3) });
             // A minimum width of 2 keeps the bar visible when the cast is due now.
-            track.Children.Add((UIElement)new System.Windows.Controls.Border { HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Width = Math.Max(2, 250 * ratio), Background = OverlayBrush(hex), CornerRadius = new CornerRadius(3) });
-            panel.Children.Add((UIElement)top);
-            panel.Children.Add((UIElement)track);
-            BossTimelineRows.Children.Add((UIElement)panel);
+            track.Children.Add(new System.Windows.Controls.Border { HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Width = Math.Max(2, 250 * ratio), Background = OverlayBrush(hex), CornerRadius = new CornerRadius(3) });
+            panel.Children.Add(top);
+            panel.Children.Add(track);
+            BossTimelineRows.Children.Add(panel);
             // The key holds fight id, skill and predicted time, so each predicted cast is spoken
             // at most once per fight. Add returns false for a key already spoken, and redraws that
             // stay in the 5-second bucket stay silent.
