@@ -161,8 +161,7 @@ namespace AionDropTracker
                 var self = state.Players.FirstOrDefault(p => p.IsSelf);
                 if (self != null)
                 {
-                    var demo = _combat with { Name = self.Name };
-                    _combat = demo;
+                    _combat = _combat with { Name = self.Name };
                 }
                 var click = new System.Windows.Input.MouseButtonEventArgs(
                     Mouse.PrimaryDevice, 0, System.Windows.Input.MouseButton.Left)

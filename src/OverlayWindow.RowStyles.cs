@@ -333,19 +333,17 @@ public partial class OverlayWindow : Window
         LockButton.IsHitTestVisible = _hover || _settings.Locked;
         LockButton.Visibility = _hover || _settings.Locked ? Visibility.Visible : Visibility.Collapsed;
         LockButton.ToolTip = Lang.L(locked ? "ovLockOnTip" : "ovLockOffTip");
-        bool hidden = false;
-        RowsPanel.Visibility = hidden ? Visibility.Collapsed : Visibility.Visible;
+        RowsPanel.Visibility = Visibility.Visible;
         RowsScroll.Visibility = RowsPanel.Visibility;
         ResizeGrip.Visibility = _settings.Meter.ResizeByDrag && !locked && _hover ? Visibility.Visible : Visibility.Collapsed;
         // The farm panel stays hidden while the fight state is active or an end time is recorded.
         bool inOrAfterFight = _serviceState?.Active == true || _fightEndedAt.HasValue;
-        FarmPanel.Visibility = !hidden && !inOrAfterFight && MainWindow.FarmEntitled && _settings.Showing("farm") ? Visibility.Visible : Visibility.Collapsed;
-        HpTrack.Visibility = !hidden && _settings.ShowBossPanel && _settings.Showing("element-hp") && _serviceHealthy && _serviceState?.Active == true && _serviceState.Target?.HpPct.HasValue == true ? Visibility.Visible : Visibility.Collapsed;
-        TargetBar.Visibility = !hidden && _service is not null && _serviceHealthy && _settings.Showing("dps") && _settings.PreferCombatView && (_serviceState?.Active != true && _serviceState?.Boss is not null) ? Visibility.Visible : Visibility.Collapsed;
+        FarmPanel.Visibility = !inOrAfterFight && MainWindow.FarmEntitled && _settings.Showing("farm") ? Visibility.Visible : Visibility.Collapsed;
+        HpTrack.Visibility = _settings.ShowBossPanel && _settings.Showing("element-hp") && _serviceHealthy && _serviceState?.Active == true && _serviceState.Target?.HpPct.HasValue == true ? Visibility.Visible : Visibility.Collapsed;
+        TargetBar.Visibility = _service is not null && _serviceHealthy && _settings.Showing("dps") && _settings.PreferCombatView && (_serviceState?.Active != true && _serviceState?.Boss is not null) ? Visibility.Visible : Visibility.Collapsed;
         OverlaySegments.Visibility = Visibility.Collapsed;
         if (OwnMeterTabs) PersonalDpsGlyph.Text = ScopeGlyph(MeterScope);
         if (OwnMeterTabs) PersonalDpsButton.ToolTip = Lang.L(MeterScope switch { "solo" => "ovScopeSoloTip", "dungeon" => "ovScopeDungeonTip", "pvp" => "ovScopePvpTip", _ => "ovScopeBossTip" });
-        bool today = _settings.ShowTodaySummary && !_settings.PvpMode && _serviceState?.Active != true && _combat.OwnDamage == 0;
         Card.CornerRadius = new CornerRadius(14);
         HeaderGlow.CornerRadius = new CornerRadius(14, 14, 0, 0);
         ApplyHoverHeader();

@@ -65,10 +65,9 @@ public partial class OverlayWindow
                 double observed = code is { } observedCode
                     ? _observedBossCasts.Where(c => c.SkillCode == observedCode).Select(c => c.OffsetMs / 1000d).DefaultIfEmpty(-1).Max()
                     : -1;
-                double observedValue = observed;
                 // Null is passed when no cast was observed, so the prediction uses only the
                 // configured first-cast time and interval.
-                double next = FightInsights.NextCastAt(skill.FirstCastSec, skill.IntervalSec, elapsed, observedValue >= 0 ? observedValue : null);
+                double next = FightInsights.NextCastAt(skill.FirstCastSec, skill.IntervalSec, elapsed, observed >= 0 ? observed : null);
                 return (skill, next, inXs: next - elapsed);
             })
             .Where(x => x.inXs >= 0 && x.inXs <= 45)

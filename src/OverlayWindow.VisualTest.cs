@@ -510,8 +510,7 @@ public partial class OverlayWindow : Window
     /// </summary>
     bool Register(int id, string key)
     {
-        var ok = ParseCombo(Combo(_config, key), out var m, out var vk) &&
-                 NativeApi.RegisterHotKey(new WindowInteropHelper(this).Handle, id, m, vk);
-        return ok;
+        return ParseCombo(Combo(_config, key), out var m, out var vk) &&
+               NativeApi.RegisterHotKey(new WindowInteropHelper(this).Handle, id, m, vk);
     }
 }
