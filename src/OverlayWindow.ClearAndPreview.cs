@@ -20,12 +20,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using WpfColor = System.Windows.Media.Color;
-using WpfBrushes = System.Windows.Media.Brushes;
-using WpfFontFamily = System.Windows.Media.FontFamily;
-using WpfImage = System.Windows.Controls.Image;
-using WpfCanvas = System.Windows.Controls.Canvas;
-using WpfButton = System.Windows.Controls.Button;
 
 namespace AionDropTracker;
 
@@ -108,7 +102,7 @@ public partial class OverlayWindow
                 Orientation = System.Windows.Controls.Orientation.Horizontal,
                 Children =
                 {
-                    new WpfImage
+                    new Image
                     {
                         Source = EventIcons.For("artifact"), Width = 20, Height = 20,
                         Margin = new Thickness(0, 0, 5, 0)
@@ -550,7 +544,7 @@ public partial class OverlayWindow
         {
             Width = 280, SizeToContent = SizeToContent.Height, MinHeight = 160, MaxHeight = 360,
             WindowStyle = WindowStyle.None, AllowsTransparency = true,
-            Background = WpfBrushes.Transparent, Topmost = true, ShowInTaskbar = false, Content = panel
+            Background = Brushes.Transparent, Topmost = true, ShowInTaskbar = false, Content = panel
         };
     }
 }

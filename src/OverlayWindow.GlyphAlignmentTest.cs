@@ -6,11 +6,6 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
-using WpfPath = System.Windows.Shapes.Path;
-using WpfPoint = System.Windows.Point;
-using WpfRect = System.Windows.Rect;
-using WpfSize = System.Windows.Size;
-using WpfVector = System.Windows.Vector;
 
 namespace AionDropTracker;
 

@@ -8,9 +8,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using MediaColor = System.Windows.Media.Color;
-using MediaPoint = System.Windows.Point;
-using MediaBrush = System.Windows.Media.Brush;
 using AionDropTracker.Services;
 
 namespace AionDropTracker;

@@ -19,8 +19,6 @@ using System.Windows.Threading;
 using System.Xaml;
 using AionDropTracker.Services;
 using Microsoft.Win32;
-using WpfElement = System.Windows.FrameworkElement;
-using WpfMouseEventArgs = System.Windows.Input.MouseEventArgs;
 
 namespace AionDropTracker
 {

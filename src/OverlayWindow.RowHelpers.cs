@@ -6,7 +6,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using AionDropTracker.Services;
-using WpfPoint = System.Windows.Point;
 
 namespace AionDropTracker;
 
@@ -26,7 +25,7 @@ public partial class OverlayWindow : Window
         {
             if (_serviceState?.Players.FirstOrDefault(p => p.Id == id) is { } clicked)
             {
-                var origin = PointToScreen(new WpfPoint(0, 0));
+                var origin = PointToScreen(new Point(0, 0));
                 if (FightDetailsRouting.UsesNewWindow(detailsView))
                 {
                     // The fight id falls back from the service state to the clicked row's fight,

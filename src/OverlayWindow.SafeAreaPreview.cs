@@ -11,7 +11,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using AionDropTracker.Services;
-using W = System.Windows.Media.Brushes;
 
 namespace AionDropTracker
 {

@@ -6,7 +6,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using AionDropTracker.Services;
 using AionDropTracker.Services.Packets;
-using MediaColor = System.Windows.Media.Color;
 
 namespace AionDropTracker;
 
