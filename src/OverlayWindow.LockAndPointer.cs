@@ -206,8 +206,8 @@ public partial class OverlayWindow : Window
         int style = NativeApi.GetWindowLong(handle, GWL_EXSTYLE);
         // These bits are always set. The taskbar option only toggles WS_EX_TOOLWINDOW, and
         // WS_EX_TRANSPARENT follows the lock state.
-        style |= 0x08000000 | 0x00080000; // WS_EX_NOACTIVATE | WS_EX_LAYERED
-        style = _settings.InTaskbar ? style & ~0x80 : style | 0x80; // WS_EX_TOOLWINDOW
+        style |= WS_EX_NOACTIVATE | WS_EX_LAYERED;
+        style = _settings.InTaskbar ? style & ~WS_EX_TOOLWINDOW : style | WS_EX_TOOLWINDOW;
         NativeApi.SetWindowLong(handle, GWL_EXSTYLE, _settings.Locked ? style | WS_EX_TRANSPARENT : style & ~WS_EX_TRANSPARENT);
         SyncKeys(true);
     }
@@ -280,9 +280,9 @@ public partial class OverlayWindow : Window
         AnimatePanelBrush(Card, Color.FromArgb(_overlayIdle ? (byte)255 : (byte)0, panel.R, panel.G, panel.B));
         // Settings is an attached menu; keep it opaque.
         AnimatePanelBrush(SettingsPanel, Color.FromRgb(panel.R, panel.G, panel.B));
-        AnimatePanelBrush(TargetHeaderSurface, Color.FromArgb((byte)218, 20, 31, 54));
-        AnimatePanelBrush(SummaryPanel, Color.FromArgb((byte)218, 20, 31, 54));
-        AnimatePanelBrush(CubeStrip, Color.FromArgb((byte)218, 20, 31, 54));
+        AnimatePanelBrush(TargetHeaderSurface, Color.FromArgb(218, 20, 31, 54));
+        AnimatePanelBrush(SummaryPanel, Color.FromArgb(218, 20, 31, 54));
+        AnimatePanelBrush(CubeStrip, Color.FromArgb(218, 20, 31, 54));
     }
 
     /// <summary>Fades a panel's background to the target color; skipped when that target is already set.</summary>

@@ -131,19 +131,19 @@ public partial class OverlayWindow
         var lockHwnd = new WindowInteropHelper(this).Handle;
         // Index -20 reads the extended window style. Bit 0x20 is WS_EX_TRANSPARENT, which lets
         // mouse input pass through, so it must be set while locked.
-        int lockStyle = NativeApi.GetWindowLong(lockHwnd, -20);
-        if ((lockStyle & 0x20) == 0 || lockRect.IsEmpty ||
+        int lockStyle = NativeApi.GetWindowLong(lockHwnd, NativeApi.GWL_EXSTYLE);
+        if ((lockStyle & NativeApi.WS_EX_TRANSPARENT) == 0 || lockRect.IsEmpty ||
             Math.Abs(LockButton.ActualWidth - 24) > .1 || Math.Abs(LockButton.ActualHeight - 24) > .1)
             throw new Exception($"Full locked window/style or 24-DIP hit target is invalid: style={lockStyle:X8}, target={lockRect}");
-        // This class's WindowFromPoint must give 1 at the button centre and -1 at a point 2 DIP
+        // This class's HitTestAt must give 1 at the button centre and -1 at a point 2 DIP
         // left of and 10 DIP below the button.
-        var probedWindow = WindowFromPoint(lockPoint);
-        if (probedWindow.ToInt32() != 1 || WindowFromPoint(outsidePoint).ToInt32() != -1)
+        var probedWindow = HitTestAt(lockPoint);
+        if (probedWindow.ToInt32() != 1 || HitTestAt(outsidePoint).ToInt32() != -1)
             throw new Exception("Isolated overlay HWND does not route only the lock target to client input");
         // Hovering the lock clears the pass-through bit so the click can reach the button. Pointer
         // leave sets it again further down.
         SetLockedClickThrough(true);
-        if ((NativeApi.GetWindowLong(lockHwnd, -20) & 0x20) != 0)
+        if ((NativeApi.GetWindowLong(lockHwnd, NativeApi.GWL_EXSTYLE) & NativeApi.WS_EX_TRANSPARENT) != 0)
             throw new Exception("Pointer over the full lock did not open its native click-through exception");
         ClickButton(LockButton);
         if (_settings.Locked || LockButtonText.Text != "\uE785" ||
@@ -162,12 +162,12 @@ public partial class OverlayWindow
             ClickButton(LockButton);
             if (_settings.Locked != (i % 2 == 1)) throw new Exception($"Full lock toggle {i + 1} did not change state exactly once");
         }
-        if (_settings.Locked && WindowFromPoint(lockPoint).ToInt32() == 1 &&
-            WindowFromPoint(outsidePoint).ToInt32() == -1)
+        if (_settings.Locked && HitTestAt(lockPoint).ToInt32() == 1 &&
+            HitTestAt(outsidePoint).ToInt32() == -1)
         {
             Console.WriteLine("Overlay full lock click handler passed: same target toggled locked/unlocked; 10 exact state transitions; localized tooltips checked.");
             SetLockedClickThrough(false);
-            if ((NativeApi.GetWindowLong(lockHwnd, -20) & 0x20) == 0)
+            if ((NativeApi.GetWindowLong(lockHwnd, NativeApi.GWL_EXSTYLE) & NativeApi.WS_EX_TRANSPARENT) == 0)
                 throw new Exception("Pointer leaving the full lock did not restore game-input pass-through");
             var persistedOverlaySettings = new OverlaySettings { Locked = true };
             // The round trip uses the same JSON options as the saved config.
@@ -402,7 +402,7 @@ public partial class OverlayWindow
         GC.Collect();
         // The allocation delta is only printed. The assertion is that the same row Border
         // instances are reused.
-        var firstRows = RowsPanel.Children.Cast<UIElement>().Select(child => (Border)child).ToArray();
+        var firstRows = RowsPanel.Children.Cast<Border>().ToArray();
         long allocationBefore = GC.GetAllocatedBytesForCurrentThread();
         DrawNow();
         long allocationDelta = GC.GetAllocatedBytesForCurrentThread() - allocationBefore;
@@ -412,7 +412,7 @@ public partial class OverlayWindow
 
         // The first TextBlock is the name, the rest are stats, and the share cell is found by Uid
         // "row-share".
-        var ownRow = (Grid)((Border)_combatRows.Values.Single(row => row.IsOwn).Border).Child;
+        var ownRow = (Grid)_combatRows.Values.Single(row => row.IsOwn).Border.Child;
         var ownName = ownRow.Children.OfType<TextBlock>().First().Text;
         var ownStats = ownRow.Children.OfType<TextBlock>().Skip(1).Select(t => t.Text).ToArray();
         var oldBase = _settings.Meter.ContributionBase;
@@ -496,9 +496,9 @@ public partial class OverlayWindow
 
     // The answer the window's own hit-test hook gives for a screen point: 1 takes the click,
     // -1 passes it through.
-    private nint WindowFromPoint(Point screen)
+    private nint HitTestAt(Point screen)
     {
         bool handled = false;
-        return OverlayHitTest(new WindowInteropHelper(this).Handle, 0x0084 /* WM_NCHITTEST */, IntPtr.Zero, PointLParam(screen), ref handled);
+        return OverlayHitTest(new WindowInteropHelper(this).Handle, NativeApi.WM_NCHITTEST, IntPtr.Zero, PointLParam(screen), ref handled);
     }
 }

@@ -19,8 +19,6 @@ using System.Windows.Threading;
 using System.Xaml;
 using AionDropTracker.Services;
 using Microsoft.Win32;
-using WpfElement = System.Windows.FrameworkElement;
-using WpfMouseEventArgs = System.Windows.Input.MouseEventArgs;
 
 namespace AionDropTracker
 {
@@ -81,7 +79,7 @@ namespace AionDropTracker
         /// This is an offline self-check that throws on the first failed expectation. The finally
         /// block restores every overlay field it changes.
         /// </summary>
-        private async Task VerifyOfflineFinalSlice(DpsService fake)
+        private async Task VerifyMigrationAssetsAndResultRoute(DpsService fake)
         {
             var migrated = new OverlaySettings();
             migrated.MigrateApprovedLayout();
@@ -161,8 +159,7 @@ namespace AionDropTracker
                 var self = state.Players.FirstOrDefault(p => p.IsSelf);
                 if (self != null)
                 {
-                    var demo = _combat with { Name = self.Name };
-                    _combat = demo;
+                    _combat = _combat with { Name = self.Name };
                 }
                 var click = new System.Windows.Input.MouseButtonEventArgs(
                     Mouse.PrimaryDevice, 0, System.Windows.Input.MouseButton.Left)
@@ -215,11 +212,10 @@ namespace AionDropTracker
                     ((ushort)(int)screenPoint.X) |
                     ((long)(ushort)(int)screenPoint.Y << 16));
                 var nativeResult = OverlayHitTest(
-                    new WindowInteropHelper(this).Handle, 0x0084,
+                    new WindowInteropHelper(this).Handle, NativeApi.WM_NCHITTEST,
                     IntPtr.Zero, lParam, ref handled);
-                // 0x0084 is WM_NCHITTEST. A result of 1 (HTCLIENT) means the locked overlay passes
-                // the click to the button.
-                if (nativeResult.ToInt32() != 1)
+                // A result of HTCLIENT means the locked overlay passes the click to the button.
+                if (nativeResult.ToInt32() != NativeApi.HTCLIENT)
                     throw new Exception("Locked overlay swallowed result button hit");
                 SummaryDetailsButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 // FightDetails_Click intentionally performs async HTTP. Give the

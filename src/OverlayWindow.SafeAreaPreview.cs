@@ -11,13 +11,12 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using AionDropTracker.Services;
-using W = System.Windows.Media.Brushes;
 
 namespace AionDropTracker
 {
     public partial class OverlayWindow
     {
-        private async Task PreparePostureAndGlyphPreviewResourcesAsync(string outputDirectory)
+        private async Task VerifySafeAreasAndWritePreviewsAsync(string outputDirectory)
         {
             var original = Lang.Language;
             var evidence = new List<object>();
