@@ -418,7 +418,7 @@ public partial class OverlayWindow
             if (!_compactLayoutActive && _fullSizeUserSet) SaveFullPlacement();
             return IntPtr.Zero;
         }
-        if (message != 0x0084) return IntPtr.Zero; // WM_NCHITTEST
+        if (message != NativeApi.WM_NCHITTEST) return IntPtr.Zero;
 
         // The cast to short keeps negative screen coordinates for monitors left of or above the
         // primary one.
