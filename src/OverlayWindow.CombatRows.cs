@@ -127,7 +127,7 @@ namespace AionDropTracker
                 border.Cursor = Cursors.Hand;
                 // Only a double click or the right button opens details; a single left click does
                 // nothing.
-                border.MouseLeftButtonDown += (_, e) => { if (e.ClickCount == 2 || e.ChangedButton == MouseButton.Right) ShowPlayerDetail(player, _hoverRowFights.GetValueOrDefault(player.Id) ?? fight); };
+                border.MouseLeftButtonDown += (_, e) => { if (e.ClickCount == 2 || e.ChangedButton == MouseButton.Right) ShowPlayerDetail(player, fight); };
             }
             else if (created && playerId is { } armoryId)
             {
@@ -146,7 +146,7 @@ namespace AionDropTracker
                 var copyGroup = new MenuItem { Header = Lang.L("chatCopyGroup") };
                 copyGroup.Click += (_, _) => CopyMetric(player, true);
                 var details = new MenuItem { Header = Lang.L("chatDetails") };
-                details.Click += (_, _) => ShowPlayerDetail(player, _hoverRowFights.GetValueOrDefault(player.Id) ?? fight);
+                details.Click += (_, _) => ShowPlayerDetail(player, fight);
                 var flShare = new MenuItem { Header = Lang.L("flShare") };
                 flShare.Click += (_, _) => OpenFlShareCompose(player);
                 var armory = new MenuItem { Header = Lang.L("dpsArmory") };
@@ -286,7 +286,8 @@ namespace AionDropTracker
             // Both detail paths need a service, so nothing opens without one.
             if (_service is not { } service) return;
             HidePlayerHover();
-            var current = RowFight(player.Id, fight);
+            // The row's latest fight wins over the one captured when the row was built.
+            var current = RowFight(player.Id, _hoverRowFights.GetValueOrDefault(player.Id) ?? fight);
             var shown = current?.Players.FirstOrDefault(p => p.Id == player.Id) ?? player;
             if (FightDetailsRouting.UsesNewWindow(_settings.Meter.DetailsView))
             {
