@@ -137,8 +137,8 @@ public partial class OverlayWindow
             throw new Exception($"Full locked window/style or 24-DIP hit target is invalid: style={lockStyle:X8}, target={lockRect}");
         // This class's HitTestAt must give 1 at the button centre and -1 at a point 2 DIP
         // left of and 10 DIP below the button.
-        var probedWindow = HitTestAt(lockPoint);
-        if (probedWindow.ToInt32() != 1 || HitTestAt(outsidePoint).ToInt32() != -1)
+        var probedHit = HitTestAt(lockPoint);
+        if (probedHit.ToInt32() != 1 || HitTestAt(outsidePoint).ToInt32() != -1)
             throw new Exception("Isolated overlay HWND does not route only the lock target to client input");
         // Hovering the lock clears the pass-through bit so the click can reach the button. Pointer
         // leave sets it again further down.
