@@ -359,8 +359,8 @@ public partial class OverlayWindow : Window
         };
         if (MainWindow.FarmEntitled && Farm is { } farm)
         {
-            var (farmOn, farmRunning) = farm.FarmState;
-            if (!farmOn || farmRunning)
+            var (farmOn, farmPaused) = farm.FarmState;
+            if (!farmOn || farmPaused)
             {
                 menu.Add((Lang.L(farmOn ? "ovFarmResume" : "ovFarmStart"), "\uE768", () =>
                 {
@@ -368,7 +368,7 @@ public partial class OverlayWindow : Window
                     DrawNow();
                 }));
             }
-            if (farmOn && !farmRunning)
+            if (farmOn && !farmPaused)
             {
                 menu.Add((Lang.L("ovFarmPause"), "\uE769", () =>
                 {
