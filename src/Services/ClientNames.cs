@@ -227,10 +227,10 @@ public class ClientNames
                 // A bad row is skipped but still counts towards n, so the next section header is
                 // read at the right place.
                 if (cells.Length < 2 || !int.TryParse(cells[0], out var id)) continue;
-                // Columns are id, Russian name, English name, icon and quality. Card and stats
-                // always start empty here.
+                // Columns are id, Russian name, English name, icon, quality, card and stats.
                 _items[id] = new(cells[1], cells.Length > 3 ? cells[3] : "",
-                                 cells.Length > 4 ? cells[4] : "", "", "");
+                                 cells.Length > 4 ? cells[4] : "", cells.Length > 5 ? cells[5] : "",
+                                 cells.Length > 6 ? cells[6] : "");
                 if (cells.Length > 2) _itemEnglish[id] = cells[2];
             }
             for (var n = Count(reader.ReadLine(), "npcs"); n > 0; n--)
