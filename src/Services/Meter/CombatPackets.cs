@@ -796,8 +796,8 @@ internal static class CombatPackets
             throw new Exception("Party roster not read: " + string.Join(", ", members));
 
         if (ReadRoom(Convert.FromHexString(room)) is not (600022, null, 10)
-            || ReadRoom(Convert.FromHexString(RoomHex(""))) is not (TrialMap, 16, 10)
-            || ReadRoom(Convert.FromHexString(RoomHex(""))) is not (TrialMap, 10, 10)
+            || ReadRoom(Convert.FromHexString(RoomHex("040000000e0000001800000022000000"))) is not (TrialMap, 16, 10)
+            || ReadRoom(Convert.FromHexString(RoomHex("010000000c0000001700000022000000"))) is not (TrialMap, 10, 10)
             || ReadRoom(Convert.FromHexString(RoomHex("01000000020000001700000022000000"))) is not (TrialMap, null, 10)
             || ReadRoom(Convert.FromHexString(RoomHex("")[..^2] + "0f")) is not null)
             throw new Exception("Party room map / ordeal stage (02 97) not read");
