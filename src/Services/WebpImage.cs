@@ -74,8 +74,8 @@ internal static class WebpImage
         // Runs whatever codecs this PC ships: the forced path is checked against the Windows one.
         System.Windows.Media.Imaging.BitmapSource fallback = Fallback(fixture);
         if (fallback.PixelWidth <= 0 || fallback.PixelHeight <= 0) throw new Exception("WebP fallback decoded an empty picture");
-        // Where the Windows codec cannot read WebP, NotSupportedException leaves only the fallback
-        // checked.
+        // Where the Windows codec cannot read WebP, the errors Load falls back on leave only the
+        // fallback checked.
         try
         {
             System.Windows.Media.Imaging.BitmapFrame built = System.Windows.Media.Imaging.BitmapDecoder
@@ -85,6 +85,6 @@ internal static class WebpImage
             if (built.PixelWidth != fallback.PixelWidth || built.PixelHeight != fallback.PixelHeight)
                 throw new Exception("WebP fallback size differs from the Windows codec");
         }
-        catch (NotSupportedException) { }
+        catch (Exception error) when (error is NotSupportedException or FileFormatException or System.Runtime.InteropServices.COMException) { }
     }
 }
