@@ -88,8 +88,8 @@ internal static class FightLogs
         // 1 second as the upper bound.
         var casts = bossCasts?.Take(300).Select(c => new FightLogBossCast(LimitText(c.Name, 100, $"#{c.SkillCode}"), FiniteClamp(c.OffsetMs / 1000, 0, Math.Max(1, fight.DurationSec)))).ToArray();
         var boss = new FightLogBoss(state.TargetId?.ToString(CultureInfo.InvariantCulture), (fight.Target ?? state.Target?.Name ?? "Unknown").Trim()[..Math.Min(100, (fight.Target ?? state.Target?.Name ?? "Unknown").Trim().Length)]);
-        // The half-HP flag is true only when HpPct is known and at most 0.5. Duration is clamped
-        // to 1..7200 seconds.
+        // The kill flag is true only when HpPct (0..100) is known and at most 0.5 %. Duration is
+        // clamped to 1..7200 seconds.
         return new(region[..Math.Min(40, region.Length)], s[..Math.Min(60, s.Length)], boss, utc, FiniteClamp(fight.DurationSec, 1, 7200), state.Target?.HpPct is <= .5, players, tl, casts, new("TeamMate", typeof(FightLogs).Assembly.GetName().Version?.ToString() ?? "0"), uploadKey, showNames);
     }
     private static string LimitText(string? value, int limit, string fallback)
